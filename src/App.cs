@@ -15,6 +15,7 @@ using Autodesk.AutoCAD.EditorInput;
 
 using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DatabaseServices;
+using Assembly = System.Reflection.Assembly;
 
 using GeometryGym.Ifc;
 

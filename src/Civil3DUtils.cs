@@ -7,6 +7,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DatabaseServices;
+using Entity = Autodesk.AutoCAD.DatabaseServices.Entity;
 
 using GeometryGym.Ifc;
 using System.Text.RegularExpressions;
@@ -109,6 +110,17 @@ namespace Civil3D_IFC
         #endregion
 
         #region general CAD
+
+        /// <summary>
+        /// The drawing's coordinate system from its geo location data, or null when the drawing has none.
+        /// </summary>
+        internal static GeoCoordinateSystem getGeoCoordinateSystem(Database db, Transaction transaction, OpenMode openMode, out GeoLocationData geoLocationData)
+        {
+            geoLocationData = db.GeoDataObject.IsNull ? null : transaction.GetObject(db.GeoDataObject, openMode) as GeoLocationData;
+            if (string.IsNullOrEmpty(geoLocationData?.CoordinateSystem))
+                return null;
+            return GeoCoordinateSystem.Create(geoLocationData.CoordinateSystem);
+        }
 
         internal static IfcValue HandleToIfcValue(DBObject obj)
         {

@@ -218,7 +218,7 @@ namespace Civil3D_IFC.Common
         internal void UpdateProgress(string message)
         {
             string text = (string.IsNullOrEmpty(mProgressPrefix) ? "" : mProgressPrefix + " ") + message;
-            if (ProgressReportMode == ProgressReportingOptions.ProgressReportMode.Disabled)
+            if (ProgressReportMode == ProgressReportingOptions.ProgressReportMode.None)
                 return;
             if (ProgressReportMode == ProgressReportingOptions.ProgressReportMode.Pane)
             {

@@ -10,7 +10,6 @@ using GeometryGym.Ifc;
 using GeometryGym.STEP;
 using Civil3D_IFC.Common.Log;
 using Civil3D_IFC.Civil3D;
-using ASAcceptance;
 
 
 

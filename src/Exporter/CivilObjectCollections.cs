@@ -9,7 +9,6 @@ using Autodesk.Civil.DatabaseServices;
 using Autodesk.AutoCAD.Colors;
 using Autodesk.Aec.PropertyData.DatabaseServices;
 using Civil3D_IFC.Common;
-using GeometryGymIFC;
 
 namespace Civil3D_IFC.Exporter
 {

@@ -206,6 +206,45 @@ namespace Civil3D_IFC.Exporter
             public override string ToString() { return Name; }
         }
 
+        internal ExportFactory(CivilDocument civilDocument, Document document, CivilObjectCollections civilObjects, Transaction transaction,
+            string ifcFilePath, IfcInfraConfiguration config, Common.Log.ExportLog log, bool silentInitialization)
+            : base(document, civilDocument, transaction, config)
+        {
+            mExportLog = log;
+            mCivilObjectCollection = civilObjects;
+            string dwgPath = DrawingPath(document);
+            MappingExport = InfraIfcExportMapping.IdentifyConfig(dwgPath, ifcFilePath, this, silentInitialization);
+            mPropertyTemplateFactory = new PropertyTemplateFactory();
+            mUnitFactory = new UnitFactory(this);
+            mDictionaryAlignmentsByGlobalId = new Dictionary<string, AlignmentWrapper>();
+            mDictionaryProfiles = new Dictionary<ObjectId, ProfileWrapper>();
+            mDictionaryProfilesByGlobalId = new Dictionary<string, ProfileWrapper>();
+            mDictionarySurfaces = new Dictionary<ObjectId, IfcProduct>();
+            mDictionaryProductTypes = new Dictionary<ObjectId, IfcTypeProduct>();
+            mDictionaryFolderProducts = new Dictionary<ObjectId, IfcProduct>();
+            mDictionaryFolderNames = new Dictionary<string, IfcProduct>();
+            mPropertyEnumerations = new Dictionary<ObjectId, IfcPropertyEnumeration>();
+            DictionaryPresentationLayers = new Dictionary<string, IfcPresentationLayerAssignment>();
+            mDictionarySurfaceStyles = new Dictionary<string, IfcSurfaceStyle>();
+            mDictionaryMaterials = new Dictionary<string, IfcMaterial>();
+            DictionaryStyles = new Dictionary<ObjectId, StyleWrapper>();
+            mDictionaryProductCoordinateSystems = new Dictionary<int, CoordinateSystem3d>();
+            mDictionaryCommonPlacement = new Dictionary<int, IfcLocalPlacement>();
+            mDictionaryPropertyDataFormats = new Dictionary<ObjectId, PropertyDataFormat>();
+            mCorridorSolidIds = new HashSet<long>();
+            mCorridorBodyIds = new HashSet<long>();
+            mGeometryTypesNotSupported = new HashSet<string>();
+            Layers = new Dictionary<string, LayerTableRecord>();
+            LayerTable layerTable = transaction.GetObject(document.Database.LayerTableId, OpenMode.ForRead) as LayerTable;
+            foreach (ObjectId layerId in layerTable)
+            {
+                LayerTableRecord layer = transaction.GetObject(layerId, OpenMode.ForRead) as LayerTableRecord;
+                Layers[layer.Name] = layer;
+            }
+            InitializePropertyDefinitions(dwgPath, ifcFilePath, log);
+            MappingExport.SetLayerMapping(Layers.Values.ToList(), Configuration.Export.VisibleLayersOnly);
+        }
+
         internal void FinishExport() { 
             FinishProcess(); 
         }
@@ -591,7 +630,7 @@ namespace Civil3D_IFC.Exporter
         /// <param name="properties">Properties for the IFC element</param>
         /// <param name="representation">Geometric representation (3D Graph) for this object</param>
         /// <returns>IfcProduct</returns>
-        internal IfcProduct ConstructProduct(Common.Log.ObjectLogExport objectLog, IfcObjectDefinition host, ObjectProperties properties, IfcProductDefinitionShape representation)
+        internal IfcProduct ConstructProduct(Common.Log.ObjectLogExport objectLog, IfcObjectDefinition host, ObjectProperties properties, IfcProductDefinitionShape representation = null)
         {
             List<LinearPositionWrapper> positioningAlignments = GetPositioning(properties);
 
@@ -977,6 +1016,56 @@ namespace Civil3D_IFC.Exporter
                 {
                     lineLog.ExceptionMessage = ex.Message;
                     Civil3DEvent.AddErrorEvent("Line " + l.Id.OldIdPtr.ToString(), ex.Message);
+                }
+            }
+        }
+        #endregion
+
+        #region convert Polyline
+        internal void ExportPolylines(IfcSpatialStructureElement facility, List<Polyline> polylines, List<Polyline3d> polylines3d, Common.Log.CollectionEntities log)
+        {
+            DatabaseIfc db = facility.Database;
+            IfcGeometricRepresentationContext context = db.Factory.SubContext(IfcGeometricRepresentationSubContext.SubContextIdentifier.Axis);
+            foreach (Curve pl in polylines.Cast<Curve>().Concat(polylines3d))
+            {
+                Common.Log.ObjectLogExport plLog = log.AddEntity(pl, "IfcAnnotation");
+                try
+                {
+                    NominatedMappings entityMapping = MappingExport.LayerExportMapping(pl, plLog);
+                    if (entityMapping != null && entityMapping.ExcludedForExport())
+                        continue;
+                    ObjectProperties plProperties = ExtractObjectProperties(pl, entityMapping, plLog);
+                    // Vertices sit at whole parameters. A bulged segment of a polyline becomes an arc
+                    // through the point at its middle parameter; the other segments stay lines.
+                    Matrix3d m3d = plProperties.GeometryTransformation();
+                    List<Tuple<double, double, double>> points = new List<Tuple<double, double, double>>();
+                    List<IfcSegmentIndexSelect> segments = new List<IfcSegmentIndexSelect>();
+                    int segmentCount = (int)Math.Round(pl.EndParam);
+                    for (int i = 0; i <= segmentCount; i++)
+                    {
+                        Point3d p = pl.GetPointAtParameter(i).TransformBy(m3d);
+                        points.Add(new Tuple<double, double, double>(p.X, p.Y, p.Z));
+                        if (i == segmentCount)
+                            break;
+                        if (pl is Polyline polyline && polyline.GetBulgeAt(i) != 0)
+                        {
+                            p = pl.GetPointAtParameter(i + 0.5).TransformBy(m3d);
+                            points.Add(new Tuple<double, double, double>(p.X, p.Y, p.Z));
+                            segments.Add(new IfcArcIndex(points.Count - 1, points.Count, points.Count + 1));
+                        }
+                        else
+                            segments.Add(new IfcLineIndex(new int[] { points.Count, points.Count + 1 }));
+                    }
+                    IfcIndexedPolyCurve curve = new IfcIndexedPolyCurve(new IfcCartesianPointList3D(db, points), segments);
+                    IfcProductDefinitionShape representation = new IfcProductDefinitionShape(new IfcShapeRepresentation(context, curve, IfcShapeRepresentation.ShapeRepresentationType.Curve));
+                    IfcProduct prod = ConstructProduct(plLog, facility, plProperties, representation);
+                    UpdateIfcObject(prod, pl, plProperties);
+                    plLog.LogObject(prod);
+                }
+                catch (Exception ex)
+                {
+                    plLog.ExceptionMessage = ex.Message;
+                    Civil3DEvent.AddErrorEvent("Polyline " + pl.Id.OldIdPtr.ToString(), ex.Message);
                 }
             }
         }

@@ -90,7 +90,7 @@ namespace Civil3D_IFC.Exporter
                 IfcSpatialElement iNominatedHost = this.mExportFactory.HostByFolderId(alignment.FolderId, nominatedHost, hostLog) as IfcSpatialElement;
 
                 var tolerance = dbIfc.Tolerance;
-                bool ifc2x3 = project.Database.Release < IfcRelease.IFC4;
+                bool ifc2x3 = project.Database.Release < ReleaseVersion.IFC4;
 
                 var horizontalEntities = SortedHorizontalEntities(alignment);
 

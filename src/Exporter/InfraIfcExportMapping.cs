@@ -5,6 +5,7 @@ namespace Civil3D_IFC.Exporter
     using Autodesk.Civil.ApplicationServices;
     using Autodesk.Civil.DatabaseServices;
     using Autodesk.Civil.DatabaseServices.Styles;
+    using Civil3D_IFC.Common;
     using Civil3D_IFC.Common.Log;
     using System;
     using System.Collections.Generic;
@@ -130,6 +131,36 @@ namespace Civil3D_IFC.Exporter
                 }
             }
         }
+        /// <summary>
+        /// Adds what the drawing holds and no rule of this mapping or of basisConfig covers:
+        /// subassembly names, shape and link codes, folder names, styles, and the default
+        /// composition of each bridge structure type.
+        /// </summary>
+        internal override void ReviseConfig(IfcInfraConfigurationHierarchical basisConfig, CivilDocument doc, Transaction transaction)
+        {
+            InfraIfcExportMapping basisMapping = basisConfig as InfraIfcExportMapping;
+            MappingAggregate basis = basisMapping?.mMappingAggregate;
+            SetExpressions();
+            identifyAssemblyMapping(doc, transaction, basisMapping);
+            identifyFolderMapping(doc, transaction, basisMapping);
+            StylesRoot styles = doc.Styles;
+            reviseStyleConfig(transaction, styles.AlignmentStyles.Cast<ObjectId>(), mMappingAggregate.mAlignmentStylesMapping, basis?.mAlignmentStylesMapping, "", MapAlignmentStyleName);
+            reviseStyleConfig(transaction, styles.ProfileStyles.Cast<ObjectId>(), mMappingAggregate.mProfileStylesMapping, basis?.mProfileStylesMapping, "", MapProfileStyleName);
+            reviseStyleConfig(transaction, styles.FeatureLineStyles.Cast<ObjectId>(), mMappingAggregate.mFeatureLineStylesMapping, basis?.mFeatureLineStylesMapping, "", MapFeatureLineStyleName);
+            reviseStyleConfig(transaction, styles.LinkStyles.Cast<ObjectId>(), mMappingAggregate.mLinkStylesMapping, basis?.mLinkStylesMapping, "", MapLinkStyleName);
+            reviseStyleConfig(transaction, styles.ShapeStyles.Cast<ObjectId>(), mMappingAggregate.mShapeStylesMapping, basis?.mShapeStylesMapping, "", MapShapeStyleName);
+            reviseStyleConfig(transaction, styles.SurfaceStyles.Cast<ObjectId>(), mMappingAggregate.mSurfaceStylesMapping, basis?.mSurfaceStylesMapping, "", MapSurfaceStyleName);
+            foreach (BridgeStructureType bridgeStructureType in Enum.GetValues(typeof(BridgeStructureType)))
+            {
+                string name = bridgeStructureType.ToString();
+                bool mapped = MapBridgeStructureComponents.Concat(basisMapping?.MapBridgeStructureComponents ?? new List<MapExpressionBridgeStructureType>()).Any(x => x.BridgeStructureType == name);
+                MapExpressionBridgeStructureType defaultExport = DefaultBridgeCompositionExport(bridgeStructureType);
+                if (!mapped && defaultExport != null)
+                    MapBridgeStructureComponents.Add(defaultExport);
+            }
+            SetExpressions();
+        }
+
         /// <summary>
         /// Rebuilds the compiled rule lists from the public Map* lists. Call it again after
         /// changing those lists, or lookups keep using the old rules.

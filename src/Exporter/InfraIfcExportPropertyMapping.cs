@@ -1,6 +1,7 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Internal.DatabaseServices;
 using Autodesk.Civil.ApplicationServices;
+using Civil3D_IFC.Common;
 using GeometryGym.Ifc;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;

@@ -4,7 +4,6 @@ using Autodesk.AutoCAD.Internal.DatabaseServices;
 using Autodesk.Civil.DatabaseServices;
 using Civil3D_IFC.Civil3D;
 using Civil3D_IFC.Common.Log;
-using Civil3D_IFC.Log;
 using GeometryGym.Ifc;
 using System;
 

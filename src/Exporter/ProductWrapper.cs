@@ -3,6 +3,7 @@ using Civil3D_IFC.Common.Log;
 using System.Collections.Generic;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.Civil.DatabaseServices;
+using Entity = Autodesk.AutoCAD.DatabaseServices.Entity;
 
 namespace Civil3D_IFC.Exporter
 {

@@ -5,7 +5,6 @@ using Autodesk.AutoCAD.Geometry;
 using Civil3D_IFC.Civil3D;
 using Civil3D_IFC.Importer;
 using GeometryGym.Ifc;
-using static Civil3D_IFC.ExtensionMethods.Extension_Database;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.Civil.DatabaseServices;
 

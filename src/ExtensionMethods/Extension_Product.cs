@@ -1,7 +1,6 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Civil3D_IFC.Importer;
-using Civil3D_IFC.Utils;
 using GeometryGym.Ifc;
 using GeometryGym.STEP;
 using System.Linq;

@@ -5,7 +5,6 @@ using System.Text;
 using autoF=Autodesk.AutoCAD.Filters;
 using autoDBS=Autodesk.AutoCAD.DatabaseServices;
 using autoGeo=Autodesk.AutoCAD.Geometry;
-using IfcMOP;
 using Civil3D_IFC.ExtensionMethods;
 using Civil3D_IFC.Importer.Civil;
 using Civil3D_IFC.Common.Log;

@@ -105,6 +105,15 @@ class ImportEntityRepository
             }
         }
     }
+    /// <summary>
+    /// The object of type T that an earlier import made for this global id, or null. The id is
+    /// marked active, so PurgeObsolete keeps that object.
+    /// </summary>
+    internal T IdentifyPreviousImport<T>(string globalId) where T : Entity
+    {
+        mActiveGlobalIds.Add(globalId);
+        return mDictionaryExistingByGlobalId.TryGetValue(globalId, out Entity entity) ? entity as T : null;
+    }
     internal void StoreSite(GeometryGym.Ifc.IfcSite ifcSite, Site site)
     {
         mSites[ifcSite.GlobalId] = site;

@@ -7,9 +7,6 @@ using Autodesk.Civil.DatabaseServices;
 using Autodesk.Civil.Land.Cogo;
 using Civil3D_IFC.Civil3D;
 using Civil3D_IFC.Common;
-using Civil3D_IFC.Common.Geometry.EdgeCurve;
-using Civil3D_IFC.Common.Geometry.EdgeCurveNurbs;
-using Civil3D_IFC.Common.Geometry.EdgeCurveSpiral;
 using Civil3D_IFC.Common.Log;
 using Civil3D_IFC.ExtensionMethods;
 using Civil3D_IFC.Importer.Geometry;
@@ -90,12 +87,37 @@ public class ImportFactory : BaseFactory
     private List<Tuple<IfcAlignmentHorizontal, Alignment>> mCommonAlignments = new();
     private Dictionary<int, ObjectId> mRepresenationMapBlocks = new();
 
-    internal ImportEntityRepository mImportEntityRepository = new ImportEntityRepository();
+    internal ImportEntityRepository mImportEntityRepository;
 
     private Dictionary<string, ObjectId> LayerIds = new();
 
     private int mStageCounter = 0;
     private const int mStageCount = 8;
+
+    internal ImportFactory(CivilDocument civilDocument, Document document, Transaction transaction, IfcInfraConfiguration config)
+        : base(document, civilDocument, transaction, config)
+    {
+        GeometryDeviationTolerance = config.Import.GeometryDeviationTolerance;
+        mImportEntityRepository = new ImportEntityRepository(civilDocument, document, this, transaction);
+    }
+
+    /// <summary> The layer of that name, added to the drawing's layer table when it has none.</summary>
+    internal ObjectId FindOrCreateLayer(string layerName)
+    {
+        if (LayerIds.TryGetValue(layerName, out ObjectId layerId))
+            return layerId;
+        var layerTable = (LayerTable)Transaction.GetObject(Document.Database.LayerTableId, OpenMode.ForRead);
+        if (layerTable.Has(layerName))
+            layerId = layerTable[layerName];
+        else
+        {
+            layerTable.UpgradeOpen();
+            var layer = new LayerTableRecord { Name = layerName };
+            layerId = layerTable.Add(layer);
+            Transaction.AddNewlyCreatedDBObject(layer, true);
+        }
+        return LayerIds[layerName] = layerId;
+    }
 
     internal void FinishImport()
     {

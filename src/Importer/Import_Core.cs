@@ -14,12 +14,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using Civil3D_IFC.Common.Attributes;
 using Civil3D_IFC.Importer.Alignments;
 using Civil3D_IFC.Importer.Civil;
-using Civil3D_IFC.Importer.Civil.GeoData;
 using Autodesk.AutoCAD.DatabaseServices.Filters;
-using Civil3D_IFC.UI;
 
 namespace Civil3D_IFC.Importer
 {

@@ -53,7 +53,7 @@ namespace Civil3D_IFC.Exporter.Civil
       // Throws if mAssembly is null, which happens when the assembly could not be opened as an
       // Assembly.
       baselineRegionProperties.SetCorridorShapeInformationProperty("AssemblyName", new GeometryGym.Ifc.IfcLabel(mAssembly.Name));
-      baselineRegionProperties.SetCorridorIdentityProperty("AssemblyHandle", mAssembly.HandleToIfcValue());
+      baselineRegionProperties.SetCorridorIdentityProperty("AssemblyHandle", Civil3DUtils.HandleToIfcValue(mAssembly));
       baselineRegionProperties.SetCorridorShapeInformationProperty("AssemblyStartStation", new GeometryGym.Ifc.IfcLabel(mStartStationString));
       baselineRegionProperties.SetCorridorShapeInformationProperty("AssemblyEndStation", new GeometryGym.Ifc.IfcLabel(mEndStationString));
     }

@@ -229,7 +229,7 @@ namespace Civil3D_IFC.Exporter.Civil
         internal IfcIndexedPolyCurve convertPointList2D(DatabaseIfc db, bool closed, ExportFactory exportFactory, double tol)
         {
             IfcCartesianPointList2D pl = new IfcCartesianPointList2D(db, mPoints.Select(x => new Tuple<double, double>(x.mPoint.X, x.mPoint.Y)));
-            bool mappingExport = exportFactory.MappingExport;
+            InfraIfcExportMapping mappingExport = exportFactory.MappingExport;
             List<string> tags = new List<string>();
             foreach (string tag in mPoints.Select(x => x.mCode))
             {

@@ -9,7 +9,6 @@ using CAGeom = Autodesk.AutoCAD.Geometry;
 using CDS = Autodesk.Civil.DatabaseServices;
 using Autodesk.Civil.DatabaseServices;
 using Civil3D_IFC.Common;
-using IM = Civil3D_IFC.Manager.Identifier;
 
 namespace Civil3D_IFC.Exporter.Civil
 {

@@ -48,8 +48,8 @@ namespace Civil3D_IFC.Exporter.Civil
         }
         private IfcDistributionSystem CreatePipeNetwork(IfcSpatialStructureElement nominatedHost, PipeNetworkWrapper pipeNetwork, ExportFactory exportFactory, CollectionEntities log)
         {
-            AdUniversalDatabase civilDatabase = exportFactory.CivilDatabase;
-            AdUniversalDocument civilDocument = exportFactory.CivilDocument;
+            Database civilDatabase = exportFactory.CivilDatabase;
+            Autodesk.Civil.ApplicationServices.CivilDocument civilDocument = exportFactory.CivilDocument;
             DatabaseIfc databaseIfc = nominatedHost.Database;
             Network pipeNetworkObject = pipeNetwork.mNetwork;
             ObjectLogExport networkLog = log.AddEntity(pipeNetworkObject, "IfcDistributionSystem");

@@ -15,8 +15,6 @@ using Autodesk.AutoCAD.Geometry;
 using Civil3D_IFC.Common.Log;
 using Civil3D_IFC.Forms;
 using Civil3D_IFC.Civil3D;
-using PressurePipeNetworkMappingWorker;
-using SurfaceMappingWorker;
 
 namespace Civil3D_IFC.Exporter.Civil
 {

@@ -288,7 +288,7 @@ namespace Civil3D_IFC.Exporter.Civil
             // In progress-only mode the increments become int.MaxValue. The periodic per-vertex
             // and per-face updates then never fire, and only the single count-only line below can
             // appear.
-            if (factory.ProgressReportMode == ProgressReporting.ProgressOnly)
+            if (factory.ProgressReportMode == ProgressReportingOptions.ProgressReportMode.CommandLine)
             {
                 vertexProgressIncrement = int.MaxValue;
                 faceProgressIncrement = int.MaxValue;

@@ -208,7 +208,7 @@ namespace Civil3D_IFC.Exporter.Civil
     protected CorridorEntityPropertyDefinitions CreateProperties(CorridorEntityPropertyDefinitions baselineRegionProperties, List<CodeSetStyleItemWrapper> codeSetStyleItems)
     {
       CorridorEntityPropertyDefinitions properties = new CorridorEntityPropertyDefinitions(baselineRegionProperties);
-      properties.CreateCorridorEntityProperties(codeSetStyleItems);
+      PropertyCivil3D.CreateCorridorEntityProperties(properties, codeSetStyleItems);
       properties.SetCorridorShapeInformationProperty("CodeName", new IfcLabel(CodeKey));
       return properties;
     }

@@ -136,7 +136,7 @@ namespace Civil3D_IFC.Exporter.Civil {
             if (s == null) {
                 // The shape's own property set is built only when no solid supplied its
                 // properties.
-                PropertyDictionary pset = CreateProperties(subassembly.mProperties, linkCSItems);
+                CorridorEntityPropertyDefinitions pset = CreateProperties(subassembly.mProperties, linkCSItems);
                 pset.UpdateProperties(properties);
             }
             if (mShape != null) {

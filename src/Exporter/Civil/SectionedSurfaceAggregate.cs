@@ -168,7 +168,7 @@ namespace Civil3D_IFC.Exporter.Civil {
                 csiw.SetProduct(product);
             // The link's own property set is built only when no body supplied its properties.
             if (s == null) {
-                PropertyDictionary pset = CreateProperties(subassembly.mProperties, linkCSItems);
+                CorridorEntityPropertyDefinitions pset = CreateProperties(subassembly.mProperties, linkCSItems);
                 pset.UpdateProperties(properties);
             }
             if (mLink != null) {

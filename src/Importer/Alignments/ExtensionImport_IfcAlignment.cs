@@ -644,4 +644,21 @@ namespace Civil3D_IFC.Importer.Alignments
             return horizontal;
         }
     }
+
+    /// <summary>
+    /// One station equation read from a referent's Pset_Stationing: the distance along the
+    /// alignment where it applies, the stations ahead and back, and its direction.
+    /// </summary>
+    internal class StationEquationDefinition
+    {
+        internal double mDistance;
+        internal double mStationAhead;
+        internal StationEquationType StationEquationType { get; set; } = StationEquationType.Increasing;
+
+        internal StationEquationDefinition(double distance, double stationAhead, double stationBack)
+        {
+            mDistance = distance;
+            mStationAhead = stationAhead;
+        }
+    }
 }

@@ -82,7 +82,7 @@ namespace Civil3D_IFC.Importer.Alignments
             {
                 SetProfilePVI(alignment, profile, verticalSegments, scale, importFactory.GeometryDeviationTolerance);
             }
-            importFactory.FinishObjectImport(profile, alignmentVertical);
+            importFactory.FinishObjectImport(profile, alignmentVertical, false);
 
 
             representations = new List<IfcRepresentationItem>();
