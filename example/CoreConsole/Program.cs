@@ -73,7 +73,7 @@ namespace CoreConsole
                     document.Database.SaveAs(script.ReadLine()?.Trim(), DwgVersion.Current);
                 else if (string.Equals(name, "PICKFIRST", StringComparison.OrdinalIgnoreCase))
                     document.PickFirst = (script.ReadLine() ?? "").Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries)
-                        .Select(h => document.Database.GetObjectId(false, new Handle(Convert.ToInt64(h, 16)), 0)).ToArray();
+                        .Select(h => new ObjectId(document.Database, Convert.ToInt64(h, 16))).ToArray();
                 else if (commands.TryGetValue(name, out MethodInfo method))
                 {
                     object instance = null;

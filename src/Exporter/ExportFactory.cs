@@ -206,7 +206,7 @@ namespace Civil3D_IFC.Exporter
             public override string ToString() { return Name; }
         }
 
-        internal ExportFactory(CivilDocument civilDocument, Document document, CivilObjectCollections civilObjects, Transaction transaction,
+        internal ExportFactory(CivilDocument civilDocument, Autodesk.AutoCAD.ApplicationServices.Document document, CivilObjectCollections civilObjects, Transaction transaction,
             string ifcFilePath, IfcInfraConfiguration config, Common.Log.ExportLog log, bool silentInitialization)
             : base(document, civilDocument, transaction, config)
         {

@@ -1,4 +1,5 @@
 using Autodesk.AutoCAD.Geometry;
+using Autodesk.Civil;
 using Autodesk.Civil.DatabaseServices;
 using GeometryGym.Ifc;
 using System;
@@ -45,7 +46,7 @@ namespace Civil3D_IFC.ExtensionMethods
                 case IfcAlignmentHorizontalSegmentTypeEnum.BLOSSCURVE: spiralType = SpiralType.Bloss; return true;
                 case IfcAlignmentHorizontalSegmentTypeEnum.CUBIC: spiralType = SpiralType.CubicParabola; return true;
                 case IfcAlignmentHorizontalSegmentTypeEnum.SINECURVE: spiralType = SpiralType.Sinusoidal; return true;
-                case IfcAlignmentHorizontalSegmentTypeEnum.HELMERTCURVE: spiralType = SpiralType.BiQuadratic; return true;
+                case IfcAlignmentHorizontalSegmentTypeEnum.HELMERTCURVE: spiralType = SpiralType.Biquadratic; return true;
             }
             spiralType = SpiralType.Undefined;
             return false;

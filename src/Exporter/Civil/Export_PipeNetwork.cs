@@ -11,7 +11,6 @@ using System.Linq;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.Civil;
 using Newtonsoft.Json;
-using Application = Autodesk.Civil.ApplicationServices.Application;
 
 namespace Civil3D_IFC.Exporter.Civil
 {

@@ -87,7 +87,7 @@ namespace Civil3D_IFC.Exporter.Civil
         {
             // Variables
             Database databaseCivil = exportFactory.CivilDatabase;
-            Autodesk.AutoCAD.ApplicationServices.Document document_civil = exportFactory.CivilDocument;
+            Autodesk.Civil.ApplicationServices.CivilDocument document_civil = exportFactory.CivilDocument;
 
             DatabaseIfc database = nominatedHost.Database;
 

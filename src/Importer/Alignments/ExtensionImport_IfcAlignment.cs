@@ -5,6 +5,7 @@ using Civil3D_IFC.Civil3D;
 using Civil3D_IFC.ExtensionMethods;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.Civil;
 using Autodesk.Civil.DatabaseServices;
 using Autodesk.Civil.DatabaseServices.Styles;
 using Autodesk.Civil.Settings;

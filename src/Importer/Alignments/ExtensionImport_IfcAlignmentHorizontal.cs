@@ -1,4 +1,5 @@
 using Autodesk.AutoCAD.Geometry;
+using Autodesk.Civil;
 using Autodesk.Civil.DatabaseServices;
 using Civil3D_IFC.Civil3D;
 using Civil3D_IFC.ExtensionMethods;

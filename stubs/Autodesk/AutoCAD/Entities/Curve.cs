@@ -1,0 +1,145 @@
+// Stand-in for the CAD host's API: the curve base class (parameters, distances, points, derivatives, closest point, area).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.AutoCAD.Geometry;
+
+namespace Autodesk.AutoCAD.DatabaseServices
+{
+    /// <summary>
+    /// Subclasses override GetPointAtParameter (or GetPointAtDist), StartParam and EndParam, and, where the parameter
+    /// is not the distance from the start, GetDistanceAtParameter and GetParameterAtDistance. Everything else is derived.
+    /// </summary>
+    public abstract class Curve : Entity
+    {
+        [ThreadStatic] static int sDepth;
+
+        public virtual double StartParam => 0;
+        public virtual double EndParam => 0;
+        public virtual Point3d StartPoint { get => GetPointAtParameter(StartParam); set { } }
+        public virtual Point3d EndPoint { get => GetPointAtParameter(EndParam); set { } }
+        public bool Closed => IsClosedCurve;
+        internal virtual bool IsClosedCurve => StartPoint.IsEqualTo(EndPoint, new Tolerance(1e-9, 1e-9));
+        public bool IsPeriodic => false;
+
+        public virtual Point3d GetPointAtParameter(double value)
+        {
+            if (sDepth > 0) throw new InvalidOperationException(GetType().Name + " does not define its points");
+            sDepth++;
+            try { return GetPointAtDist(GetDistanceAtParameter(value)); } finally { sDepth--; }
+        }
+
+        public virtual Point3d GetPointAtDist(double value)
+        {
+            if (sDepth > 0) throw new InvalidOperationException(GetType().Name + " does not define its points");
+            sDepth++;
+            try { return GetPointAtParameter(GetParameterAtDistance(value)); } finally { sDepth--; }
+        }
+
+        public virtual double GetDistanceAtParameter(double value) => value - StartParam;
+        public virtual double GetParameterAtDistance(double dist) => StartParam + dist;
+        internal double CurveLength => GetDistanceAtParameter(EndParam);
+
+        public virtual double GetParameterAtPoint(Point3d point) => ClosestParameter(point);
+        public virtual double GetDistAtPoint(Point3d point) => GetDistanceAtParameter(GetParameterAtPoint(point));
+
+        public virtual Vector3d GetFirstDerivative(double value)
+        {
+            double h = Math.Max(1e-7, (EndParam - StartParam) * 1e-7);
+            double a = Math.Max(StartParam, value - h), b = Math.Min(EndParam, value + h);
+            if (b <= a) return new Vector3d(0, 0, 0);
+            return (GetPointAtParameter(b) - GetPointAtParameter(a)) / (b - a);
+        }
+        public Vector3d GetFirstDerivative(Point3d point) => GetFirstDerivative(GetParameterAtPoint(point));
+
+        public virtual Point3d GetClosestPointTo(Point3d point, bool extend) => GetPointAtParameter(ClosestParameter(point));
+        public Point3d GetClosestPointTo(Point3d point, Vector3d direction, bool extend)
+        {
+            // closest in the projection along direction: project the curve samples and the point on the plane normal to it
+            var n = direction.GetNormal();
+            Func<Point3d, Point3d> proj = p => p - n * (p - Point3d.Origin).DotProduct(n);
+            return GetPointAtParameter(ClosestParameter(point, proj));
+        }
+
+        /// <summary>Points along the curve dense enough for extents, area and closest-point search.</summary>
+        internal virtual IEnumerable<Point3d> SamplePoints()
+        {
+            int n = 256;
+            double a = StartParam, b = EndParam;
+            for (int i = 0; i <= n; i++) yield return GetPointAtParameter(a + (b - a) * i / n);
+        }
+
+        internal virtual IEnumerable<double> SampleParameters()
+        {
+            int n = 256;
+            double a = StartParam, b = EndParam;
+            for (int i = 0; i <= n; i++) yield return a + (b - a) * i / n;
+        }
+
+        internal override IEnumerable<Point3d> ExtentPoints() => SamplePoints();
+
+        double ClosestParameter(Point3d point, Func<Point3d, Point3d> proj = null)
+        {
+            proj = proj ?? (p => p);
+            var target = proj(point);
+            var ps = SampleParameters().ToList();
+            if (ps.Count == 0) return StartParam;
+            int best = 0; double bestD = double.MaxValue;
+            for (int i = 0; i < ps.Count; i++)
+            {
+                double d = proj(GetPointAtParameter(ps[i])).DistanceTo(target);
+                if (d < bestD) { bestD = d; best = i; }
+            }
+            double lo = ps[Math.Max(0, best - 1)], hi = ps[Math.Min(ps.Count - 1, best + 1)];
+            for (int it = 0; it < 100 && hi - lo > 1e-12; it++)
+            {
+                double m1 = lo + (hi - lo) / 3, m2 = hi - (hi - lo) / 3;
+                if (proj(GetPointAtParameter(m1)).DistanceTo(target) <= proj(GetPointAtParameter(m2)).DistanceTo(target)) hi = m2; else lo = m1;
+            }
+            return (lo + hi) / 2;
+        }
+
+        /// <summary>Area enclosed by the curve (closed by a chord when open), from its samples.</summary>
+        public virtual double Area => PolygonArea(SamplePoints().ToList());
+
+        static readonly double[] sGx = { -0.906179845938664, -0.538469310105683, 0, 0.538469310105683, 0.906179845938664 };
+        static readonly double[] sGw = { 0.236926885056189, 0.478628670499366, 0.568888888888889, 0.478628670499366, 0.236926885056189 };
+
+        /// <summary>Arc length between two parameters by Gauss quadrature of the first derivative.</summary>
+        internal double NumericLength(double from, double to, int intervals = 32)
+        {
+            double h = (to - from) / intervals, sum = 0;
+            for (int i = 0; i < intervals; i++)
+            {
+                double mid = from + (i + 0.5) * h;
+                for (int k = 0; k < 5; k++) sum += sGw[k] * GetFirstDerivative(mid + sGx[k] * h / 2).Length;
+            }
+            return sum * h / 2;
+        }
+
+        /// <summary>Parameter at a distance from the start, by bisection on NumericLength.</summary>
+        internal double NumericParameterAtDistance(double dist)
+        {
+            double lo = StartParam, hi = EndParam;
+            if (dist <= 0) return lo;
+            if (dist >= GetDistanceAtParameter(hi)) return hi;
+            for (int i = 0; i < 60; i++)
+            {
+                double mid = (lo + hi) / 2;
+                if (GetDistanceAtParameter(mid) < dist) lo = mid; else hi = mid;
+            }
+            return (lo + hi) / 2;
+        }
+
+        internal static double PolygonArea(IList<Point3d> pts)
+        {
+            var s = new Vector3d(0, 0, 0);
+            for (int i = 0; i < pts.Count; i++)
+            {
+                var a = pts[i].GetAsVector(); var b = pts[(i + 1) % pts.Count].GetAsVector();
+                s += a.CrossProduct(b);
+            }
+            return s.Length / 2;
+        }
+    }
+}
