@@ -3,7 +3,7 @@
 // without /i), loads Civil3D_IFC.dll, initializes its IExtensionApplication and runs the script: a line naming a
 // command runs the method carrying [CommandMethod("name")], and the command's prompts read the lines that follow.
 // QSAVE saves the drawing, SAVEAS saves it to the path on the next line, PICKFIRST makes the handles on the next
-// line the pick-first set.
+// line the pick-first set. A file dialog that a command shows takes the next line as its path (FileDialogs.cs).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -35,6 +35,7 @@ namespace CoreConsole
             using (TextReader script = File.OpenText(scriptPath))
             {
                 Editor.Input = script;
+                FileDialogs.AnswerFrom(script);
                 RunScript(LoadPlugin(), document, script);
             }
             return 0;

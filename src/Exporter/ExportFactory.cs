@@ -216,6 +216,7 @@ namespace Civil3D_IFC.Exporter
             MappingExport = InfraIfcExportMapping.IdentifyConfig(dwgPath, ifcFilePath, this, silentInitialization);
             mPropertyTemplateFactory = new PropertyTemplateFactory();
             mUnitFactory = new UnitFactory(this);
+            AlignmentExporter = new Export_IfcAlignments(this);
             mDictionaryAlignmentsByGlobalId = new Dictionary<string, AlignmentWrapper>();
             mDictionaryProfiles = new Dictionary<ObjectId, ProfileWrapper>();
             mDictionaryProfilesByGlobalId = new Dictionary<string, ProfileWrapper>();

@@ -594,7 +594,7 @@ namespace Civil3D_IFC.Exporter
             }
 
             // Set Ifc Civil properties
-            mExportFactory.UpdateIfcObject(horizontalIfc, alignment, alignmentProperties);
+            mExportFactory.UpdateIfcObject(horizontalIfc, alignment, alignmentProperties, false);
           
             log.LogObject(horizontalIfc);
 

@@ -435,6 +435,7 @@ namespace Civil3D_IFC.Importer
                 // site.
                 if (siteId.IsNull)
                     siteId = Site.Create(civilDocument, sName);
+                importFactory.mImportEntityRepository.StoreSite((IfcSite)product, siteId.GetObject(OpenMode.ForRead) as Site);
                 IfcPresentationLayerAssignment surfaceStyle;
                 IfcRepresentationItem item = product.SingleRepresentationItem(out surfaceStyle);
                 if(item != null)

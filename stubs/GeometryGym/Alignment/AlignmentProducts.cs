@@ -53,9 +53,12 @@ namespace GeometryGym.Ifc
 		}
 	}
 
-	[StepAttributes("PredefinedType")]
+	// The published schemas' IfcAlignmentTypeEnum has only USERDEFINED and NOTDEFINED: CENTRELINE is written as
+	// USERDEFINED (ObjectType carries the kind).
+	[StepAttributes("PredefinedTypeStep")]
 	public class IfcAlignment : IfcLinearPositioningElement
 	{
+		private IfcAlignmentTypeEnum PredefinedTypeStep { get => PredefinedType == IfcAlignmentTypeEnum.CENTRELINE ? IfcAlignmentTypeEnum.USERDEFINED : PredefinedType; set => PredefinedType = value; }
 		protected IfcAlignment() { }
 		public IfcAlignment(IfcSite host, IfcObjectPlacement placement) : this((IfcObjectDefinition)host, placement) { }
 		public IfcAlignment(IfcFacility host, IfcObjectPlacement placement) : this((IfcObjectDefinition)host, placement) { }

@@ -5,9 +5,11 @@ using GeometryGym.STEP;
 
 namespace GeometryGym.Ifc
 {
-	[StepAttributes("DistanceAlong", "OffsetLateral", "OffsetVertical", "OffsetLongitudinal", "BasisCurve")]
+	// IfcCurveMeasureSelect is IfcLengthMeasure or IfcParameterValue: a non-negative length is written as IFCLENGTHMEASURE.
+	[StepAttributes("DistanceAlongStep", "OffsetLateral", "OffsetVertical", "OffsetLongitudinal", "BasisCurve")]
 	public class IfcPointByDistanceExpression : IfcPoint
 	{
+		private IfcCurveMeasureSelect DistanceAlongStep { get => DistanceAlong is IfcNonNegativeLengthMeasure n ? new IfcLengthMeasure(n.Measure) : DistanceAlong; set => DistanceAlong = value; }
 		protected IfcPointByDistanceExpression() { }
 		public IfcPointByDistanceExpression(IfcCurveMeasureSelect distanceAlong, IfcCurve basisCurve) : base(basisCurve.Database)
 		{

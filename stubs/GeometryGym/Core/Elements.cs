@@ -280,6 +280,14 @@ namespace GeometryGym.Ifc
 		protected IfcGeotechnicalElement(DatabaseIfc db) : base(db) { }
 		protected IfcGeotechnicalElement(IfcObjectDefinition host, IfcObjectPlacement placement, IfcProductDefinitionShape representation) : base(host, placement, representation) { }
 	}
+	public enum IfcGeotechnicalStratumTypeEnum { SOLID, VOID, WATER, USERDEFINED, NOTDEFINED }
+	// A concrete geotechnical element, so that files holding strata (surfaces read by the importer) can be read.
+	[StepAttributes("PredefinedType")]
+	public class IfcGeotechnicalStratum : IfcGeotechnicalElement
+	{
+		protected IfcGeotechnicalStratum() { }
+		public IfcGeotechnicalStratumTypeEnum PredefinedType { get; set; } = IfcGeotechnicalStratumTypeEnum.NOTDEFINED;
+	}
 	[StepAttributes]
 	public abstract class IfcPort : IfcProduct
 	{

@@ -417,7 +417,7 @@ namespace GeometryGym.Ifc
 		public IfcAnnotation(IfcProduct host) : base(host.Database) { host.AddElement(this); }
 		public IfcAnnotation(IfcObjectDefinition host, IfcObjectPlacement placement, IfcProductDefinitionShape representation) : base(host, placement, representation) { }
 		public IfcAnnotationTypeEnum PredefinedType { get; set; } = IfcAnnotationTypeEnum.NOTDEFINED;
-		protected internal override bool IsAttributeInRelease(string attribute, ReleaseVersion release) => attribute != "PredefinedType" || release >= ReleaseVersion.IFC4X3;
+		protected internal override bool IsAttributeInRelease(string attribute, ReleaseVersion release) => attribute != "PredefinedType" || release >= ReleaseVersion.IFC4X3_RC1;
 	}
 }
 

@@ -102,6 +102,12 @@ namespace GeometryGym.Ifc
 			}
 		}
 
+		// A property set without properties is left out (its HasProperties needs one at least), and so is the
+		// relation that assigns only such sets.
+		private static bool Omitted(BaseClassIfc e) =>
+			e is IfcPropertySet ps ? ps.HasProperties.Count == 0 :
+			e is IfcRelDefinesByProperties r && r.RelatingPropertyDefinition.Count > 0 && r.RelatingPropertyDefinition.All(p => p is IfcPropertySet x && x.HasProperties.Count == 0);
+
 		internal static void Write(DatabaseIfc db, TextWriter w, string fileName)
 		{
 			db.mDuplicates.Clear();
@@ -115,6 +121,7 @@ namespace GeometryGym.Ifc
 				foreach (BaseClassIfc e in pending)
 				{
 					written.Add(e.StepId);
+					if (Omitted(e)) continue;
 					data.Append('#').Append(e.StepId).Append('=').Append(e.StepClassName.ToUpperInvariant()).Append(AttributesText(e)).Append(";\r\n");
 				}
 			}

@@ -147,7 +147,7 @@ namespace GeometryGym.Ifc
 			foreach (var e in Elements) f *= Math.Pow(e.Unit?.SIFactor() ?? 1, e.Exponent);
 			return f;
 		}
-		protected internal override bool IsAttributeInRelease(string attribute, ReleaseVersion release) => attribute != "Name" || release >= ReleaseVersion.IFC4X3;
+		protected internal override bool IsAttributeInRelease(string attribute, ReleaseVersion release) => attribute != "Name" || release >= ReleaseVersion.IFC4X3_RC1;
 	}
 
 	[StepAttributes("Units")]

@@ -64,7 +64,7 @@ namespace GeometryGym.Ifc
 		public double Height { get; set; } = double.NaN;
 	}
 
-	[StepAttributes("Name", "Description", "GeodeticDatum")]
+	[StepAttributes("Name", "Description", "GeodeticDatum", "VerticalDatum")]
 	public abstract class IfcCoordinateReferenceSystem : BaseClassIfc, IfcCoordinateReferenceSystemSelect
 	{
 		protected IfcCoordinateReferenceSystem() { }
@@ -72,15 +72,15 @@ namespace GeometryGym.Ifc
 		public string Name { get; set; }
 		public string Description { get; set; }
 		public string GeodeticDatum { get; set; }
+		public string VerticalDatum { get; set; }
 		public IfcCoordinateOperation HasCoordinateOperation { get; internal set; }
 	}
 
-	[StepAttributes("VerticalDatum", "MapProjection", "MapZone", "MapUnit")]
+	[StepAttributes("MapProjection", "MapZone", "MapUnit")]
 	public class IfcProjectedCRS : IfcCoordinateReferenceSystem
 	{
 		protected IfcProjectedCRS() { }
 		public IfcProjectedCRS(DatabaseIfc db, string name) : base(db, name) { }
-		public string VerticalDatum { get; set; }
 		public string MapProjection { get; set; }
 		public string MapZone { get; set; }
 		public IfcNamedUnit MapUnit { get; set; }

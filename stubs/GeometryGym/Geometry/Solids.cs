@@ -144,6 +144,7 @@ namespace GeometryGym.Ifc
 		public abstract bool Closed { get; set; }
 	}
 
+	// IFC4 and IFC4X3_ADD2 both declare Closed here, after Normals.
 	[StepAttributes("Normals", "Closed", "CoordIndex", "PnIndex")]
 	public class IfcTriangulatedFaceSet : IfcTessellatedFaceSet
 	{
@@ -191,7 +192,7 @@ namespace GeometryGym.Ifc
 		public List<int> Flags { get; } = new List<int>();
 		// Before IFC4X1 the schema has no TIN: it is written as a plain triangulated face set.
 		public override string StepClassName => Database != null && Database.Release < ReleaseVersion.IFC4X1 ? "IfcTriangulatedFaceSet" : base.StepClassName;
-		protected internal override bool IsAttributeInRelease(string attribute, ReleaseVersion release) => attribute != "Flags" || release >= ReleaseVersion.IFC4X1;
+		protected internal override bool IsAttributeInRelease(string attribute, ReleaseVersion release) => (attribute != "Flags" || release >= ReleaseVersion.IFC4X1) && base.IsAttributeInRelease(attribute, release);
 	}
 
 	[StepAttributes("Closed", "Faces", "PnIndex")]

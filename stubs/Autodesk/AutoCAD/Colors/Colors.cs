@@ -43,7 +43,8 @@ namespace Autodesk.AutoCAD.Colors
         {
             get
             {
-                if (ColorMethod == ColorMethod.ByColor || ColorMethod == ColorMethod.ByAci) return System.Drawing.Color.FromArgb(R, G, B);
+                if (ColorMethod == ColorMethod.ByAci) return AciToRgb(Index);
+                if (ColorMethod == ColorMethod.ByColor) return System.Drawing.Color.FromArgb(R, G, B);
                 return System.Drawing.Color.FromArgb(255, 255, 255);
             }
         }

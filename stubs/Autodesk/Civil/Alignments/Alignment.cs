@@ -219,7 +219,8 @@ namespace Autodesk.Civil.DatabaseServices
         // ---- design speeds, cant
         public DesignSpeedCollection DesignSpeeds => new DesignSpeedCollection(this);
 
-        public RailAlignmentInfo RailAlignmentInfo => AlignmentType == AlignmentType.Rail ? new RailAlignmentInfo(this) : null;
+        // Rail and transition alignments carry cant (the importer makes an alignment with cant a transition alignment).
+        public RailAlignmentInfo RailAlignmentInfo => AlignmentType == AlignmentType.Rail || AlignmentType == AlignmentType.Transition ? new RailAlignmentInfo(this) : null;
 
         /// <summary>One cant curve per arc (full cant over the arc); their critical stations are kept with the alignment.</summary>
         public CANTCurveCollection CANTCurves

@@ -1,0 +1,209 @@
+using System;
+using System.IO;
+using System.Linq;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
+using GeometryGym.Ifc;
+using Xunit;
+
+namespace Civil3D_IFC.Tests
+{
+    /// <summary>IfcInfraExport and IfcInfraExportSelected: what they write, and the rules they rest on.</summary>
+    public class ExportTests
+    {
+        static double[] Location(IfcProduct product) =>
+            ((IfcAxis2Placement3D)((IfcLocalPlacement)product.ObjectPlacement).RelativePlacement).Location.Coordinates.Select(c => Math.Round(c, 6)).ToArray();
+
+        static IfcTessellatedFaceSet Mesh(IfcProduct product) =>
+            product.Representation.Representations.SelectMany(r => r.Items).OfType<IfcTessellatedFaceSet>().Single();
+
+        // A small drawing of its own beside a configuration file; returns the drawing's path.
+        static string Drawing(string folder, string objects, string configuration = null)
+        {
+            string path = Path.Combine(folder, "d.json");
+            File.WriteAllText(path, "{ \"Objects\": [" + objects + "] }");
+            if (configuration != null)
+                File.WriteAllText(Path.Combine(folder, "IfcInfraConfiguration.json"), configuration);
+            return path;
+        }
+
+        const string OnePoint = "{ \"$type\": \"DBPoint\", \"Handle\": \"30\", \"mPosition\": [5, 5, 1] }";
+
+        // The road sample: alignment (line, clothoid, arc) with its profile, surface, COGO points, a feature
+        // line in a site, a pipe network, a solid; placed relative to the project base point (0,-20,0).
+        [Fact]
+        public void ExportWritesTheDrawingsObjects()
+        {
+            string folder = TestHost.NewFolder();
+            TestHost.OpenData("export_road.json", folder);
+            string ifc = Path.Combine(folder, "road.ifc");
+            TestHost.Run("IfcInfraExport", ifc);
+
+            var db = new DatabaseIfc(ifc);
+            var site = db.OfType<IfcSite>().Single(s => s.Name == "UnknownName");
+            Assert.Equal(new[] { 0.0, -20.0, 0.0 }, Location(site));
+
+            var horizontal = db.OfType<IfcAlignmentHorizontalSegment>().ToList();
+            Assert.Equal(new[] { 100.0, 40.0, 60.0, 0.0 }, horizontal.Select(s => Math.Round(s.SegmentLength, 6)));
+            Assert.Equal(new[] { 0.0, 0.0, 200.0 }, horizontal.Take(3).Select(s => Math.Round(s.StartRadiusOfCurvature, 6)));
+            Assert.Equal(new[] { 0.0, 200.0, 200.0 }, horizontal.Take(3).Select(s => Math.Round(s.EndRadiusOfCurvature, 6)));
+            var parabola = db.OfType<IfcAlignmentVerticalSegment>().Single(s => s.PredefinedType == IfcAlignmentVerticalSegmentTypeEnum.PARABOLICARC);
+            Assert.Equal(new[] { 80.0, 40.0, 11.6, 0.02, -0.01 }, new[] { parabola.StartDistAlong, parabola.HorizontalLength, parabola.StartHeight, parabola.StartGradient, parabola.EndGradient }.Select(v => Math.Round(v, 6)));
+
+            var surface = db.OfType<IfcGeographicElement>().Single();
+            Assert.Equal("Ground", surface.Name);
+            Assert.Equal(12, ((IfcTriangulatedFaceSet)Mesh(surface)).CoordIndex.Count);
+            // The surface style's colour (index colour 3, green) styles the surface's mesh.
+            var style = db.OfType<IfcStyledItem>().Single(s => s.Item == Mesh(surface));
+            var colour = style.Styles.OfType<IfcSurfaceStyle>().Single().Styles.OfType<IfcSurfaceStyleShading>().Single().SurfaceColour;
+            Assert.Equal(new[] { 0.0, 1.0, 0.0 }, new[] { colour.Red, colour.Green, colour.Blue });
+
+            Assert.Equal(new[] { "P1", "P2", "P3" }, db.OfType<IfcAnnotation>().Where(a => a.ObjectType == "CogoPoint").Select(a => a.Name).OrderBy(n => n));
+            Assert.Equal(new[] { 120.0, 40.0, 11.2 }, Location(db.OfType<IfcAnnotation>().Single(a => a.Name == "P3")));
+            var kerb = db.OfType<IfcAnnotation>().Single(a => a.Name == "Kerb");
+            Assert.Equal("Site 1", ((IfcSite)kerb.ContainedInStructure.RelatingStructure).Name);
+
+            Assert.Equal(new[] { "MH1", "MH2" }, db.OfType<IfcDistributionChamberElement>().Select(s => s.Name).OrderBy(n => n));
+            // The pipe runs from (20,-8,8) to (80,-8,7.7): its placement is the start, the centre of its far end ring the end.
+            var pipe = db.OfType<IfcPipeSegment>().Single();
+            Assert.Equal(new[] { 20.0, 12.0, 8.0 }, Location(pipe));
+            var far = ((IfcCartesianPointList3D)Mesh(pipe).Coordinates).CoordList.Where(p => p.Item1 > 30).ToList();
+            Assert.Equal(new[] { 60.0, 0.0, -0.3 }, new[] { far.Average(p => p.Item1), far.Average(p => p.Item2), far.Average(p => p.Item3) }.Select(v => Math.Round(v, 2)));
+            Assert.Equal(2, db.OfType<IfcRelConnectsPorts>().Count());
+
+            var solid = db.OfType<IfcBuildingElementProxy>().Single();
+            Assert.Equal(new[] { 31.0, 41.0, 11.0 }, Location(solid));
+            Assert.Equal("80", solid.Tag);
+        }
+
+        // The GlobalIds are written to each object's property set; saved with the drawing, a second export keeps them.
+        [Fact]
+        public void SecondExportKeepsGlobalIds()
+        {
+            string folder = TestHost.NewFolder();
+            Document doc = TestHost.OpenData("export_road.json", folder);
+            string first = Path.Combine(folder, "first.ifc"), second = Path.Combine(folder, "second.ifc");
+            TestHost.Run("IfcInfraExport", first);
+            doc.Database.SaveAs(doc.Database.Filename, DwgVersion.Current);
+            TestHost.Open(doc.Database.Filename);
+            TestHost.Run("IfcInfraExport", second);
+
+            string[] Ids(string path)
+            {
+                var db = new DatabaseIfc(path);
+                return db.OfType<IfcProduct>().Where(p => p is IfcAlignment || p is IfcAlignmentHorizontal || p is IfcAlignmentVertical || p is IfcElement || p is IfcSpatialElement
+                    || p is IfcAnnotation a && a.Name != null && !a.Name.StartsWith("IFC Project Base Point")).Select(p => p.StepClassName + " " + p.Name + " " + p.GlobalId).OrderBy(s => s).ToArray();
+            }
+            string[] before = Ids(first), after = Ids(second);
+            Assert.Equal(14, before.Length);
+            Assert.Equal(before, after);
+        }
+
+        // Only the pick-first set (the surface and the pipe, with the pipe's network) is exported.
+        [Fact]
+        public void ExportSelectedWritesThePickFirstSet()
+        {
+            string folder = TestHost.NewFolder();
+            Document doc = TestHost.OpenData("export_road.json", folder);
+            doc.Editor.SetImpliedSelection(new[] { new ObjectId(doc.Database, 0x40), new ObjectId(doc.Database, 0x73) });
+            string ifc = Path.Combine(folder, "selected.ifc");
+            TestHost.Run("IfcInfraExportSelected", ifc);
+
+            var db = new DatabaseIfc(ifc);
+            Assert.Equal("Ground", db.OfType<IfcGeographicElement>().Single().Name);
+            Assert.Equal("Pipe 1", db.OfType<IfcPipeSegment>().Single().Name);
+            Assert.Equal("Storm", db.OfType<IfcDistributionSystem>().Single().Name);
+            Assert.Empty(db.OfType<IfcAlignment>());
+            Assert.Empty(db.OfType<IfcAnnotation>());
+            Assert.Empty(db.OfType<IfcDistributionChamberElement>());
+            Assert.Empty(db.OfType<IfcBuildingElementProxy>());
+        }
+
+        // An empty pick-first set stops the command with its message, before the path prompt; no file is written.
+        [Fact]
+        public void ExportSelectedWithoutSelectionStops()
+        {
+            string folder = TestHost.NewFolder();
+            TestHost.Open(Drawing(folder, OnePoint));
+            string ifc = Path.Combine(folder, "none.ifc");
+            string output = TestHost.Run("IfcInfraExportSelected", ifc);
+
+            Assert.Contains("Problem with Selection", output);
+            Assert.DoesNotContain("FilePath", output);
+            Assert.False(File.Exists(ifc));
+        }
+
+        // EstablishDatabaseIFC: the configured IfcVersion picks the release and model view; below IFC4 nothing is written.
+        [Fact]
+        public void ConfiguredVersionPicksReleaseAndView()
+        {
+            foreach (var (version, release, view) in new[] {
+                ("IFC4", ReleaseVersion.IFC4, "CoordinationView_V2.0"),
+                ("IFC4X3_RC1", ReleaseVersion.IFC4X3_RC4, "NotDefined"),
+                ("IFC4X3_ADD2", ReleaseVersion.IFC4X3_ADD2, "NotDefined"),
+                ("no such version", ReleaseVersion.IFC4X3_ADD2, "NotDefined") })
+            {
+                string folder = TestHost.NewFolder();
+                TestHost.Open(Drawing(folder, OnePoint, "{\"Export\":{\"IfcVersion\":\"" + version + "\"}}"));
+                string ifc = Path.Combine(folder, "v.ifc");
+                TestHost.Run("IfcInfraExport", ifc);
+                Assert.Contains("ViewDefinition [" + view + "]", File.ReadAllText(ifc));
+                Assert.Equal(release, new DatabaseIfc(ifc).Release);
+            }
+
+            string old = TestHost.NewFolder();
+            TestHost.Open(Drawing(old, OnePoint, "{\"Export\":{\"IfcVersion\":\"IFC2X3\"}}"));
+            string output = TestHost.Run("IfcInfraExport", Path.Combine(old, "old.ifc"));
+            Assert.Contains("Versions of IFC prior to IFC4 are not supported", output);
+            Assert.False(File.Exists(Path.Combine(old, "old.ifc")));
+        }
+
+        // The root spatial element is the configured class; a name the factory can't build gives IfcSite and an error.
+        // With a coordinate system and no rigid operation, the project base point goes into a map conversion.
+        [Fact]
+        public void ConfiguredRootElementAndGeoreference()
+        {
+            string folder = TestHost.NewFolder();
+            string geo = ", { \"$type\": \"GeoLocationData\", \"CoordinateSystem\": \"EPSG:27700\", \"Description\": \"British National Grid\" }";
+            TestHost.Open(Drawing(folder, OnePoint + geo, "{\"Export\":{\"IfcVersion\":\"IFC4X3_ADD2\",\"ExportRigidOperationCoordinateSystem\":false,\"BasePointMinExtents\":true,\"FacilityAttributes\":{\"IfcExportAs\":\"IfcRailway\",\"Name\":\"Line 1\"}}}"));
+            string ifc = Path.Combine(folder, "rail.ifc");
+            TestHost.Run("IfcInfraExport", ifc);
+            var db = new DatabaseIfc(ifc);
+            var railway = db.OfType<IfcRailway>().Single();
+            Assert.Equal("Line 1", railway.Name);
+            Assert.Contains(railway, db.Project.IsDecomposedBy.SelectMany(r => r.RelatedObjects));
+            var conversion = db.OfType<IfcMapConversion>().Single();
+            Assert.Equal("EPSG:27700", conversion.TargetCRS.Name);
+            Assert.Equal(new[] { 5.0, 5.0 }, new[] { conversion.Eastings, conversion.Northings });
+
+            string bad = TestHost.NewFolder();
+            TestHost.Open(Drawing(bad, OnePoint, "{\"Export\":{\"FacilityAttributes\":{\"IfcExportAs\":\"IfcBogus\"}}}"));
+            string output = TestHost.Run("IfcInfraExport", Path.Combine(bad, "bad.ifc"));
+            Assert.Contains("Invalid Root Spatial Structure Element Ifc Class nominated IfcBogus", output);
+            var site = new DatabaseIfc(Path.Combine(bad, "bad.ifc")).Project.IsDecomposedBy.SelectMany(r => r.RelatedObjects).Single();
+            Assert.IsType<IfcSite>(site);
+        }
+
+        // <file>_Project_IFC_Properties.csv and <file>_RootSpatialElement_IFC_Properties.csv beside the output
+        // give attributes and property sets of the project and the root element.
+        [Fact]
+        public void PropertiesFromCsvFiles()
+        {
+            string folder = TestHost.NewFolder();
+            TestHost.Open(Drawing(folder, OnePoint));
+            File.WriteAllText(Path.Combine(folder, "out_Project_IFC_Properties.csv"), "Attribute Name,PropertySet Name,Property Name,Value\nName,,,Csv Project\n,Pset_Custom,Owner,ACME\n");
+            File.WriteAllText(Path.Combine(folder, "out_RootSpatialElement_IFC_Properties.csv"), "Attribute Name,PropertySet Name,Property Name,Value\nDescription,,,From CSV\n,Pset_SiteCustom,Zone,North\n");
+            string ifc = Path.Combine(folder, "out.ifc");
+            TestHost.Run("IfcInfraExport", ifc);
+
+            var db = new DatabaseIfc(ifc);
+            Assert.Equal("Csv Project", db.Project.Name);
+            var site = db.OfType<IfcSite>().Single();
+            Assert.Equal("From CSV", site.Description);
+            string Value(IfcObjectDefinition o, string pset, string name) =>
+                (((IfcPropertySingleValue)o.IsDefinedBy.SelectMany(r => r.RelatingPropertyDefinition).OfType<IfcPropertySet>().Single(p => p.Name == pset).HasProperties[name]).NominalValue).ValueString;
+            Assert.Equal("ACME", Value(db.Project, "Pset_Custom", "Owner"));
+            Assert.Equal("North", Value(site, "Pset_SiteCustom", "Zone"));
+        }
+    }
+}
