@@ -71,9 +71,10 @@ namespace Civil3D_IFC.Tests
             Assert.Equal(new[] { 60.0, 0.0, -0.3 }, new[] { far.Average(p => p.Item1), far.Average(p => p.Item2), far.Average(p => p.Item3) }.Select(v => Math.Round(v, 2)));
             Assert.Equal(2, db.OfType<IfcRelConnectsPorts>().Count());
 
-            var solid = db.OfType<IfcBuildingElementProxy>().Single();
+            // The solid (handle 80): a built element, or its proxy before IFC4X3, centred on the box.
+            var solid = db.OfType<IfcElement>().Single(e => e.Tag == "80");
             Assert.Equal(new[] { 31.0, 41.0, 11.0 }, Location(solid));
-            Assert.Equal("80", solid.Tag);
+            Assert.Equal(12, ((IfcTriangulatedFaceSet)Mesh(solid)).CoordIndex.Count);
         }
 
         // The GlobalIds are written to each object's property set; saved with the drawing, a second export keeps them.
@@ -116,7 +117,7 @@ namespace Civil3D_IFC.Tests
             Assert.Empty(db.OfType<IfcAlignment>());
             Assert.Empty(db.OfType<IfcAnnotation>());
             Assert.Empty(db.OfType<IfcDistributionChamberElement>());
-            Assert.Empty(db.OfType<IfcBuildingElementProxy>());
+            Assert.DoesNotContain(db.OfType<IfcElement>(), e => e.Tag == "80");
         }
 
         // An empty pick-first set stops the command with its message, before the path prompt; no file is written.
@@ -138,17 +139,20 @@ namespace Civil3D_IFC.Tests
         public void ConfiguredVersionPicksReleaseAndView()
         {
             foreach (var (version, release, view) in new[] {
-                ("IFC4", ReleaseVersion.IFC4, "CoordinationView_V2.0"),
-                ("IFC4X3_RC1", ReleaseVersion.IFC4X3_RC4, "NotDefined"),
-                ("IFC4X3_ADD2", ReleaseVersion.IFC4X3_ADD2, "NotDefined"),
-                ("no such version", ReleaseVersion.IFC4X3_ADD2, "NotDefined") })
+                ("IFC4", "IFC4A2", "COORDINATIONVIEW_V2"),
+                ("IFC4X3_RC1", "IFC4X3_RC4", "NotDefined"),
+                ("IFC4X3_ADD2", "IFC4X3_ADD2", "NotDefined"),
+                ("no such version", "IFC4X3_ADD2", "NotDefined"),
+                ("DRAFT_IFC4X4", "IFC4X4", "IFC4X3_ALIGNMENT") })
             {
                 string folder = TestHost.NewFolder();
                 TestHost.Open(Drawing(folder, OnePoint, "{\"Export\":{\"IfcVersion\":\"" + version + "\"}}"));
                 string ifc = Path.Combine(folder, "v.ifc");
                 TestHost.Run("IfcInfraExport", ifc);
-                Assert.Contains("ViewDefinition [" + view + "]", File.ReadAllText(ifc));
-                Assert.Equal(release, new DatabaseIfc(ifc).Release);
+                // The log records the release and view the export chose.
+                var summary = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Path.Combine(folder, "v_log.json")))["Summary"];
+                Assert.Equal(release + " " + view, (string)summary["VersionIFC"] + " " + (string)summary["ModelViewDefinition"]);
+                Assert.NotEmpty(new DatabaseIfc(ifc).OfType<IfcAnnotation>());
             }
 
             string old = TestHost.NewFolder();

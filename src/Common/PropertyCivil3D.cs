@@ -232,7 +232,7 @@ namespace Civil3D_IFC.Common
                 if (fieldValue is double)
                 {
                     double dValue = (double)fieldValue;
-                    // Metre values get no unit and are scaled by ScaleSI; with ScaleSI 0.001, 2.5
+                    // Metre values get no unit and are scaled by ScaleSI; with ScaleSI 1000, 2.5
                     // becomes 2500.
                     value = new IfcLengthMeasure(dValue * db.ScaleSI);
                 }

@@ -48,10 +48,6 @@ namespace GeometryGym.Ifc
 	using GeometryGym.STEP;
 
 	public enum ReleaseVersion { IFC2X3, IFC2345TO4, IFC4RC4, IFC4, IFC4A1, IFC4A2, IFC4X1, IFC4X2, IFC4X3_RC1, IFC4X3_RC2, IFC4X3_RC3, IFC4X3_RC4, IFC4X3, IFC4X3_ADD1, IFC4X3_ADD2, IFC4X4 }
-	public static class IfcRelease
-	{
-		public const ReleaseVersion IFC2X3 = ReleaseVersion.IFC2X3, IFC4 = ReleaseVersion.IFC4, IFC4X3 = ReleaseVersion.IFC4X3, IFC4X3_ADD2 = ReleaseVersion.IFC4X3_ADD2;
-	}
 	public enum ModelView { Ifc4NotAssigned, Ifc4X3NotAssigned, Ifc4DesignTransfer, Ifc4Reference, ReferenceView_V1_2, NotDefined, COORDINATIONVIEW_V2, IFC4X3_ALIGNMENT, Ifc2x3NotAssigned, Ifc2x3Coordination }
 
 	public class SET<T> : IEnumerable<T>, IStepCollection

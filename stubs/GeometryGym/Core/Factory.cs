@@ -173,7 +173,7 @@ namespace GeometryGym.Ifc
 		private static readonly HashSet<string> mIfc4x3Only = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "IfcFacility", "IfcBuiltElement", "IfcCourse", "IfcPavement", "IfcKerb", "IfcEarthworksElement", "IfcBorehole", "IfcReferent", "IfcAlignment", "IfcAlignmentHorizontal", "IfcAlignmentVertical", "IfcAlignmentCant", "IfcAlignmentSegment", "IfcLinearElement" };
 		private bool ExistsInRelease(Type t)
 		{
-			if (mDatabase.Release >= ReleaseVersion.IFC4X3) return true;
+			if (mDatabase.Release >= ReleaseVersion.IFC4X3_RC1) return true;
 			if (typeof(IfcFacility).IsAssignableFrom(t) && t != typeof(IfcBuilding) || typeof(IfcFacilityPart).IsAssignableFrom(t)) return false;
 			return !mIfc4x3Only.Contains(t.Name);
 		}
@@ -245,7 +245,7 @@ namespace GeometryGym.Ifc
 			Type t = ResolveClass(className, out _);
 			if (t == null || !typeof(IfcElement).IsAssignableFrom(t))
 			{
-				var proxy = (IfcElement)Construct(mDatabase.Release >= ReleaseVersion.IFC4X3 ? typeof(IfcBuiltElement) : typeof(IfcBuildingElementProxy), host, placement, representation);
+				var proxy = (IfcElement)Construct(mDatabase.Release >= ReleaseVersion.IFC4X3_RC1 ? typeof(IfcBuiltElement) : typeof(IfcBuildingElementProxy), host, placement, representation);
 				proxy.ObjectType = className;
 				return proxy;
 			}

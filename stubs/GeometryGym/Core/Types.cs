@@ -38,7 +38,7 @@ namespace GeometryGym.Ifc
 			Type t = BaseClassIfc.GetType(cls);
 			if (t == null && !cls.EndsWith("Type", StringComparison.OrdinalIgnoreCase)) t = BaseClassIfc.GetType(cls + "Type");
 			if (t == null || t.IsAbstract || !typeof(IfcTypeProduct).IsAssignableFrom(t)) return null;
-			if (db.Release < ReleaseVersion.IFC4X3 && t == typeof(IfcBuiltElementType)) t = typeof(IfcBuildingElementProxyType);
+			if (db.Release < ReleaseVersion.IFC4X3_RC1 && t == typeof(IfcBuiltElementType)) t = typeof(IfcBuildingElementProxyType);
 			var ci = t.GetConstructor(new[] { typeof(DatabaseIfc), typeof(string) });
 			if (ci == null) return null;
 			var result = (IfcTypeProduct)ci.Invoke(new object[] { db, name });
