@@ -252,7 +252,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 var ctor = type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
                 try { fresh = ctor?.Invoke(null); } catch { fresh = null; }
             }
-            foreach (var p in props)
+            foreach (var p in props.Where(p => !p.Ignored))
             {
                 if (!p.Writable && p.DeclaringType != null)
                 {

@@ -87,8 +87,8 @@ namespace Autodesk.Civil.DatabaseServices.Styles
                     db.AddObject(new StyleBase { Name = "Standard", Collection = collection }, ObjectId.Null);
             if (Of<FeatureLineStyle>(db).Count == 0) db.AddObject(new FeatureLineStyle { Name = "Standard" }, ObjectId.Null);
             if (Of<PointStyle>(db).Count == 0) db.AddObject(new PointStyle { Name = "Standard" }, ObjectId.Null);
-            if (Of<SurfaceStyle>(db).Count == 0)
-                foreach (var name in new[] { "Standard", "Border Only", "Contours", "Shaded" })
+            foreach (var name in new[] { "Standard", "Border Only", "Contours", "Shaded" })
+                if (!db.ObjectsOf<SurfaceStyle>().Any(s => s.Name == name))
                     db.AddObject(new SurfaceStyle { Name = name }, ObjectId.Null);
         }
     }
