@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using GeometryGym.Ifc;
@@ -75,6 +76,28 @@ namespace Civil3D_IFC.Tests
             var solid = db.OfType<IfcElement>().Single(e => e.Tag == "80");
             Assert.Equal(new[] { 31.0, 41.0, 11.0 }, Location(solid));
             Assert.Equal(12, ((IfcTriangulatedFaceSet)Mesh(solid)).CoordIndex.Count);
+        }
+
+        // Polylines: a 2d polyline's bulged segment becomes an arc through its middle point, its straight ones and
+        // a 3d polyline's segments lines, all indexed into one point list.
+        [Fact]
+        public void ExportWritesPolylinesAsIndexedCurves()
+        {
+            string folder = TestHost.NewFolder();
+            TestHost.Open(Drawing(folder,
+                "{ \"$type\": \"Polyline\", \"Handle\": \"30\", \"mVertices\": [ { \"Point\": [0, 0] }, { \"Point\": [10, 0], \"Bulge\": 1 }, { \"Point\": [10, 10] } ] }," +
+                "{ \"$type\": \"Polyline3d\", \"Handle\": \"31\", \"mVertices\": [ [0, 0, 0], [5, 0, 1], [5, 5, 2] ] }"));
+            string ifc = Path.Combine(folder, "p.ifc");
+            TestHost.Run("IfcInfraExport", ifc);
+
+            var curves = new DatabaseIfc(ifc).OfType<IfcIndexedPolyCurve>().ToList();
+            Assert.Equal(2, curves.Count);
+            var polyline = curves.Single(c => c.Segments.Count == 2 && c.Segments[1] is IfcArcIndex);
+            Assert.Equal(new[] { "IfcLineIndex", "IfcArcIndex" }, polyline.Segments.Select(s => s.GetType().Name));
+            var middle = ((IfcCartesianPointList3D)polyline.Points).CoordList[2];
+            Assert.Equal(new[] { 15.0, 5.0 }, new[] { middle.Item1, middle.Item2 }.Select(v => Math.Round(v, 6)));
+            Assert.Equal(4, ((IfcCartesianPointList3D)polyline.Points).CoordList.Count);
+            Assert.Equal(new[] { "IfcLineIndex", "IfcLineIndex" }, curves.Single(c => c != polyline).Segments.Select(s => s.GetType().Name));
         }
 
         // The GlobalIds are written to each object's property set; saved with the drawing, a second export keeps them.
@@ -154,6 +177,20 @@ namespace Civil3D_IFC.Tests
                 Assert.Equal(release + " " + view, (string)summary["VersionIFC"] + " " + (string)summary["ModelViewDefinition"]);
                 Assert.NotEmpty(new DatabaseIfc(ifc).OfType<IfcAnnotation>());
             }
+
+            // An IFC4 file holds only classes IFC4 has: the road's alignment (IFC4X3 classes) is left out, and so are
+            // the relations and shapes that would refer to it; every reference is to an entity in the file.
+            string road = TestHost.NewFolder();
+            TestHost.OpenData("export_road.json", road);
+            File.WriteAllText(Path.Combine(road, "IfcInfraConfiguration.json"), "{\"Export\":{\"IfcVersion\":\"IFC4\"}}");
+            string ifc4 = Path.Combine(road, "road.ifc");
+            TestHost.Run("IfcInfraExport", ifc4);
+            var lines = Regex.Matches(File.ReadAllText(ifc4), @"^#(\d+)=(\w+)\((.*)\);\r?$", RegexOptions.Multiline).Cast<Match>().ToList();
+            Assert.Contains("FILE_SCHEMA(('IFC4'))", File.ReadAllText(ifc4));
+            Assert.DoesNotContain(lines, m => new[] { "IFCALIGNMENT", "IFCALIGNMENTHORIZONTAL", "IFCALIGNMENTSEGMENT", "IFCCURVESEGMENT", "IFCCLOTHOID", "IFCGRADIENTCURVE", "IFCREFERENT" }.Contains(m.Groups[2].Value));
+            var ids = lines.Select(m => m.Groups[1].Value).ToList();
+            Assert.All(lines.SelectMany(m => Regex.Matches(m.Groups[3].Value, @"#(\d+)").Cast<Match>()), r => Assert.Contains(r.Groups[1].Value, ids));
+            Assert.Equal("Ground", new DatabaseIfc(ifc4).OfType<IfcGeographicElement>().Single().Name);
 
             string old = TestHost.NewFolder();
             TestHost.Open(Drawing(old, OnePoint, "{\"Export\":{\"IfcVersion\":\"IFC2X3\"}}"));

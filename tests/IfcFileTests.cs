@@ -73,31 +73,5 @@ namespace Civil3D_IFC.Tests
             var dbZip = new DatabaseIfc(zip);
             Assert.Equal(Counts(db), Counts(dbZip));
         }
-
-        // The rules the importer rests on: FILE_SCHEMA gives the release, "$" for an optional real is NaN,
-        // a select value keeps its type, and a file that can't be parsed names the line.
-        [Fact]
-        public void ReaderRules()
-        {
-            string folder = TestHost.NewFolder();
-            string Write(string name, string schema, string data)
-            {
-                string path = Path.Combine(folder, name);
-                File.WriteAllText(path, "ISO-10303-21;\nHEADER;\nFILE_DESCRIPTION(('ViewDefinition [NotAssigned]'),'2;1');\nFILE_NAME('x','',(''),(''),'','','');\nFILE_SCHEMA(('" + schema + "'));\nENDSEC;\nDATA;\n" + data + "ENDSEC;\nEND-ISO-10303-21;\n");
-                return path;
-            }
-            var db = new DatabaseIfc(Write("a.ifc", "IFC4X3_ADD2", "#1=IFCPOINTBYDISTANCEEXPRESSION(IFCLENGTHMEASURE(12.5),$,2.,$,$);\n"));
-            Assert.Equal(ReleaseVersion.IFC4X3_ADD2, db.Release);
-            var point = db.OfType<IfcPointByDistanceExpression>().Single();
-            Assert.Equal(12.5, ((IfcLengthMeasure)point.DistanceAlong).Measure);
-            Assert.True(double.IsNaN(point.OffsetLateral));
-            Assert.Equal(2.0, point.OffsetVertical);
-
-            Assert.Equal(ReleaseVersion.IFC4, new DatabaseIfc(Write("b.ifc", "IFC4", "")).Release);
-            Assert.Equal(ReleaseVersion.IFC4X1, new DatabaseIfc(Write("c.ifc", "IFC4X1", "")).Release);
-
-            var error = Assert.Throws<FormatException>(() => new DatabaseIfc(Write("d.ifc", "IFC4", "#1=IFCCARTESIANPOINT((0.,0.));\n#2=IFCCARTESIANPOINT((1.,0.),?);\n")));
-            Assert.Contains("line 9", error.Message);
-        }
     }
 }

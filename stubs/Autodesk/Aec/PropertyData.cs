@@ -95,15 +95,9 @@ namespace Autodesk.Aec.PropertyData.DatabaseServices
         [JsonProperty] List<PropertyDefinition> mDefinitions = new List<PropertyDefinition>();
 
         public PropertyDefinitionCollection Definitions => new PropertyDefinitionCollection(mDefinitions);
-        public StringCollection AppliesToFilter { get { var s = new StringCollection(); s.AddRange(mAppliesToFilter.ToArray()); return s; } }
 
         public void SetToStandard(Database db) { AppliesToAll = true; mAppliesToFilter.Clear(); }
         public void SubSetDatabaseDefaults(Database db) { }
-        public void SetAppliesToFilter(StringCollection filter, bool appliesToStyles)
-        {
-            mAppliesToFilter = filter.Cast<string>().ToList();
-            AppliesToAll = false;
-        }
 
         /// <summary>True when the definition applies to the object (all objects, or its class or a base class is in the filter).</summary>
         internal bool AppliesTo(DBObject obj)
@@ -184,7 +178,6 @@ namespace Autodesk.Aec.PropertyData.DatabaseServices
 
         /// <summary>The id of the property of that name, -1 when the definition has none.</summary>
         public int PropertyNameToId(string name) => Definition?.Find(name)?.Id ?? -1;
-        public string PropertyIdToName(int id) => Definition?.Find(id)?.Name;
 
         /// <summary>The value of a property (its default until set; automatic properties come from the object).</summary>
         public object GetAt(int id)
@@ -213,7 +206,6 @@ namespace Autodesk.Aec.PropertyData.DatabaseServices
         readonly object mValue;
         public int Id { get; }
         public string FieldBucketId { get; }
-        public object GetData() => mValue;
     }
 
     public class PropertySetDataCollection : IEnumerable<PropertySetData>
@@ -245,13 +237,6 @@ namespace Autodesk.Aec.PropertyData.DatabaseServices
 
         public static ObjectIdCollection GetPropertySets(DBObject obj) => new ObjectIdCollection(SetsOf(obj).Select(s => s.ObjectId));
 
-        public static ObjectId GetPropertySet(DBObject obj, ObjectId propertySetDefinitionId) =>
-            SetsOf(obj).FirstOrDefault(s => s.PropertySetDefinition == propertySetDefinitionId)?.ObjectId ?? ObjectId.Null;
-
-        public static void RemovePropertySet(DBObject obj, ObjectId propertySetDefinitionId)
-        {
-            foreach (var s in SetsOf(obj).Where(s => s.PropertySetDefinition == propertySetDefinitionId).ToList()) s.Erase();
-        }
     }
 
     /// <summary>A list of allowed values of a list property; its items are the ListItem objects it owns.</summary>

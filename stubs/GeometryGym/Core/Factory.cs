@@ -170,7 +170,14 @@ namespace GeometryGym.Ifc
 			if (dot > 0) { predefined = cls.Substring(dot + 1); cls = cls.Substring(0, dot); }
 			return BaseClassIfc.GetType(cls);
 		}
-		private static readonly HashSet<string> mIfc4x3Only = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "IfcFacility", "IfcBuiltElement", "IfcCourse", "IfcPavement", "IfcKerb", "IfcEarthworksElement", "IfcBorehole", "IfcReferent", "IfcAlignment", "IfcAlignmentHorizontal", "IfcAlignmentVertical", "IfcAlignmentCant", "IfcAlignmentSegment", "IfcLinearElement" };
+		// Classes of IFC4X3 that IFC4 does not have: the factory does not build them for an older release, and the
+		// writer leaves them out of an older release's file (StepSerializer.OmittedEntities).
+		private static readonly HashSet<string> mIfc4x3Only = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "IfcFacility", "IfcBuiltElement", "IfcCourse", "IfcPavement", "IfcKerb", "IfcEarthworksElement", "IfcBorehole", "IfcReferent", "IfcAlignment", "IfcAlignmentHorizontal", "IfcAlignmentVertical", "IfcAlignmentCant", "IfcAlignmentSegment", "IfcLinearElement",
+			"IfcAlignmentHorizontalSegment", "IfcAlignmentVerticalSegment", "IfcAlignmentCantSegment", "IfcCurveSegment", "IfcGradientCurve", "IfcSegmentedReferenceCurve", "IfcClothoid", "IfcPolynomialCurve",
+			"IfcLinearPlacement", "IfcAxis2PlacementLinear", "IfcPointByDistanceExpression", "IfcRelPositions", "IfcRigidOperation", "IfcSectionedSolid", "IfcSectionedSolidHorizontal", "IfcSectionedSurface",
+			"IfcTriangulatedIrregularNetwork", "IfcRoad", "IfcRoadPart", "IfcRailway", "IfcRailwayPart", "IfcBridge", "IfcBridgePart", "IfcFacilityPart", "IfcFacilityPartCommon", "IfcGeotechnicalStratum",
+			"IfcBuiltElementType", "IfcCourseType", "IfcKerbType", "IfcPavementType" };
+		internal static bool IsClassInRelease(string className, ReleaseVersion release) => release >= ReleaseVersion.IFC4X3_RC1 || !mIfc4x3Only.Contains(className);
 		private bool ExistsInRelease(Type t)
 		{
 			if (mDatabase.Release >= ReleaseVersion.IFC4X3_RC1) return true;

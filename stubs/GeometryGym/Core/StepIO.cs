@@ -48,7 +48,7 @@ namespace GeometryGym.Ifc
 				first = false;
 				if (a.Derived) { sb.Append('*'); continue; }
 				object v = a.Property?.GetValue(e);
-				if (v is IEnumerable en && !(v is string) && !(v is IfcValue) && !(v is ITuple) && !(en is IDictionary d ? d.Count > 0 : en.Cast<object>().Any())) { sb.Append('$'); continue; }
+				if (v is IEnumerable en && !(v is string) && !(v is IfcValue) && !(v is ITuple) && !(en is IDictionary d ? d.Values : en).Cast<object>().Any(o => IsWritten(db, o))) { sb.Append('$'); continue; }
 				AppendValue(sb, v, db);
 			}
 			return sb.Append(')').ToString();
@@ -61,7 +61,7 @@ namespace GeometryGym.Ifc
 				case BaseClassIfc b:
 					if (db != null && b.Database == null) Adopt(db, b);
 					else if (db != null && b.Database != db) b = Duplicate(db, b, db.mDuplicates);
-					if (b.StepId <= 0) sb.Append('$'); else sb.Append('#').Append(b.StepId);
+					if (b.StepId <= 0 || db?.mOmitted?.Contains(b) == true) sb.Append('$'); else sb.Append('#').Append(b.StepId);
 					return;
 				case IfcValue val: sb.Append(val.StepClassName.ToUpperInvariant()).Append('('); AppendPlain(sb, val.Value); sb.Append(')'); return;
 				case StepTyped t: sb.Append(t.Name).Append('('); AppendValue(sb, t.Value, db); sb.Append(')'); return;
@@ -81,7 +81,7 @@ namespace GeometryGym.Ifc
 		{
 			sb.Append('(');
 			bool first = true;
-			foreach (object o in list) { if (!first) sb.Append(','); first = false; AppendValue(sb, o, db); }
+			foreach (object o in list) { if (!IsWritten(db, o)) continue; if (!first) sb.Append(','); first = false; AppendValue(sb, o, db); }
 			sb.Append(')');
 		}
 		private static void AppendPlain(StringBuilder sb, object v)
@@ -102,29 +102,75 @@ namespace GeometryGym.Ifc
 			}
 		}
 
-		// A property set without properties is left out (its HasProperties needs one at least), and so is the
-		// relation that assigns only such sets.
-		private static bool Omitted(BaseClassIfc e) =>
-			e is IfcPropertySet ps ? ps.HasProperties.Count == 0 :
-			e is IfcRelDefinesByProperties r && r.RelatingPropertyDefinition.Count > 0 && r.RelatingPropertyDefinition.All(p => p is IfcPropertySet x && x.HasProperties.Count == 0);
+		// Entities left out of the file: a class the file's release does not have, a property set without properties
+		// (its HasProperties needs one at least), and then, in turn, an entity whose required attribute would have no
+		// value left (a reference to a left-out entity, or an aggregate of only such). A reference in an optional
+		// attribute is written $, and a left-out entity is dropped from an aggregate.
+		private static readonly HashSet<string> mOptionalReferences = new HashSet<string> { "IfcProduct.ObjectPlacement", "IfcProduct.Representation", "IfcObjectPlacement.PlacementRelTo", "IfcStyledItem.Item", "IfcTypeObject.HasPropertySets", "IfcTypeProduct.RepresentationMaps" };
+		private static HashSet<BaseClassIfc> OmittedEntities(DatabaseIfc db)
+		{
+			var omitted = new HashSet<BaseClassIfc>(db.mEntities.Values.Where(e => e is IfcPropertySet ps && ps.HasProperties.Count == 0 || !FactoryIfc.IsClassInRelease(e.StepClassName, db.Release)));
+			db.mOmitted = omitted;
+			for (bool more = omitted.Count > 0; more; )
+			{
+				more = false;
+				foreach (BaseClassIfc e in db.mEntities.Values)
+				{
+					if (omitted.Contains(e)) continue;
+					foreach (var a in Attributes(e.GetType()))
+					{
+						if (a.Derived || !e.IsAttributeInRelease(a.Name, db.Release) || mOptionalReferences.Contains(a.DeclaringClass.Name + "." + a.Name)) continue;
+						object v = a.Property?.GetValue(e);
+						bool lost = v is BaseClassIfc b ? !IsWritten(db, b) :
+							v is IEnumerable en && !(v is string) && !(v is IfcValue) && (v is IDictionary d ? d.Values : en).Cast<object>().Any() && !(v is IDictionary d2 ? d2.Values : en).Cast<object>().Any(o => IsWritten(db, o));
+						if (lost) { omitted.Add(e); more = true; break; }
+					}
+				}
+			}
+			return omitted;
+		}
+		private static bool IsWritten(DatabaseIfc db, object o)
+		{
+			if (!(o is BaseClassIfc b) || db?.mOmitted == null) return true;
+			if (b.Database != db && db.mDuplicates.TryGetValue(b, out BaseClassIfc copy)) b = copy;
+			return !db.mOmitted.Contains(b);
+		}
 
 		internal static void Write(DatabaseIfc db, TextWriter w, string fileName)
 		{
 			db.mDuplicates.Clear();
 			var data = new StringBuilder();
-			var written = new HashSet<int>();
-			// Entities may be added while writing (adopted or copied references), so loop until all are written.
+			// Entities referred to but made without this database (or in another) are registered (or copied) first.
+			var registered = new HashSet<int>();
 			while (true)
 			{
-				var pending = db.mEntities.Values.Where(e => !written.Contains(e.StepId)).ToList();
+				var pending = db.mEntities.Values.Where(e => !registered.Contains(e.StepId)).ToList();
 				if (pending.Count == 0) break;
 				foreach (BaseClassIfc e in pending)
 				{
-					written.Add(e.StepId);
-					if (Omitted(e)) continue;
-					data.Append('#').Append(e.StepId).Append('=').Append(e.StepClassName.ToUpperInvariant()).Append(AttributesText(e)).Append(";\r\n");
+					registered.Add(e.StepId);
+					var refs = new List<BaseClassIfc>();
+					foreach (var a in Attributes(e.GetType())) if (!a.Derived && e.IsAttributeInRelease(a.Name, db.Release)) Collect(a.Property?.GetValue(e), refs);
+					foreach (BaseClassIfc b in refs) { if (b.Database == null) Adopt(db, b); else if (b.Database != db) Duplicate(db, b, db.mDuplicates); }
 				}
 			}
+			try
+			{
+				HashSet<BaseClassIfc> omitted = OmittedEntities(db);
+				var written = new HashSet<int>();
+				while (true)
+				{
+					var pending = db.mEntities.Values.Where(e => !written.Contains(e.StepId)).ToList();
+					if (pending.Count == 0) break;
+					foreach (BaseClassIfc e in pending)
+					{
+						written.Add(e.StepId);
+						if (omitted.Contains(e)) continue;
+						data.Append('#').Append(e.StepId).Append('=').Append(e.StepClassName.ToUpperInvariant()).Append(AttributesText(e)).Append(";\r\n");
+					}
+				}
+			}
+			finally { db.mOmitted = null; }
 			FactoryIfc f = db.Factory;
 			string author = f.mPersonField == null ? "" : string.Join(" ", new[] { f.mPersonField.GivenName, f.mPersonField.FamilyName }.Where(s => !string.IsNullOrEmpty(s)));
 			string org = f.mOrganizationField?.Name ?? "";
@@ -535,6 +581,7 @@ namespace GeometryGym.Ifc
 		internal bool mReading;
 		internal readonly List<Action> mDeferred = new List<Action>();
 		internal readonly Dictionary<BaseClassIfc, BaseClassIfc> mDuplicates = new Dictionary<BaseClassIfc, BaseClassIfc>();
+		internal HashSet<BaseClassIfc> mOmitted;
 
 		public bool WriteFile(string filePath)
 		{

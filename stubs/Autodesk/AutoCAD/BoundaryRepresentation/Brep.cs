@@ -20,8 +20,6 @@ namespace Autodesk.AutoCAD.BoundaryRepresentation
     {
         public Mesh2dControl() { }
         public double DistanceTolerance { get; set; }
-        public double AngleTolerance { get; set; }
-        public double MaxSubdivisions { get; set; }
         public void Dispose() { }
     }
 

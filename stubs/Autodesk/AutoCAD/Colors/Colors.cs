@@ -28,12 +28,9 @@ namespace Autodesk.AutoCAD.Colors
             return c;
         }
 
-        public static Color FromNames(string colorName, string bookName) { var c = FromRgb(0, 0, 0); c.ColorName = colorName ?? ""; return c; }
 
         public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;
         public bool IsByBlock => ColorMethod == ColorMethod.ByBlock;
-        public bool IsByAci => ColorMethod == ColorMethod.ByAci;
-        public bool IsByColor => ColorMethod == ColorMethod.ByColor;
         public short ColorIndex => ColorMethod == ColorMethod.ByAci ? Index : ColorMethod == ColorMethod.ByLayer ? (short)256 : ColorMethod == ColorMethod.ByBlock ? (short)0 : RgbToAci(R, G, B);
         public byte Red => ColorValue.R;
         public byte Green => ColorValue.G;
@@ -120,6 +117,5 @@ namespace Autodesk.AutoCAD.Colors
         public bool IsByLayer => TransparencyMethod == TransparencyMethod.ByLayer;
         public bool IsByBlock => TransparencyMethod == TransparencyMethod.ByBlock;
         public bool IsSolid => IsByAlpha && Alpha == 255;
-        public bool IsClear => IsByAlpha && Alpha == 0;
     }
 }

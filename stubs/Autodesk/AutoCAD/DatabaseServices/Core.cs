@@ -35,7 +35,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsErased => IsNull || Database.Find(this)?.IsErased != false;
         public bool IsEffectivelyErased => IsErased;
         public IntPtr OldIdPtr => new IntPtr(mHandle);
-        public RXClass ObjectClass => IsNull ? null : RXObject.GetClass(Database.Find(this)?.GetType());
         public DBObject GetObject(OpenMode mode) => IsNull ? null : Database.Find(this);
         public int CompareTo(ObjectId other) => mHandle.CompareTo(other.mHandle);
         public bool Equals(ObjectId other) => mHandle == other.mHandle && (mHandle == 0 || Database == other.Database);
@@ -56,9 +55,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Handle Handle => ObjectId.Handle;
         public bool IsErased { get; internal set; }
         public bool IsWriteEnabled => true;
-        public bool IsReadEnabled => true;
         public void UpgradeOpen() { }
-        public void DowngradeOpen() { }
         public virtual void Erase() { IsErased = true; }
         public void Erase(bool erasing) { if (erasing) Erase(); else IsErased = false; }
     }

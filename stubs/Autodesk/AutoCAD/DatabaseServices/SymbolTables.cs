@@ -36,7 +36,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public const string PaperSpace = "*Paper_Space";
         public BlockTableRecord() { }
         public bool IsAnonymous => Name.StartsWith("*") && !Name.StartsWith(ModelSpace, StringComparison.OrdinalIgnoreCase) && !Name.StartsWith(PaperSpace, StringComparison.OrdinalIgnoreCase);
-        public bool IsLayout => Name.StartsWith(ModelSpace, StringComparison.OrdinalIgnoreCase) || Name.StartsWith(PaperSpace, StringComparison.OrdinalIgnoreCase);
 
         public ObjectId AppendEntity(Entity entity) => Database.AddObject(entity, ObjectId);
 

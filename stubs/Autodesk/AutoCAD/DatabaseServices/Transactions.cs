@@ -18,7 +18,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public Transaction TopTransaction => mStack.Count > 0 ? mStack[mStack.Count - 1] : null;
-        public int NumberOfActiveTransactions => mStack.Count;
 
         /// <summary>Ends a transaction (and any still open inside it): committed additions pass to the outer one, others are dropped.</summary>
         internal void End(Transaction t, bool commit)

@@ -29,7 +29,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public PromptStringOptions(string message) : base(message) { }
         public bool AllowSpaces { get; set; }
         public string DefaultValue { get; set; } = "";
-        public bool UseDefaultValue { get; set; }
     }
 
     public class PromptPointOptions : PromptEditorOptions

@@ -20,7 +20,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public virtual Point3d EndPoint { get => GetPointAtParameter(EndParam); set { } }
         public bool Closed => IsClosedCurve;
         internal virtual bool IsClosedCurve => StartPoint.IsEqualTo(EndPoint, new Tolerance(1e-9, 1e-9));
-        public bool IsPeriodic => false;
 
         public virtual Point3d GetPointAtParameter(double value)
         {
@@ -41,7 +40,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal double CurveLength => GetDistanceAtParameter(EndParam);
 
         public virtual double GetParameterAtPoint(Point3d point) => ClosestParameter(point);
-        public virtual double GetDistAtPoint(Point3d point) => GetDistanceAtParameter(GetParameterAtPoint(point));
 
         public virtual Vector3d GetFirstDerivative(double value)
         {

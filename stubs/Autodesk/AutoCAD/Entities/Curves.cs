@@ -41,7 +41,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Vector3d Normal { get => mNormal; set => mNormal = value.GetNormal(); }
         public double Radius { get => mRadius; set => mRadius = value; }
         public double Diameter => 2 * mRadius;
-        public double Circumference => 2 * Math.PI * mRadius;
         public override double StartParam => 0;
         public override double EndParam => 2 * Math.PI;
         internal override bool IsClosedCurve => true;
@@ -110,11 +109,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
         public Point3d Center => mCenter;
         public Vector3d Normal => mNormal;
-        public Vector3d MajorAxis => mMajorAxis;
         public Vector3d MinorAxis => mNormal.CrossProduct(mMajorAxis).GetNormal() * MinorRadius;
         public double MajorRadius => mMajorAxis.Length;
         public double MinorRadius => mMajorAxis.Length * mRadiusRatio;
-        public double RadiusRatio => mRadiusRatio;
         public double StartAngle => mStartAngle;
         public double EndAngle => mEndAngle;
         double ParamOf(double angle) => Math.Atan2(Math.Sin(angle) / mRadiusRatio, Math.Cos(angle)) + 2 * Math.PI * Math.Floor((angle + Math.PI) / (2 * Math.PI));

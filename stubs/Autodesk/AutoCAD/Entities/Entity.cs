@@ -23,7 +23,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             MinPoint = new Point3d(Math.Min(MinPoint.X, p.X), Math.Min(MinPoint.Y, p.Y), Math.Min(MinPoint.Z, p.Z));
             MaxPoint = new Point3d(Math.Max(MaxPoint.X, p.X), Math.Max(MaxPoint.Y, p.Y), Math.Max(MaxPoint.Z, p.Z));
         }
-        public void AddExtents(Extents3d e) { AddPoint(e.MinPoint); AddPoint(e.MaxPoint); }
         public void TransformBy(Matrix3d m)
         {
             var a = MinPoint; var b = MaxPoint;
@@ -80,7 +79,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public int ColorIndex { get => Color.ColorIndex; set => mColor = Color.FromColorIndex(value == 256 ? ColorMethod.ByLayer : value == 0 ? ColorMethod.ByBlock : ColorMethod.ByAci, (short)value); }
         public Transparency Transparency { get => mTransparency; set => mTransparency = value; }
         public string Material { get => mMaterial ?? "ByLayer"; set => mMaterial = value; }
-        public string Linetype { get; set; } = "ByLayer";
         public bool Visible { get; set; } = true;
         public HyperLinkCollection Hyperlinks => new HyperLinkCollection(mHyperlinks ?? (mHyperlinks = new List<HyperLink>()));
 

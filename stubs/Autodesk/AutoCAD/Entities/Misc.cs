@@ -110,7 +110,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public FaceRecord(short vertexIndex1, short vertexIndex2, short vertexIndex3, short vertexIndex4) { mIndices = new[] { vertexIndex1, vertexIndex2, vertexIndex3, vertexIndex4 }; }
         public short GetVertexAt(int cornerIndex) => mIndices[cornerIndex];
         public void SetVertexAt(int cornerIndex, short vertexIndex) => mIndices[cornerIndex] = vertexIndex;
-        public bool IsEdgeVisibleAt(int index) => mIndices[index] > 0;
     }
 
     /// <summary>A mesh whose vertices and face records are objects it owns; enumerating it yields their ids (vertices first).</summary>
@@ -124,8 +123,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         IEnumerable<DBObject> Children => ObjectId.IsNull || Database == null ? Enumerable.Empty<DBObject>() : Database.OwnedBy(ObjectId);
         List<Point3d> VertexPositions => mDetachedVertices ?? Children.OfType<PolyFaceMeshVertex>().Select(v => v.Position).ToList();
         List<short[]> Faces => mDetachedFaces ?? Children.OfType<FaceRecord>().Select(f => new[] { f.GetVertexAt(0), f.GetVertexAt(1), f.GetVertexAt(2), f.GetVertexAt(3) }).ToList();
-        public int NumVertices => VertexPositions.Count;
-        public int NumFaces => Faces.Count;
 
         public ObjectId AppendVertex(PolyFaceMeshVertex vertexToAppend)
         {
@@ -187,10 +184,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         [JsonProperty] List<Point3d> mVertices = new List<Point3d>();
         [JsonProperty] List<int> mFaceArray = new List<int>();
         public SubDMesh() { }
-        public void SetSubDMesh(Point3dCollection vertexArray, IntegerCollection indexArray, int smoothLevel)
-        {
-            mVertices = vertexArray.ToList(); mFaceArray = indexArray.ToList();
-        }
         public Point3dCollection Vertices => new Point3dCollection(mVertices.ToArray());
         public IntegerCollection FaceArray => new IntegerCollection(mFaceArray.ToArray());
         public IntegerCollection EdgeArray
@@ -209,7 +202,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
         public int NumberOfVertices => mVertices.Count;
-        public int NumberOfFaces => FaceList().Count();
         IEnumerable<int[]> FaceList()
         {
             for (int i = 0; i < mFaceArray.Count; i += mFaceArray[i] + 1)

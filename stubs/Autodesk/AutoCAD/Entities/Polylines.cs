@@ -35,14 +35,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth)
             => mVertices.Insert(index, new PolylineVertex { Point = pt, Bulge = bulge, StartWidth = startWidth, EndWidth = endWidth });
-        public void RemoveVertexAt(int index) => mVertices.RemoveAt(index);
-        public Point2d GetPoint2dAt(int index) => mVertices[index].Point;
         public Point3d GetPoint3dAt(int index) => ToWorld(mVertices[index].Point);
         public double GetBulgeAt(int index) => mVertices[index].Bulge;
-        public void SetBulgeAt(int index, double bulge) => mVertices[index].Bulge = bulge;
-        public void SetPointAt(int index, Point2d pt) => mVertices[index].Point = pt;
-        public double GetStartWidthAt(int index) => mVertices[index].StartWidth;
-        public double GetEndWidthAt(int index) => mVertices[index].EndWidth;
 
         Matrix3d Ocs => Matrix3d.PlaneToWorld(mNormal);
         Point3d ToWorld(Point2d p) => new Point3d(p.X, p.Y, mElevation).TransformBy(Ocs);
@@ -220,7 +214,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         /// <summary>The vertices in order (for the other parts of the stand-in).</summary>
         internal IReadOnlyList<Point3d> Vertices => mVertices;
-        public Poly3dType PolyType => mPolyType;
         public new bool Closed { get => mClosed; set => mClosed = value; }
         internal override bool IsClosedCurve => mClosed || base.IsClosedCurve;
         int SegmentCount => mVertices.Count < 2 ? 0 : (mClosed ? mVertices.Count : mVertices.Count - 1);
@@ -293,9 +286,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public int Degree { get; }
         public bool Rational { get; }
         public bool Closed { get; }
-        public bool Periodic => false;
         public double KnotTolerance { get; }
-        public double ControlPointTolerance => 1e-10;
         public Point3dCollection GetControlPoints() => new Point3dCollection(mControlPoints.ToArray());
         public DoubleCollection GetKnots() => new DoubleCollection(mKnots.ToArray());
         public DoubleCollection GetWeights() => new DoubleCollection(mWeights.ToArray());
@@ -320,8 +311,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public int Degree => mDegree;
-        public int NumControlPoints => mControlPoints.Count;
-        public Point3d GetControlPointAt(int index) => mControlPoints[index];
         bool Rational => mWeights.Count == mControlPoints.Count && mWeights.Count > 0;
         public NurbsData NurbsData => new NurbsData(mDegree, Rational, mClosed, new List<Point3d>(mControlPoints), new List<double>(Knots),
             Rational ? new List<double>(mWeights) : new List<double>(), 1e-10);

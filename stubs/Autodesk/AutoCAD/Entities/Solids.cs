@@ -16,7 +16,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal IReadOnlyList<Point3d> Boundary => mBoundary;
         public double Area => MeshMath.Newell(mBoundary).Length / 2;
         public Vector3d Normal => MeshMath.Newell(mBoundary).GetNormal();
-        public double Perimeter => mBoundary.Select((p, i) => p.DistanceTo(mBoundary[(i + 1) % mBoundary.Count])).Sum();
 
         /// <summary>One region for each closed loop: closed curves on their own, open curves chained end to end.</summary>
         public static DBObjectCollection CreateFromCurves(DBObjectCollection curveSegments)

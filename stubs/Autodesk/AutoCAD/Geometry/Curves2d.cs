@@ -45,7 +45,6 @@ namespace Autodesk.AutoCAD.Geometry
         internal override Point2d Eval(double t) => mP1 + (mP2 - mP1) * t;
         internal override Vector2d Deriv(double t) => mP2 - mP1;
         public Vector2d Direction => (mP2 - mP1).GetNormal();
-        public Point2d PointOnLine => mP1;
 
         /// <summary>Closest point on the (unbounded) line.</summary>
         public PointOnCurve2d GetClosestPointTo(Point2d point)
@@ -117,7 +116,6 @@ namespace Autodesk.AutoCAD.Geometry
 
         public override double StartParameter => 0;
         public override double EndParameter => mT.Length == 0 ? 0 : mT[mT.Length - 1];
-        public int NumFitPoints => mPts.Count;
 
         // first derivatives of a C2 cubic spline through y at parameters mT (clamped or natural ends)
         double[] Solve(List<double> y, double? d0, double? dn)

@@ -57,13 +57,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Matrix3d PostMultiplyBy(Matrix3d right) => this * right;
         public Matrix3d PreMultiplyBy(Matrix3d left) => left * this;
 
-        public Matrix3d Transpose()
-        {
-            var r = new double[16];
-            for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) r[j * 4 + i] = this[i, j];
-            return new Matrix3d(r);
-        }
-
         public Matrix3d Inverse()
         {
             var a = ToArray();

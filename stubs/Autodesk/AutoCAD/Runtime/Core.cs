@@ -19,9 +19,7 @@ namespace Autodesk.AutoCAD.Runtime
         internal Type Type { get; }
         internal RXClass(Type type) { Type = type; }
         public string Name => Type?.Name;
-        public string DxfName => Type?.Name.ToUpperInvariant();
         public override bool Equals(object obj) => obj is RXClass c && c.Type == Type;
         public override int GetHashCode() => Type?.GetHashCode() ?? 0;
-        public bool IsDerivedFrom(RXClass other) => other?.Type != null && Type != null && other.Type.IsAssignableFrom(Type);
     }
 }

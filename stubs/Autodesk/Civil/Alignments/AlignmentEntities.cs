@@ -16,8 +16,6 @@ namespace Autodesk.Civil.DatabaseServices
 
         public int SubEntityCount => SubEntities.Count;
         public AlignmentSubEntity this[int index] { get { SubEntities[index].Parent = this; return SubEntities[index]; } }
-        public int EntityBefore => Owner?.Neighbour(this, -1)?.EntityId ?? 0;
-        public int EntityAfter => Owner?.Neighbour(this, 1)?.EntityId ?? 0;
         public double Length => SubEntities.Sum(x => x.Len);
         public double StartStation => this[0].StartStation;
         public double EndStation => this[SubEntityCount - 1].EndStation;
@@ -106,12 +104,6 @@ namespace Autodesk.Civil.DatabaseServices
                 }
             }
             return result;
-        }
-
-        internal AlignmentEntity Neighbour(AlignmentEntity e, int delta)
-        {
-            var o = Alignment.OrderedEntities; int i = o.IndexOf(e) + delta;
-            return i >= 0 && i < o.Count && o.IndexOf(e) >= 0 ? o[i] : null;
         }
 
         public int Count => Items.Count;

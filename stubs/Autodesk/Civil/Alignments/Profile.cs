@@ -137,7 +137,6 @@ namespace Autodesk.Civil.DatabaseServices
         int Index => Owner == null ? -1 : Owner.Sorted.IndexOf(this);
         public double GradeIn { get { int i = Index; return i > 0 ? Profile.Grade(Owner.Sorted[i - 1], this) : double.NaN; } }
         public double GradeOut { get { int i = Index; return i >= 0 && i + 1 < Owner.Sorted.Count ? Profile.Grade(this, Owner.Sorted[i + 1]) : double.NaN; } }
-        public ProfileEntity VerticalCurve => Owner?.CurveAt(Index);
     }
 
     public class ProfilePVICollection : IEnumerable<ProfilePVI>

@@ -39,11 +39,6 @@ namespace Autodesk.Civil.DatabaseServices
         public override Point3d GetPointAtDist(double value) => Location;
 
         string Raw(UDP udp) => UdpValues.FirstOrDefault(v => v.Name == udp.Name)?.Value ?? udp.DefaultValue ?? "";
-        internal void SetUDPText(UDP udp, string value)
-        {
-            UdpValues.RemoveAll(v => v.Name == udp.Name);
-            UdpValues.Add(new UDPValue { Name = udp.Name, Value = value });
-        }
         public string GetUDPValue(UDPString udp) => Raw(udp);
         public bool GetUDPValue(UDPBoolean udp) => bool.TryParse(Raw(udp), out var b) && b;
         public int GetUDPValue(UDPInteger udp) => int.TryParse(Raw(udp), NumberStyles.Integer, CultureInfo.InvariantCulture, out var i) ? i : 0;
