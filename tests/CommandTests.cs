@@ -205,6 +205,25 @@ namespace Civil3D_IFC.Tests
             Assert.Equal(profile, axis.IsNestedBy.SelectMany(n => n.RelatedObjects).OfType<IfcAlignmentVertical>().Single().GlobalId);
         }
 
+        // Points positioned on an alignment (no profile) are placed on the alignment the export writes once.
+        [Fact]
+        public void LinearPositioningOnAnAlignmentIsExported()
+        {
+            string folder = TestHost.NewFolder();
+            TestHost.OpenData("cmd_road.json", folder);
+            TestHost.Run("IfcInfraAssignLinearPositioning", "50 51", "30");
+            string ifc = Path.Combine(folder, "road.ifc");
+            TestHost.Run("IfcInfraExport", ifc);
+            var db = new DatabaseIfc(ifc);
+            IfcAlignment alignment = db.OfType<IfcAlignment>().Single();
+            foreach (string name in new[] { "P1", "P2" })
+            {
+                var placement = (IfcLinearPlacement)db.OfType<IfcAnnotation>().Single(a => a.Name == name).ObjectPlacement;
+                var curve = placement.RelativePlacement.Location.BasisCurve;
+                Assert.Contains(alignment, curve.Represents.SelectMany(r => r.OfProductRepresentation).SelectMany(r => r.ShapeOfProduct));
+            }
+        }
+
         // An empty selection aborts with its message; Cancel at the alignment pick assigns nothing.
         [Fact]
         public void LinearPositioningWithoutSelectionAborts()

@@ -825,7 +825,7 @@ namespace Civil3D_IFC.Exporter
                     aw.AddRange(sw.mAlignments.Values);
                 }
 
-                foreach (AlignmentWrapper a in aw)
+                foreach (AlignmentWrapper a in aw.Where(x => x.mAlignmentIfc == null))
                 {
                     ObjectProperties op = ExtractObjectProperties(a.mAlignment, null, log, true);
                     // Dictionary.Add throws on a duplicate GlobalId. Alignments and profiles here
