@@ -1,6 +1,5 @@
 // Stand-in for the CAD host's API: property data (property set definitions in the drawing's dictionary, property sets attached to objects, their values).
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Globalization;
@@ -66,22 +65,17 @@ namespace Autodesk.Aec.PropertyData.DatabaseServices
         }
     }
 
-    public class PropertyDefinitionCollection : IEnumerable<PropertyDefinition>
+    public class PropertyDefinitionCollection : ItemList<PropertyDefinition>
     {
-        readonly List<PropertyDefinition> mItems;
-        internal PropertyDefinitionCollection(List<PropertyDefinition> items) { mItems = items; }
-        public int Count => mItems.Count;
-        public PropertyDefinition this[int index] => mItems[index];
+        internal PropertyDefinitionCollection(List<PropertyDefinition> items) : base(items) { }
         /// <summary>Adds a property; it gets the next free id.</summary>
         public int Add(PropertyDefinition definition)
         {
-            definition.Id = mItems.Count == 0 ? 1 : mItems.Max(d => d.Id) + 1;
-            mItems.Add(definition);
-            return mItems.Count - 1;
+            definition.Id = Items.Count == 0 ? 1 : Items.Max(d => d.Id) + 1;
+            Items.Add(definition);
+            return Items.Count - 1;
         }
-        public bool Contains(string name) => mItems.Any(d => d.Name == name);
-        public IEnumerator<PropertyDefinition> GetEnumerator() => mItems.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public bool Contains(string name) => Items.Any(d => d.Name == name);
     }
 
     /// <summary>A property set definition: its properties and the classes it applies to.</summary>
@@ -163,7 +157,7 @@ namespace Autodesk.Aec.PropertyData.DatabaseServices
             }
         }
 
-        public ObjectIdCollection Records => new ObjectIdCollection(Definitions.Select(d => d.ObjectId));
+        public ObjectIdCollection Records => new ObjectIdCollection(Definitions);
     }
 
     /// <summary>A property set attached to an object (owned by it): its definition and the values by property name.</summary>
@@ -197,25 +191,19 @@ namespace Autodesk.Aec.PropertyData.DatabaseServices
         }
 
         public PropertySetDataCollection PropertySetData =>
-            new PropertySetDataCollection((Definition?.Definitions ?? Enumerable.Empty<PropertyDefinition>()).Select(d => new PropertySetData(d.Id, d.Name, GetAt(d.Id))).ToList());
+            new PropertySetDataCollection((Definition?.Definitions ?? Enumerable.Empty<PropertyDefinition>()).Select(d => new PropertySetData(d.Id, d.Name)).ToList());
     }
 
     public class PropertySetData
     {
-        internal PropertySetData(int id, string name, object value) { Id = id; FieldBucketId = name; mValue = value; }
-        readonly object mValue;
+        internal PropertySetData(int id, string name) { Id = id; FieldBucketId = name; }
         public int Id { get; }
         public string FieldBucketId { get; }
     }
 
-    public class PropertySetDataCollection : IEnumerable<PropertySetData>
+    public class PropertySetDataCollection : ItemList<PropertySetData>
     {
-        readonly List<PropertySetData> mItems;
-        internal PropertySetDataCollection(List<PropertySetData> items) { mItems = items; }
-        public int Count => mItems.Count;
-        public PropertySetData this[int index] => mItems[index];
-        public IEnumerator<PropertySetData> GetEnumerator() => mItems.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal PropertySetDataCollection(List<PropertySetData> items) : base(items) { }
     }
 
     /// <summary>Attaching property sets to objects and finding them again.</summary>
@@ -235,7 +223,7 @@ namespace Autodesk.Aec.PropertyData.DatabaseServices
             db.AddObject(set, obj.ObjectId);
         }
 
-        public static ObjectIdCollection GetPropertySets(DBObject obj) => new ObjectIdCollection(SetsOf(obj).Select(s => s.ObjectId));
+        public static ObjectIdCollection GetPropertySets(DBObject obj) => new ObjectIdCollection(SetsOf(obj));
 
     }
 
@@ -244,7 +232,7 @@ namespace Autodesk.Aec.PropertyData.DatabaseServices
     {
         public ListDefinition() { }
         [JsonProperty] public string Name { get; set; } = "";
-        public ObjectIdCollection GetListItems() => new ObjectIdCollection(Database.OwnedBy(ObjectId).OfType<ListItem>().Select(i => i.ObjectId));
+        public ObjectIdCollection GetListItems() => new ObjectIdCollection(Database.OwnedBy(ObjectId).OfType<ListItem>());
     }
 
     public class ListItem : DBObject

@@ -36,7 +36,15 @@ namespace GeometryGym.Ifc
 	{
 		protected IfcLinearElement() { }
 		protected IfcLinearElement(DatabaseIfc db) : base(db) { }
-		protected IfcLinearElement(IfcObjectDefinition host, IfcObjectPlacement placement, IfcProductDefinitionShape representation) : base(host, placement, representation) { }
+		// Layout constructors from a host: nested under an alignment; any other host contains or aggregates it as any product.
+		protected IfcLinearElement(IfcObjectDefinition host, IfcObjectPlacement placement, IfcProductDefinitionShape representation) : base(host.Database)
+		{
+			if (host is IfcAlignment a) a.AddNested(this);
+			else if (host is IfcProduct p) p.AddElement(this);
+			else host.AddAggregated(this);
+			if (placement != null) ObjectPlacement = placement;
+			if (representation != null) Representation = representation;
+		}
 
 		// Layout constructors: nested under the alignment in creation order.
 		protected IfcLinearElement(IfcAlignment alignment) : base(alignment.Database)
@@ -45,11 +53,23 @@ namespace GeometryGym.Ifc
 		}
 		internal List<T> LayoutParameters<T>() where T : IfcAlignmentParameterSegment =>
 			AlignmentGeometry.NestedSegments(this).Select(x => x.DesignParameters).OfType<T>().ToList();
-		internal static void PlaceSegment(IfcAlignmentSegment segment, IfcProduct alignment, IEnumerable<IfcCurveSegment> curveSegments)
+
+		// The curve segment(s) of each nested segment with design parameters T, in nest order; each segment gets its
+		// own as its Axis representation (and the alignment's placement when it has none).
+		internal List<IfcSegment> LayoutCurveSegments<T>(IfcProduct alignment, Func<T, IfcTransitionCode, IEnumerable<IfcCurveSegment>> build) where T : IfcAlignmentParameterSegment
 		{
-			if (segment.ObjectPlacement == null && alignment?.ObjectPlacement != null)
-				segment.ObjectPlacement = alignment.ObjectPlacement;
-			segment.Representation = AlignmentGeometry.SegmentShape(curveSegments);
+			List<IfcAlignmentSegment> segments = AlignmentGeometry.NestedSegments(this).Where(x => x.DesignParameters is T).ToList();
+			List<IfcSegment> curveSegments = new List<IfcSegment>();
+			for (int i = 0; i < segments.Count; i++)
+			{
+				IfcTransitionCode transition = i + 1 < segments.Count ? IfcTransitionCode.CONTSAMEGRADIENT : IfcTransitionCode.DISCONTINUOUS;
+				List<IfcCurveSegment> parts = build((T)segments[i].DesignParameters, transition).ToList();
+				if (segments[i].ObjectPlacement == null && alignment?.ObjectPlacement != null)
+					segments[i].ObjectPlacement = alignment.ObjectPlacement;
+				segments[i].Representation = AlignmentGeometry.SegmentShape(parts);
+				curveSegments.AddRange(parts);
+			}
+			return curveSegments;
 		}
 	}
 
@@ -78,15 +98,7 @@ namespace GeometryGym.Ifc
 		protected IfcAlignmentHorizontal() { }
 		public IfcAlignmentHorizontal(DatabaseIfc db) : base(db) { }
 		public IfcAlignmentHorizontal(IfcAlignment alignment) : base(alignment) { }
-		public IfcAlignmentHorizontal(IfcObjectDefinition host, IfcObjectPlacement placement, IfcProductDefinitionShape representation) : this(host as IfcAlignment, host, placement, representation) { }
-		private IfcAlignmentHorizontal(IfcAlignment alignment, IfcObjectDefinition host, IfcObjectPlacement placement, IfcProductDefinitionShape representation) : base(host.Database)
-		{
-			if (alignment != null) alignment.AddNested(this);
-			else if (host is IfcProduct p) p.AddElement(this);
-			else host.AddAggregated(this);
-			if (placement != null) ObjectPlacement = placement;
-			if (representation != null) Representation = representation;
-		}
+		public IfcAlignmentHorizontal(IfcObjectDefinition host, IfcObjectPlacement placement, IfcProductDefinitionShape representation) : base(host, placement, representation) { }
 		// Not an IFC4x3 attribute: the start distance of an upgraded IFC4x1 layout (NaN when unknown).
 		public double StartDistAlong { get; set; } = double.NaN;
 		internal IEnumerable<IfcAlignmentHorizontalSegment> HorizontalSegments => LayoutParameters<IfcAlignmentHorizontalSegment>();
@@ -95,17 +107,9 @@ namespace GeometryGym.Ifc
 		// collects them in an IfcCompositeCurve and adds it as the alignment's FootPrint representation.
 		public IfcCompositeCurve ComputeHorizontalGeometry(IfcAlignment alignment)
 		{
-			List<IfcAlignmentSegment> segments = AlignmentGeometry.NestedSegments(this).Where(x => x.DesignParameters is IfcAlignmentHorizontalSegment).ToList();
-			if (segments.Count == 0)
+			List<IfcSegment> curveSegments = LayoutCurveSegments<IfcAlignmentHorizontalSegment>(alignment, (segment, transition) => new[] { AlignmentGeometry.HorizontalSegment(segment, transition) });
+			if (curveSegments.Count == 0)
 				return null;
-			List<IfcSegment> curveSegments = new List<IfcSegment>();
-			for (int i = 0; i < segments.Count; i++)
-			{
-				IfcTransitionCode transition = i + 1 < segments.Count ? IfcTransitionCode.CONTSAMEGRADIENT : IfcTransitionCode.DISCONTINUOUS;
-				IfcCurveSegment curveSegment = AlignmentGeometry.HorizontalSegment((IfcAlignmentHorizontalSegment)segments[i].DesignParameters, transition);
-				PlaceSegment(segments[i], alignment, new[] { curveSegment });
-				curveSegments.Add(curveSegment);
-			}
 			IfcCompositeCurve curve = new IfcCompositeCurve(curveSegments);
 			if (alignment != null)
 			{
@@ -153,14 +157,7 @@ namespace GeometryGym.Ifc
 		protected IfcAlignmentVertical() { }
 		public IfcAlignmentVertical(DatabaseIfc db) : base(db) { }
 		public IfcAlignmentVertical(IfcAlignment alignment) : base(alignment) { }
-		public IfcAlignmentVertical(IfcObjectDefinition host, IfcObjectPlacement placement, IfcProductDefinitionShape representation) : base(host.Database)
-		{
-			if (host is IfcAlignment a) a.AddNested(this);
-			else if (host is IfcProduct p) p.AddElement(this);
-			else host.AddAggregated(this);
-			if (placement != null) ObjectPlacement = placement;
-			if (representation != null) Representation = representation;
-		}
+		public IfcAlignmentVertical(IfcObjectDefinition host, IfcObjectPlacement placement, IfcProductDefinitionShape representation) : base(host, placement, representation) { }
 		// The design parameters of the nested segments, in nest order.
 		public IEnumerable<IfcAlignmentVerticalSegment> VerticalSegments => LayoutParameters<IfcAlignmentVerticalSegment>();
 
@@ -169,17 +166,11 @@ namespace GeometryGym.Ifc
 		public List<IfcGradientCurve> ComputeVerticalGeometry(IfcAlignment alignment, IfcCompositeCurve horizontalCurve)
 		{
 			List<IfcGradientCurve> result = new List<IfcGradientCurve>();
-			List<IfcAlignmentSegment> segments = AlignmentGeometry.NestedSegments(this).Where(x => x.DesignParameters is IfcAlignmentVerticalSegment).ToList();
-			if (segments.Count == 0 || horizontalCurve == null)
+			if (horizontalCurve == null)
 				return result;
-			List<IfcSegment> curveSegments = new List<IfcSegment>();
-			for (int i = 0; i < segments.Count; i++)
-			{
-				IfcTransitionCode transition = i + 1 < segments.Count ? IfcTransitionCode.CONTSAMEGRADIENT : IfcTransitionCode.DISCONTINUOUS;
-				IfcCurveSegment curveSegment = AlignmentGeometry.VerticalSegment((IfcAlignmentVerticalSegment)segments[i].DesignParameters, transition);
-				PlaceSegment(segments[i], alignment, new[] { curveSegment });
-				curveSegments.Add(curveSegment);
-			}
+			List<IfcSegment> curveSegments = LayoutCurveSegments<IfcAlignmentVerticalSegment>(alignment, (segment, transition) => new[] { AlignmentGeometry.VerticalSegment(segment, transition) });
+			if (curveSegments.Count == 0)
+				return result;
 			IfcGradientCurve curve = new IfcGradientCurve(horizontalCurve, curveSegments);
 			if (alignment != null)
 			{
@@ -196,14 +187,7 @@ namespace GeometryGym.Ifc
 	{
 		protected IfcAlignmentCant() { }
 		public IfcAlignmentCant(IfcAlignment alignment, double railHeadDistance) : base(alignment) { RailHeadDistance = railHeadDistance; }
-		public IfcAlignmentCant(IfcObjectDefinition host, IfcObjectPlacement placement, IfcProductDefinitionShape representation) : base(host.Database)
-		{
-			if (host is IfcAlignment a) a.AddNested(this);
-			else if (host is IfcProduct p) p.AddElement(this);
-			else host.AddAggregated(this);
-			if (placement != null) ObjectPlacement = placement;
-			if (representation != null) Representation = representation;
-		}
+		public IfcAlignmentCant(IfcObjectDefinition host, IfcObjectPlacement placement, IfcProductDefinitionShape representation) : base(host, placement, representation) { }
 		public double RailHeadDistance { get; set; }
 		// The design parameters of the nested segments, in nest order.
 		public IEnumerable<IfcAlignmentCantSegment> CantSegments => LayoutParameters<IfcAlignmentCantSegment>();
@@ -212,17 +196,11 @@ namespace GeometryGym.Ifc
 		// the segment's Axis representation); it takes the gradient curve's place in the alignment's Axis representation.
 		public IfcSegmentedReferenceCurve ComputeCantGeometry(IfcAlignment alignment, IfcGradientCurve gradientCurve)
 		{
-			List<IfcAlignmentSegment> segments = AlignmentGeometry.NestedSegments(this).Where(x => x.DesignParameters is IfcAlignmentCantSegment).ToList();
-			if (segments.Count == 0 || gradientCurve == null)
+			if (gradientCurve == null)
 				return null;
-			List<IfcSegment> curveSegments = new List<IfcSegment>();
-			for (int i = 0; i < segments.Count; i++)
-			{
-				IfcTransitionCode transition = i + 1 < segments.Count ? IfcTransitionCode.CONTSAMEGRADIENT : IfcTransitionCode.DISCONTINUOUS;
-				List<IfcCurveSegment> parts = AlignmentGeometry.CantSegments((IfcAlignmentCantSegment)segments[i].DesignParameters, RailHeadDistance, transition);
-				PlaceSegment(segments[i], alignment, parts);
-				curveSegments.AddRange(parts);
-			}
+			List<IfcSegment> curveSegments = LayoutCurveSegments<IfcAlignmentCantSegment>(alignment, (segment, transition) => AlignmentGeometry.CantSegments(segment, RailHeadDistance, transition));
+			if (curveSegments.Count == 0)
+				return null;
 			IfcSegmentedReferenceCurve curve = new IfcSegmentedReferenceCurve(gradientCurve, curveSegments);
 			if (alignment != null)
 			{

@@ -39,7 +39,6 @@ namespace GeometryGym.STEP
 	internal interface IStepCollection
 	{
 		void AddObject(object o);
-		Type ItemType { get; }
 	}
 }
 
@@ -50,63 +49,51 @@ namespace GeometryGym.Ifc
 	public enum ReleaseVersion { IFC2X3, IFC2345TO4, IFC4RC4, IFC4, IFC4A1, IFC4A2, IFC4X1, IFC4X2, IFC4X3_RC1, IFC4X3_RC2, IFC4X3_RC3, IFC4X3_RC4, IFC4X3, IFC4X3_ADD1, IFC4X3_ADD2, IFC4X4 }
 	public enum ModelView { Ifc4NotAssigned, Ifc4X3NotAssigned, Ifc4DesignTransfer, Ifc4Reference, ReferenceView_V1_2, NotDefined, COORDINATIONVIEW_V2, IFC4X3_ALIGNMENT, Ifc2x3NotAssigned, Ifc2x3Coordination }
 
-	public class SET<T> : IEnumerable<T>, IStepCollection
+	// What SET and LIST share: the items in order, and OnAdd/OnRemove that keep the inverse attributes up to date.
+	public abstract class StepCollection<T> : IEnumerable<T>, IStepCollection
 	{
 		internal readonly List<T> mItems = new List<T>();
 		internal Action<T> OnAdd, OnRemove;
-		public SET() { }
-		public SET(IEnumerable<T> items) { if (items != null) AddRange(items); }
 		public int Count => mItems.Count;
 		public bool Contains(T item) => mItems.Contains(item);
-		public virtual void Add(T item)
-		{
-			if (item == null || mItems.Contains(item)) return;
-			mItems.Add(item);
-			OnAdd?.Invoke(item);
-		}
+		public abstract void Add(T item);
 		public void AddRange(IEnumerable<T> items) { if (items != null) foreach (T t in items.ToList()) Add(t); }
-		public bool Remove(T item)
-		{
-			if (!mItems.Remove(item)) return false;
-			OnRemove?.Invoke(item);
-			return true;
-		}
-		public void Clear() { foreach (T t in mItems.ToList()) Remove(t); }
-		public IEnumerator<T> GetEnumerator() => mItems.GetEnumerator();
-		IEnumerator IEnumerable.GetEnumerator() => mItems.GetEnumerator();
-		void IStepCollection.AddObject(object o) { if (o is T t) Add(t); }
-		Type IStepCollection.ItemType => typeof(T);
-	}
-
-	public class LIST<T> : IEnumerable<T>, IStepCollection
-	{
-		internal readonly List<T> mItems = new List<T>();
-		internal Action<T> OnAdd, OnRemove;
-		public LIST() { }
-		public LIST(IEnumerable<T> items) { if (items != null) AddRange(items); }
-		public int Count => mItems.Count;
-		public T this[int index]
-		{
-			get => mItems[index];
-			set { T old = mItems[index]; mItems[index] = value; if (old != null) OnRemove?.Invoke(old); if (value != null) OnAdd?.Invoke(value); }
-		}
-		public void Add(T item) { mItems.Add(item); if (item != null) OnAdd?.Invoke(item); }
-		public void AddRange(IEnumerable<T> items) { if (items != null) foreach (T t in items.ToList()) Add(t); }
-		public void Insert(int index, T item) { mItems.Insert(index, item); if (item != null) OnAdd?.Invoke(item); }
 		public bool Remove(T item)
 		{
 			if (!mItems.Remove(item)) return false;
 			if (item != null) OnRemove?.Invoke(item);
 			return true;
 		}
-		public void RemoveAt(int index) => Remove(mItems[index]);
-		public bool Contains(T item) => mItems.Contains(item);
-		public int IndexOf(T item) => mItems.IndexOf(item);
 		public void Clear() { foreach (T t in mItems.ToList()) Remove(t); }
 		public IEnumerator<T> GetEnumerator() => mItems.GetEnumerator();
 		IEnumerator IEnumerable.GetEnumerator() => mItems.GetEnumerator();
-		void IStepCollection.AddObject(object o) { if (o is T t) Add(t); else if (o == null && default(T) == null) mItems.Add(default(T)); }
-		Type IStepCollection.ItemType => typeof(T);
+		void IStepCollection.AddObject(object o) => AddObject(o);
+		protected virtual void AddObject(object o) { if (o is T t) Add(t); }
+	}
+
+	public class SET<T> : StepCollection<T>
+	{
+		public override void Add(T item)
+		{
+			if (item == null || mItems.Contains(item)) return;
+			mItems.Add(item);
+			OnAdd?.Invoke(item);
+		}
+	}
+
+	public class LIST<T> : StepCollection<T>
+	{
+		public T this[int index]
+		{
+			get => mItems[index];
+			set { T old = mItems[index]; mItems[index] = value; if (old != null) OnRemove?.Invoke(old); if (value != null) OnAdd?.Invoke(value); }
+		}
+		public override void Add(T item) { mItems.Add(item); if (item != null) OnAdd?.Invoke(item); }
+		public void Insert(int index, T item) { mItems.Insert(index, item); if (item != null) OnAdd?.Invoke(item); }
+		public void RemoveAt(int index) => Remove(mItems[index]);
+		public int IndexOf(T item) => mItems.IndexOf(item);
+		// A list may hold unset members.
+		protected override void AddObject(object o) { if (o is T t) Add(t); else if (o == null && default(T) == null) mItems.Add(default(T)); }
 	}
 
 	public abstract partial class BaseClassIfc : STEPEntity
@@ -115,7 +102,7 @@ namespace GeometryGym.Ifc
 		protected BaseClassIfc() { }
 		protected BaseClassIfc(DatabaseIfc db) { db?.Register(this); }
 
-		// A class may leave out an attribute for an older release (written as $).
+		// A class may leave out an attribute that an older release does not have (neither written nor read).
 		protected internal virtual bool IsAttributeInRelease(string attribute, ReleaseVersion release) => true;
 		// Called by the reader after every attribute of every entity is set.
 		protected internal virtual void PostParse() { }

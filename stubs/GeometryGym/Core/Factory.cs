@@ -12,15 +12,15 @@ namespace GeometryGym.Ifc
 		public bool GenerateOwnerHistory { get; set; }
 	}
 
-	public partial class FactoryIfc
+	public class FactoryIfc
 	{
 		private readonly DatabaseIfc mDatabase;
 		private IfcCartesianPoint mOrigin;
 		private IfcDirection mXAxis, mYAxis, mZAxis, mXAxisNegative, mYAxisNegative, mZAxisNegative;
 		private IfcAxis2Placement3D mXYPlanePlacement;
 		private IfcCartesianTransformationOperator3D mXYPlaneTransformation;
-		private IfcPerson mPerson;
-		private IfcOrganization mOrganization;
+		internal IfcPerson mPerson;
+		internal IfcOrganization mOrganization;
 		private IfcOwnerHistory mOwnerHistory;
 		private IfcGeometricRepresentationContext mContext;
 		private readonly Dictionary<IfcGeometricRepresentationSubContext.SubContextIdentifier, IfcGeometricRepresentationSubContext> mSubContexts = new Dictionary<IfcGeometricRepresentationSubContext.SubContextIdentifier, IfcGeometricRepresentationSubContext>();
@@ -156,7 +156,7 @@ namespace GeometryGym.Ifc
 				case IfcUnitEnum.TIMEUNIT: si = IfcSIUnitName.SECOND; measure = v => new IfcTimeMeasure(v); break;
 				default: si = IfcSIUnitName.JOULE; measure = v => new IfcEnergyMeasure(v); break;
 			}
-			var unit = new IfcConversionBasedUnit(type, text, new IfcMeasureWithUnit(mDatabase, measure(factor), SIUnit(type, prefix, si)));
+			var unit = new IfcConversionBasedUnit(type, text, new IfcMeasureWithUnit(measure(factor), SIUnit(type, prefix, si)));
 			mConversionUnits[name] = unit;
 			return unit;
 		}

@@ -289,7 +289,6 @@ namespace GeometryGym.Ifc
 	[StepAttributes("RefLatitude", "RefLongitude", "RefElevation", "LandTitleNumber", "SiteAddress")]
 	public class IfcSite : IfcSpatialStructureElement
 	{
-		private IfcPostalAddress mSiteAddress;
 		protected IfcSite() { }
 		public IfcSite(DatabaseIfc db, string name) : base(db) { Name = name; CompositionType = IfcElementCompositionEnum.ELEMENT; }
 		public IfcSite(IfcObjectDefinition host, IfcObjectPlacement placement, IfcProductDefinitionShape representation) : base(host, placement, representation) { CompositionType = IfcElementCompositionEnum.ELEMENT; }
@@ -297,7 +296,7 @@ namespace GeometryGym.Ifc
 		private List<int> RefLongitude { get; set; }
 		public double RefElevation { get; set; } = double.NaN;
 		public string LandTitleNumber { get; set; }
-		public IfcPostalAddress SiteAddress { get => mSiteAddress; set => mSiteAddress = value; }
+		public IfcPostalAddress SiteAddress { get; set; }
 	}
 
 	[StepAttributes("ElevationOfRefHeight", "ElevationOfTerrain", "BuildingAddress")]
@@ -419,11 +418,8 @@ namespace GeometryGym.Ifc
 		public IfcAnnotationTypeEnum PredefinedType { get; set; } = IfcAnnotationTypeEnum.NOTDEFINED;
 		protected internal override bool IsAttributeInRelease(string attribute, ReleaseVersion release) => attribute != "PredefinedType" || release >= ReleaseVersion.IFC4X3_RC1;
 	}
-}
 
-namespace GeometryGym.Ifc
-{
-	[GeometryGym.STEP.StepAttributes("PlacementRelTo")]
+	[StepAttributes("PlacementRelTo")]
 	public abstract class IfcObjectPlacement : BaseClassIfc
 	{
 		protected IfcObjectPlacement() { }

@@ -65,9 +65,13 @@ namespace GeometryGym.Ifc
 			return property;
 		}
 		public IfcPropertySingleValue AddProperty(IfcPropertySingleValue property) => AddProperty<IfcPropertySingleValue>(property);
+		internal void RemoveProperty(string name)
+		{
+			if (HasProperties.TryGetValue(name, out IfcProperty o)) { HasProperties.Remove(name); o.PartOfPset.Remove(this); }
+		}
 		internal void SetValue(string name, IfcValue value)
 		{
-			if (value == null) { if (HasProperties.TryGetValue(name, out IfcProperty o)) { HasProperties.Remove(name); o.PartOfPset.Remove(this); } return; }
+			if (value == null) { RemoveProperty(name); return; }
 			if (FindProperty(name) is IfcPropertySingleValue sv) sv.NominalValue = value;
 			else AddProperty(new IfcPropertySingleValue(Database, name, value));
 		}
@@ -81,7 +85,7 @@ namespace GeometryGym.Ifc
 		{
 			set
 			{
-				if (HasProperties.TryGetValue("Purpose", out IfcProperty o)) { HasProperties.Remove("Purpose"); o.PartOfPset.Remove(this); }
+				RemoveProperty("Purpose");
 				if (value != IfcAddressTypeEnum.NULL) AddProperty(new IfcPropertyEnumeratedValue(Database, "Purpose", new IfcLabel(value.ToString())));
 			}
 		}
@@ -98,7 +102,7 @@ namespace GeometryGym.Ifc
 		public IfcPropertyListValue<IfcLabel> ElectronicMailAddresses { set => SetList("ElectronicMailAddresses", value); }
 		private void SetList(string name, IfcPropertyListValue<IfcLabel> list)
 		{
-			if (HasProperties.TryGetValue(name, out IfcProperty o)) { HasProperties.Remove(name); o.PartOfPset.Remove(this); }
+			RemoveProperty(name);
 			if (list == null) return;
 			list.Name = name;
 			AddProperty(list);

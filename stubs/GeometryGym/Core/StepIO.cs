@@ -48,7 +48,7 @@ namespace GeometryGym.Ifc
 				first = false;
 				if (a.Derived) { sb.Append('*'); continue; }
 				object v = a.Property?.GetValue(e);
-				if (v is IEnumerable en && !(v is string) && !(v is IfcValue) && !(v is ITuple) && !(en is IDictionary d ? d.Values : en).Cast<object>().Any(o => IsWritten(db, o))) { sb.Append('$'); continue; }
+				if (!(v is ITuple) && Members(v) is List<object> members && !members.Any(o => IsWritten(db, o))) { sb.Append('$'); continue; }
 				AppendValue(sb, v, db);
 			}
 			return sb.Append(')').ToString();
@@ -122,7 +122,7 @@ namespace GeometryGym.Ifc
 						if (a.Derived || !e.IsAttributeInRelease(a.Name, db.Release) || mOptionalReferences.Contains(a.DeclaringClass.Name + "." + a.Name)) continue;
 						object v = a.Property?.GetValue(e);
 						bool lost = v is BaseClassIfc b ? !IsWritten(db, b) :
-							v is IEnumerable en && !(v is string) && !(v is IfcValue) && (v is IDictionary d ? d.Values : en).Cast<object>().Any() && !(v is IDictionary d2 ? d2.Values : en).Cast<object>().Any(o => IsWritten(db, o));
+							Members(v) is List<object> members && members.Count > 0 && !members.Any(o => IsWritten(db, o));
 						if (lost) { omitted.Add(e); more = true; break; }
 					}
 				}
@@ -172,8 +172,8 @@ namespace GeometryGym.Ifc
 			}
 			finally { db.mOmitted = null; }
 			FactoryIfc f = db.Factory;
-			string author = f.mPersonField == null ? "" : string.Join(" ", new[] { f.mPersonField.GivenName, f.mPersonField.FamilyName }.Where(s => !string.IsNullOrEmpty(s)));
-			string org = f.mOrganizationField?.Name ?? "";
+			string author = f.mPerson == null ? "" : string.Join(" ", new[] { f.mPerson.GivenName, f.mPerson.FamilyName }.Where(s => !string.IsNullOrEmpty(s)));
+			string org = f.mOrganization?.Name ?? "";
 			string system = f.Application?.ApplicationFullName ?? f.ApplicationFullName ?? "";
 			mViewNames.TryGetValue(db.ModelView, out string view);
 			w.Write("ISO-10303-21;\r\nHEADER;\r\n");
@@ -272,19 +272,7 @@ namespace GeometryGym.Ifc
 							p = end + 1;
 							return new StepEnum(name);
 						}
-					case '(':
-						{
-							p++;
-							var list = new List<object>();
-							if (TryTake(')')) return list;
-							while (true)
-							{
-								list.Add(Value());
-								if (TryTake(',')) continue;
-								Expect(')');
-								return list;
-							}
-						}
+					case '(': return Parameters();
 					case '"':
 						{
 							int end = s.IndexOf('"', p + 1);
@@ -624,11 +612,5 @@ namespace GeometryGym.Ifc
 			StepSerializer.Read(this, text);
 			mProject = null;
 		}
-	}
-
-	public partial class FactoryIfc
-	{
-		internal IfcPerson mPersonField => mPerson;
-		internal IfcOrganization mOrganizationField => mOrganization;
 	}
 }

@@ -4,7 +4,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using GeometryGym.STEP;
 
 namespace GeometryGym.Ifc
@@ -72,6 +71,8 @@ namespace GeometryGym.Ifc
 		internal static Type EntityType(string name) { BuildTypes(); return name != null && mEntityTypes.TryGetValue(name, out Type t) ? t : null; }
 
 		internal static object GetValue(BaseClassIfc e, StepAttribute a) => a.Property?.GetValue(e);
+		// The members of an aggregate attribute value (a dictionary's values); null when the value is no aggregate.
+		internal static List<object> Members(object v) => v is IEnumerable en && !(v is string) && !(v is IfcValue) ? (v is IDictionary d ? d.Values : en).Cast<object>().ToList() : null;
 
 		// The entities this entity refers to through its attributes.
 		internal static IEnumerable<BaseClassIfc> References(BaseClassIfc e)
@@ -117,7 +118,6 @@ namespace GeometryGym.Ifc
 					object target = a.Property.GetValue(copy);
 					var items = (v is IDictionary d ? d.Values : en).Cast<object>().Select(o => o is BaseClassIfc ob ? Duplicate(db, ob, map) : o).ToList();
 					if (target != null && !a.Property.CanWrite) { AddItems(target, items); continue; }
-					if (a.Property.CanWrite && !(v is ITuple)) { SetProperty(copy, a.Property, v is Array ? v : v); continue; }
 				}
 				if (a.Property.CanWrite) SetProperty(copy, a.Property, v);
 			}
@@ -180,20 +180,16 @@ namespace GeometryGym.Ifc
 					object v = a.Property.GetValue(e);
 					if (v == null) continue;
 					if (v == this) StepSerializer.SetProperty(e, a.Property, null);
-					else if (v is IEnumerable en && !(v is string) && !(v is IfcValue) && (v is IDictionary dd ? dd.Values.Cast<object>().Contains(this) : en.Cast<object>().Contains(this)))
+					else if (StepSerializer.Members(v)?.Contains(this) == true)
 						StepSerializer.RemoveItem(v, this);
 				}
 			}
 			foreach (var a in StepSerializer.Attributes(GetType()))
 			{
-				if (a.Property == null || a.Derived || a.Property.GetSetMethod(true) == null) continue;
+				if (a.Property == null || a.Derived) continue;
 				object v = a.Property.GetValue(this);
-				if (v is BaseClassIfc) StepSerializer.SetProperty(this, a.Property, null);
-			}
-			foreach (var a in StepSerializer.Attributes(GetType()))
-			{
-				object v = a.Property == null || a.Derived ? null : a.Property.GetValue(this);
-				if (v is IStepCollection) v.GetType().GetMethod("Clear")?.Invoke(v, null);
+				if (v is BaseClassIfc && a.Property.GetSetMethod(true) != null) StepSerializer.SetProperty(this, a.Property, null);
+				else if (v is IStepCollection) v.GetType().GetMethod("Clear")?.Invoke(v, null);
 			}
 			db.Unregister(this);
 			if (children)

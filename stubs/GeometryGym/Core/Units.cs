@@ -101,7 +101,7 @@ namespace GeometryGym.Ifc
 		public override double SIFactor()
 		{
 			if (ConversionFactor == null) return 1;
-			double v = ConversionFactor.ValueComponent is IfcMeasureValue m ? m.Measure : ConversionFactor.ValueComponent is IfcDerivedMeasureValue d ? d.Measure :
+			double v = ConversionFactor.ValueComponent is MeasureValueBase m ? m.Measure :
 				ConversionFactor.ValueComponent is IfcReal r ? r.Real : ConversionFactor.ValueComponent is IfcInteger i ? i.Magnitude : 1;
 			return v * UnitFactor(ConversionFactor.UnitComponent);
 		}
@@ -113,7 +113,6 @@ namespace GeometryGym.Ifc
 	{
 		protected IfcMeasureWithUnit() { }
 		public IfcMeasureWithUnit(IfcValue value, IfcUnit unit) : base((unit as BaseClassIfc)?.Database) { ValueComponent = value; UnitComponent = unit; }
-		internal IfcMeasureWithUnit(DatabaseIfc db, IfcValue value, IfcUnit unit) : base(db ?? (unit as BaseClassIfc)?.Database) { ValueComponent = value; UnitComponent = unit; }
 		public IfcValue ValueComponent { get; set; }
 		public IfcUnit UnitComponent { get; set; }
 	}

@@ -22,9 +22,10 @@ namespace GeometryGym.Ifc
 		public Type ValueType => Value?.GetType() ?? typeof(string);
 		public override string ToString() => StepClassName + "(" + ValueString + ")";
 	}
-	public abstract class IfcMeasureValue : IfcValue
+	// What IfcMeasureValue and IfcDerivedMeasureValue share: one real number.
+	public abstract class MeasureValueBase : IfcValue
 	{
-		protected IfcMeasureValue(double value) { Measure = value; }
+		protected MeasureValueBase(double value) { Measure = value; }
 		public double Measure { get; }
 		public string StepClassName => GetType().Name;
 		public object Value => Measure;
@@ -32,16 +33,8 @@ namespace GeometryGym.Ifc
 		public Type ValueType => typeof(double);
 		public override string ToString() => StepClassName + "(" + ValueString + ")";
 	}
-	public abstract class IfcDerivedMeasureValue : IfcValue
-	{
-		protected IfcDerivedMeasureValue(double value) { Measure = value; }
-		public double Measure { get; }
-		public string StepClassName => GetType().Name;
-		public object Value => Measure;
-		public string ValueString => ParserSTEP.DoubleToString(Measure);
-		public Type ValueType => typeof(double);
-		public override string ToString() => StepClassName + "(" + ValueString + ")";
-	}
+	public abstract class IfcMeasureValue : MeasureValueBase { protected IfcMeasureValue(double value) : base(value) { } }
+	public abstract class IfcDerivedMeasureValue : MeasureValueBase { protected IfcDerivedMeasureValue(double value) : base(value) { } }
 
 	public abstract class IfcStringValue : IfcSimpleValue
 	{

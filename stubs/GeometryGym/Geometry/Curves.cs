@@ -85,7 +85,6 @@ namespace GeometryGym.Ifc
 			else if (o is IfcMeasureValue m) ParameterValue = m.Measure;
 			else if (o is double d) ParameterValue = d;
 		}
-		Type IStepCollection.ItemType => typeof(object);
 	}
 
 	[StepAttributes("BasisCurve", "Trim1", "Trim2", "SenseAgreement", "MasterRepresentation")]

@@ -7,7 +7,6 @@ namespace GeometryGym.Ifc
 	public abstract class IfcCoordinateOperation : BaseClassIfc
 	{
 		private IfcCoordinateReferenceSystemSelect mSourceCRS;
-		private IfcCoordinateReferenceSystem mTargetCRS;
 		protected IfcCoordinateOperation() { }
 		protected IfcCoordinateOperation(IfcCoordinateReferenceSystemSelect source, IfcCoordinateReferenceSystem target) : base(source.Database)
 		{
@@ -26,7 +25,7 @@ namespace GeometryGym.Ifc
 				else if (value is IfcCoordinateReferenceSystem s) s.HasCoordinateOperation = this;
 			}
 		}
-		public IfcCoordinateReferenceSystem TargetCRS { get => mTargetCRS; set => mTargetCRS = value; }
+		public IfcCoordinateReferenceSystem TargetCRS { get; set; }
 	}
 
 	[StepAttributes("Eastings", "Northings", "OrthogonalHeight", "XAxisAbscissa", "XAxisOrdinate", "Scale")]

@@ -43,15 +43,14 @@ namespace GeometryGym.Ifc
 	[StepAttributes("ContextOfItems", "RepresentationIdentifier", "RepresentationType", "Items")]
 	public abstract class IfcRepresentation : BaseClassIfc, IfcLayeredItem
 	{
-		protected IfcRepresentation() { mItems = NewItems(); }
+		protected IfcRepresentation() { Items = NewItems(); }
 		protected IfcRepresentation(IfcRepresentationContext context, IEnumerable<IfcRepresentationItem> items)
 			: base(context?.Database ?? items.First().Database)
 		{
-			mItems = NewItems();
+			Items = NewItems();
 			ContextOfItems = context;
-			mItems.AddRange(items);
+			Items.AddRange(items);
 		}
-		private readonly SET<IfcRepresentationItem> mItems;
 		private SET<IfcRepresentationItem> NewItems()
 		{
 			var s = new SET<IfcRepresentationItem>();
@@ -62,7 +61,7 @@ namespace GeometryGym.Ifc
 		public IfcRepresentationContext ContextOfItems { get; set; }
 		public string RepresentationIdentifier { get; set; }
 		public string RepresentationType { get; set; }
-		public SET<IfcRepresentationItem> Items => mItems;
+		public SET<IfcRepresentationItem> Items { get; }
 		public IfcPresentationLayerAssignment LayerAssignment { get; internal set; }
 		public SET<IfcProductDefinitionShape> OfProductRepresentation { get; } = new SET<IfcProductDefinitionShape>();
 	}
@@ -100,15 +99,13 @@ namespace GeometryGym.Ifc
 		public IfcShapeRepresentation(IfcGeometricRepresentationContext context, IEnumerable<IfcRepresentationItem> items, global::GeometryGym.Ifc.ShapeRepresentationType type)
 			: base(context, items) { Describe(context, type); }
 		public IfcShapeRepresentation(IfcGeometricRepresentationContext context, IfcGeometricRepresentationItem item, global::GeometryGym.Ifc.ShapeRepresentationType type)
-			: base(context, new IfcRepresentationItem[] { item }) { Describe(context, type); }
+			: this(context, new IfcRepresentationItem[] { item }, type) { }
 		public IfcShapeRepresentation(IfcTessellatedItem item)
-			: this(item.Database.Factory.SubContext(IfcGeometricRepresentationSubContext.SubContextIdentifier.Body), item, global::GeometryGym.Ifc.ShapeRepresentationType.Tessellation) { }
+			: this(item.Database.Factory.SubContext(IfcGeometricRepresentationSubContext.SubContextIdentifier.Body), new IfcRepresentationItem[] { item }, global::GeometryGym.Ifc.ShapeRepresentationType.Tessellation) { }
 		public IfcShapeRepresentation(IfcMappedItem item)
-			: this(item.Database.Factory.SubContext(IfcGeometricRepresentationSubContext.SubContextIdentifier.Body), item, global::GeometryGym.Ifc.ShapeRepresentationType.MappedRepresentation) { }
+			: this(item.Database.Factory.SubContext(IfcGeometricRepresentationSubContext.SubContextIdentifier.Body), new IfcRepresentationItem[] { item }, global::GeometryGym.Ifc.ShapeRepresentationType.MappedRepresentation) { }
 		public IfcShapeRepresentation(IfcBoundingBox item)
-			: this(item.Database.Factory.SubContext(IfcGeometricRepresentationSubContext.SubContextIdentifier.Box), item, global::GeometryGym.Ifc.ShapeRepresentationType.BoundingBox) { }
-		private IfcShapeRepresentation(IfcGeometricRepresentationContext context, IfcRepresentationItem item, global::GeometryGym.Ifc.ShapeRepresentationType type)
-			: base(context, new IfcRepresentationItem[] { item }) { Describe(context, type); }
+			: this(item.Database.Factory.SubContext(IfcGeometricRepresentationSubContext.SubContextIdentifier.Box), new IfcRepresentationItem[] { item }, global::GeometryGym.Ifc.ShapeRepresentationType.BoundingBox) { }
 
 		// The identifier comes from the sub-context; the type from the argument, checked against the items.
 		private void Describe(IfcGeometricRepresentationContext context, global::GeometryGym.Ifc.ShapeRepresentationType type)
@@ -146,9 +143,8 @@ namespace GeometryGym.Ifc
 	[StepAttributes("Name", "Description", "Representations")]
 	public abstract class IfcProductRepresentation : BaseClassIfc
 	{
-		protected IfcProductRepresentation() { mRepresentations = NewList(); }
-		protected IfcProductRepresentation(DatabaseIfc db) : base(db) { mRepresentations = NewList(); }
-		private readonly LIST<IfcShapeModel> mRepresentations;
+		protected IfcProductRepresentation() { Representations = NewList(); }
+		protected IfcProductRepresentation(DatabaseIfc db) : base(db) { Representations = NewList(); }
 		private LIST<IfcShapeModel> NewList()
 		{
 			var l = new LIST<IfcShapeModel>();
@@ -158,7 +154,7 @@ namespace GeometryGym.Ifc
 		}
 		public string Name { get; set; }
 		public string Description { get; set; }
-		public LIST<IfcShapeModel> Representations => mRepresentations;
+		public LIST<IfcShapeModel> Representations { get; }
 	}
 
 	[StepAttributes]

@@ -148,15 +148,14 @@ namespace GeometryGym.Ifc
 	[StepAttributes("Normals", "Closed", "CoordIndex", "PnIndex")]
 	public class IfcTriangulatedFaceSet : IfcTessellatedFaceSet
 	{
-		private bool mClosed;
 		protected IfcTriangulatedFaceSet() { }
 		public IfcTriangulatedFaceSet(IfcCartesianPointList coordinates, IEnumerable<Tuple<int, int, int>> coordIndex) : base(coordinates)
 		{
 			CoordIndex.AddRange(coordIndex);
-			mClosed = IsClosedMesh(CoordIndex.Select(t => new[] { t.Item1, t.Item2, t.Item3 }));
+			Closed = IsClosedMesh(CoordIndex.Select(t => new[] { t.Item1, t.Item2, t.Item3 }));
 		}
 		public List<List<double>> Normals { get; } = new List<List<double>>();
-		public override bool Closed { get => mClosed; set => mClosed = value; }
+		public override bool Closed { get; set; }
 		public List<Tuple<int, int, int>> CoordIndex { get; } = new List<Tuple<int, int, int>>();
 		public List<int> PnIndex { get; } = new List<int>();
 
@@ -198,14 +197,13 @@ namespace GeometryGym.Ifc
 	[StepAttributes("Closed", "Faces", "PnIndex")]
 	public class IfcPolygonalFaceSet : IfcTessellatedFaceSet
 	{
-		private bool mClosed;
 		protected IfcPolygonalFaceSet() { }
 		public IfcPolygonalFaceSet(IfcCartesianPointList coordinates, IEnumerable<IfcIndexedPolygonalFace> faces) : base(coordinates)
 		{
 			Faces.AddRange(faces);
-			mClosed = !Faces.OfType<IfcIndexedPolygonalFaceWithVoids>().Any() && IfcTriangulatedFaceSet.IsClosedMesh(Faces.Select(f => f.CoordIndex));
+			Closed = !Faces.OfType<IfcIndexedPolygonalFaceWithVoids>().Any() && IfcTriangulatedFaceSet.IsClosedMesh(Faces.Select(f => f.CoordIndex));
 		}
-		public override bool Closed { get => mClosed; set => mClosed = value; }
+		public override bool Closed { get; set; }
 		public LIST<IfcIndexedPolygonalFace> Faces { get; } = new LIST<IfcIndexedPolygonalFace>();
 		public List<int> PnIndex { get; } = new List<int>();
 	}

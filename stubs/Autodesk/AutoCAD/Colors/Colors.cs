@@ -17,14 +17,11 @@ namespace Autodesk.AutoCAD.Colors
 
         Color() { }
 
-        public static Color FromRgb(byte red, byte green, byte blue) => new Color { ColorMethod = ColorMethod.ByColor, R = red, G = green, B = blue, Index = -1 };
-
         public static Color FromColorIndex(ColorMethod colorMethod, short colorIndex)
         {
             var c = new Color { ColorMethod = colorMethod, Index = colorIndex };
             if (colorMethod == ColorMethod.ByLayer) c.Index = 256;
             else if (colorMethod == ColorMethod.ByBlock) c.Index = 0;
-            else if (colorMethod == ColorMethod.ByAci) { var rgb = AciToRgb(colorIndex); c.R = rgb.R; c.G = rgb.G; c.B = rgb.B; }
             return c;
         }
 

@@ -1,6 +1,7 @@
-// Stand-in for the CAD host's API: ObjectIdCollection and DBObjectCollection (plain lists).
+// Stand-in for the CAD host's API: ObjectIdCollection and DBObjectCollection (plain lists), and the base of the typed read-only collections.
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.AutoCAD.DatabaseServices
@@ -11,6 +12,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectIdCollection() { }
         public ObjectIdCollection(IEnumerable<ObjectId> ids) { mItems.AddRange(ids); }
         public ObjectIdCollection(ObjectId[] ids) { mItems.AddRange(ids); }
+        /// <summary>The ids of the objects.</summary>
+        internal ObjectIdCollection(IEnumerable<DBObject> objects) : this(objects.Select(o => o.ObjectId)) { }
         public int Count => mItems.Count;
         public ObjectId this[int index] { get => mItems[index]; set => mItems[index] = value; }
         public int Add(ObjectId id) { mItems.Add(id); return mItems.Count - 1; }
@@ -46,6 +49,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool Contains(DBObject obj) => mItems.Contains(obj);
         public void Clear() => mItems.Clear();
         public IEnumerator<DBObject> GetEnumerator() => mItems.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    /// <summary>The base of the host's typed collections: a read-only view of a list the stand-in keeps.</summary>
+    public abstract class ItemList<T> : IEnumerable<T>
+    {
+        internal readonly List<T> Items;
+        internal ItemList(List<T> items) { Items = items; }
+        public int Count => Items.Count;
+        public T this[int index] => Items[index];
+        public IEnumerator<T> GetEnumerator() => Items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

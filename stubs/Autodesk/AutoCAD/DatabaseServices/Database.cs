@@ -73,9 +73,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 else
                 {
                     var a = result.Value;
-                    result = new Extents3d(
-                        new Point3d(Math.Min(a.MinPoint.X, ext.MinPoint.X), Math.Min(a.MinPoint.Y, ext.MinPoint.Y), Math.Min(a.MinPoint.Z, ext.MinPoint.Z)),
-                        new Point3d(Math.Max(a.MaxPoint.X, ext.MaxPoint.X), Math.Max(a.MaxPoint.Y, ext.MaxPoint.Y), Math.Max(a.MaxPoint.Z, ext.MaxPoint.Z)));
+                    a.AddPoint(ext.MinPoint);
+                    a.AddPoint(ext.MaxPoint);
+                    result = a;
                 }
             }
             return result;

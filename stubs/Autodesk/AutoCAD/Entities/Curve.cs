@@ -60,12 +60,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         /// <summary>Points along the curve dense enough for extents, area and closest-point search.</summary>
-        internal virtual IEnumerable<Point3d> SamplePoints()
-        {
-            int n = 256;
-            double a = StartParam, b = EndParam;
-            for (int i = 0; i <= n; i++) yield return GetPointAtParameter(a + (b - a) * i / n);
-        }
+        internal virtual IEnumerable<Point3d> SamplePoints() => SampleParameters().Select(GetPointAtParameter);
 
         internal virtual IEnumerable<double> SampleParameters()
         {
@@ -100,20 +95,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>Area enclosed by the curve (closed by a chord when open), from its samples.</summary>
         public virtual double Area => PolygonArea(SamplePoints().ToList());
 
-        static readonly double[] sGx = { -0.906179845938664, -0.538469310105683, 0, 0.538469310105683, 0.906179845938664 };
-        static readonly double[] sGw = { 0.236926885056189, 0.478628670499366, 0.568888888888889, 0.478628670499366, 0.236926885056189 };
-
         /// <summary>Arc length between two parameters by Gauss quadrature of the first derivative.</summary>
-        internal double NumericLength(double from, double to, int intervals = 32)
-        {
-            double h = (to - from) / intervals, sum = 0;
-            for (int i = 0; i < intervals; i++)
-            {
-                double mid = from + (i + 0.5) * h;
-                for (int k = 0; k < 5; k++) sum += sGw[k] * GetFirstDerivative(mid + sGx[k] * h / 2).Length;
-            }
-            return sum * h / 2;
-        }
+        internal double NumericLength(double from, double to, int intervals = 32) =>
+            Gauss.Integrate(t => GetFirstDerivative(t).Length, from, to, intervals);
 
         /// <summary>Parameter at a distance from the start, by bisection on NumericLength.</summary>
         internal double NumericParameterAtDistance(double dist)

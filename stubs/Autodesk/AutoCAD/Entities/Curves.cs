@@ -52,7 +52,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override double Area => Math.PI * mRadius * mRadius;
         public override void TransformBy(Matrix3d transform)
         {
-            ArcMath.Transform(transform, ref mCenter, ref mNormal, ref mRadius, out var x);
+            ArcMath.Transform(transform, ref mCenter, ref mNormal, ref mRadius);
         }
     }
 
@@ -88,7 +88,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             var s = StartPoint.TransformBy(transform);
             var e = EndPoint.TransformBy(transform);
-            ArcMath.Transform(transform, ref mCenter, ref mNormal, ref mRadius, out _);
+            ArcMath.Transform(transform, ref mCenter, ref mNormal, ref mRadius);
             mStartAngle = ArcMath.AngleOf(mCenter, mNormal, s);
             mEndAngle = ArcMath.AngleOf(mCenter, mNormal, e);
         }
@@ -153,16 +153,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
             double a = Math.Atan2(v.DotProduct(cs.Yaxis), v.DotProduct(cs.Xaxis));
             return a < 0 ? a + 2 * Math.PI : a;
         }
-        internal static void Transform(Matrix3d m, ref Point3d c, ref Vector3d n, ref double r, out bool mirrored)
+        internal static void Transform(Matrix3d m, ref Point3d c, ref Vector3d n, ref double r)
         {
             var cs = new Plane(c, n).GetCoordinateSystem();
             var x = cs.Xaxis.TransformBy(m);
             var y = cs.Yaxis.TransformBy(m);
-            var nn = x.CrossProduct(y);
-            mirrored = nn.DotProduct(n.TransformBy(m)) < 0;
             c = c.TransformBy(m);
             r *= x.Length;
-            n = nn.GetNormal();
+            n = x.CrossProduct(y).GetNormal();
         }
     }
 }

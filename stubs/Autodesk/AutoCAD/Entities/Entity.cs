@@ -1,6 +1,5 @@
 // Stand-in for the CAD host's API: the drawable entity base (layer, color, extents, transformation, explode), extents, hyperlinks, materials.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.AutoCAD.Colors;
@@ -47,17 +46,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         [JsonProperty] public string Name { get; set; } = "";
         [JsonProperty] public string Description { get; set; } = "";
-        [JsonProperty] public string SubLocation { get; set; } = "";
     }
 
-    public class HyperLinkCollection : IEnumerable
+    public class HyperLinkCollection : ItemList<HyperLink>
     {
-        internal readonly List<HyperLink> Items;
-        internal HyperLinkCollection(List<HyperLink> items) { Items = items; }
-        public int Count => Items.Count;
-        public HyperLink this[int index] => Items[index];
+        internal HyperLinkCollection(List<HyperLink> items) : base(items) { }
         public void Add(HyperLink link) => Items.Add(link);
-        public IEnumerator GetEnumerator() => Items.GetEnumerator();
     }
 
     public class Material : DBObject

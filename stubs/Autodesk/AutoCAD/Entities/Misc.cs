@@ -124,6 +124,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         List<Point3d> VertexPositions => mDetachedVertices ?? Children.OfType<PolyFaceMeshVertex>().Select(v => v.Position).ToList();
         List<short[]> Faces => mDetachedFaces ?? Children.OfType<FaceRecord>().Select(f => new[] { f.GetVertexAt(0), f.GetVertexAt(1), f.GetVertexAt(2), f.GetVertexAt(3) }).ToList();
 
+        /// <summary>The faces as 1-based vertex indices (edge visibility dropped), leaving out those with an unused first three corners or a missing vertex.</summary>
+        IEnumerable<int[]> UsableFaces(int vertexCount) => Faces.Select(f => f.Select(i => Math.Abs((int)i)).ToArray())
+            .Where(idx => idx[0] != 0 && idx[1] != 0 && idx[2] != 0 && idx.Max() <= vertexCount);
+
         public ObjectId AppendVertex(PolyFaceMeshVertex vertexToAppend)
         {
             if (Database == null) throw new InvalidOperationException("The mesh must be in the drawing before vertices are appended");
@@ -142,10 +146,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override IEnumerable<Point3d[]> MeshTriangles()
         {
             var v = VertexPositions;
-            foreach (var f in Faces)
+            foreach (var idx in UsableFaces(v.Count))
             {
-                var idx = f.Select(i => Math.Abs((int)i)).ToArray();
-                if (idx[0] == 0 || idx[1] == 0 || idx[2] == 0 || idx.Max() > v.Count) continue;
                 yield return new[] { v[idx[0] - 1], v[idx[1] - 1], v[idx[2] - 1] };
                 if (idx[3] != 0 && idx[3] != idx[2] && idx[3] != idx[0]) yield return new[] { v[idx[0] - 1], v[idx[2] - 1], v[idx[3] - 1] };
             }
@@ -160,10 +162,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override void Explode(DBObjectCollection entitySet)
         {
             var v = VertexPositions;
-            foreach (var f in Faces)
+            foreach (var idx in UsableFaces(v.Count))
             {
-                var idx = f.Select(i => Math.Abs((int)i)).ToArray();
-                if (idx[0] == 0 || idx[1] == 0 || idx[2] == 0 || idx.Max() > v.Count) continue;
                 var p4 = idx[3] == 0 ? v[idx[2] - 1] : v[idx[3] - 1];
                 entitySet.Add(new Face(v[idx[0] - 1], v[idx[1] - 1], v[idx[2] - 1], p4, true, true, true, true) { Layer = Layer, Color = Color });
             }

@@ -136,7 +136,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
             yield return n;
         }
-        internal override IEnumerable<Point3d> SamplePoints() => SampleParameters().Select(GetPointAtParameter);
 
         public override double Area
         {
@@ -198,6 +197,42 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
+    /// <summary>Shared math of the curves that are a chain of straight segments through their points (3d polyline, parcel, feature line).</summary>
+    internal static class PointChain
+    {
+        internal static int Segments(IList<Point3d> p, bool closed) => p.Count < 2 ? 0 : closed ? p.Count : p.Count - 1;
+        static Point3d V(IList<Point3d> p, int i) => p[i % p.Count];
+        internal static Point3d PointAt(IList<Point3d> p, bool closed, double param)
+        {
+            if (p.Count == 0) return Point3d.Origin;
+            int n = Segments(p, closed);
+            if (n == 0) return p[0];
+            int i = Math.Max(0, Math.Min(n - 1, (int)Math.Floor(param)));
+            return V(p, i) + (V(p, i + 1) - V(p, i)) * (param - i);
+        }
+        internal static double DistanceAt(IList<Point3d> p, bool closed, double param)
+        {
+            int n = Segments(p, closed);
+            if (n == 0) return 0;
+            int i = Math.Max(0, Math.Min(n - 1, (int)Math.Floor(param)));
+            double d = 0;
+            for (int k = 0; k < i; k++) d += V(p, k).DistanceTo(V(p, k + 1));
+            return d + V(p, i).DistanceTo(V(p, i + 1)) * (param - i);
+        }
+        internal static double ParameterAt(IList<Point3d> p, bool closed, double dist)
+        {
+            int n = Segments(p, closed);
+            double d = 0;
+            for (int k = 0; k < n; k++)
+            {
+                double l = V(p, k).DistanceTo(V(p, k + 1));
+                if (dist <= d + l || k == n - 1) return k + (l == 0 ? 0 : Math.Max(0, dist - d) / l);
+                d += l;
+            }
+            return 0;
+        }
+    }
+
     /// <summary>3d polyline: straight segments between 3d vertices; parameter i is vertex i.</summary>
     public class Polyline3d : Curve
     {
@@ -216,20 +251,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal IReadOnlyList<Point3d> Vertices => mVertices;
         public new bool Closed { get => mClosed; set => mClosed = value; }
         internal override bool IsClosedCurve => mClosed || base.IsClosedCurve;
-        int SegmentCount => mVertices.Count < 2 ? 0 : (mClosed ? mVertices.Count : mVertices.Count - 1);
+        int SegmentCount => PointChain.Segments(mVertices, mClosed);
         public override double StartParam => 0;
         public override double EndParam => SegmentCount;
         public double Length => GetDistanceAtParameter(EndParam);
         Point3d V(int i) => mVertices[i % mVertices.Count];
 
-        public override Point3d GetPointAtParameter(double value)
-        {
-            if (mVertices.Count == 0) return Point3d.Origin;
-            int n = SegmentCount;
-            if (n == 0) return mVertices[0];
-            int i = Math.Max(0, Math.Min(n - 1, (int)Math.Floor(value)));
-            return V(i) + (V(i + 1) - V(i)) * (value - i);
-        }
+        public override Point3d GetPointAtParameter(double value) => PointChain.PointAt(mVertices, mClosed, value);
         public override Vector3d GetFirstDerivative(double value)
         {
             int n = SegmentCount;
@@ -237,27 +265,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             int i = Math.Max(0, Math.Min(n - 1, (int)Math.Floor(value)));
             return V(i + 1) - V(i);
         }
-        public override double GetDistanceAtParameter(double value)
-        {
-            int n = SegmentCount;
-            if (n == 0) return 0;
-            int i = Math.Max(0, Math.Min(n - 1, (int)Math.Floor(value)));
-            double d = 0;
-            for (int k = 0; k < i; k++) d += V(k).DistanceTo(V(k + 1));
-            return d + V(i).DistanceTo(V(i + 1)) * (value - i);
-        }
-        public override double GetParameterAtDistance(double dist)
-        {
-            int n = SegmentCount;
-            double d = 0;
-            for (int k = 0; k < n; k++)
-            {
-                double l = V(k).DistanceTo(V(k + 1));
-                if (dist <= d + l || k == n - 1) return k + (l == 0 ? 0 : (dist - d) / l);
-                d += l;
-            }
-            return 0;
-        }
+        public override double GetDistanceAtParameter(double value) => PointChain.DistanceAt(mVertices, mClosed, value);
+        public override double GetParameterAtDistance(double dist) => PointChain.ParameterAt(mVertices, mClosed, dist);
         public override Point3d GetPointAtDist(double value) => GetPointAtParameter(GetParameterAtDistance(value));
         internal override IEnumerable<double> SampleParameters() => Enumerable.Range(0, SegmentCount + 1).Select(i => (double)i);
         internal override IEnumerable<Point3d> SamplePoints() => mVertices;

@@ -1,9 +1,27 @@
-// Stand-in for the CAD host's API: 2d curves (line, circular arc, interpolating spline) with real math.
+// Stand-in for the CAD host's API: 2d curves (line, circular arc, interpolating spline) with real math, and the quadrature of curve lengths.
 using System;
 using System.Collections.Generic;
 
 namespace Autodesk.AutoCAD.Geometry
 {
+    /// <summary>Five-point Gauss-Legendre quadrature over equal subintervals.</summary>
+    internal static class Gauss
+    {
+        static readonly double[] sX = { -0.906179845938664, -0.538469310105683, 0, 0.538469310105683, 0.906179845938664 };
+        static readonly double[] sW = { 0.236926885056189, 0.478628670499366, 0.568888888888889, 0.478628670499366, 0.236926885056189 };
+
+        internal static double Integrate(Func<double, double> f, double from, double to, int intervals)
+        {
+            double h = (to - from) / intervals, sum = 0;
+            for (int i = 0; i < intervals; i++)
+            {
+                double mid = from + (i + 0.5) * h;
+                for (int k = 0; k < 5; k++) sum += sW[k] * f(mid + sX[k] * h / 2);
+            }
+            return sum * h / 2;
+        }
+    }
+
     public abstract class Entity2d { }
 
     public class PointOnCurve2d
@@ -23,19 +41,8 @@ namespace Autodesk.AutoCAD.Geometry
         public Point2d EndPoint => Eval(EndParameter);
 
         /// <summary>Arc length between two parameters (Gauss-Legendre over subintervals).</summary>
-        public virtual double GetLength(double fromParameter, double toParameter)
-        {
-            double[] x = { -0.906179845938664, -0.538469310105683, 0, 0.538469310105683, 0.906179845938664 };
-            double[] w = { 0.236926885056189, 0.478628670499366, 0.568888888888889, 0.478628670499366, 0.236926885056189 };
-            int n = 64;
-            double h = (toParameter - fromParameter) / n, sum = 0;
-            for (int i = 0; i < n; i++)
-            {
-                double a = fromParameter + i * h, mid = a + h / 2;
-                for (int k = 0; k < 5; k++) sum += w[k] * Deriv(mid + x[k] * h / 2).Length;
-            }
-            return Math.Abs(sum * h / 2);
-        }
+        public virtual double GetLength(double fromParameter, double toParameter) =>
+            Math.Abs(Gauss.Integrate(t => Deriv(t).Length, fromParameter, toParameter, 64));
     }
 
     public class LinearEntity2d : Curve2d

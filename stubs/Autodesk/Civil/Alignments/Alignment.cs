@@ -243,7 +243,7 @@ namespace Autodesk.Civil.DatabaseServices
 
         // ---- owned objects
         ObjectIdCollection Owned<T>() where T : DBObject
-            => new ObjectIdCollection(Database == null ? new ObjectId[0] : Database.OwnedBy(ObjectId).OfType<T>().Select(x => x.ObjectId).ToArray());
+            => new ObjectIdCollection(Database.OwnedBy(ObjectId).OfType<T>());
         public ObjectIdCollection GetProfileIds() => Owned<Profile>();
         public ObjectIdCollection GetSampleLineGroupIds() => Owned<SampleLineGroup>();
         public ObjectIdCollection GetAlignmentLabelGroupIds() => Owned<AlignmentLabelGroup>();
@@ -368,14 +368,9 @@ namespace Autodesk.Civil.DatabaseServices
         }
     }
 
-    public class CANTCurveCollection : IEnumerable<CANTCurve>
+    public class CANTCurveCollection : ItemList<CANTCurve>
     {
-        readonly List<CANTCurve> mItems;
-        internal CANTCurveCollection(List<CANTCurve> items) { mItems = items; }
-        public int Count => mItems.Count;
-        public CANTCurve this[int index] => mItems[index];
-        public IEnumerator<CANTCurve> GetEnumerator() => mItems.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal CANTCurveCollection(List<CANTCurve> items) : base(items) { }
     }
 
     public class RailAlignmentInfo
@@ -430,7 +425,7 @@ namespace Autodesk.Civil.DatabaseServices
     public class SampleLineGroup : Entity
     {
         public ObjectIdCollection GetSampleLineIds()
-            => new ObjectIdCollection(Database == null ? new ObjectId[0] : Database.OwnedBy(ObjectId).OfType<SampleLine>().Select(x => x.ObjectId).ToArray());
+            => new ObjectIdCollection(Database.OwnedBy(ObjectId).OfType<SampleLine>());
     }
 
     public class SampleLine : Entity
@@ -445,13 +440,8 @@ namespace Autodesk.Civil.DatabaseServices
         [JsonProperty] public Point3d Location { get; internal set; }
     }
 
-    public class SampleLineVertexCollection : IEnumerable<SampleLineVertex>
+    public class SampleLineVertexCollection : ItemList<SampleLineVertex>
     {
-        readonly List<SampleLineVertex> mItems;
-        internal SampleLineVertexCollection(List<SampleLineVertex> items) { mItems = items; }
-        public int Count => mItems.Count;
-        public SampleLineVertex this[int index] => mItems[index];
-        public IEnumerator<SampleLineVertex> GetEnumerator() => mItems.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal SampleLineVertexCollection(List<SampleLineVertex> items) : base(items) { }
     }
 }

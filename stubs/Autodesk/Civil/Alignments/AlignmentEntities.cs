@@ -171,6 +171,17 @@ namespace Autodesk.Civil.DatabaseServices
             return Add(new AlignmentSpiral(AlignmentSubEntitySpiral.EndingAt(next.Start, next.StartAngle, length, k0, k1, spiralType)));
         }
 
+        /// <summary>The turn (counter-clockwise positive) from the previous entity's end direction d1 to the next one's start
+        /// direction d2; the long way round when greaterThan180.</summary>
+        static double Deflection(AlignmentEntity prev, AlignmentEntity next, bool greaterThan180, out Vector2d d1, out Vector2d d2)
+        {
+            d1 = new Vector2d(Math.Cos(prev.EndAngle), Math.Sin(prev.EndAngle));
+            d2 = new Vector2d(Math.Cos(next.StartAngle), Math.Sin(next.StartAngle));
+            double delta = Math.Atan2(Geo.Cross(d1, d2), d1.DotProduct(d2));
+            if (greaterThan180) delta = delta > 0 ? delta - 2 * Math.PI : delta + 2 * Math.PI;
+            return delta;
+        }
+
         public AlignmentLine AddFreeLine(int previousEntityId, int nextEntityId)
         {
             var prev = ById(previousEntityId); var next = ById(nextEntityId);
@@ -181,10 +192,7 @@ namespace Autodesk.Civil.DatabaseServices
         public AlignmentArc AddFreeCurve(int previousEntityId, int nextEntityId, double parameter, CurveParamType parameterType, bool isGreaterThan180, CurveType curveType)
         {
             var prev = ById(previousEntityId); var next = ById(nextEntityId);
-            var d1 = new Vector2d(Math.Cos(prev.EndAngle), Math.Sin(prev.EndAngle));
-            var d2 = new Vector2d(Math.Cos(next.StartAngle), Math.Sin(next.StartAngle));
-            double delta = Math.Atan2(Geo.Cross(d1, d2), d1.DotProduct(d2));
-            if (isGreaterThan180) delta = delta > 0 ? delta - 2 * Math.PI : delta + 2 * Math.PI;
+            double delta = Deflection(prev, next, isGreaterThan180, out var d1, out var d2);
             if (Math.Abs(delta) < 1e-12) throw new ArgumentException("Neighbouring entities are parallel");
             bool clockwise = delta < 0;
             double radius = parameterType == CurveParamType.Radius ? parameter : parameter / Math.Abs(delta);
@@ -228,10 +236,7 @@ namespace Autodesk.Civil.DatabaseServices
         public AlignmentSCS AddFreeSCS(int previousEntityId, int nextEntityId, double spiral1Param, double spiral2Param, SpiralParamType spiralParamType, double radius, bool isGreaterThan180, SpiralType spiralType)
         {
             var prev = ById(previousEntityId); var next = ById(nextEntityId);
-            var d1 = new Vector2d(Math.Cos(prev.EndAngle), Math.Sin(prev.EndAngle));
-            var d2 = new Vector2d(Math.Cos(next.StartAngle), Math.Sin(next.StartAngle));
-            double delta = Math.Atan2(Geo.Cross(d1, d2), d1.DotProduct(d2));
-            if (isGreaterThan180) delta = delta > 0 ? delta - 2 * Math.PI : delta + 2 * Math.PI;
+            double delta = Deflection(prev, next, isGreaterThan180, out var d1, out var d2);
             bool cw = delta < 0;
             double k = (cw ? -1 : 1) / radius;
             double l1 = spiralParamType == SpiralParamType.Length ? spiral1Param : spiral1Param * spiral1Param / radius;

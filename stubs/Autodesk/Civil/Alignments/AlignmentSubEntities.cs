@@ -184,9 +184,6 @@ namespace Autodesk.Civil.DatabaseServices
 
     static class Geo
     {
-        static readonly double[] sGx = { -0.906179845938664, -0.538469310105683, 0, 0.538469310105683, 0.906179845938664 };
-        static readonly double[] sGw = { 0.236926885056189, 0.478628670499366, 0.568888888888889, 0.478628670499366, 0.236926885056189 };
-
         internal static double Norm(double a) { a %= 2 * Math.PI; if (a < 0) a += 2 * Math.PI; return a; }
 
         /// <summary>Chord vector of a clothoid θ(t) = θ0 + k0 t + c t²/2 over [0, s] (Gauss-Legendre, pieces of small turn).</summary>
@@ -195,17 +192,8 @@ namespace Autodesk.Civil.DatabaseServices
             if (s <= 0) return new Vector2d(0, 0);
             double turn = Math.Abs(k0) * s + Math.Abs(c) * s * s / 2;
             int n = Math.Min(4000, 2 + (int)(turn / 0.02));
-            double h = s / n, x = 0, y = 0;
-            for (int i = 0; i < n; i++)
-            {
-                double mid = (i + 0.5) * h;
-                for (int k = 0; k < 5; k++)
-                {
-                    double t = mid + sGx[k] * h / 2, th = theta0 + k0 * t + c * t * t / 2;
-                    x += sGw[k] * Math.Cos(th); y += sGw[k] * Math.Sin(th);
-                }
-            }
-            return new Vector2d(x * h / 2, y * h / 2);
+            Func<double, double> theta = t => theta0 + k0 * t + c * t * t / 2;
+            return new Vector2d(Gauss.Integrate(t => Math.Cos(theta(t)), 0, s, n), Gauss.Integrate(t => Math.Sin(theta(t)), 0, s, n));
         }
 
         internal static double Cross(Vector2d a, Vector2d b) => a.X * b.Y - a.Y * b.X;

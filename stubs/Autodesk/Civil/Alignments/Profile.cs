@@ -273,8 +273,6 @@ namespace Autodesk.Civil.DatabaseServices
         internal ProfileParabolaAsymmetric(Point2d start, Point2d end, double gradeIn, double gradeOut) : base(start, end) { GradeIn = gradeIn; GradeOut = gradeOut; }
         public double GradeIn { get; }
         public double GradeOut { get; }
-        internal override double ElevationAt(double station) { double x = station - StartStation; return StartElevation + GradeIn * x + (GradeOut - GradeIn) / (2 * Length) * x * x; }
-        internal override double GradeAt(double station) => GradeIn + (GradeOut - GradeIn) * (station - StartStation) / Length;
     }
 
     public class ProfileCircular : ProfileEntity

@@ -26,12 +26,7 @@ namespace Autodesk.Civil.ApplicationServices
             return db == null ? null : sDocuments.GetValue(db, d => new CivilDocument(d));
         }
 
-        static ObjectIdCollection Ids(IEnumerable<DBObject> objects)
-        {
-            var result = new ObjectIdCollection();
-            foreach (var o in objects) result.Add(o.ObjectId);
-            return result;
-        }
+        static ObjectIdCollection Ids(IEnumerable<DBObject> objects) => new ObjectIdCollection(objects);
 
         public ObjectIdCollection GetAlignmentIds() => Ids(Database.ObjectsOf<Alignment>());
         public ObjectIdCollection GetSitelessAlignmentIds() => Ids(Database.ObjectsOf<Alignment>().Where(a => a.SiteId.IsNull));

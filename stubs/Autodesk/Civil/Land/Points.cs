@@ -147,13 +147,9 @@ namespace Autodesk.Civil.DatabaseServices
         public UDPCollection UDPs => new UDPCollection(Items);
     }
 
-    public class UDPCollection : IEnumerable<UDP>
+    public class UDPCollection : ItemList<UDP>
     {
-        readonly List<UDP> mItems;
-        internal UDPCollection(List<UDP> items) { mItems = items; }
-        public int Count => mItems.Count;
-        public IEnumerator<UDP> GetEnumerator() => mItems.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal UDPCollection(List<UDP> items) : base(items) { }
     }
 
     /// <summary>The drawing's point UDP classifications, kept with the drawing's civil settings.</summary>

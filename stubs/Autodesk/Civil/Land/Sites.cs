@@ -22,54 +22,11 @@ namespace Autodesk.Civil.DatabaseServices
             return db.AddObject(site, db.ModelSpaceId);
         }
 
-        static ObjectIdCollection Ids(IEnumerable<DBObject> objects)
-        {
-            var result = new ObjectIdCollection();
-            foreach (var o in objects) result.Add(o.ObjectId);
-            return result;
-        }
-
-        public ObjectIdCollection GetAlignmentIds() => Ids(Database.ObjectsOf<Alignment>().Where(a => a.SiteId == ObjectId));
-        public ObjectIdCollection GetFeatureLineIds() => Ids(Database.ObjectsOf<FeatureLine>().Where(f => f.SiteId == ObjectId));
-        public ObjectIdCollection GetParcelIds() => Ids(Database.ObjectsOf<Parcel>().Where(p => p.SiteId == ObjectId));
+        public ObjectIdCollection GetAlignmentIds() => new ObjectIdCollection(Database.ObjectsOf<Alignment>().Where(a => a.SiteId == ObjectId));
+        public ObjectIdCollection GetFeatureLineIds() => new ObjectIdCollection(Database.ObjectsOf<FeatureLine>().Where(f => f.SiteId == ObjectId));
+        public ObjectIdCollection GetParcelIds() => new ObjectIdCollection(Database.ObjectsOf<Parcel>().Where(p => p.SiteId == ObjectId));
         internal override IEnumerable<Point3d> ExtentPoints() => Enumerable.Empty<Point3d>();
         public override Point3d GetPointAtParameter(double value) => Point3d.Origin;
-    }
-
-    /// <summary>Shared math of the civil curves that are a chain of straight segments through their points.</summary>
-    internal static class PointChain
-    {
-        internal static int Segments(IList<Point3d> p, bool closed) => p.Count < 2 ? 0 : closed ? p.Count : p.Count - 1;
-        static Point3d V(IList<Point3d> p, int i) => p[i % p.Count];
-        internal static Point3d PointAt(IList<Point3d> p, bool closed, double param)
-        {
-            if (p.Count == 0) return Point3d.Origin;
-            int n = Segments(p, closed);
-            if (n == 0) return p[0];
-            int i = Math.Max(0, Math.Min(n - 1, (int)Math.Floor(param)));
-            return V(p, i) + (V(p, i + 1) - V(p, i)) * (param - i);
-        }
-        internal static double DistanceAt(IList<Point3d> p, bool closed, double param)
-        {
-            int n = Segments(p, closed);
-            if (n == 0) return 0;
-            int i = Math.Max(0, Math.Min(n - 1, (int)Math.Floor(param)));
-            double d = 0;
-            for (int k = 0; k < i; k++) d += V(p, k).DistanceTo(V(p, k + 1));
-            return d + V(p, i).DistanceTo(V(p, i + 1)) * (param - i);
-        }
-        internal static double ParameterAt(IList<Point3d> p, bool closed, double dist)
-        {
-            int n = Segments(p, closed);
-            double d = 0;
-            for (int k = 0; k < n; k++)
-            {
-                double l = V(p, k).DistanceTo(V(p, k + 1));
-                if (dist <= d + l || k == n - 1) return k + (l == 0 ? 0 : Math.Max(0, dist - d) / l);
-                d += l;
-            }
-            return 0;
-        }
     }
 
     public class Parcel : Entity
@@ -150,12 +107,7 @@ namespace Autodesk.Civil.DatabaseServices
         [JsonProperty] internal string RootOf;
 
         public ObjectId GetParent() => Database.Find(OwnerId) is Folder ? OwnerId : ObjectId.Null;
-        public ObjectIdCollection GetSubFolders()
-        {
-            var result = new ObjectIdCollection();
-            foreach (var f in Database.ObjectsOf<Folder>().Where(f => f.OwnerId == ObjectId)) result.Add(f.ObjectId);
-            return result;
-        }
+        public ObjectIdCollection GetSubFolders() => new ObjectIdCollection(Database.ObjectsOf<Folder>().Where(f => f.OwnerId == ObjectId));
     }
 
     public static class FolderUtil

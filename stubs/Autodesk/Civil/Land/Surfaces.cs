@@ -1,6 +1,5 @@
 // Stand-in for the CAD host's API: civil surfaces (TIN, grid, TIN volume), their vertices, triangles, cells and breaklines.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -23,12 +22,12 @@ namespace Autodesk.Civil.DatabaseServices
         internal abstract List<Point3d[]> Faces();
         internal abstract IEnumerable<Point3d> VertexPoints();
 
-        FaceIndex mIndex; List<Point3d[]> mIndexedFaces;
-        internal void Changed() { mIndex = null; mIndexedFaces = null; }
+        FaceIndex mIndex;
+        internal void Changed() { mIndex = null; }
 
         internal bool TryFindElevationAtXY(double x, double y, out double z)
         {
-            if (mIndex == null) { mIndexedFaces = Faces(); mIndex = new FaceIndex(mIndexedFaces); }
+            if (mIndex == null) mIndex = new FaceIndex(Faces());
             return mIndex.TryElevation(x, y, out z);
         }
 
@@ -74,7 +73,7 @@ namespace Autodesk.Civil.DatabaseServices
             return db.AddObject(surface, db.ModelSpaceId);
         }
 
-        internal List<TinSurfaceVertex> VertexList => mVertices ?? (mVertices = mPoints.Select((p, i) => new TinSurfaceVertex(p)).ToList());
+        internal List<TinSurfaceVertex> VertexList => mVertices ?? (mVertices = mPoints.Select(p => new TinSurfaceVertex(p)).ToList());
         public TinSurfaceVertexCollection Vertices => new TinSurfaceVertexCollection(VertexList);
 
         public TinSurfaceTriangleCollection GetTriangles(bool includeInvisibleTriangles)
@@ -189,23 +188,15 @@ namespace Autodesk.Civil.DatabaseServices
         public void Dispose() { }
     }
 
-    public class TinSurfaceTriangleCollection : IEnumerable<TinSurfaceTriangle>, IDisposable
+    public class TinSurfaceTriangleCollection : ItemList<TinSurfaceTriangle>, IDisposable
     {
-        readonly List<TinSurfaceTriangle> mItems;
-        internal TinSurfaceTriangleCollection(List<TinSurfaceTriangle> items) { mItems = items; }
-        public int Count => mItems.Count;
-        public IEnumerator<TinSurfaceTriangle> GetEnumerator() => mItems.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal TinSurfaceTriangleCollection(List<TinSurfaceTriangle> items) : base(items) { }
         public void Dispose() { }
     }
 
-    public class TinSurfaceVertexCollection : IEnumerable<TinSurfaceVertex>
+    public class TinSurfaceVertexCollection : ItemList<TinSurfaceVertex>
     {
-        readonly List<TinSurfaceVertex> mItems;
-        internal TinSurfaceVertexCollection(List<TinSurfaceVertex> items) { mItems = items; }
-        public int Count => mItems.Count;
-        public IEnumerator<TinSurfaceVertex> GetEnumerator() => mItems.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal TinSurfaceVertexCollection(List<TinSurfaceVertex> items) : base(items) { }
     }
 
     public class SurfaceBreakline
@@ -223,12 +214,9 @@ namespace Autodesk.Civil.DatabaseServices
         public SurfaceBreakline this[int index] => Lines[index];
     }
 
-    public class SurfaceOperationAddBreaklineCollection
+    public class SurfaceOperationAddBreaklineCollection : ItemList<SurfaceOperationAddBreakline>
     {
-        readonly List<SurfaceOperationAddBreakline> mItems;
-        internal SurfaceOperationAddBreaklineCollection(List<SurfaceOperationAddBreakline> items) { mItems = items; }
-        public int Count => mItems.Count;
-        public SurfaceOperationAddBreakline this[int index] => mItems[index];
+        internal SurfaceOperationAddBreaklineCollection(List<SurfaceOperationAddBreakline> items) : base(items) { }
     }
 
     /// <summary>A grid surface: elevations at the nodes of a regular grid (row by row from the origin; NaN where there is none).</summary>
@@ -298,22 +286,14 @@ namespace Autodesk.Civil.DatabaseServices
         public GridSurfaceVertex TopLeftVertex { get; }
     }
 
-    public class GridSurfaceVertexCollection : IEnumerable<GridSurfaceVertex>
+    public class GridSurfaceVertexCollection : ItemList<GridSurfaceVertex>
     {
-        readonly List<GridSurfaceVertex> mItems;
-        internal GridSurfaceVertexCollection(List<GridSurfaceVertex> items) { mItems = items; }
-        public int Count => mItems.Count;
-        public IEnumerator<GridSurfaceVertex> GetEnumerator() => mItems.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal GridSurfaceVertexCollection(List<GridSurfaceVertex> items) : base(items) { }
     }
 
-    public class GridSurfaceCellCollection : IEnumerable<GridSurfaceCell>
+    public class GridSurfaceCellCollection : ItemList<GridSurfaceCell>
     {
-        readonly List<GridSurfaceCell> mItems;
-        internal GridSurfaceCellCollection(List<GridSurfaceCell> items) { mItems = items; }
-        public int Count => mItems.Count;
-        public IEnumerator<GridSurfaceCell> GetEnumerator() => mItems.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal GridSurfaceCellCollection(List<GridSurfaceCell> items) : base(items) { }
     }
 
     /// <summary>A volume surface: the difference of a comparison surface over a base surface where both exist.</summary>

@@ -1,6 +1,5 @@
 // Stand-in for the CAD host's API: assemblies, assembly groups and subassemblies with their template section
 // (points with codes, offset and elevation; links and shapes with codes) that Corridor.Rebuild applies at stations.
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -25,12 +24,9 @@ namespace Autodesk.Civil.DatabaseServices
         public ObjectIdCollection GetSubassemblyIds() => new ObjectIdCollection(SubassemblyIds);
     }
 
-    public class AssemblyGroupCollection : IEnumerable<AssemblyGroup>
+    public class AssemblyGroupCollection : ItemList<AssemblyGroup>
     {
-        readonly List<AssemblyGroup> mItems;
-        internal AssemblyGroupCollection(List<AssemblyGroup> items) { mItems = items; }
-        public IEnumerator<AssemblyGroup> GetEnumerator() => mItems.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal AssemblyGroupCollection(List<AssemblyGroup> items) : base(items) { }
     }
 
     /// <summary>A subassembly: its side and its template section, with offsets measured from the baseline.</summary>
@@ -63,12 +59,9 @@ namespace Autodesk.Civil.DatabaseServices
         [JsonProperty] internal List<int> Points = new List<int>();
     }
 
-    public class LinkCollection : IEnumerable<Link>
+    public class LinkCollection : ItemList<Link>
     {
-        readonly List<Link> mItems;
-        internal LinkCollection(List<Link> items) { mItems = items; }
-        public IEnumerator<Link> GetEnumerator() => mItems.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal LinkCollection(List<Link> items) : base(items) { }
     }
 
     /// <summary>A template shape: codes and the indices of its boundary links in the subassembly's link list.</summary>
@@ -78,11 +71,8 @@ namespace Autodesk.Civil.DatabaseServices
         [JsonProperty] internal List<int> Links = new List<int>();
     }
 
-    public class ShapeCollection : IEnumerable<Shape>
+    public class ShapeCollection : ItemList<Shape>
     {
-        readonly List<Shape> mItems;
-        internal ShapeCollection(List<Shape> items) { mItems = items; }
-        public IEnumerator<Shape> GetEnumerator() => mItems.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal ShapeCollection(List<Shape> items) : base(items) { }
     }
 }

@@ -19,7 +19,7 @@ namespace Autodesk.Civil.DatabaseServices
         public ObjectIdCollection GetFoundationIds() => Ids<BridgeFoundation>();
         public ObjectIdCollection GetGirderIds() => Ids<BridgeGirder>();
         public ObjectIdCollection GetGenericObjectIds() => Ids<BridgeGenericObject>();
-        ObjectIdCollection Ids<T>() where T : BridgeStructure => new ObjectIdCollection(Database.ObjectsOf<T>().Where(s => s.BridgeId == ObjectId).Select(s => s.ObjectId));
+        ObjectIdCollection Ids<T>() where T : BridgeStructure => new ObjectIdCollection(Database.ObjectsOf<T>().Where(s => s.BridgeId == ObjectId));
         internal override IEnumerable<Point3d> ExtentPoints() => Database.ObjectsOf<BridgeStructure>().Where(s => s.BridgeId == ObjectId).SelectMany(s => s.ExtentPoints()).ToList();
     }
 

@@ -220,13 +220,9 @@ namespace Autodesk.Civil.DatabaseServices
         }
     }
 
-    public class BaselineCollection : IEnumerable<Baseline>
+    public class BaselineCollection : ItemList<Baseline>
     {
-        readonly List<Baseline> mItems;
-        internal BaselineCollection(List<Baseline> items) { mItems = items; }
-        public int Count => mItems.Count;
-        public IEnumerator<Baseline> GetEnumerator() => mItems.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal BaselineCollection(List<Baseline> items) : base(items) { }
     }
 
     public class BaselineRegion
@@ -263,12 +259,9 @@ namespace Autodesk.Civil.DatabaseServices
         }
     }
 
-    public class BaselineRegionCollection : IEnumerable<BaselineRegion>
+    public class BaselineRegionCollection : ItemList<BaselineRegion>
     {
-        readonly List<BaselineRegion> mItems;
-        internal BaselineRegionCollection(List<BaselineRegion> items) { mItems = items; }
-        public IEnumerator<BaselineRegion> GetEnumerator() => mItems.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal BaselineRegionCollection(List<BaselineRegion> items) : base(items) { }
     }
 
     public class AppliedAssembly
@@ -281,23 +274,17 @@ namespace Autodesk.Civil.DatabaseServices
         public AppliedSubassemblyCollection GetAppliedSubassemblies() => new AppliedSubassemblyCollection(AppliedSubassemblyList);
     }
 
-    public class AppliedAssemblyCollection : IEnumerable<AppliedAssembly>
+    public class AppliedAssemblyCollection : ItemList<AppliedAssembly>
     {
-        readonly List<AppliedAssembly> mItems;
-        internal AppliedAssemblyCollection(List<AppliedAssembly> items) { mItems = items; }
-        public int Count => mItems.Count;
-        public AppliedAssembly this[int index] => mItems[index];
-        public double[] Stations() => mItems.Select(a => a.Station).ToArray();
+        internal AppliedAssemblyCollection(List<AppliedAssembly> items) : base(items) { }
+        public double[] Stations() => Items.Select(a => a.Station).ToArray();
 
         /// <summary>The applied assembly at the station (the nearest one).</summary>
         public AppliedAssembly GetItemAt(double station)
         {
-            if (mItems.Count == 0) throw new InvalidOperationException("The region has no applied assemblies.");
-            return mItems.OrderBy(a => Math.Abs(a.Station - station)).First();
+            if (Items.Count == 0) throw new InvalidOperationException("The region has no applied assemblies.");
+            return Items.OrderBy(a => Math.Abs(a.Station - station)).First();
         }
-
-        public IEnumerator<AppliedAssembly> GetEnumerator() => mItems.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class AppliedSubassembly
@@ -314,12 +301,9 @@ namespace Autodesk.Civil.DatabaseServices
         internal double Station => mAssembly?.Station ?? 0;
     }
 
-    public class AppliedSubassemblyCollection : IEnumerable<AppliedSubassembly>
+    public class AppliedSubassemblyCollection : ItemList<AppliedSubassembly>
     {
-        readonly List<AppliedSubassembly> mItems;
-        internal AppliedSubassemblyCollection(List<AppliedSubassembly> items) { mItems = items; }
-        public IEnumerator<AppliedSubassembly> GetEnumerator() => mItems.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal AppliedSubassemblyCollection(List<AppliedSubassembly> items) : base(items) { }
     }
 
     /// <summary>A point of a section: codes, offset from the baseline (positive right) and elevation above the baseline's profile.</summary>
@@ -356,12 +340,9 @@ namespace Autodesk.Civil.DatabaseServices
         internal CalculatedPoint Copy() => new CalculatedPoint { Codes = (string[])(Codes ?? new string[0]).Clone(), Offset = Offset, Elevation = Elevation };
     }
 
-    public class CalculatedPointCollection : IEnumerable<CalculatedPoint>
+    public class CalculatedPointCollection : ItemList<CalculatedPoint>
     {
-        readonly List<CalculatedPoint> mItems;
-        internal CalculatedPointCollection(List<CalculatedPoint> items) { mItems = items; }
-        public IEnumerator<CalculatedPoint> GetEnumerator() => mItems.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal CalculatedPointCollection(List<CalculatedPoint> items) : base(items) { }
     }
 
     /// <summary>A link of a section: codes and the indices of its points in the applied subassembly.</summary>
@@ -445,22 +426,14 @@ namespace Autodesk.Civil.DatabaseServices
         public string HardcodedOffsetBaselineName { get; }
     }
 
-    public class OffsetBaselineFeatureLinesCollection : IEnumerable<BaselineFeatureLines>
+    public class OffsetBaselineFeatureLinesCollection : ItemList<BaselineFeatureLines>
     {
-        readonly List<BaselineFeatureLines> mItems;
-        internal OffsetBaselineFeatureLinesCollection(List<BaselineFeatureLines> items) { mItems = items; }
-        public int Count => mItems.Count;
-        public IEnumerator<BaselineFeatureLines> GetEnumerator() => mItems.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal OffsetBaselineFeatureLinesCollection(List<BaselineFeatureLines> items) : base(items) { }
     }
 
-    public class FeatureLineCollectionMap : IEnumerable<FeatureLineCollection>
+    public class FeatureLineCollectionMap : ItemList<FeatureLineCollection>
     {
-        readonly List<FeatureLineCollection> mItems;
-        internal FeatureLineCollectionMap(List<FeatureLineCollection> items) { mItems = items; }
-        public int Count => mItems.Count;
-        public IEnumerator<FeatureLineCollection> GetEnumerator() => mItems.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal FeatureLineCollectionMap(List<FeatureLineCollection> items) : base(items) { }
     }
 
     public class FeatureLineCodeInfo
@@ -469,13 +442,10 @@ namespace Autodesk.Civil.DatabaseServices
         public string CodeName { get; }
     }
 
-    public class FeatureLineCollection : IEnumerable<CorridorFeatureLine>
+    public class FeatureLineCollection : ItemList<CorridorFeatureLine>
     {
-        readonly List<CorridorFeatureLine> mItems;
-        internal FeatureLineCollection(string code, List<CorridorFeatureLine> items) { FeatureLineCodeInfo = new FeatureLineCodeInfo(code); mItems = items; }
+        internal FeatureLineCollection(string code, List<CorridorFeatureLine> items) : base(items) { FeatureLineCodeInfo = new FeatureLineCodeInfo(code); }
         public FeatureLineCodeInfo FeatureLineCodeInfo { get; }
-        public IEnumerator<CorridorFeatureLine> GetEnumerator() => mItems.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class CorridorFeatureLine
@@ -494,11 +464,8 @@ namespace Autodesk.Civil.DatabaseServices
         public bool IsBreak { get; }
     }
 
-    public class FeatureLinePointCollection : IEnumerable<FeatureLinePoint>
+    public class FeatureLinePointCollection : ItemList<FeatureLinePoint>
     {
-        readonly List<FeatureLinePoint> mItems;
-        internal FeatureLinePointCollection(List<FeatureLinePoint> items) { mItems = items; }
-        public IEnumerator<FeatureLinePoint> GetEnumerator() => mItems.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal FeatureLinePointCollection(List<FeatureLinePoint> items) : base(items) { }
     }
 }

@@ -2,7 +2,6 @@
 // bodies of network and bridge parts. A pipe persists its end points, shape and sizes; a structure its position,
 // rotation and size; the network finds its parts by their NetworkId. Bodies are lofted solids built from those values.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -22,8 +21,8 @@ namespace Autodesk.Civil.DatabaseServices
     public class Network : Entity
     {
         [JsonProperty] public ObjectId FolderId { get; internal set; }
-        public ObjectIdCollection GetPipeIds() => new ObjectIdCollection(Database.ObjectsOf<Pipe>().Where(p => p.NetworkId == ObjectId).Select(p => p.ObjectId));
-        public ObjectIdCollection GetStructureIds() => new ObjectIdCollection(Database.ObjectsOf<Structure>().Where(p => p.NetworkId == ObjectId).Select(p => p.ObjectId));
+        public ObjectIdCollection GetPipeIds() => new ObjectIdCollection(Database.ObjectsOf<Pipe>().Where(p => p.NetworkId == ObjectId));
+        public ObjectIdCollection GetStructureIds() => new ObjectIdCollection(Database.ObjectsOf<Structure>().Where(p => p.NetworkId == ObjectId));
         internal override IEnumerable<Point3d> ExtentPoints() => Database.ObjectsOf<Part>().Where(p => p.NetworkId == ObjectId).SelectMany(p => p.ExtentPoints()).ToList();
     }
 
@@ -91,13 +90,10 @@ namespace Autodesk.Civil.DatabaseServices
         public object Value => Text != null ? (object)Text : Number;
     }
 
-    public class PartDataRecord : IEnumerable<PartDataField>
+    public class PartDataRecord : ItemList<PartDataField>
     {
-        readonly List<PartDataField> mFields;
-        internal PartDataRecord(List<PartDataField> fields) { mFields = fields; }
-        public PartDataField[] GetAllDataFields() => mFields.ToArray();
-        public IEnumerator<PartDataField> GetEnumerator() => mFields.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal PartDataRecord(List<PartDataField> fields) : base(fields) { }
+        public PartDataField[] GetAllDataFields() => Items.ToArray();
     }
 
     /// <summary>Prism bodies: a planar section placed perpendicular to a path and lofted (ruled) from start to end.</summary>
@@ -119,10 +115,6 @@ namespace Autodesk.Civil.DatabaseServices
             new Point2d(width / 2, height / 2), new Point2d(-width / 2, height / 2), new Point2d(-width / 2, -height / 2), new Point2d(width / 2, -height / 2)
         };
 
-        /// <summary>
-        /// Section axes: x to the right of the path (horizontal), y up across it; for a vertical path x is world X and
-        /// y world Y. The section is turned by rotation (radians, counter-clockwise) about the path.
-        /// </summary>
         /// <summary>The vertices of the body, or the given points when the part has no body.</summary>
         internal static IEnumerable<Point3d> ExtentPoints(Func<Solid3d> body, params Point3d[] fallback)
         {
@@ -130,6 +122,10 @@ namespace Autodesk.Civil.DatabaseServices
             catch (InvalidOperationException) { return fallback; }
         }
 
+        /// <summary>
+        /// Section axes: x to the right of the path (horizontal), y up across it; for a vertical path x is world X and
+        /// y world Y. The section is turned by rotation (radians, counter-clockwise) about the path.
+        /// </summary>
         internal static Solid3d Prism(IList<Point2d> section, Point3d start, Point3d end, double rotation)
         {
             Vector3d dir = end - start;

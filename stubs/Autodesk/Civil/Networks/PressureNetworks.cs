@@ -17,7 +17,7 @@ namespace Autodesk.Civil.DatabaseServices
         public ObjectIdCollection GetPipeIds() => Ids<PressurePipe>();
         public ObjectIdCollection GetFittingIds() => Ids<PressureFitting>();
         public ObjectIdCollection GetAppurtenanceIds() => Ids<PressureAppurtenance>();
-        ObjectIdCollection Ids<T>() where T : PressurePart => new ObjectIdCollection(Database.ObjectsOf<T>().Where(p => p.NetworkId == ObjectId).Select(p => p.ObjectId));
+        ObjectIdCollection Ids<T>() where T : PressurePart => new ObjectIdCollection(Database.ObjectsOf<T>().Where(p => p.NetworkId == ObjectId));
         internal override IEnumerable<Point3d> ExtentPoints() => Database.ObjectsOf<PressurePart>().Where(p => p.NetworkId == ObjectId).SelectMany(p => p.ExtentPoints()).ToList();
     }
 

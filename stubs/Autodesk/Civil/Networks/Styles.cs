@@ -35,11 +35,14 @@ namespace Autodesk.Civil.DatabaseServices.Styles
         [JsonProperty] public string Classification { get; internal set; } = "";
     }
 
-    public class LinkStyle : StyleBase
+    /// <summary>A style with a single model display (its layer and colour).</summary>
+    public abstract class ModelDisplayStyle : StyleBase
     {
         [JsonProperty] internal DisplayStyle Model = new DisplayStyle();
         public DisplayStyle GetDisplayStyleModel() => Model;
     }
+
+    public class LinkStyle : ModelDisplayStyle { }
 
     public class ShapeStyle : StyleBase
     {
@@ -48,35 +51,11 @@ namespace Autodesk.Civil.DatabaseServices.Styles
         public DisplayStyle GetDisplayStyleModel(ShapeDisplayStyleType type) => Model;
     }
 
-    public class PipeStyle : StyleBase
-    {
-        [JsonProperty] internal DisplayStyle Model = new DisplayStyle();
-        public DisplayStyle GetDisplayStyleModel() => Model;
-    }
-
-    public class StructureStyle : StyleBase
-    {
-        [JsonProperty] internal DisplayStyle Model = new DisplayStyle();
-        public DisplayStyle GetDisplayStyleModel() => Model;
-    }
-
-    public class PressurePipeStyle : StyleBase
-    {
-        [JsonProperty] internal DisplayStyle Model = new DisplayStyle();
-        public DisplayStyle GetDisplayStyleModel() => Model;
-    }
-
-    public class PressureFittingStyle : StyleBase
-    {
-        [JsonProperty] internal DisplayStyle Model = new DisplayStyle();
-        public DisplayStyle GetDisplayStyleModel() => Model;
-    }
-
-    public class PressureAppurtenanceStyle : StyleBase
-    {
-        [JsonProperty] internal DisplayStyle Model = new DisplayStyle();
-        public DisplayStyle GetDisplayStyleModel() => Model;
-    }
+    public class PipeStyle : ModelDisplayStyle { }
+    public class StructureStyle : ModelDisplayStyle { }
+    public class PressurePipeStyle : ModelDisplayStyle { }
+    public class PressureFittingStyle : ModelDisplayStyle { }
+    public class PressureAppurtenanceStyle : ModelDisplayStyle { }
 
     /// <summary>A part family: name, description, GUID (text), part type and its size parameters.</summary>
     public class PartFamily : DBObject
