@@ -203,25 +203,38 @@ namespace Civil3D_IFC.Tests
             Assert.Equal(new[] { 40.0, 5.0, -0.3 }, new[] { ((IfcLengthMeasure)location.DistanceAlong).Measure, location.OffsetLateral, location.OffsetVertical }.Select(v => Math.Round(v, 6)));
             IfcAlignment axis = location.BasisCurve.Represents.SelectMany(r => r.OfProductRepresentation).SelectMany(r => r.ShapeOfProduct).OfType<IfcAlignment>().Single();
             Assert.Equal(profile, axis.IsNestedBy.SelectMany(n => n.RelatedObjects).OfType<IfcAlignmentVertical>().Single().GlobalId);
+
+            // Removing the last positioning element leaves the property empty.
+            Assert.Contains("Linear positioning removed from 2 entities", TestHost.Run("IfcInfraRemoveLinearPositioning", "50 51", "31"));
+            Assert.Equal("", Property(doc, "50", Positioning));
+            Assert.Equal("", Property(doc, "51", Positioning));
         }
 
-        // Points positioned on an alignment (no profile) are placed on the alignment the export writes once.
+        // Points positioned on an alignment (no profile) are placed on the alignment the export writes once, with
+        // its GlobalId, also when the site's feature line on its profile exports it first, or when it is not selected.
         [Fact]
         public void LinearPositioningOnAnAlignmentIsExported()
         {
             string folder = TestHost.NewFolder();
-            TestHost.OpenData("cmd_road.json", folder);
+            Document doc = TestHost.OpenData("cmd_road.json", folder);
             TestHost.Run("IfcInfraAssignLinearPositioning", "50 51", "30");
+            TestHost.Run("IfcInfraAssignLinearPositioning", "61", "31");
             string ifc = Path.Combine(folder, "road.ifc");
             TestHost.Run("IfcInfraExport", ifc);
             var db = new DatabaseIfc(ifc);
             IfcAlignment alignment = db.OfType<IfcAlignment>().Single();
+            Assert.Equal(Property(doc, "30", "IFC::GlobalId"), alignment.GlobalId);
             foreach (string name in new[] { "P1", "P2" })
             {
                 var placement = (IfcLinearPlacement)db.OfType<IfcAnnotation>().Single(a => a.Name == name).ObjectPlacement;
                 var curve = placement.RelativePlacement.Location.BasisCurve;
                 Assert.Contains(alignment, curve.Represents.SelectMany(r => r.OfProductRepresentation).SelectMany(r => r.ShapeOfProduct));
             }
+
+            doc.Editor.SetImpliedSelection(new[] { new ObjectId(doc.Database, 0x50), new ObjectId(doc.Database, 0x51) });
+            string selected = Path.Combine(folder, "selected.ifc");
+            TestHost.Run("IfcInfraExportSelected", selected);
+            Assert.Equal(alignment.GlobalId, new DatabaseIfc(selected).OfType<IfcAlignment>().Single().GlobalId);
         }
 
         // An empty selection aborts with its message; Cancel at the alignment pick assigns nothing.

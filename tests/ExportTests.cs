@@ -246,5 +246,17 @@ namespace Civil3D_IFC.Tests
             Assert.Equal("ACME", Value(db.Project, "Pset_Custom", "Owner"));
             Assert.Equal("North", Value(site, "Pset_SiteCustom", "Zone"));
         }
+
+        // A shape-style rule of the mapping file maps the corridor's shapes (style "Pavement Shape") to IfcSlab.
+        [Fact]
+        public void ExportMapsCorridorShapesByTheirStyle()
+        {
+            string folder = TestHost.NewFolder();
+            TestHost.OpenData("corridor.json", folder);
+            File.WriteAllText(Path.Combine(folder, "IfcInfraExportMapping.json"), "{ \"MapShapeStyleName\": [ { \"Name\": \"Pavement Shape\", \"IfcExportAs\": \"IfcSlab\" } ] }");
+            string ifc = Path.Combine(folder, "corridor.ifc");
+            TestHost.Run("IfcInfraExport", ifc);
+            Assert.Equal(2, new DatabaseIfc(ifc).OfType<IfcSlab>().Count());
+        }
     }
 }

@@ -175,6 +175,15 @@ namespace Civil3D_IFC.Tests
             Assert.Equal(new[] { 10.0, 11.8, 11.8 }, pvis.Select(p => Math.Round(p.Elevation, 6)));
             Assert.Equal(11.2, profile.ElevationAt(60), 6);
             Assert.Equal(11.8, profile.ElevationAt(150), 6);
+
+            // The same alignment starting at distance 1000 (its vertical segments at 1000, 1060 and 1120) keeps that start station.
+            string shifted = Path.Combine(folder, "start1000.ifc");
+            File.WriteAllText(shifted, File.ReadAllText(Path.Combine(folder, "import_4x1.ifc")).Replace("IFCALIGNMENT2DHORIZONTAL(0.,", "IFCALIGNMENT2DHORIZONTAL(1000.,")
+                .Replace("$,0.,60.,10.", "$,1000.,60.,10.").Replace("$,60.,60.,11.2", "$,1060.,60.,11.2").Replace("$,120.,70.", "$,1120.,70."));
+            db = TestHost.Open().Database;
+            TestHost.Run("IfcInfraImport", shifted);
+            Assert.Equal(1000, Assert.Single(Live<Alignment>(db)).StartingStation, 6);
+            Assert.Equal(new[] { 1000.0, 1090, 1190 }, Assert.Single(Live<Profile>(db)).PVIs.Select(p => Math.Round(p.Station, 6)));
         }
 
         // import_cant.ifc: IfcInfraExport's file of a rail alignment (line, clothoid, arc 140-190, clothoid, line) with cant

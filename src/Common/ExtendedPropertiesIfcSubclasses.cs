@@ -183,7 +183,7 @@ namespace Civil3D_IFC.Common {
     #region Constant strings for property names
     internal const string mName_PropertySet = "IfcProduct Linear Positioning";
     const string mName_PostioningGlobalIds = "IFC::PositioningElement GlobalIds"; 
-    private List<string> mPostioningElementGlobalIds = new List<string>();
+    private List<string> mPostioningElementGlobalIds; // null: derived from the IFC relationships
     #endregion
 
     /// <summary>
@@ -201,7 +201,7 @@ namespace Civil3D_IFC.Common {
       List<string> positioningElementGlobalIds)
       : this(database, definitions, transaction) {
       if (positioningElementGlobalIds!=null)
-        mPostioningElementGlobalIds.AddRange(positioningElementGlobalIds);
+        mPostioningElementGlobalIds = new List<string>(positioningElementGlobalIds);
     }
 
     /// <summary>
@@ -223,9 +223,9 @@ namespace Civil3D_IFC.Common {
     /// Save the current property definition values on to the Extended Properties in AutoCAD.
     /// </summary>
     internal override void SetProperties(IfcObject obj, PropertySet pset, BaseFactory factory) {
-      // Global ids passed to the constructor take precedence, and the IFC relationships are not
-      // inspected at all in that case.
-      if (mPostioningElementGlobalIds.Count > 0) {
+      // Global ids passed to the constructor, even an empty list, take precedence, and the IFC
+      // relationships are not inspected at all in that case.
+      if (mPostioningElementGlobalIds != null) {
         SetPropertyDelimitedStrings(pset, mName_PostioningGlobalIds, mPostioningElementGlobalIds);
       } else {
         var globalIds = new List<string>();

@@ -69,6 +69,9 @@ namespace Civil3D_IFC.Exporter
           AlignmentWrapper alignmentWrapper,
           Civil3D_IFC.Common.Log.CollectionEntities hostLog)
         {
+            // An alignment already exported, on demand for linear positioning, is not exported again.
+            if (alignmentWrapper.mAlignmentProductIfc != null)
+                return;
             var alignment = alignmentWrapper.mAlignment;
 
             ObjectLogExport alignmentLog = hostLog.AddEntity(alignment, "IfcAlignment");

@@ -55,6 +55,7 @@ namespace Civil3D_IFC.Exporter
             SetExpressions(mPressureFittingStylesMapping, mapping.MapPressureFittingStyleName.AsEnumerable().Reverse());
             SetExpressions(mPressurePipeStylesMapping, mapping.MapPressurePipeStyleName.AsEnumerable().Reverse());
             SetExpressions(mProfileStylesMapping, mapping.MapProfileStyleName.AsEnumerable().Reverse());
+            SetExpressions(mShapeStylesMapping, mapping.MapShapeStyleName.AsEnumerable().Reverse());
             SetExpressions(mStructureStylesMapping, mapping.MapStructureStyleName.AsEnumerable().Reverse());
             SetExpressions(mSurfaceStylesMapping, mapping.MapSurfaceStyleName.AsEnumerable().Reverse());
             SetExpressions(mSubassemblyMapping, mapping.MapSubassemblyName.AsEnumerable().Reverse());

@@ -579,7 +579,7 @@ namespace Civil3D_IFC.Importer.Alignments
         internal static IfcAlignmentHorizontal upgrade(this IfcAlignment2DHorizontal horizontalLegacy, IfcAlignment alignmentIfc)
         {
             DatabaseIfc db = horizontalLegacy.Database;
-            IfcAlignmentHorizontal horizontal = new IfcAlignmentHorizontal(db);
+            IfcAlignmentHorizontal horizontal = new IfcAlignmentHorizontal(db) { StartDistAlong = horizontalLegacy.StartDistAlong };
             List<IfcAlignmentHorizontalSegment> segments = new List<IfcAlignmentHorizontalSegment>();
             foreach (IfcAlignment2DHorizontalSegment segment in horizontalLegacy.Segments)
             {
