@@ -258,5 +258,37 @@ namespace Civil3D_IFC.Tests
             TestHost.Run("IfcInfraExport", ifc);
             Assert.Equal(2, new DatabaseIfc(ifc).OfType<IfcSlab>().Count());
         }
+
+        // The corridor (two lanes, one shape and four links each, five stations): each shape an
+        // IfcSectionedSolidHorizontal and each link an IfcSectionedSurface, one position a station on the baseline's
+        // gradient curve, the mesh beside it in the FootPrint sub-context; without swept geometry, the meshes alone.
+        [Fact]
+        public void ExportWritesCorridorShapesAsSectionedGeometry()
+        {
+            foreach (bool swept in new[] { true, false })
+            {
+                string folder = TestHost.NewFolder();
+                TestHost.OpenData("corridor.json", folder);
+                if (!swept)
+                    File.WriteAllText(Path.Combine(folder, "IfcInfraConfiguration.json"), "{\"Export\":{\"ExportCorridorShapesAsSweptGeometry\":false}}");
+                string ifc = Path.Combine(folder, "corridor.ifc");
+                TestHost.Run("IfcInfraExport", ifc);
+
+                var db = new DatabaseIfc(ifc);
+                var solids = db.OfType<IfcSectionedSolidHorizontal>().ToList();
+                var surfaces = db.OfType<IfcSectionedSurface>().ToList();
+                Assert.Equal(swept ? new[] { 2, 4 } : new[] { 0, 0 }, new[] { solids.Count, surfaces.Count });
+                foreach (var positions in solids.Select(s => s.CrossSectionPositions).Concat(surfaces.Select(s => s.CrossSectionPositions)))
+                {
+                    Assert.Equal(new[] { 0.0, 25.0, 50.0, 75.0, 100.0 }, positions.Select(p => ((IfcLengthMeasure)p.Location.DistanceAlong).Measure));
+                    Assert.All(positions, p => Assert.IsType<IfcGradientCurve>(p.Location.BasisCurve));
+                }
+                var meshes = db.OfType<IfcShapeRepresentation>().Where(r => r.Items.Any(i => i is IfcTessellatedFaceSet)).ToList();
+                Assert.Equal(6, meshes.Count);
+                Assert.All(meshes, r => Assert.Equal(swept ? 2 : 1, r.OfProductRepresentation.Single().Representations.Count));
+                if (swept)
+                    Assert.All(meshes, r => Assert.Equal("FootPrint", ((IfcGeometricRepresentationSubContext)r.ContextOfItems).ContextIdentifier));
+            }
+        }
     }
 }

@@ -218,10 +218,13 @@ namespace Civil3D_IFC.Exporter.Civil
       linearPlacements.Clear();
 
       // Export the CrossSections as swept.
-      if (factory.Configuration.Export.ExportCorridorShapesAsSweptGeometry)
+      // The positions lie on the baseline's gradient curve, one a cross-section profile; a station
+      // without one leaves the shape to its fallback mesh.
+      if (factory.Configuration.Export.ExportCorridorShapesAsSweptGeometry && db.Release >= ReleaseVersion.IFC4X3_RC1
+        && Placements.All(x => x.CanGenerateIfcLinearPlacement()))
       {
-        // The result is always false, and linearPlacements is always left empty.
-        _ = db.Release;
+        linearPlacements.AddRange(Placements.Select(x => x.GetIfcLinearPlacement()));
+        return true;
       }
       return false;
     }

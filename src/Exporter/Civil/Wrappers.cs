@@ -156,5 +156,14 @@ namespace Civil3D_IFC.Exporter.Civil {
                 return true;
             return false;
         }
+        /// <summary>
+        /// The placement at Station on the baseline's gradient curve, made on the first call; the
+        /// distance is measured from the start of the curve, the alignment's starting station.
+        /// </summary>
+        internal IfcAxis2PlacementLinear GetIfcLinearPlacement() {
+            if (mLinearPlacement == null)
+                mLinearPlacement = new IfcAxis2PlacementLinear(new IfcPointByDistanceExpression(Station - mBaseline.mAlignment.StartingStation, mBaseline.mGradientCurve));
+            return mLinearPlacement;
+        }
     }
 }
