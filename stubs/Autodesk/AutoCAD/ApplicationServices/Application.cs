@@ -92,10 +92,10 @@ namespace Autodesk.AutoCAD.ApplicationServices
             return doc;
         }
 
-        /// <summary>Opens a drawing file (see Drawing.cs) and makes it the active document.</summary>
+        /// <summary>Opens a drawing file (see Drawing.cs) and makes it the active document; a file marked read-only gives a read-only document.</summary>
         internal Document Open(string path)
         {
-            var doc = new Document(Database.Open(path), Path.GetFileName(path));
+            var doc = new Document(Database.Open(path), Path.GetFileName(path)) { IsReadOnly = new FileInfo(path).IsReadOnly };
             mDocuments.Add(doc);
             return Activate(doc);
         }

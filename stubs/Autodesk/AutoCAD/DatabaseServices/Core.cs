@@ -35,7 +35,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsErased => IsNull || Database.Find(this)?.IsErased != false;
         public bool IsEffectivelyErased => IsErased;
         public IntPtr OldIdPtr => new IntPtr(mHandle);
-        public DBObject GetObject(OpenMode mode) => IsNull ? null : Database.Find(this);
+        public DBObject GetObject(OpenMode mode)
+        {
+            var o = IsNull ? null : Database.Find(this);
+            return o == null ? null : Database.TransactionManager.TopTransaction?.Open(o, mode) ?? o;
+        }
         public int CompareTo(ObjectId other) => mHandle.CompareTo(other.mHandle);
         public bool Equals(ObjectId other) => mHandle == other.mHandle && (mHandle == 0 || Database == other.Database);
         public override bool Equals(object obj) => obj is ObjectId o && Equals(o);
@@ -55,9 +59,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Handle Handle => ObjectId.Handle;
         public bool IsErased { get; internal set; }
         public bool IsWriteEnabled => true;
-        public void UpgradeOpen() { }
-        public virtual void Erase() { IsErased = true; }
-        public void Erase(bool erasing) { if (erasing) Erase(); else IsErased = false; }
+        public void UpgradeOpen() { ForWrite(); }
+        public virtual void Erase() { ForWrite(); IsErased = true; }
+        public void Erase(bool erasing) { if (erasing) Erase(); else { ForWrite(); IsErased = false; } }
+        /// <summary>Lets the top transaction keep the object's state before it is changed.</summary>
+        void ForWrite() => Database?.TransactionManager.TopTransaction?.Open(this, OpenMode.ForWrite);
     }
 
     public sealed partial class Database : DisposableWrapper

@@ -20,6 +20,11 @@
 //   their names; a member or list item whose class differs from the declared one carries "$type".
 // - What a new drawing always has (block table with "*Model_Space", layer table with layer "0", the
 //   named-objects dictionary) is made when the file does not have it.
+// - A file marked read-only opens as a read-only drawing. Besides geometry and civil data a drawing may hold: an
+//   entity's "Visible" (false: hidden); a block reference's "mDynamicBlockTableRecord" (the dynamic block definition its
+//   anonymous block was made from); a baseline's "OffsetBaselineList" (each a "Name" and a "RegionList" as the
+//   baseline's own, points offset from the main baseline; their feature lines are computed as the main baseline's);
+//   a profile PVI's "CurveLengthIn" and "CurveLengthOut" (an asymmetric parabola: lengths before and after the PVI).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -139,6 +144,19 @@ namespace Autodesk.AutoCAD.DatabaseServices
             s.Converters.Add(new VectorConverter());
             s.Converters.Add(new StringEnumConverter());
             return s;
+        }
+
+        /// <summary>The object's persisted members, as the drawing file holds them.</summary>
+        internal static JObject Save(DBObject obj) => JObject.FromObject(obj, CreateSerializer(obj.Database));
+
+        /// <summary>Sets the object's persisted members back to saved data (the members it leaves out to a new object's values).</summary>
+        internal static void Restore(DBObject obj, JObject data)
+        {
+            var serializer = CreateSerializer(obj.Database);
+            var contract = (JsonObjectContract)serializer.ContractResolver.ResolveContract(obj.GetType());
+            var saved = contract.DefaultCreator();
+            using (var reader = data.CreateReader()) serializer.Populate(reader, saved);
+            foreach (var p in contract.Properties.Where(p => !p.Ignored && p.Writable)) p.ValueProvider.SetValue(obj, p.ValueProvider.GetValue(saved));
         }
 
         /// <summary>ObjectId as the referenced object's handle in hex (null for none), resolved against the database being read.</summary>

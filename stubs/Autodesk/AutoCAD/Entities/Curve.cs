@@ -7,15 +7,18 @@ using Autodesk.AutoCAD.Geometry;
 namespace Autodesk.AutoCAD.DatabaseServices
 {
     /// <summary>
-    /// Subclasses override GetPointAtParameter (or GetPointAtDist), StartParam and EndParam, and, where the parameter
-    /// is not the distance from the start, GetDistanceAtParameter and GetParameterAtDistance. Everything else is derived.
+    /// Subclasses override GetPointAtParameter (or GetPointAtDist), ParamAtStart and ParamAtEnd (StartParam, EndParam and
+    /// Area are declared here alone), and, where the parameter is not the distance from the start, GetDistanceAtParameter
+    /// and GetParameterAtDistance. Everything else is derived.
     /// </summary>
     public abstract class Curve : Entity
     {
         [ThreadStatic] static int sDepth;
 
-        public virtual double StartParam => 0;
-        public virtual double EndParam => 0;
+        public double StartParam => ParamAtStart;
+        public double EndParam => ParamAtEnd;
+        internal virtual double ParamAtStart => 0;
+        internal virtual double ParamAtEnd => 0;
         public virtual Point3d StartPoint { get => GetPointAtParameter(StartParam); set { } }
         public virtual Point3d EndPoint { get => GetPointAtParameter(EndParam); set { } }
         public bool Closed => IsClosedCurve;
@@ -93,7 +96,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         /// <summary>Area enclosed by the curve (closed by a chord when open), from its samples.</summary>
-        public virtual double Area => PolygonArea(SamplePoints().ToList());
+        public double Area => EnclosedArea;
+        internal virtual double EnclosedArea => PolygonArea(SamplePoints().ToList());
 
         /// <summary>Arc length between two parameters by Gauss quadrature of the first derivative.</summary>
         internal double NumericLength(double from, double to, int intervals = 32) =>

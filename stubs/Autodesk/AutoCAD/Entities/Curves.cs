@@ -19,13 +19,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Length => Delta.Length;
         public double Angle { get { double a = Math.Atan2(Delta.Y, Delta.X); return a < 0 ? a + 2 * Math.PI : a; } }
         public Vector3d Normal => Vector3d.ZAxis;
-        public override double EndParam => Length;
+        internal override double ParamAtEnd => Length;
         public override Point3d GetPointAtParameter(double value) => Length == 0 ? mStart : mStart + Delta * (value / Length);
         public override Point3d GetPointAtDist(double value) => GetPointAtParameter(value);
         public override Vector3d GetFirstDerivative(double value) => Length == 0 ? Delta : Delta / Length;
         internal override IEnumerable<Point3d> SamplePoints() => new[] { mStart, mEnd };
         internal override IEnumerable<double> SampleParameters() => new[] { 0.0, Length };
-        public override double Area => 0;
+        internal override double EnclosedArea => 0;
         public override void TransformBy(Matrix3d transform) { mStart = mStart.TransformBy(transform); mEnd = mEnd.TransformBy(transform); }
     }
 
@@ -41,15 +41,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Vector3d Normal { get => mNormal; set => mNormal = value.GetNormal(); }
         public double Radius { get => mRadius; set => mRadius = value; }
         public double Diameter => 2 * mRadius;
-        public override double StartParam => 0;
-        public override double EndParam => 2 * Math.PI;
+        internal override double ParamAtEnd => 2 * Math.PI;
         internal override bool IsClosedCurve => true;
         public override Point3d GetPointAtParameter(double value) => ArcMath.Point(mCenter, mNormal, mRadius, value);
         public override Vector3d GetFirstDerivative(double value) => ArcMath.Derivative(mNormal, mRadius, value);
         public override double GetDistanceAtParameter(double value) => value * mRadius;
         public override double GetParameterAtDistance(double dist) => mRadius == 0 ? 0 : dist / mRadius;
         public override Point3d GetPointAtDist(double value) => GetPointAtParameter(GetParameterAtDistance(value));
-        public override double Area => Math.PI * mRadius * mRadius;
+        internal override double EnclosedArea => Math.PI * mRadius * mRadius;
         public override void TransformBy(Matrix3d transform)
         {
             ArcMath.Transform(transform, ref mCenter, ref mNormal, ref mRadius);
@@ -76,14 +75,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double EndAngle { get => mEndAngle; set => mEndAngle = value; }
         public double TotalAngle { get { double t = mEndAngle - mStartAngle; while (t <= 0) t += 2 * Math.PI; while (t > 2 * Math.PI) t -= 2 * Math.PI; return t; } }
         public double Length => TotalAngle * mRadius;
-        public override double StartParam => mStartAngle;
-        public override double EndParam => mStartAngle + TotalAngle;
+        internal override double ParamAtStart => mStartAngle;
+        internal override double ParamAtEnd => mStartAngle + TotalAngle;
         public override Point3d GetPointAtParameter(double value) => ArcMath.Point(mCenter, mNormal, mRadius, value);
         public override Vector3d GetFirstDerivative(double value) => ArcMath.Derivative(mNormal, mRadius, value);
         public override double GetDistanceAtParameter(double value) => (value - mStartAngle) * mRadius;
         public override double GetParameterAtDistance(double dist) => mStartAngle + (mRadius == 0 ? 0 : dist / mRadius);
         public override Point3d GetPointAtDist(double value) => GetPointAtParameter(GetParameterAtDistance(value));
-        public override double Area { get { double t = TotalAngle; return mRadius * mRadius * (t - Math.Sin(t)) / 2; } }
+        internal override double EnclosedArea { get { double t = TotalAngle; return mRadius * mRadius * (t - Math.Sin(t)) / 2; } }
         public override void TransformBy(Matrix3d transform)
         {
             var s = StartPoint.TransformBy(transform);
@@ -115,8 +114,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double StartAngle => mStartAngle;
         public double EndAngle => mEndAngle;
         double ParamOf(double angle) => Math.Atan2(Math.Sin(angle) / mRadiusRatio, Math.Cos(angle)) + 2 * Math.PI * Math.Floor((angle + Math.PI) / (2 * Math.PI));
-        public override double StartParam => ParamOf(mStartAngle);
-        public override double EndParam { get { double s = StartParam, e = ParamOf(mEndAngle); while (e <= s + 1e-12) e += 2 * Math.PI; while (e > s + 2 * Math.PI + 1e-12) e -= 2 * Math.PI; return e; } }
+        internal override double ParamAtStart => ParamOf(mStartAngle);
+        internal override double ParamAtEnd { get { double s = StartParam, e = ParamOf(mEndAngle); while (e <= s + 1e-12) e += 2 * Math.PI; while (e > s + 2 * Math.PI + 1e-12) e -= 2 * Math.PI; return e; } }
         public override Point3d GetPointAtParameter(double value) => mCenter + mMajorAxis * Math.Cos(value) + MinorAxis * Math.Sin(value);
         public override Vector3d GetFirstDerivative(double value) => mMajorAxis * -Math.Sin(value) + MinorAxis * Math.Cos(value);
         public override double GetDistanceAtParameter(double value) => NumericLength(StartParam, value);

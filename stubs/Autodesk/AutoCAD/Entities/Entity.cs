@@ -73,7 +73,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public int ColorIndex { get => Color.ColorIndex; set => mColor = Color.FromColorIndex(value == 256 ? ColorMethod.ByLayer : value == 0 ? ColorMethod.ByBlock : ColorMethod.ByAci, (short)value); }
         public Transparency Transparency { get => mTransparency; set => mTransparency = value; }
         public string Material { get => mMaterial ?? "ByLayer"; set => mMaterial = value; }
-        public bool Visible { get; set; } = true;
+        [JsonProperty] public bool Visible { get; set; } = true;
         public HyperLinkCollection Hyperlinks => new HyperLinkCollection(mHyperlinks ?? (mHyperlinks = new List<HyperLink>()));
 
         public void SetDatabaseDefaults() { if (mLayer == null) mLayer = "0"; }

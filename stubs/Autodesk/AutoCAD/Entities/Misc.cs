@@ -226,6 +226,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class BlockReference : Entity
     {
         [JsonProperty] ObjectId mBlockTableRecord;
+        /// <summary>The dynamic block definition the reference's (anonymous) block was made from; null for an ordinary block.</summary>
+        [JsonProperty] ObjectId mDynamicBlockTableRecord;
         [JsonProperty] Point3d mPosition;
         [JsonProperty] double mRotation;
         [JsonProperty] Vector3d mScale = new Vector3d(1, 1, 1);
@@ -235,8 +237,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public BlockReference(Point3d position, ObjectId blockTableRecord) { mPosition = position; mBlockTableRecord = blockTableRecord; }
 
         public ObjectId BlockTableRecord { get => mBlockTableRecord; set => mBlockTableRecord = value; }
-        public ObjectId DynamicBlockTableRecord => mBlockTableRecord;
-        public bool IsDynamicBlock => false;
+        public ObjectId DynamicBlockTableRecord => IsDynamicBlock ? mDynamicBlockTableRecord : mBlockTableRecord;
+        public bool IsDynamicBlock => !mDynamicBlockTableRecord.IsNull;
         public Point3d Position { get => mPosition; set => mPosition = value; }
         public double Rotation { get => mRotation; set => mRotation = value; }
         public Scale3d ScaleFactors { get => new Scale3d(mScale.X, mScale.Y, mScale.Z); set => mScale = new Vector3d(value.X, value.Y, value.Z); }

@@ -42,8 +42,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         Point3d ToWorld(Point2d p) => new Point3d(p.X, p.Y, mElevation).TransformBy(Ocs);
 
         int SegmentCount => mVertices.Count < 2 ? 0 : (mClosed ? mVertices.Count : mVertices.Count - 1);
-        public override double StartParam => 0;
-        public override double EndParam => SegmentCount;
+        internal override double ParamAtEnd => SegmentCount;
         public double Length => GetDistanceAtParameter(EndParam);
 
         // one segment in plane coordinates: chord end points and, when bulged, center, radius, start angle and sweep
@@ -137,7 +136,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             yield return n;
         }
 
-        public override double Area
+        internal override double EnclosedArea
         {
             get
             {
@@ -252,8 +251,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public new bool Closed { get => mClosed; set => mClosed = value; }
         internal override bool IsClosedCurve => mClosed || base.IsClosedCurve;
         int SegmentCount => PointChain.Segments(mVertices, mClosed);
-        public override double StartParam => 0;
-        public override double EndParam => SegmentCount;
+        internal override double ParamAtEnd => SegmentCount;
         public double Length => GetDistanceAtParameter(EndParam);
         Point3d V(int i) => mVertices[i % mVertices.Count];
 
@@ -270,7 +268,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override Point3d GetPointAtDist(double value) => GetPointAtParameter(GetParameterAtDistance(value));
         internal override IEnumerable<double> SampleParameters() => Enumerable.Range(0, SegmentCount + 1).Select(i => (double)i);
         internal override IEnumerable<Point3d> SamplePoints() => mVertices;
-        public override double Area => PolygonArea(mVertices);
+        internal override double EnclosedArea => PolygonArea(mVertices);
         public override void TransformBy(Matrix3d transform) { for (int i = 0; i < mVertices.Count; i++) mVertices[i] = mVertices[i].TransformBy(transform); }
         public override void Explode(DBObjectCollection entitySet)
         {
@@ -340,8 +338,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
 
-        public override double StartParam => mControlPoints.Count == 0 ? 0 : Knots[mDegree];
-        public override double EndParam => mControlPoints.Count == 0 ? 0 : Knots[mControlPoints.Count];
+        internal override double ParamAtStart => mControlPoints.Count == 0 ? 0 : Knots[mDegree];
+        internal override double ParamAtEnd => mControlPoints.Count == 0 ? 0 : Knots[mControlPoints.Count];
 
         public override Point3d GetPointAtParameter(double value)
         {

@@ -83,8 +83,7 @@ namespace Autodesk.Civil.DatabaseServices
         public void Update() { Changed(); }
 
         // ---- curve behaviour (the alignment as a plan curve, parameter = distance from start)
-        public override double StartParam => 0;
-        public override double EndParam => Length;
+        internal override double ParamAtEnd => Length;
         public override Point3d GetPointAtParameter(double value) { var p = PointAtDistance(value, 0); return new Point3d(p.X, p.Y, 0); }
         public override Point3d GetPointAtDist(double value) => GetPointAtParameter(value);
         public override Point3d StartPoint { get => GetPointAtParameter(0); set { } }

@@ -90,6 +90,11 @@ namespace Autodesk.Civil.DatabaseServices
                 return new ProfileCircular(new Point2d(v.Station - t * Math.Cos(t1), v.Elevation - t * Math.Sin(t1)),
                     new Point2d(v.Station + t * Math.Cos(t2), v.Elevation + t * Math.Sin(t2)), g1, g2, r);
             }
+            if (v.CurveLengthIn > 0 && v.CurveLengthOut > 0 && Math.Abs(v.CurveLengthIn - v.CurveLengthOut) > 1e-9)
+            {
+                double l1 = v.CurveLengthIn, l2 = v.CurveLengthOut;
+                return new ProfileParabolaAsymmetric(new Point2d(v.Station - l1, v.Elevation - g1 * l1), new Point2d(v.Station + l2, v.Elevation + g2 * l2), g1, g2, l1);
+            }
             if (v.CurveLength > 0)
             {
                 double l = v.CurveLength;
@@ -132,6 +137,9 @@ namespace Autodesk.Civil.DatabaseServices
         [JsonProperty] internal double CurveRadius;
         /// <summary>Length of a symmetric parabola at this PVI (0: none).</summary>
         [JsonProperty] internal double CurveLength;
+        /// <summary>Lengths of an asymmetric parabola before and after this PVI (both above 0 and different; else none).</summary>
+        [JsonProperty] internal double CurveLengthIn;
+        [JsonProperty] internal double CurveLengthOut;
         internal Profile Owner;
 
         int Index => Owner == null ? -1 : Owner.Sorted.IndexOf(this);
@@ -268,11 +276,26 @@ namespace Autodesk.Civil.DatabaseServices
         internal override double GradeAt(double station) => GradeIn + (GradeOut - GradeIn) * (station - StartStation) / Length;
     }
 
+    /// <summary>Two parabolas meeting below (or above) the PVI, lengthIn before it: A = g2 - g1, L = l1 + l2; the first is
+    /// y = y0 + g1·x + A·l2/(2·L·l1)·x², the second y = y1 - g2·u + A·l1/(2·L·l2)·u² with u back from the end.</summary>
     public class ProfileParabolaAsymmetric : ProfileEntity
     {
-        internal ProfileParabolaAsymmetric(Point2d start, Point2d end, double gradeIn, double gradeOut) : base(start, end) { GradeIn = gradeIn; GradeOut = gradeOut; }
+        readonly double mLengthIn;
+        internal ProfileParabolaAsymmetric(Point2d start, Point2d end, double gradeIn, double gradeOut, double lengthIn) : base(start, end) { GradeIn = gradeIn; GradeOut = gradeOut; mLengthIn = lengthIn; }
         public double GradeIn { get; }
         public double GradeOut { get; }
+        double LengthOut => Length - mLengthIn;
+        internal override double ElevationAt(double station)
+        {
+            double a = GradeOut - GradeIn, x = station - StartStation, u = EndStation - station;
+            return x <= mLengthIn ? StartElevation + GradeIn * x + a * LengthOut / (2 * Length * mLengthIn) * x * x
+                : EndElevation - GradeOut * u + a * mLengthIn / (2 * Length * LengthOut) * u * u;
+        }
+        internal override double GradeAt(double station)
+        {
+            double a = GradeOut - GradeIn, x = station - StartStation, u = EndStation - station;
+            return x <= mLengthIn ? GradeIn + a * LengthOut / (Length * mLengthIn) * x : GradeOut - a * mLengthIn / (Length * LengthOut) * u;
+        }
     }
 
     public class ProfileCircular : ProfileEntity

@@ -36,7 +36,7 @@ namespace Autodesk.Civil.DatabaseServices
         /// <summary>The closed boundary.</summary>
         [JsonProperty] internal List<Point3d> Boundary = new List<Point3d>();
 
-        public override double EndParam => PointChain.Segments(Boundary, true);
+        internal override double ParamAtEnd => PointChain.Segments(Boundary, true);
         public override Point3d GetPointAtParameter(double value) => PointChain.PointAt(Boundary, true, value);
         public override double GetDistanceAtParameter(double value) => PointChain.DistanceAt(Boundary, true, value);
         public override double GetParameterAtDistance(double dist) => PointChain.ParameterAt(Boundary, true, dist);
@@ -90,7 +90,7 @@ namespace Autodesk.Civil.DatabaseServices
             return result;
         }
 
-        public override double EndParam => PointChain.Segments(Points, false);
+        internal override double ParamAtEnd => PointChain.Segments(Points, false);
         public override Point3d GetPointAtParameter(double value) => PointChain.PointAt(Points, false, value);
         public override double GetDistanceAtParameter(double value) => PointChain.DistanceAt(Points, false, value);
         public override double GetParameterAtDistance(double dist) => PointChain.ParameterAt(Points, false, dist);

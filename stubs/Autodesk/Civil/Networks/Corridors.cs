@@ -1,5 +1,6 @@
 // Stand-in for the CAD host's API: corridors (baselines, regions, applied assemblies with their calculated points, links and shapes, corridor feature lines).
-// A corridor persists its baselines; each baseline its alignment/profile (or feature line) and regions; each region its
+// A corridor persists its baselines; each baseline its alignment/profile (or feature line), regions and offset baselines
+// (a name and regions, whose points are offset from the main baseline); each region its
 // assembly, frequency and the applied assemblies at stations; each applied subassembly its points (codes, offset, elevation
 // relative to the baseline), links (codes, point indices) and shapes (codes, link indices). XYZ positions, stations, extents
 // and feature lines are computed from that data; Rebuild() re-applies the assemblies' subassembly templates at the stations.
@@ -84,7 +85,7 @@ namespace Autodesk.Civil.DatabaseServices
             foreach (var b in BaselineList)
             {
                 b.mCorridor = this;
-                foreach (var r in b.RegionList)
+                foreach (var r in b.RegionList.Concat(b.OffsetBaselineList.SelectMany(o => o.RegionList)))
                 {
                     r.mBaseline = b;
                     foreach (var a in r.AppliedAssemblyList)
@@ -128,6 +129,7 @@ namespace Autodesk.Civil.DatabaseServices
         [JsonProperty] public ObjectId FeatureLineId { get; internal set; }
         [JsonProperty] internal string Guid = "";
         [JsonProperty] internal List<BaselineRegion> RegionList = new List<BaselineRegion>();
+        [JsonProperty] internal List<OffsetBaseline> OffsetBaselineList = new List<OffsetBaseline>();
         internal Corridor mCorridor;
 
         public BaselineRegionCollection BaselineRegions => new BaselineRegionCollection(RegionList);
@@ -146,8 +148,9 @@ namespace Autodesk.Civil.DatabaseServices
         public double StartStation => RegionList.Count > 0 ? RegionList.Min(r => r.StartStation) : (Alignment()?.StartingStation ?? 0);
         public double EndStation => RegionList.Count > 0 ? RegionList.Max(r => r.EndStation) : (Alignment()?.EndingStation ?? 0);
 
-        public BaselineFeatureLines MainBaselineFeatureLines => new BaselineFeatureLines(BuildFeatureLines(), "");
-        public OffsetBaselineFeatureLinesCollection OffsetBaselineFeatureLinesCol => new OffsetBaselineFeatureLinesCollection(new List<BaselineFeatureLines>());
+        public BaselineFeatureLines MainBaselineFeatureLines => new BaselineFeatureLines(BuildFeatureLines(RegionList), "");
+        public OffsetBaselineFeatureLinesCollection OffsetBaselineFeatureLinesCol =>
+            new OffsetBaselineFeatureLinesCollection(OffsetBaselineList.Select(o => new BaselineFeatureLines(BuildFeatureLines(o.RegionList), o.Name)).ToList());
 
         /// <summary>Station along the baseline, offset (positive to the right) and elevation above its profile, to world XYZ.</summary>
         public Point3d StationOffsetElevationToXYZ(Point3d stationOffsetElevation)
@@ -176,13 +179,13 @@ namespace Autodesk.Civil.DatabaseServices
         internal Alignment Alignment() => AlignmentId.IsNull ? null : AlignmentId.GetObject(OpenMode.ForRead) as Alignment;
 
         /// <summary>
-        /// Joins the coded points of consecutive applied assemblies into feature lines: one line per code, subassembly and
-        /// occurrence of the code within that subassembly; a point is a break when the next point of its line skips a station.
+        /// Joins the coded points of consecutive applied assemblies of the regions into feature lines: one line per code, subassembly
+        /// and occurrence of the code within that subassembly; a point is a break when the next point of its line skips a station.
         /// </summary>
-        FeatureLineCollectionMap BuildFeatureLines()
+        FeatureLineCollectionMap BuildFeatureLines(List<BaselineRegion> regions)
         {
             mCorridor?.LinkTree();
-            var applied = RegionList.SelectMany(r => r.AppliedAssemblyList).OrderBy(a => a.Station).ToList();
+            var applied = regions.SelectMany(r => r.AppliedAssemblyList).OrderBy(a => a.Station).ToList();
             var lines = new List<Tuple<string, List<Tuple<int, CalculatedPoint>>>>();
             var byKey = new Dictionary<string, List<Tuple<int, CalculatedPoint>>>();
             for (int i = 0; i < applied.Count; i++)
@@ -218,6 +221,13 @@ namespace Autodesk.Civil.DatabaseServices
             }
             return new FeatureLineCollectionMap(map);
         }
+    }
+
+    /// <summary>An offset baseline of a baseline: its name and regions, whose applied assemblies' points are offset from the main baseline.</summary>
+    internal class OffsetBaseline
+    {
+        [JsonProperty] internal string Name = "";
+        [JsonProperty] internal List<BaselineRegion> RegionList = new List<BaselineRegion>();
     }
 
     public class BaselineCollection : ItemList<Baseline>
