@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using GeometryGym.Ifc;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Civil3D_IFC.Tests
@@ -289,6 +291,93 @@ namespace Civil3D_IFC.Tests
                 if (swept)
                     Assert.All(meshes, r => Assert.Equal("FootPrint", ((IfcGeometricRepresentationSubContext)r.ContextOfItems).ContextIdentifier));
             }
+        }
+
+        // A drawing opened from a file marked read-only: the IFC file is written, the transaction aborted, the objects unchanged.
+        [Fact]
+        public void ExportOfReadOnlyDrawingLeavesItUnchanged()
+        {
+            string folder = TestHost.NewFolder();
+            string path = Path.Combine(folder, "road.json");
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "data", "export_road.json"), path);
+            File.SetAttributes(path, FileAttributes.ReadOnly);
+            Document doc = TestHost.Open(path);
+            Assert.True(doc.IsReadOnly);
+            string before = Path.Combine(folder, "before.json"), after = Path.Combine(folder, "after.json"), ifc = Path.Combine(folder, "road.ifc");
+            doc.Database.SaveAs(before, DwgVersion.Current);
+            TestHost.Run("IfcInfraExport", ifc);
+            doc.Database.SaveAs(after, DwgVersion.Current);
+
+            var db = new DatabaseIfc(ifc);
+            Assert.Equal("Ground", db.OfType<IfcGeographicElement>().Single().Name);
+            Assert.Single(db.OfType<IfcAlignment>());
+            Assert.True(JToken.DeepEquals(JObject.Parse(File.ReadAllText(before))["Objects"], JObject.Parse(File.ReadAllText(after))["Objects"]));
+        }
+
+        // A dynamic block is exported under its dynamic definition ("Door", not its anonymous block), and so is a dynamic
+        // block nested in it: the type's mesh is the nested "Panel" face placed by the nested reference.
+        [Fact]
+        public void ExportWritesDynamicBlocksUnderTheirDefinition()
+        {
+            string folder = TestHost.NewFolder();
+            TestHost.Open(Drawing(folder,
+                "{ \"$type\": \"BlockTableRecord\", \"Handle\": \"40\", \"Name\": \"Panel\" }," +
+                "{ \"$type\": \"Face\", \"Handle\": \"41\", \"OwnerId\": \"40\", \"mVertices\": [[0, 0, 0], [2, 0, 0], [2, 0, 3], [0, 0, 3]] }," +
+                "{ \"$type\": \"BlockTableRecord\", \"Handle\": \"42\", \"Name\": \"*U2\" }," +
+                "{ \"$type\": \"BlockTableRecord\", \"Handle\": \"43\", \"Name\": \"Door\" }," +
+                "{ \"$type\": \"BlockReference\", \"Handle\": \"44\", \"OwnerId\": \"43\", \"mBlockTableRecord\": \"42\", \"mDynamicBlockTableRecord\": \"40\", \"mPosition\": [1, 0, 0] }," +
+                "{ \"$type\": \"BlockTableRecord\", \"Handle\": \"45\", \"Name\": \"*U1\" }," +
+                "{ \"$type\": \"BlockReference\", \"Handle\": \"46\", \"mBlockTableRecord\": \"45\", \"mDynamicBlockTableRecord\": \"43\", \"mPosition\": [10, 10, 0] }"));
+            string ifc = Path.Combine(folder, "b.ifc");
+            TestHost.Run("IfcInfraExport", ifc);
+
+            var db = new DatabaseIfc(ifc);
+            var type = db.OfType<IfcTypeProduct>().Single();
+            Assert.Equal("Door", type.Name);
+            Assert.Equal("Door", db.OfType<IfcProduct>().Single(p => p.IsTypedBy.Any(r => r.RelatingType == type)).Name);
+            var mesh = type.RepresentationMaps.Single().MappedRepresentation.Items.OfType<IfcTriangulatedFaceSet>().Single();
+            Assert.Equal(new[] { "1 0 0", "3 0 0", "3 0 3", "1 0 3" }, ((IfcCartesianPointList3D)mesh.Coordinates).CoordList.Select(p => p.Item1 + " " + p.Item2 + " " + p.Item3));
+        }
+
+        // An offset baseline's feature lines are exported in a group of their own under the offset baseline's name.
+        [Fact]
+        public void ExportWritesOffsetBaselineFeatureLines()
+        {
+            string folder = TestHost.NewFolder();
+            var drawing = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", "corridor.json")));
+            drawing["Objects"].Single(o => (string)o["$type"] == "Corridor")["BaselineList"][0]["OffsetBaselineList"] = JArray.Parse(
+                "[{ \"Name\": \"Ditch\", \"RegionList\": [{ \"AppliedAssemblyList\": [" +
+                "{ \"Station\": 0, \"AppliedSubassemblyList\": [{ \"PointList\": [{ \"Codes\": [\"Ditch\"], \"Offset\": 8, \"Elevation\": -1 }] }] }," +
+                "{ \"Station\": 50, \"AppliedSubassemblyList\": [{ \"PointList\": [{ \"Codes\": [\"Ditch\"], \"Offset\": 8, \"Elevation\": -1 }] }] }] }] }]");
+            string path = Drawing(folder, "", "{\"Export\":{\"ExportCorridorFeatureLines\":true}}");
+            File.WriteAllText(path, drawing.ToString());
+            TestHost.Open(path);
+            string ifc = Path.Combine(folder, "c.ifc");
+            TestHost.Run("IfcInfraExport", ifc);
+
+            var db = new DatabaseIfc(ifc);
+            Assert.Contains(db.OfType<IfcGroup>(), g => g.Name == "Road Corridor:BL1::Ditch");
+            Assert.Contains(db.OfType<IfcGroup>(), g => g.Name == "Road Corridor:BL1:OffsetBaselineFeatureLines");
+            List<Tuple<double, double, double>> Points(string name) => ((IfcCartesianPointList3D)db.OfType<IfcAnnotation>().Single(a => a.Name == name)
+                .Representation.Representations.SelectMany(r => r.Items).OfType<IfcIndexedPolyCurve>().Single().Points).CoordList.ToList();
+            // 8 to the right of the crown (at 0), 1 below the profile (10 at station 0, 11 at 50).
+            var crown = Points("Road Corridor:BL1:Crown")[0];
+            Assert.Equal(new[] { "0 -8 9", "50 -8 10" }, Points("Road Corridor:BL1:Ditch").Select(p => p.Item1 + " " + Math.Round(p.Item2 - crown.Item2, 6) + " " + Math.Round(p.Item3, 6)));
+        }
+
+        // A PVI with curve lengths 40 before and 60 after it gives an asymmetric parabola from station 60 to 160.
+        [Fact]
+        public void ExportWritesAsymmetricVerticalCurves()
+        {
+            string folder = TestHost.NewFolder();
+            TestHost.Open(Drawing(folder,
+                "{ \"$type\": \"Alignment\", \"Handle\": \"30\", \"Name\": \"A\", \"EntityList\": [ { \"$type\": \"AlignmentLine\", \"EntityId\": 1, \"SubEntities\": [ { \"$type\": \"AlignmentSubEntityLine\", \"Start\": [0, 0], \"End\": [200, 0] } ] } ] }," +
+                "{ \"$type\": \"Profile\", \"Handle\": \"31\", \"OwnerId\": \"30\", \"Name\": \"FG\", \"PVIList\": [ { \"Station\": 0, \"Elevation\": 10 }, { \"Station\": 100, \"Elevation\": 12, \"CurveLengthIn\": 40, \"CurveLengthOut\": 60 }, { \"Station\": 200, \"Elevation\": 11 } ] }"));
+            string ifc = Path.Combine(folder, "a.ifc");
+            TestHost.Run("IfcInfraExport", ifc);
+
+            var parabola = new DatabaseIfc(ifc).OfType<IfcAlignmentVerticalSegment>().Single(s => s.PredefinedType == IfcAlignmentVerticalSegmentTypeEnum.PARABOLICARC);
+            Assert.Equal(new[] { 60.0, 100.0, 11.2, 0.02, -0.01 }, new[] { parabola.StartDistAlong, parabola.HorizontalLength, parabola.StartHeight, parabola.StartGradient, parabola.EndGradient }.Select(v => Math.Round(v, 6)));
         }
     }
 }
