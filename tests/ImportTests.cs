@@ -260,5 +260,25 @@ namespace Civil3D_IFC.Tests
             Assert.True(edgePoints[1].DistanceTo(new Point3d(15, -5, 2)) < Tol);
             Assert.Single(Live<PolyFaceMesh>(db2));
         }
+
+        // import_spirals.ifc: a BLOSSCURVE (straight to R 200, 40 m), a SINECURVE (R 200 to straight, 40 m) and a HELMERTCURVE
+        // (straight to R 300 clockwise, 60 m), then a zero-length arc; each segment starts where the one before ends on its curve.
+        [Fact]
+        public void TransitionCurves_BecomeSpiralsOfTheirTypes_EndingWhereTheNextSegmentStarts()
+        {
+            string folder = TestHost.NewFolder();
+            Database db = TestHost.Open().Database;
+
+            TestHost.Run("IfcInfraImport", Data("import_spirals.ifc", folder));
+
+            Alignment alignment = Assert.Single(Live<Alignment>(db));
+            var spirals = alignment.Entities.OfType<AlignmentSpiral>().ToList();
+            Assert.Equal(new[] { Autodesk.Civil.SpiralType.Bloss, Autodesk.Civil.SpiralType.Sinusoidal, Autodesk.Civil.SpiralType.Biquadratic },
+                spirals.Select(s => s.SpiralDefinition).ToArray());
+            AssertPoint(0, 0, spirals[0].StartPoint);
+            AssertPoint(39.9635093725, 1.19911916665, spirals[0].EndPoint);
+            AssertPoint(79.3563095036, 8.03161969592, spirals[1].EndPoint);
+            AssertPoint(138.455121529, 18.2272788210, spirals[2].EndPoint);
+        }
     }
 }

@@ -7,9 +7,9 @@ using System;
 namespace Civil3D_IFC.ExtensionMethods
 {
     /// <summary>
-    /// Places an IFC horizontal alignment segment in the drawing. Its curvature runs linearly from
-    /// the start radius to the end radius (a zero radius is straight, a negative one turns
-    /// clockwise), which is exact for lines, arcs and clothoids.
+    /// Places an IFC horizontal alignment segment in the drawing. Its curvature runs from the start
+    /// radius to the end radius (a zero radius is straight, a negative one turns clockwise) as its
+    /// type defines; a cubic parabola follows its own equation.
     /// </summary>
     public static class Extension_IfcAlignmentHorizontalSegment
     {
@@ -56,17 +56,37 @@ namespace Civil3D_IFC.ExtensionMethods
             segment.CoordinateSystem3dAtDistance(transform, 0, segment.Database.Tolerance);
 
         /// <summary>
+        /// The share of the change from start to end curvature turned through up to t = s / length:
+        /// the integral from 0 to t of the segment type's curvature share (IFC 4.3), that is t for a
+        /// clothoid, 3t² − 2t³ for a Bloss curve, t − sin(2πt)/2π for a sine curve, and 2t² up to
+        /// the middle, 1 − 2(1 − t)² after for a Helmert curve.
+        /// </summary>
+        static double TurnShare(IfcAlignmentHorizontalSegmentTypeEnum type, double t)
+        {
+            switch (type)
+            {
+                case IfcAlignmentHorizontalSegmentTypeEnum.BLOSSCURVE: return t * t * t - t * t * t * t / 2;
+                case IfcAlignmentHorizontalSegmentTypeEnum.SINECURVE: return t * t / 2 + (Math.Cos(2 * Math.PI * t) - 1) / (4 * Math.PI * Math.PI);
+                case IfcAlignmentHorizontalSegmentTypeEnum.HELMERTCURVE: return t <= 0.5 ? 2 * t * t * t / 3 : t - 0.5 + 2 * (1 - t) * (1 - t) * (1 - t) / 3;
+            }
+            return t * t / 2;
+        }
+
+        /// <summary>
         /// The point and tangent at a distance along the segment, transformed into the drawing.
         /// The position integrates the heading (Simpson's rule), refined until it moves less than
-        /// the tolerance.
+        /// the tolerance. A cubic parabola, y = k0 x²/2 + (k1 − k0) x³/(6 length), is measured along
+        /// its start tangent (distance = x).
         /// </summary>
         internal static CoordinateSystem3d CoordinateSystem3dAtDistance(this IfcAlignmentHorizontalSegment segment, Matrix3d transform, double distance, double tolerance)
         {
             double startCurvature = segment.StartRadiusOfCurvature == 0 ? 0 : 1 / segment.StartRadiusOfCurvature;
             double endCurvature = segment.EndRadiusOfCurvature == 0 ? 0 : 1 / segment.EndRadiusOfCurvature;
             double length = segment.SegmentLength;
-            Func<double, double> heading = s => segment.StartDirection + startCurvature * s
-                + (length > 0 ? (endCurvature - startCurvature) * s * s / (2 * length) : 0);
+            bool cubic = segment.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.CUBIC && length > 0;
+            Func<double, double> slope = x => startCurvature * x + (endCurvature - startCurvature) * x * x / (2 * length);
+            Func<double, double> heading = s => segment.StartDirection + (cubic ? Math.Atan(slope(s))
+                : startCurvature * s + (length > 0 ? (endCurvature - startCurvature) * length * TurnShare(segment.PredefinedType, s / length) : 0));
             Vector2d offset = new Vector2d(), previous;
             int steps = 8;
             do
@@ -76,7 +96,8 @@ namespace Civil3D_IFC.ExtensionMethods
                 double h = distance / steps, x = 0, y = 0;
                 for (int i = 0; i <= steps; i++)
                 {
-                    double weight = i == 0 || i == steps ? 1 : (i % 2 == 1 ? 4 : 2);
+                    // A cubic parabola moves by (1, slope) along its start tangent per unit of distance.
+                    double weight = (i == 0 || i == steps ? 1 : (i % 2 == 1 ? 4 : 2)) * (cubic ? Math.Sqrt(1 + slope(i * h) * slope(i * h)) : 1);
                     x += weight * Math.Cos(heading(i * h));
                     y += weight * Math.Sin(heading(i * h));
                 }

@@ -210,7 +210,7 @@ namespace Autodesk.Civil.DatabaseServices
             return Add(new AlignmentArc(arc));
         }
 
-        /// <summary>A clothoid between two entities: built backwards from an arc that follows a line, otherwise forwards
+        /// <summary>A spiral between two entities: built backwards from an arc that follows a line, otherwise forwards
         /// from the previous entity; a neighbouring line is trimmed or extended to meet it.</summary>
         public AlignmentSpiral AddFreeSpiral(int previousEntityId, int nextEntityId, double parameter, SpiralParamType parameterType, SpiralCurveType curveType, SpiralType spiralType)
         {
@@ -241,7 +241,8 @@ namespace Autodesk.Civil.DatabaseServices
             double k = (cw ? -1 : 1) / radius;
             double l1 = spiralParamType == SpiralParamType.Length ? spiral1Param : spiral1Param * spiral1Param / radius;
             double l2 = spiralParamType == SpiralParamType.Length ? spiral2Param : spiral2Param * spiral2Param / radius;
-            double arcAngle = Math.Abs(delta) - (l1 + l2) / (2 * radius);
+            double arcAngle = Math.Abs(delta) - Math.Abs(Geo.SpiralAngle(spiralType, 0, prev.EndCurvature, k, l1, l1))
+                - Math.Abs(Geo.SpiralAngle(spiralType, 0, k, next.StartCurvature, l2, l2));
             if (arcAngle <= 0) throw new ArgumentException("Spirals too long for the deflection");
             var subs = Chain(prev.End, prev.EndAngle, prev.EndCurvature, l1, k, arcAngle * radius, cw, l2, next.StartCurvature, spiralType);
             var end = subs[2].PointAt(subs[2].Len);

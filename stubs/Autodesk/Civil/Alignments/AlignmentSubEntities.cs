@@ -1,4 +1,4 @@
-// Stand-in for the CAD host's API: alignment sub-entities (line, arc, clothoid spiral) with their plan geometry.
+// Stand-in for the CAD host's API: alignment sub-entities (line, arc, spiral of each type) with their plan geometry.
 using System;
 using Autodesk.AutoCAD.Geometry;
 using Newtonsoft.Json;
@@ -123,7 +123,7 @@ namespace Autodesk.Civil.DatabaseServices
 
         AlignmentSubEntitySpiral() { }
 
-        /// <summary>A clothoid from a start point and angle with signed start/end curvature.</summary>
+        /// <summary>A spiral of its type from a start point and angle with signed start/end curvature.</summary>
         internal AlignmentSubEntitySpiral(Point2d start, double theta0, double length, double k0, double k1, SpiralType type)
         {
             Start = start; mTheta0 = theta0; SpiralLength = length;
@@ -131,15 +131,15 @@ namespace Autodesk.Civil.DatabaseServices
             EndRadius = Math.Abs(k1) < 1e-15 ? 0 : 1 / Math.Abs(k1);
             TurnsClockwise = k0 + k1 < 0;
             Definition = type == SpiralType.Undefined ? SpiralType.Clothoid : type;
-            var d = Geo.Clothoid(theta0, k0, (k1 - k0) / length, length);
+            var d = Geo.Spiral(Definition, theta0, k0, k1, length, length);
             End = new Point2d(start.X + d.X, start.Y + d.Y);
         }
 
-        /// <summary>A clothoid that ends at a point with a given angle (computed backwards).</summary>
+        /// <summary>A spiral of its type that ends at a point with a given angle (computed backwards).</summary>
         internal static AlignmentSubEntitySpiral EndingAt(Point2d end, double theta1, double length, double k0, double k1, SpiralType type)
         {
-            double theta0 = theta1 - (k0 + k1) * length / 2;
-            var d = Geo.Clothoid(theta0, k0, (k1 - k0) / length, length);
+            double theta0 = theta1 - Geo.SpiralAngle(type, 0, k0, k1, length, length);
+            var d = Geo.Spiral(type, theta0, k0, k1, length, length);
             return new AlignmentSubEntitySpiral(new Point2d(end.X - d.X, end.Y - d.Y), theta0, length, k0, k1, type);
         }
 
@@ -147,14 +147,13 @@ namespace Autodesk.Civil.DatabaseServices
         internal double K0 => StartRadius > 0 ? Sign / StartRadius : 0;
         internal double K1 => EndRadius > 0 ? Sign / EndRadius : 0;
         internal override double Len => SpiralLength > 0 ? SpiralLength : A * A * Math.Abs(K1 - K0);
-        double C => (K1 - K0) / Len;
         double Theta0
         {
             get
             {
                 if (double.IsNaN(mTheta0))
                 {
-                    var local = Geo.Clothoid(0, K0, C, Len);
+                    var local = Geo.Spiral(Definition, 0, K0, K1, Len, Len);
                     mTheta0 = Math.Atan2(End.Y - Start.Y, End.X - Start.X) - Math.Atan2(local.Y, local.X);
                 }
                 return mTheta0;
@@ -163,14 +162,14 @@ namespace Autodesk.Civil.DatabaseServices
         internal override Point2d PointAt(double s)
         {
             if (s >= Len) { if (s == Len) return End; }
-            var d = s >= 0 ? Geo.Clothoid(Theta0, K0, C, Math.Min(s, Len)) : new Vector2d(0, 0);
+            var d = s >= 0 ? Geo.Spiral(Definition, Theta0, K0, K1, Len, Math.Min(s, Len)) : new Vector2d(0, 0);
             var p = new Point2d(Start.X + d.X, Start.Y + d.Y);
             if (s < 0) p = p + TangentAt(0) * s;
             else if (s > Len) p = p + TangentAt(Len) * (s - Len);
             return p;
         }
-        internal override double AngleAt(double s) { s = Math.Max(0, Math.Min(Len, s)); return Theta0 + K0 * s + C * s * s / 2; }
-        internal override double CurvatureAt(double s) { s = Math.Max(0, Math.Min(Len, s)); return K0 + C * s; }
+        internal override double AngleAt(double s) => Geo.SpiralAngle(Definition, Theta0, K0, K1, Len, Math.Max(0, Math.Min(Len, s)));
+        internal override double CurvatureAt(double s) => Geo.SpiralCurvature(Definition, K0, K1, Len, Math.Max(0, Math.Min(Len, s)));
 
         public double StartDirection => Bearing(AngleAt(0));
         public double EndDirection => Bearing(AngleAt(Len));
@@ -186,13 +185,53 @@ namespace Autodesk.Civil.DatabaseServices
     {
         internal static double Norm(double a) { a %= 2 * Math.PI; if (a < 0) a += 2 * Math.PI; return a; }
 
-        /// <summary>Chord vector of a clothoid θ(t) = θ0 + k0 t + c t²/2 over [0, s] (Gauss-Legendre, pieces of small turn).</summary>
-        internal static Vector2d Clothoid(double theta0, double k0, double c, double s)
+        static bool IsCubicParabola(SpiralType type) => type == SpiralType.CubicParabola || type == SpiralType.TfnswCubicParabola;
+
+        /// <summary>Slope y' at x of the cubic parabola y = k0 x²/2 + (k1 − k0) x³/(6L) along its start tangent.</summary>
+        static double CubicSlope(double k0, double k1, double length, double x) => k0 * x + (k1 - k0) * x * x / (2 * length);
+
+        /// <summary>Signed curvature at s of a spiral of the given type and length from curvature k0 to k1. With t = s/L the
+        /// change k1 − k0 goes as t (clothoid), 3t² − 2t³ (Bloss), t − sin(2πt)/2π (sine), 2t² up to the middle and
+        /// 1 − 2(1 − t)² after (biquadratic, Helmert). A cubic parabola is measured along its start tangent (s = x).</summary>
+        internal static double SpiralCurvature(SpiralType type, double k0, double k1, double length, double s)
+        {
+            double t = s / length, dk = k1 - k0;
+            switch (type)
+            {
+                case SpiralType.Bloss: return k0 + dk * t * t * (3 - 2 * t);
+                case SpiralType.Sinusoidal: return k0 + dk * (t - Math.Sin(2 * Math.PI * t) / (2 * Math.PI));
+                case SpiralType.Biquadratic: return k0 + dk * (t <= 0.5 ? 2 * t * t : 1 - 2 * (1 - t) * (1 - t));
+                case SpiralType.CubicParabola:
+                case SpiralType.TfnswCubicParabola:
+                    double slope = CubicSlope(k0, k1, length, s);
+                    return (k0 + dk * t) / Math.Pow(1 + slope * slope, 1.5);
+                default: return k0 + dk * t;
+            }
+        }
+
+        /// <summary>Tangent angle at s: theta0 plus the curvature integrated from 0 to s, by halves since the Helmert curve
+        /// changes its rule at the middle; for a cubic parabola theta0 plus the angle of its slope.</summary>
+        internal static double SpiralAngle(SpiralType type, double theta0, double k0, double k1, double length, double s)
+        {
+            if (IsCubicParabola(type)) return theta0 + Math.Atan(CubicSlope(k0, k1, length, s));
+            double half = Math.Min(s, length / 2);
+            Func<double, double> k = u => SpiralCurvature(type, k0, k1, length, u);
+            return theta0 + Gauss.Integrate(k, 0, half, 2) + (s > half ? Gauss.Integrate(k, half, s, 2) : 0);
+        }
+
+        /// <summary>Chord vector over [0, s] of a spiral from angle theta0: its tangent integrated (Gauss-Legendre, pieces of
+        /// small turn); for a cubic parabola y = k0 x²/2 + (k1 − k0) x³/(6L) at x = s, turned by theta0.</summary>
+        internal static Vector2d Spiral(SpiralType type, double theta0, double k0, double k1, double length, double s)
         {
             if (s <= 0) return new Vector2d(0, 0);
-            double turn = Math.Abs(k0) * s + Math.Abs(c) * s * s / 2;
+            if (IsCubicParabola(type))
+            {
+                double y = k0 * s * s / 2 + (k1 - k0) * s * s * s / (6 * length);
+                return new Vector2d(s * Math.Cos(theta0) - y * Math.Sin(theta0), s * Math.Sin(theta0) + y * Math.Cos(theta0));
+            }
+            double turn = Math.Max(Math.Abs(k0), Math.Abs(k1)) * s;
             int n = Math.Min(4000, 2 + (int)(turn / 0.02));
-            Func<double, double> theta = t => theta0 + k0 * t + c * t * t / 2;
+            Func<double, double> theta = t => SpiralAngle(type, theta0, k0, k1, length, t);
             return new Vector2d(Gauss.Integrate(t => Math.Cos(theta(t)), 0, s, n), Gauss.Integrate(t => Math.Sin(theta(t)), 0, s, n));
         }
 
