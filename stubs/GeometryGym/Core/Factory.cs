@@ -112,49 +112,18 @@ namespace GeometryGym.Ifc
 			{
 				case IfcConversionBasedUnit.CommonUnitName.inch: type = IfcUnitEnum.LENGTHUNIT; factor = 0.0254; text = "inch"; break;
 				case IfcConversionBasedUnit.CommonUnitName.foot: case IfcConversionBasedUnit.CommonUnitName.ft: type = IfcUnitEnum.LENGTHUNIT; factor = 0.3048; text = "foot"; break;
-				case IfcConversionBasedUnit.CommonUnitName.yard: type = IfcUnitEnum.LENGTHUNIT; factor = 0.9144; text = "yard"; break;
-				case IfcConversionBasedUnit.CommonUnitName.mile: case IfcConversionBasedUnit.CommonUnitName.MILE: type = IfcUnitEnum.LENGTHUNIT; factor = 1609.344; text = "mile"; break;
+				case IfcConversionBasedUnit.CommonUnitName.MILE: type = IfcUnitEnum.LENGTHUNIT; factor = 1609.344; text = "mile"; break;
 				case IfcConversionBasedUnit.CommonUnitName.NAUTICALMILE: type = IfcUnitEnum.LENGTHUNIT; factor = 1852; text = "nautical mile"; break;
-				case IfcConversionBasedUnit.CommonUnitName.square_inch: type = IfcUnitEnum.AREAUNIT; factor = 0.00064516; text = "square inch"; break;
-				case IfcConversionBasedUnit.CommonUnitName.square_foot: case IfcConversionBasedUnit.CommonUnitName.ft2: type = IfcUnitEnum.AREAUNIT; factor = 0.09290304; text = "square foot"; break;
-				case IfcConversionBasedUnit.CommonUnitName.square_yard: type = IfcUnitEnum.AREAUNIT; factor = 0.83612736; text = "square yard"; break;
-				case IfcConversionBasedUnit.CommonUnitName.acre: type = IfcUnitEnum.AREAUNIT; factor = 4046.8564224; text = "acre"; break;
-				case IfcConversionBasedUnit.CommonUnitName.square_mile: type = IfcUnitEnum.AREAUNIT; factor = 2589988.110336; text = "square mile"; break;
-				case IfcConversionBasedUnit.CommonUnitName.cubic_inch: type = IfcUnitEnum.VOLUMEUNIT; factor = 1.6387064e-5; text = "cubic inch"; break;
-				case IfcConversionBasedUnit.CommonUnitName.cubic_foot: case IfcConversionBasedUnit.CommonUnitName.ft3: type = IfcUnitEnum.VOLUMEUNIT; factor = 0.028316846592; text = "cubic foot"; break;
-				case IfcConversionBasedUnit.CommonUnitName.cubic_yard: type = IfcUnitEnum.VOLUMEUNIT; factor = 0.764554857984; text = "cubic yard"; break;
-				case IfcConversionBasedUnit.CommonUnitName.litre: type = IfcUnitEnum.VOLUMEUNIT; factor = 0.001; text = "litre"; break;
-				case IfcConversionBasedUnit.CommonUnitName.fluid_ounce_UK: type = IfcUnitEnum.VOLUMEUNIT; factor = 2.84130625e-5; text = "fluid ounce UK"; break;
-				case IfcConversionBasedUnit.CommonUnitName.fluid_ounce_US: type = IfcUnitEnum.VOLUMEUNIT; factor = 2.95735295625e-5; text = "fluid ounce US"; break;
-				case IfcConversionBasedUnit.CommonUnitName.pint_UK: type = IfcUnitEnum.VOLUMEUNIT; factor = 5.6826125e-4; text = "pint UK"; break;
-				case IfcConversionBasedUnit.CommonUnitName.pint_US: type = IfcUnitEnum.VOLUMEUNIT; factor = 4.73176473e-4; text = "pint US"; break;
-				case IfcConversionBasedUnit.CommonUnitName.gallon_UK: type = IfcUnitEnum.VOLUMEUNIT; factor = 0.00454609; text = "gallon UK"; break;
-				case IfcConversionBasedUnit.CommonUnitName.gallon_US: type = IfcUnitEnum.VOLUMEUNIT; factor = 0.003785411784; text = "gallon US"; break;
-				case IfcConversionBasedUnit.CommonUnitName.degree: type = IfcUnitEnum.PLANEANGLEUNIT; factor = Math.PI / 180; text = "degree"; break;
-				case IfcConversionBasedUnit.CommonUnitName.ounce: type = IfcUnitEnum.MASSUNIT; factor = 0.028349523125; text = "ounce"; break;
-				case IfcConversionBasedUnit.CommonUnitName.pound: type = IfcUnitEnum.MASSUNIT; factor = 0.45359237; text = "pound"; break;
-				case IfcConversionBasedUnit.CommonUnitName.ton_UK: type = IfcUnitEnum.MASSUNIT; factor = 1016.0469088; text = "ton UK"; break;
-				case IfcConversionBasedUnit.CommonUnitName.ton_US: type = IfcUnitEnum.MASSUNIT; factor = 907.18474; text = "ton US"; break;
-				case IfcConversionBasedUnit.CommonUnitName.lbf: type = IfcUnitEnum.FORCEUNIT; factor = 4.4482216152605; text = "pound-force"; break;
-				case IfcConversionBasedUnit.CommonUnitName.kip: type = IfcUnitEnum.FORCEUNIT; factor = 4448.2216152605; text = "kip"; break;
-				case IfcConversionBasedUnit.CommonUnitName.psi: type = IfcUnitEnum.PRESSUREUNIT; factor = 6894.75729316836; text = "pound-force per square inch"; break;
-				case IfcConversionBasedUnit.CommonUnitName.ksi: type = IfcUnitEnum.PRESSUREUNIT; factor = 6894757.29316836; text = "kip per square inch"; break;
-				case IfcConversionBasedUnit.CommonUnitName.minute: type = IfcUnitEnum.TIMEUNIT; factor = 60; text = "minute"; break;
-				case IfcConversionBasedUnit.CommonUnitName.hour: case IfcConversionBasedUnit.CommonUnitName.HOUR: type = IfcUnitEnum.TIMEUNIT; factor = 3600; text = "hour"; break;
-				case IfcConversionBasedUnit.CommonUnitName.day: type = IfcUnitEnum.TIMEUNIT; factor = 86400; text = "day"; break;
-				default: type = IfcUnitEnum.ENERGYUNIT; factor = 1055.05585262; text = "btu"; break;
+				case IfcConversionBasedUnit.CommonUnitName.ft2: type = IfcUnitEnum.AREAUNIT; factor = 0.09290304; text = "square foot"; break;
+				case IfcConversionBasedUnit.CommonUnitName.ft3: type = IfcUnitEnum.VOLUMEUNIT; factor = 0.028316846592; text = "cubic foot"; break;
+				case IfcConversionBasedUnit.CommonUnitName.HOUR: default: type = IfcUnitEnum.TIMEUNIT; factor = 3600; text = "hour"; break;
 			}
 			switch (type)
 			{
 				case IfcUnitEnum.LENGTHUNIT: si = IfcSIUnitName.METRE; measure = v => new IfcLengthMeasure(v); break;
 				case IfcUnitEnum.AREAUNIT: si = IfcSIUnitName.SQUARE_METRE; measure = v => new IfcAreaMeasure(v); break;
 				case IfcUnitEnum.VOLUMEUNIT: si = IfcSIUnitName.CUBIC_METRE; measure = v => new IfcVolumeMeasure(v); break;
-				case IfcUnitEnum.PLANEANGLEUNIT: si = IfcSIUnitName.RADIAN; measure = v => new IfcPlaneAngleMeasure(v); break;
-				case IfcUnitEnum.MASSUNIT: si = IfcSIUnitName.GRAM; prefix = IfcSIPrefix.KILO; measure = v => new IfcMassMeasure(v); break;
-				case IfcUnitEnum.FORCEUNIT: si = IfcSIUnitName.NEWTON; measure = v => new IfcForceMeasure(v); break;
-				case IfcUnitEnum.PRESSUREUNIT: si = IfcSIUnitName.PASCAL; measure = v => new IfcPressureMeasure(v); break;
-				case IfcUnitEnum.TIMEUNIT: si = IfcSIUnitName.SECOND; measure = v => new IfcTimeMeasure(v); break;
-				default: si = IfcSIUnitName.JOULE; measure = v => new IfcEnergyMeasure(v); break;
+				case IfcUnitEnum.TIMEUNIT: default: si = IfcSIUnitName.SECOND; measure = v => new IfcTimeMeasure(v); break;
 			}
 			var unit = new IfcConversionBasedUnit(type, text, new IfcMeasureWithUnit(measure(factor), SIUnit(type, prefix, si)));
 			mConversionUnits[name] = unit;

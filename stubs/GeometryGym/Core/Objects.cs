@@ -189,13 +189,6 @@ namespace GeometryGym.Ifc
 		}
 	}
 
-	[StepAttributes]
-	public class IfcProjectLibrary : IfcContext
-	{
-		protected IfcProjectLibrary() { }
-		public IfcProjectLibrary(DatabaseIfc db, string name) : base(db) { Name = name; }
-	}
-
 	[StepAttributes("ObjectPlacement", "Representation")]
 	public abstract class IfcProduct : IfcObject, IfcProductSelect, IfcSpatialReferenceSelect
 	{

@@ -69,6 +69,7 @@ namespace GeometryGym.Ifc
 			double f = PrefixFactor(Prefix);
 			if (Name == IfcSIUnitName.SQUARE_METRE) return f * f;
 			if (Name == IfcSIUnitName.CUBIC_METRE) return f * f * f;
+			if (Name == IfcSIUnitName.GRAM) return f / 1000;
 			return f;
 		}
 		internal static double PrefixFactor(IfcSIPrefix p)
@@ -88,7 +89,7 @@ namespace GeometryGym.Ifc
 	[StepAttributes("Name", "ConversionFactor")]
 	public class IfcConversionBasedUnit : IfcNamedUnit
 	{
-		public enum CommonUnitName { inch, foot, yard, mile, square_inch, square_foot, square_yard, acre, square_mile, cubic_inch, cubic_foot, cubic_yard, litre, fluid_ounce_UK, fluid_ounce_US, pint_UK, pint_US, gallon_UK, gallon_US, degree, ounce, pound, ton_UK, ton_US, lbf, kip, psi, ksi, minute, hour, day, btu, ft, ft2, ft3, HOUR, MILE, NAUTICALMILE, KNOT }
+		public enum CommonUnitName { inch, foot, ft, ft2, ft3, HOUR, MILE, NAUTICALMILE }
 		protected IfcConversionBasedUnit() { }
 		public IfcConversionBasedUnit(IfcUnitEnum unitType, string name, IfcMeasureWithUnit conversionFactor) : base(conversionFactor.Database, unitType)
 		{

@@ -48,8 +48,6 @@ namespace GeometryGym.Ifc
 	public class IfcIdentifier : IfcStringValue { public IfcIdentifier(string value) : base(value) { } }
 	public class IfcURIReference : IfcStringValue { public IfcURIReference(string value) : base(value) { } }
 	public class IfcDate : IfcStringValue { public IfcDate(string value) : base(value) { } }
-	public class IfcTime : IfcStringValue { public IfcTime(string value) : base(value) { } }
-	public class IfcDuration : IfcStringValue { public IfcDuration(string value) : base(value) { } }
 	public class IfcDateTime : IfcStringValue
 	{
 		public IfcDateTime(string value) : base(value) { }
@@ -78,7 +76,6 @@ namespace GeometryGym.Ifc
 		public long Magnitude { get; }
 		public override object Value => Magnitude;
 	}
-	public class IfcPositiveInteger : IfcInteger { public IfcPositiveInteger(long value) : base(value) { } }
 	public class IfcReal : IfcSimpleValue
 	{
 		public IfcReal(double value) { Real = value; }
@@ -103,18 +100,6 @@ namespace GeometryGym.Ifc
 	public class IfcElectricCurrentMeasure : IfcMeasureValue { public IfcElectricCurrentMeasure(double value) : base(value) { } }
 	public class IfcParameterValue : IfcMeasureValue, IfcCurveMeasureSelect { public IfcParameterValue(double value) : base(value) { } }
 	public class IfcNonNegativeLengthMeasure : IfcMeasureValue, IfcCurveMeasureSelect { public IfcNonNegativeLengthMeasure(double value) : base(value) { } }
-	public class IfcPositiveLengthMeasure : IfcMeasureValue { public IfcPositiveLengthMeasure(double value) : base(value) { } }
-	public class IfcRatioMeasure : IfcMeasureValue { public IfcRatioMeasure(double value) : base(value) { } }
-	public class IfcPositiveRatioMeasure : IfcMeasureValue { public IfcPositiveRatioMeasure(double value) : base(value) { } }
-	public class IfcNormalisedRatioMeasure : IfcMeasureValue { public IfcNormalisedRatioMeasure(double value) : base(value) { } }
-	public class IfcCountMeasure : IfcMeasureValue { public IfcCountMeasure(double value) : base(value) { } }
-	public class IfcPositivePlaneAngleMeasure : IfcMeasureValue { public IfcPositivePlaneAngleMeasure(double value) : base(value) { } }
-	public class IfcNumericMeasure : IfcMeasureValue { public IfcNumericMeasure(double value) : base(value) { } }
-	public class IfcLuminousIntensityMeasure : IfcMeasureValue { public IfcLuminousIntensityMeasure(double value) : base(value) { } }
-	public class IfcAmountOfSubstanceMeasure : IfcMeasureValue { public IfcAmountOfSubstanceMeasure(double value) : base(value) { } }
-	public class IfcSolidAngleMeasure : IfcMeasureValue { public IfcSolidAngleMeasure(double value) : base(value) { } }
-	public class IfcContextDependentMeasure : IfcMeasureValue { public IfcContextDependentMeasure(double value) : base(value) { } }
-	public class IfcDescriptiveMeasure : IfcStringValue { public IfcDescriptiveMeasure(string value) : base(value) { } }
 	public class IfcPressureMeasure : IfcDerivedMeasureValue { public IfcPressureMeasure(double value) : base(value) { } }
 	public class IfcForceMeasure : IfcDerivedMeasureValue { public IfcForceMeasure(double value) : base(value) { } }
 	public class IfcLinearForceMeasure : IfcDerivedMeasureValue { public IfcLinearForceMeasure(double value) : base(value) { } }
@@ -128,10 +113,4 @@ namespace GeometryGym.Ifc
 	public class IfcLinearVelocityMeasure : IfcDerivedMeasureValue { public IfcLinearVelocityMeasure(double value) : base(value) { } }
 	public class IfcVolumetricFlowRateMeasure : IfcDerivedMeasureValue { public IfcVolumetricFlowRateMeasure(double value) : base(value) { } }
 	public class IfcMassDensityMeasure : IfcDerivedMeasureValue { public IfcMassDensityMeasure(double value) : base(value) { } }
-	public class IfcAngularVelocityMeasure : IfcDerivedMeasureValue { public IfcAngularVelocityMeasure(double value) : base(value) { } }
-	public class IfcMomentOfInertiaMeasure : IfcDerivedMeasureValue { public IfcMomentOfInertiaMeasure(double value) : base(value) { } }
-	public class IfcMassFlowRateMeasure : IfcDerivedMeasureValue { public IfcMassFlowRateMeasure(double value) : base(value) { } }
-	public class IfcThermalTransmittanceMeasure : IfcDerivedMeasureValue { public IfcThermalTransmittanceMeasure(double value) : base(value) { } }
-	public class IfcCurvatureMeasure : IfcDerivedMeasureValue { public IfcCurvatureMeasure(double value) : base(value) { } }
-	public class IfcTemperatureRateOfChangeMeasure : IfcDerivedMeasureValue { public IfcTemperatureRateOfChangeMeasure(double value) : base(value) { } }
 }

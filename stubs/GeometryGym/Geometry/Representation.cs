@@ -78,21 +78,10 @@ namespace GeometryGym.Ifc
 	{
 		public static class ShapeRepresentationType
 		{
-			public const global::GeometryGym.Ifc.ShapeRepresentationType Point = global::GeometryGym.Ifc.ShapeRepresentationType.Point,
-				Curve = global::GeometryGym.Ifc.ShapeRepresentationType.Curve,
+			public const global::GeometryGym.Ifc.ShapeRepresentationType Curve = global::GeometryGym.Ifc.ShapeRepresentationType.Curve,
 				Curve2D = global::GeometryGym.Ifc.ShapeRepresentationType.Curve2D,
-				Curve3D = global::GeometryGym.Ifc.ShapeRepresentationType.Curve3D,
-				Surface3D = global::GeometryGym.Ifc.ShapeRepresentationType.Surface3D,
-				GeometricSet = global::GeometryGym.Ifc.ShapeRepresentationType.GeometricSet,
-				GeometricCurveSet = global::GeometryGym.Ifc.ShapeRepresentationType.GeometricCurveSet,
 				Annotation2D = global::GeometryGym.Ifc.ShapeRepresentationType.Annotation2D,
-				SurfaceModel = global::GeometryGym.Ifc.ShapeRepresentationType.SurfaceModel,
-				Tessellation = global::GeometryGym.Ifc.ShapeRepresentationType.Tessellation,
-				SweptSolid = global::GeometryGym.Ifc.ShapeRepresentationType.SweptSolid,
-				Brep = global::GeometryGym.Ifc.ShapeRepresentationType.Brep,
-				BoundingBox = global::GeometryGym.Ifc.ShapeRepresentationType.BoundingBox,
-				MappedRepresentation = global::GeometryGym.Ifc.ShapeRepresentationType.MappedRepresentation,
-				FootPrint = global::GeometryGym.Ifc.ShapeRepresentationType.FootPrint;
+				Tessellation = global::GeometryGym.Ifc.ShapeRepresentationType.Tessellation;
 		}
 
 		protected IfcShapeRepresentation() { }
