@@ -51,12 +51,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
             return sVariables.TryGetValue(name, out var v) ? v : null;
         }
 
-        public static void SetSystemVariable(string name, object value)
-        {
-            sVariables[name] = value;
-            SystemVariableChanged?.Invoke(null, new SystemVariableChangedEventArgs(name, true));
-        }
-
         public static event EventHandler Idle;
         public static event SystemVariableChangedEventHandler SystemVariableChanged;
     }
@@ -74,7 +68,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
             get => mActive ?? Add(null);
             set => Activate(value);
         }
-        public int Count => mDocuments.Count;
 
         /// <summary>A new empty drawing, made the active document.</summary>
         internal Document Add(string name)
@@ -98,12 +91,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
             var doc = new Document(Database.Open(path), Path.GetFileName(path)) { IsReadOnly = new FileInfo(path).IsReadOnly };
             mDocuments.Add(doc);
             return Activate(doc);
-        }
-
-        internal void Close(Document doc)
-        {
-            mDocuments.Remove(doc);
-            if (mActive == doc) Activate(mDocuments.LastOrDefault());
         }
 
         public IEnumerator<Document> GetEnumerator() => mDocuments.GetEnumerator();
@@ -143,7 +130,6 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
     {
         public static DocumentCollection DocumentManager => ApplicationServices.Application.DocumentManager;
         public static object GetSystemVariable(string name) => ApplicationServices.Application.GetSystemVariable(name);
-        public static void SetSystemVariable(string name, object value) => ApplicationServices.Application.SetSystemVariable(name, value);
         public static event EventHandler Idle
         {
             add => ApplicationServices.Application.Idle += value;

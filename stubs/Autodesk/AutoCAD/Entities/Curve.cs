@@ -1,4 +1,4 @@
-// Stand-in for the CAD host's API: the curve base class (parameters, distances, points, derivatives, closest point, area).
+// Stand-in for the CAD host's API: the curve base class (parameters, distances, points, derivatives, area).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -40,9 +40,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public virtual double GetDistanceAtParameter(double value) => value - StartParam;
         public virtual double GetParameterAtDistance(double dist) => StartParam + dist;
-        internal double CurveLength => GetDistanceAtParameter(EndParam);
-
-        public virtual double GetParameterAtPoint(Point3d point) => ClosestParameter(point);
 
         public virtual Vector3d GetFirstDerivative(double value)
         {
@@ -51,18 +48,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (b <= a) return new Vector3d(0, 0, 0);
             return (GetPointAtParameter(b) - GetPointAtParameter(a)) / (b - a);
         }
-        public Vector3d GetFirstDerivative(Point3d point) => GetFirstDerivative(GetParameterAtPoint(point));
 
-        public virtual Point3d GetClosestPointTo(Point3d point, bool extend) => GetPointAtParameter(ClosestParameter(point));
-        public Point3d GetClosestPointTo(Point3d point, Vector3d direction, bool extend)
-        {
-            // closest in the projection along direction: project the curve samples and the point on the plane normal to it
-            var n = direction.GetNormal();
-            Func<Point3d, Point3d> proj = p => p - n * (p - Point3d.Origin).DotProduct(n);
-            return GetPointAtParameter(ClosestParameter(point, proj));
-        }
-
-        /// <summary>Points along the curve dense enough for extents, area and closest-point search.</summary>
+        /// <summary>Points along the curve dense enough for extents and area.</summary>
         internal virtual IEnumerable<Point3d> SamplePoints() => SampleParameters().Select(GetPointAtParameter);
 
         internal virtual IEnumerable<double> SampleParameters()
@@ -73,27 +60,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         internal override IEnumerable<Point3d> ExtentPoints() => SamplePoints();
-
-        double ClosestParameter(Point3d point, Func<Point3d, Point3d> proj = null)
-        {
-            proj = proj ?? (p => p);
-            var target = proj(point);
-            var ps = SampleParameters().ToList();
-            if (ps.Count == 0) return StartParam;
-            int best = 0; double bestD = double.MaxValue;
-            for (int i = 0; i < ps.Count; i++)
-            {
-                double d = proj(GetPointAtParameter(ps[i])).DistanceTo(target);
-                if (d < bestD) { bestD = d; best = i; }
-            }
-            double lo = ps[Math.Max(0, best - 1)], hi = ps[Math.Min(ps.Count - 1, best + 1)];
-            for (int it = 0; it < 100 && hi - lo > 1e-12; it++)
-            {
-                double m1 = lo + (hi - lo) / 3, m2 = hi - (hi - lo) / 3;
-                if (proj(GetPointAtParameter(m1)).DistanceTo(target) <= proj(GetPointAtParameter(m2)).DistanceTo(target)) hi = m2; else lo = m1;
-            }
-            return (lo + hi) / 2;
-        }
 
         /// <summary>Area enclosed by the curve (closed by a chord when open), from its samples.</summary>
         public double Area => EnclosedArea;

@@ -18,9 +18,6 @@ namespace Autodesk.AutoCAD.Geometry
         public double Y { get; }
         public static Point2d Origin => new Point2d(0, 0);
         public double GetDistanceTo(Point2d p) => Math.Sqrt((p.X - X) * (p.X - X) + (p.Y - Y) * (p.Y - Y));
-        public Vector2d GetVectorTo(Point2d p) => new Vector2d(p.X - X, p.Y - Y);
-        public Vector2d GetAsVector() => new Vector2d(X, Y);
-        public bool IsEqualTo(Point2d p) => IsEqualTo(p, Tolerance.Global);
         public bool IsEqualTo(Point2d p, Tolerance tol) => GetDistanceTo(p) <= tol.EqualPoint;
         public static Point2d operator +(Point2d p, Vector2d v) => new Point2d(p.X + v.X, p.Y + v.Y);
         public static Point2d operator -(Point2d p, Vector2d v) => new Point2d(p.X - v.X, p.Y - v.Y);
@@ -39,11 +36,8 @@ namespace Autodesk.AutoCAD.Geometry
         public double Angle { get { double a = Math.Atan2(Y, X); return a < 0 ? a + 2 * Math.PI : a; } }
         public Vector2d GetNormal() { double l = Length; return l == 0 ? this : new Vector2d(X / l, Y / l); }
         public double DotProduct(Vector2d v) => X * v.X + Y * v.Y;
-        public Vector2d RotateBy(double angle) { double c = Math.Cos(angle), s = Math.Sin(angle); return new Vector2d(c * X - s * Y, s * X + c * Y); }
-        public bool IsZeroLength() => Length <= Tolerance.Global.EqualVector;
         public static Vector2d operator +(Vector2d a, Vector2d b) => new Vector2d(a.X + b.X, a.Y + b.Y);
         public static Vector2d operator -(Vector2d a, Vector2d b) => new Vector2d(a.X - b.X, a.Y - b.Y);
-        public static Vector2d operator -(Vector2d a) => new Vector2d(-a.X, -a.Y);
         public static Vector2d operator *(double s, Vector2d v) => new Vector2d(s * v.X, s * v.Y);
         public static Vector2d operator *(Vector2d v, double s) => new Vector2d(s * v.X, s * v.Y);
         public override string ToString() => $"({X},{Y})";
@@ -59,17 +53,12 @@ namespace Autodesk.AutoCAD.Geometry
         public double DistanceTo(Point3d p) => (p - this).Length;
         public Point3d TransformBy(Matrix3d m) => m.Apply(this);
         public Vector3d GetAsVector() => new Vector3d(X, Y, Z);
-        public Vector3d GetVectorTo(Point3d p) => p - this;
         public bool IsEqualTo(Point3d p) => IsEqualTo(p, Tolerance.Global);
         public bool IsEqualTo(Point3d p, Tolerance tol) => DistanceTo(p) <= tol.EqualPoint;
-        public Point3d Add(Vector3d v) => this + v;
-        public Point3d Subtract(Vector3d v) => this - v;
         public static Point3d operator +(Point3d p, Vector3d v) => new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
         public static Point3d operator -(Point3d p, Vector3d v) => new Point3d(p.X - v.X, p.Y - v.Y, p.Z - v.Z);
         public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Point3d operator *(Point3d p, double s) => new Point3d(p.X * s, p.Y * s, p.Z * s);
-        public static Point3d operator *(double s, Point3d p) => new Point3d(p.X * s, p.Y * s, p.Z * s);
-        public static Point3d operator *(Matrix3d m, Point3d p) => m.Apply(p);
         public static bool operator ==(Point3d a, Point3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
         public static bool operator !=(Point3d a, Point3d b) => !(a == b);
         public override bool Equals(object obj) => obj is Point3d p && p == this;
@@ -91,8 +80,6 @@ namespace Autodesk.AutoCAD.Geometry
         public double DotProduct(Vector3d v) => X * v.X + Y * v.Y + Z * v.Z;
         public Vector3d CrossProduct(Vector3d v) => new Vector3d(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
         public Vector3d MultiplyBy(double s) => s * this;
-        public Vector3d Add(Vector3d v) => this + v;
-        public Vector3d Subtract(Vector3d v) => this - v;
         public Vector3d TransformBy(Matrix3d m) => m.Apply(this);
         public Vector3d RotateBy(double angle, Vector3d axis) => Matrix3d.Rotation(angle, axis, Point3d.Origin).Apply(this);
         public double GetAngleTo(Vector3d v)
@@ -100,11 +87,6 @@ namespace Autodesk.AutoCAD.Geometry
             double l = Length * v.Length;
             if (l == 0) return 0;
             return Math.Atan2(CrossProduct(v).Length, DotProduct(v));
-        }
-        public double GetAngleTo(Vector3d v, Vector3d reference)
-        {
-            double a = GetAngleTo(v);
-            return CrossProduct(v).DotProduct(reference) < 0 ? 2 * Math.PI - a : a;
         }
         public bool IsZeroLength() => IsZeroLength(Tolerance.Global);
         public bool IsZeroLength(Tolerance tol) => Length <= tol.EqualVector;
@@ -124,7 +106,6 @@ namespace Autodesk.AutoCAD.Geometry
         public static Vector3d operator *(double s, Vector3d v) => new Vector3d(s * v.X, s * v.Y, s * v.Z);
         public static Vector3d operator *(Vector3d v, double s) => new Vector3d(s * v.X, s * v.Y, s * v.Z);
         public static Vector3d operator /(Vector3d v, double s) => new Vector3d(v.X / s, v.Y / s, v.Z / s);
-        public static Vector3d operator *(Matrix3d m, Vector3d v) => m.Apply(v);
         public static bool operator ==(Vector3d a, Vector3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
         public static bool operator !=(Vector3d a, Vector3d b) => !(a == b);
         public override bool Equals(object obj) => obj is Vector3d v && v == this;
@@ -135,7 +116,6 @@ namespace Autodesk.AutoCAD.Geometry
     public struct Scale3d
     {
         public Scale3d(double x, double y, double z) { X = x; Y = y; Z = z; }
-        public Scale3d(double s) : this(s, s, s) { }
         public double X { get; }
         public double Y { get; }
         public double Z { get; }
