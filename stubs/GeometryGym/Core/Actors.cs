@@ -140,11 +140,6 @@ namespace GeometryGym.Ifc
 		public List<string> ReferenceTokens { get; } = new List<string>();
 		public SET<IfcClassificationReference> HasReferences { get; } = new SET<IfcClassificationReference>();
 		public SET<IfcRelAssociatesClassification> ClassificationForObjects { get; } = new SET<IfcRelAssociatesClassification>();
-		public void Associate(IfcDefinitionSelect related)
-		{
-			var rel = ClassificationForObjects.FirstOrDefault();
-			if (rel == null) new IfcRelAssociatesClassification(this, related); else rel.RelatedObjects.Add(related);
-		}
 	}
 
 	[StepAttributes("Location", "Identification", "Name")]

@@ -64,7 +64,6 @@ namespace GeometryGym.Ifc
 			if (item != null) OnRemove?.Invoke(item);
 			return true;
 		}
-		public void Clear() { foreach (T t in mItems.ToList()) Remove(t); }
 		public IEnumerator<T> GetEnumerator() => mItems.GetEnumerator();
 		IEnumerator IEnumerable.GetEnumerator() => mItems.GetEnumerator();
 		void IStepCollection.AddObject(object o) => AddObject(o);
@@ -90,8 +89,6 @@ namespace GeometryGym.Ifc
 		}
 		public override void Add(T item) { mItems.Add(item); if (item != null) OnAdd?.Invoke(item); }
 		public void Insert(int index, T item) { mItems.Insert(index, item); if (item != null) OnAdd?.Invoke(item); }
-		public void RemoveAt(int index) => Remove(mItems[index]);
-		public int IndexOf(T item) => mItems.IndexOf(item);
 		// A list may hold unset members.
 		protected override void AddObject(object o) { if (o is T t) Add(t); else if (o == null && default(T) == null) mItems.Add(default(T)); }
 	}

@@ -296,7 +296,6 @@ namespace GeometryGym.Ifc
 	public class IfcBuilding : IfcFacility
 	{
 		protected IfcBuilding() { }
-		public IfcBuilding(DatabaseIfc db, string name) : base(db, name) { }
 		public IfcBuilding(IfcObjectDefinition host, IfcObjectPlacement placement, IfcProductDefinitionShape representation) : base(host, placement, representation) { }
 		public double ElevationOfRefHeight { get; set; } = double.NaN;
 		public double ElevationOfTerrain { get; set; } = double.NaN;

@@ -39,7 +39,6 @@ namespace GeometryGym.Ifc
 	public class IfcPropertySet : IfcPropertySetDefinition
 	{
 		protected IfcPropertySet() { }
-		public IfcPropertySet(DatabaseIfc db, string name) : base(db) { Name = name; }
 		public IfcPropertySet(IfcObjectDefinition related, string name, IEnumerable<IfcProperty> properties) : base(related.Database)
 		{
 			Name = name;

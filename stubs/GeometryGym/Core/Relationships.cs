@@ -389,7 +389,6 @@ namespace GeometryGym.Ifc
 	public class IfcSystem : IfcGroup
 	{
 		protected IfcSystem() { }
-		public IfcSystem(DatabaseIfc db, string name) : base(db, name) { }
 		public IfcSystem(IfcSpatialElement spatial, string name) : base(spatial, name) { }
 	}
 

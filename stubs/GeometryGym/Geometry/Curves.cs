@@ -56,7 +56,6 @@ namespace GeometryGym.Ifc
 	public class IfcPolyline : IfcBoundedCurve
 	{
 		protected IfcPolyline() { }
-		public IfcPolyline(IEnumerable<IfcCartesianPoint> points) : base(points.First().Database) { Points.AddRange(points); }
 		public LIST<IfcCartesianPoint> Points { get; } = new LIST<IfcCartesianPoint>();
 		internal override int Dimension => Points.Count == 0 ? 0 : Points[0].Coordinates.Count;
 	}
@@ -69,7 +68,6 @@ namespace GeometryGym.Ifc
 	{
 		private IfcTrimmingSelect() { }
 		public IfcTrimmingSelect(double parameter) { ParameterValue = parameter; }
-		public IfcTrimmingSelect(IfcCartesianPoint point) { CartesianPoint = point; }
 		public double ParameterValue { get; private set; } = double.NaN;
 		public IfcCartesianPoint CartesianPoint { get; private set; }
 		public IEnumerator<object> GetEnumerator()
