@@ -75,7 +75,6 @@ namespace Autodesk.Aec.PropertyData.DatabaseServices
             Items.Add(definition);
             return Items.Count - 1;
         }
-        public bool Contains(string name) => Items.Any(d => d.Name == name);
     }
 
     /// <summary>A property set definition: its properties and the classes it applies to.</summary>
@@ -131,7 +130,6 @@ namespace Autodesk.Aec.PropertyData.DatabaseServices
         }
 
         public bool Has(string name, Transaction transaction) => !GetAt(name).IsNull;
-        public bool Has(string name) => !GetAt(name).IsNull;
 
         public ObjectId GetAt(string name)
         {

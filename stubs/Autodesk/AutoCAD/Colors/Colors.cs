@@ -108,8 +108,6 @@ namespace Autodesk.AutoCAD.Colors
     {
         [JsonProperty] public TransparencyMethod TransparencyMethod { get; private set; }
         [JsonProperty] public byte Alpha { get; private set; }
-        public Transparency(byte alpha) { TransparencyMethod = TransparencyMethod.ByAlpha; Alpha = alpha; }
-        public Transparency(TransparencyMethod method) { TransparencyMethod = method; Alpha = 255; }
         public bool IsByAlpha => TransparencyMethod == TransparencyMethod.ByAlpha;
         public bool IsByLayer => TransparencyMethod == TransparencyMethod.ByLayer;
         public bool IsByBlock => TransparencyMethod == TransparencyMethod.ByBlock;

@@ -11,7 +11,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         readonly List<ObjectId> mItems = new List<ObjectId>();
         public ObjectIdCollection() { }
         public ObjectIdCollection(IEnumerable<ObjectId> ids) { mItems.AddRange(ids); }
-        public ObjectIdCollection(ObjectId[] ids) { mItems.AddRange(ids); }
         /// <summary>The ids of the objects.</summary>
         internal ObjectIdCollection(IEnumerable<DBObject> objects) : this(objects.Select(o => o.ObjectId)) { }
         public int Count => mItems.Count;
@@ -45,8 +44,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public int Count => mItems.Count;
         public DBObject this[int index] => mItems[index];
         public int Add(DBObject obj) { mItems.Add(obj); return mItems.Count - 1; }
-        public void Remove(DBObject obj) => mItems.Remove(obj);
-        public bool Contains(DBObject obj) => mItems.Contains(obj);
         public void Clear() => mItems.Clear();
         public IEnumerator<DBObject> GetEnumerator() => mItems.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -19,8 +19,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override bool Equals(object obj) => obj is Handle h && Equals(h);
         public override int GetHashCode() => Value.GetHashCode();
         public override string ToString() => Value.ToString("X");
-        public static bool operator ==(Handle a, Handle b) => a.Value == b.Value;
-        public static bool operator !=(Handle a, Handle b) => a.Value != b.Value;
     }
 
     public struct ObjectId : IComparable<ObjectId>, IEquatable<ObjectId>
@@ -61,7 +59,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsWriteEnabled => true;
         public void UpgradeOpen() { ForWrite(); }
         public virtual void Erase() { ForWrite(); IsErased = true; }
-        public void Erase(bool erasing) { if (erasing) Erase(); else { ForWrite(); IsErased = false; } }
         /// <summary>Lets the top transaction keep the object's state before it is changed.</summary>
         void ForWrite() => Database?.TransactionManager.TopTransaction?.Open(this, OpenMode.ForWrite);
     }

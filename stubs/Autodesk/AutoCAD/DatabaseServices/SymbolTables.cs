@@ -14,7 +14,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal IEnumerable<SymbolTableRecord> Records => Database?.OwnedBy(ObjectId).OfType<SymbolTableRecord>() ?? Enumerable.Empty<SymbolTableRecord>();
         public ObjectId Add(SymbolTableRecord record) => Database.AddObject(record, ObjectId);
         public bool Has(string name) => Records.Any(r => string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase));
-        public bool Has(ObjectId id) => Records.Any(r => r.ObjectId == id);
         public ObjectId this[string name] => Records.FirstOrDefault(r => string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase))?.ObjectId ?? ObjectId.Null;
         public IEnumerator<ObjectId> GetEnumerator() => Records.Select(r => r.ObjectId).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -62,7 +61,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>The entry's key as stored (names compare without case).</summary>
         string Key(string name) => name == null ? null : Entries.ContainsKey(name) ? name : Entries.Keys.FirstOrDefault(k => string.Equals(k, name, StringComparison.OrdinalIgnoreCase));
         public bool Contains(string name) => Key(name) != null;
-        public bool Contains(ObjectId id) => Entries.ContainsValue(id);
         public ObjectId GetAt(string name) => Key(name) is string k ? Entries[k] : ObjectId.Null;
         /// <summary>Sets the entry; a new object (no id yet) is added to the database owned by this dictionary.</summary>
         public ObjectId SetAt(string name, DBObject value)
@@ -71,7 +69,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Entries[Key(name) ?? name] = value.ObjectId;
             return value.ObjectId;
         }
-        public void Remove(string name) { if (Key(name) is string k) Entries.Remove(k); }
         public IEnumerator<KeyValuePair<string, ObjectId>> GetEnumerator() => Entries.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

@@ -105,8 +105,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public Document Document => mDocument;
 
         public void WriteMessage(string message) => Console.Out.Write(message);
-        public void WriteMessage(string message, params object[] parameter) =>
-            Console.Out.Write(parameter == null || parameter.Length == 0 ? message : string.Format(message, parameter));
 
         /// <summary>Shows the prompt and reads the answer line (null at the end of input).</summary>
         static string Ask(string message)

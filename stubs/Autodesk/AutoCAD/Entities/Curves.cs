@@ -102,10 +102,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         [JsonProperty] double mStartAngle;
         [JsonProperty] double mEndAngle = 2 * Math.PI;
         public Ellipse() { }
-        public Ellipse(Point3d center, Vector3d unitNormal, Vector3d majorAxis, double radiusRatio, double startAngle, double endAngle)
-        {
-            mCenter = center; mNormal = unitNormal.GetNormal(); mMajorAxis = majorAxis; mRadiusRatio = radiusRatio; mStartAngle = startAngle; mEndAngle = endAngle;
-        }
         public Point3d Center => mCenter;
         public Vector3d Normal => mNormal;
         public Vector3d MinorAxis => mNormal.CrossProduct(mMajorAxis).GetNormal() * MinorRadius;

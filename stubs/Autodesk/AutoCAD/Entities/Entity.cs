@@ -22,13 +22,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             MinPoint = new Point3d(Math.Min(MinPoint.X, p.X), Math.Min(MinPoint.Y, p.Y), Math.Min(MinPoint.Z, p.Z));
             MaxPoint = new Point3d(Math.Max(MaxPoint.X, p.X), Math.Max(MaxPoint.Y, p.Y), Math.Max(MaxPoint.Z, p.Z));
         }
-        public void TransformBy(Matrix3d m)
-        {
-            var a = MinPoint; var b = MaxPoint;
-            var corners = new[] { a, b, new Point3d(a.X, a.Y, b.Z), new Point3d(a.X, b.Y, a.Z), new Point3d(b.X, a.Y, a.Z), new Point3d(a.X, b.Y, b.Z), new Point3d(b.X, a.Y, b.Z), new Point3d(b.X, b.Y, a.Z) };
-            var e = FromPoints(corners.Select(c => c.TransformBy(m)));
-            MinPoint = e.MinPoint; MaxPoint = e.MaxPoint;
-        }
         internal static Extents3d FromPoints(IEnumerable<Point3d> points)
         {
             bool first = true; var e = new Extents3d();
@@ -51,7 +44,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class HyperLinkCollection : ItemList<HyperLink>
     {
         internal HyperLinkCollection(List<HyperLink> items) : base(items) { }
-        public void Add(HyperLink link) => Items.Add(link);
     }
 
     public class Material : DBObject
@@ -77,7 +69,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public HyperLinkCollection Hyperlinks => new HyperLinkCollection(mHyperlinks ?? (mHyperlinks = new List<HyperLink>()));
 
         public void SetDatabaseDefaults() { if (mLayer == null) mLayer = "0"; }
-        public void SetDatabaseDefaults(Database database) => SetDatabaseDefaults();
 
         /// <summary>Points whose bounding box is the entity's extents (vertices, samples of curves, mesh nodes).</summary>
         internal virtual IEnumerable<Point3d> ExtentPoints() => Enumerable.Empty<Point3d>();

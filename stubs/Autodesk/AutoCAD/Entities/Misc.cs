@@ -14,7 +14,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         [JsonProperty] Point3d mPosition;
         public DBPoint() { }
-        public DBPoint(Point3d position) { mPosition = position; }
         public Point3d Position { get => mPosition; set => mPosition = value; }
         internal override IEnumerable<Point3d> ExtentPoints() => new[] { mPosition };
         public override void TransformBy(Matrix3d transform) => mPosition = mPosition.TransformBy(transform);
@@ -79,7 +78,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             mVertices = new[] { pointer1, pointer2, pointer3, pointer4 };
         }
         public Point3d GetVertexAt(short n) => mVertices[n];
-        public void SetVertexAt(short n, Point3d point) => mVertices[n] = point;
         internal override IEnumerable<Point3d> ExtentPoints() => mVertices;
         internal override IEnumerable<Point3d[]> MeshTriangles()
         {
@@ -109,7 +107,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public FaceRecord() { }
         public FaceRecord(short vertexIndex1, short vertexIndex2, short vertexIndex3, short vertexIndex4) { mIndices = new[] { vertexIndex1, vertexIndex2, vertexIndex3, vertexIndex4 }; }
         public short GetVertexAt(int cornerIndex) => mIndices[cornerIndex];
-        public void SetVertexAt(int cornerIndex, short vertexIndex) => mIndices[cornerIndex] = vertexIndex;
     }
 
     /// <summary>A mesh whose vertices and face records are objects it owns; enumerating it yields their ids (vertices first).</summary>

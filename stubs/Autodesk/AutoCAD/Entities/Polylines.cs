@@ -309,13 +309,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         [JsonProperty] bool mClosed;
 
         public Spline() { }
-        public Spline(int degree, bool rational, bool closed, bool periodic, Point3dCollection controlPoints, DoubleCollection knots, DoubleCollection weights, double controlPointTolerance, double knotTolerance)
-        {
-            mDegree = degree; mClosed = closed;
-            mControlPoints.AddRange(controlPoints);
-            mKnots.AddRange(knots);
-            if (rational && weights != null) mWeights.AddRange(weights);
-        }
 
         public int Degree => mDegree;
         bool Rational => mWeights.Count == mControlPoints.Count && mWeights.Count > 0;

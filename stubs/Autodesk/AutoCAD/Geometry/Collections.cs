@@ -11,11 +11,8 @@ namespace Autodesk.AutoCAD.Geometry
         public ValueCollection() { }
         public ValueCollection(T[] values) { Items.AddRange(values); }
         public int Add(T value) { Items.Add(value); return Items.Count - 1; }
-        public void Insert(int index, T value) => Items.Insert(index, value);
         public void RemoveAt(int index) => Items.RemoveAt(index);
         public void Clear() => Items.Clear();
-        public bool Contains(T value) => Items.Contains(value);
-        public int IndexOf(T value) => Items.IndexOf(value);
         public int Count => Items.Count;
         public T this[int index] { get => Items[index]; set => Items[index] = value; }
         public T[] ToArray() => Items.ToArray();
@@ -43,7 +40,6 @@ namespace Autodesk.AutoCAD.Geometry
     public class Point2dCollection : ValueCollection<Point2d>
     {
         public Point2dCollection() { }
-        public Point2dCollection(Point2d[] points) : base(points) { }
     }
 
     public class IntegerCollection : ValueCollection<int>
@@ -63,7 +59,6 @@ namespace Autodesk.AutoCAD.Geometry
         Point3d mMin, mMax;
         bool mEmpty = true;
         public BoundBlock3d() { }
-        public BoundBlock3d(Point3d p1, Point3d p2) { Extend(p1); Extend(p2); }
         public BoundBlock3d Extend(Point3d p)
         {
             if (mEmpty) { mMin = mMax = p; mEmpty = false; }

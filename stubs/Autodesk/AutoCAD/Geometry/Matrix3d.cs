@@ -154,7 +154,6 @@ namespace Autodesk.AutoCAD.Geometry
             return FromColumns(cs.Xaxis, cs.Yaxis, cs.Zaxis, cs.Origin);
         }
         public static Matrix3d WorldToPlane(Vector3d normal) => PlaneToWorld(normal).Inverse();
-        public static Matrix3d WorldToPlane(Plane plane) => PlaneToWorld(plane).Inverse();
 
         public override string ToString() => string.Join(",", ToArray());
     }
@@ -179,7 +178,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Plane(Point3d origin, Vector3d normal) { PointOnPlane = origin; Normal = normal.GetNormal(); }
         public Point3d PointOnPlane { get; }
         public Vector3d Normal { get; }
-        public double DistanceTo(Point3d p) => Math.Abs((p - PointOnPlane).DotProduct(Normal));
 
         /// <summary>Plane axes by the arbitrary axis rule (the host's object coordinate system).</summary>
         public CoordinateSystem3d GetCoordinateSystem()

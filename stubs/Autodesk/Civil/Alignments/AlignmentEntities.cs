@@ -112,7 +112,6 @@ namespace Autodesk.Civil.DatabaseServices
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
         public void Clear() { Items.Clear(); Alignment.Changed(); }
-        public void Remove(AlignmentEntity entity) { Items.Remove(entity); Alignment.Changed(); }
 
         T Add<T>(T e) where T : AlignmentEntity
         {

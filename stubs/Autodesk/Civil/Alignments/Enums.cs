@@ -16,7 +16,6 @@ namespace Autodesk.Civil
 
     public class Property<T>
     {
-        public Property() { }
         public Property(T value) { Value = value; }
         public T Value { get; set; }
     }

@@ -28,7 +28,6 @@ namespace Autodesk.Civil.ApplicationServices
 
         static ObjectIdCollection Ids(IEnumerable<DBObject> objects) => new ObjectIdCollection(objects);
 
-        public ObjectIdCollection GetAlignmentIds() => Ids(Database.ObjectsOf<Alignment>());
         public ObjectIdCollection GetSitelessAlignmentIds() => Ids(Database.ObjectsOf<Alignment>().Where(a => a.SiteId.IsNull));
         public ObjectIdCollection GetSitelessFeatureLineIds() => Ids(Database.ObjectsOf<FeatureLine>().Where(f => f.SiteId.IsNull));
         public ObjectIdCollection GetSurfaceIds() => Ids(Database.ObjectsOf<Surface>());

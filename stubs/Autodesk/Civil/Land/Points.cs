@@ -61,7 +61,6 @@ namespace Autodesk.Civil.DatabaseServices
         public int Count => mDb.ObjectsOf<CogoPoint>().Count();
         public IEnumerator GetEnumerator() => mDb.ObjectsOf<CogoPoint>().Select(p => p.ObjectId).ToList().GetEnumerator();
 
-        public ObjectId Add(Point3d location, bool useNextPointNumber) => Add(location, "", useNextPointNumber);
 
         /// <summary>Adds a point with the next free point number (one above the highest).</summary>
         public ObjectId Add(Point3d location, string description, bool useNextPointNumber)
