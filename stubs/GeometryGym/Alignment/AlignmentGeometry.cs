@@ -149,7 +149,6 @@ namespace GeometryGym.Ifc
 					return new IfcCurveSegment(transition, placement, new IfcLengthMeasure(0), new IfcLengthMeasure(Math.Sign(k) * arc), Circle(db, k));
 				}
 				case IfcAlignmentVerticalSegmentTypeEnum.PARABOLICARC:
-				case IfcAlignmentVerticalSegmentTypeEnum.CLOTHOID:
 				{
 					if (length <= Eps || Math.Abs(g1 - g0) < Eps)
 						break;
@@ -191,9 +190,7 @@ namespace GeometryGym.Ifc
 					new IfcParameterValue(0), new IfcParameterValue(half), Polynomial(db, new double[] { 0, 2 * delta / length, -2 * delta / (length * length) })));
 				return result;
 			}
-			double[] y = type == IfcAlignmentCantSegmentTypeEnum.LINEARTRANSITION ? new double[] { 0, delta / length } :
-				// smooth transitions (Bloss, and approximating sine/cosine/Viennese bend): 3 d u^2 - 2 d u^3
-				new double[] { 0, 0, 3 * delta / (length * length), -2 * delta / (length * length * length) };
+			double[] y = new double[] { 0, delta / length };
 			result.Add(new IfcCurveSegment(transition, CantPlacement(db, segment.StartDistAlong, zMean, c0, railHeadDistance),
 				new IfcParameterValue(0), new IfcParameterValue(length), Polynomial(db, y)));
 			return result;
