@@ -314,7 +314,6 @@ namespace GeometryGym.Ifc
 	public class IfcFacility : IfcSpatialStructureElement
 	{
 		protected IfcFacility() { }
-		public IfcFacility(DatabaseIfc db, string name) : base(db) { Name = name; }
 		protected IfcFacility(DatabaseIfc db) : base(db) { }
 		public IfcFacility(IfcObjectDefinition host, IfcObjectPlacement placement, IfcProductDefinitionShape representation) : base(host, placement, representation) { }
 	}

@@ -18,7 +18,6 @@ namespace Autodesk.AutoCAD.Geometry
         public double Y { get; }
         public static Point2d Origin => new Point2d(0, 0);
         public double GetDistanceTo(Point2d p) => Math.Sqrt((p.X - X) * (p.X - X) + (p.Y - Y) * (p.Y - Y));
-        public bool IsEqualTo(Point2d p, Tolerance tol) => GetDistanceTo(p) <= tol.EqualPoint;
         public static Point2d operator +(Point2d p, Vector2d v) => new Point2d(p.X + v.X, p.Y + v.Y);
         public static Point2d operator -(Point2d p, Vector2d v) => new Point2d(p.X - v.X, p.Y - v.Y);
         public static Vector2d operator -(Point2d a, Point2d b) => new Vector2d(a.X - b.X, a.Y - b.Y);
@@ -82,12 +81,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Vector3d MultiplyBy(double s) => s * this;
         public Vector3d TransformBy(Matrix3d m) => m.Apply(this);
         public Vector3d RotateBy(double angle, Vector3d axis) => Matrix3d.Rotation(angle, axis, Point3d.Origin).Apply(this);
-        public double GetAngleTo(Vector3d v)
-        {
-            double l = Length * v.Length;
-            if (l == 0) return 0;
-            return Math.Atan2(CrossProduct(v).Length, DotProduct(v));
-        }
         public bool IsZeroLength() => IsZeroLength(Tolerance.Global);
         public bool IsZeroLength(Tolerance tol) => Length <= tol.EqualVector;
         public bool IsEqualTo(Vector3d v) => IsEqualTo(v, Tolerance.Global);
