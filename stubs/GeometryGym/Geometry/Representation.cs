@@ -35,9 +35,8 @@ namespace GeometryGym.Ifc
 
 	public enum ShapeRepresentationType
 	{
-		Point, PointCloud, Curve, Curve2D, Curve3D, Segment, Surface, Surface2D, Surface3D, FillArea, Text, AdvancedSurface,
-		GeometricSet, GeometricCurveSet, Annotation2D, SurfaceModel, Tessellation, SolidModel, SweptSolid, AdvancedSweptSolid,
-		Brep, AdvancedBrep, CSG, Clipping, BoundingBox, SectionedSpine, LightSource, MappedRepresentation, FootPrint
+		Curve, Curve2D, Curve3D, Segment, Surface3D, GeometricCurveSet, Annotation2D, Tessellation, SweptSolid, BoundingBox,
+		MappedRepresentation, FootPrint
 	}
 
 	[StepAttributes("ContextOfItems", "RepresentationIdentifier", "RepresentationType", "Items")]

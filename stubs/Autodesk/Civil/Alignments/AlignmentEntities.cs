@@ -17,8 +17,6 @@ namespace Autodesk.Civil.DatabaseServices
         public int SubEntityCount => SubEntities.Count;
         public AlignmentSubEntity this[int index] { get { SubEntities[index].Parent = this; return SubEntities[index]; } }
         public double Length => SubEntities.Sum(x => x.Len);
-        public double StartStation => this[0].StartStation;
-        public double EndStation => this[SubEntityCount - 1].EndStation;
 
         internal AlignmentSubEntity First => SubEntities[0];
         internal AlignmentSubEntity Last => SubEntities[SubEntities.Count - 1];
@@ -41,7 +39,6 @@ namespace Autodesk.Civil.DatabaseServices
         AlignmentLine() { }
         internal AlignmentLine(Point2d a, Point2d b) { SubEntities.Add(new AlignmentSubEntityLine(a, b)); }
         internal AlignmentSubEntityLine Line => (AlignmentSubEntityLine)SubEntities[0];
-        public double Direction => Line.Direction;
     }
 
     public class AlignmentArc : AlignmentCurve
@@ -51,7 +48,6 @@ namespace Autodesk.Civil.DatabaseServices
         internal AlignmentSubEntityArc Arc => (AlignmentSubEntityArc)SubEntities[0];
         public bool Clockwise => Arc.Clockwise;
         public double Radius => Arc.Radius;
-        public Point2d CenterPoint => Arc.CenterPoint;
     }
 
     public class AlignmentSpiral : AlignmentCurve
@@ -59,9 +55,7 @@ namespace Autodesk.Civil.DatabaseServices
         AlignmentSpiral() { }
         internal AlignmentSpiral(AlignmentSubEntitySpiral s) { SubEntities.Add(s); }
         internal AlignmentSubEntitySpiral Spiral => (AlignmentSubEntitySpiral)SubEntities[0];
-        public double RadiusIn => Spiral.RadiusIn;
         public double RadiusOut => Spiral.RadiusOut;
-        public double A => Spiral.AValue;
         public SpiralType SpiralDefinition => Spiral.SpiralDefinition;
     }
 

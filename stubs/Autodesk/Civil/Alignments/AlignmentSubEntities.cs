@@ -102,7 +102,6 @@ namespace Autodesk.Civil.DatabaseServices
             if (s > len && s - 2 * Math.PI * r > -(s - len)) return s - 2 * Math.PI * r;
             return s;
         }
-        public Point2d CenterPoint => Center;
         public double StartDirection => Bearing(AngleAt(0));
         public double EndDirection => Bearing(AngleAt(Len));
     }
@@ -178,7 +177,6 @@ namespace Autodesk.Civil.DatabaseServices
         // The plug-in reads Left for a spiral that turns clockwise and Right for one that turns counter-clockwise.
         public SpiralDirectionType Direction => TurnsClockwise ? SpiralDirectionType.Left : SpiralDirectionType.Right;
         public SpiralType SpiralDefinition => Definition;
-        public double AValue => Math.Sqrt(Len / Math.Max(1e-300, Math.Abs(K1 - K0)));
     }
 
     static class Geo

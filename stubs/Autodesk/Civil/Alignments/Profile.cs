@@ -151,8 +151,6 @@ namespace Autodesk.Civil.DatabaseServices
     {
         readonly Profile mProfile;
         internal ProfilePVICollection(Profile p) { mProfile = p; }
-        public int Count => mProfile.PVIList.Count;
-        public ProfilePVI this[int index] => mProfile.Sorted[index];
 
         public ProfilePVI AddPVI(double station, double elevation)
         {
@@ -175,7 +173,6 @@ namespace Autodesk.Civil.DatabaseServices
         internal ProfileEntityCollection(Profile p) { mProfile = p; }
         List<ProfilePVI> Pvis => mProfile.PVIList;
         public int Count => mProfile.BuildEntities().Count;
-        public ProfileEntity this[int index] => mProfile.BuildEntities()[index];
         public IEnumerator<ProfileEntity> GetEnumerator() => mProfile.BuildEntities().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
@@ -271,7 +268,6 @@ namespace Autodesk.Civil.DatabaseServices
         internal ProfileParabolaSymmetric(Point2d start, Point2d end, double gradeIn, double gradeOut) : base(start, end) { GradeIn = gradeIn; GradeOut = gradeOut; }
         public double GradeIn { get; }
         public double GradeOut { get; }
-        public double CurveLength => Length;
         internal override double ElevationAt(double station) { double x = station - StartStation; return StartElevation + GradeIn * x + (GradeOut - GradeIn) / (2 * Length) * x * x; }
         internal override double GradeAt(double station) => GradeIn + (GradeOut - GradeIn) * (station - StartStation) / Length;
     }
@@ -310,7 +306,6 @@ namespace Autodesk.Civil.DatabaseServices
         public double GradeOut { get; }
         public double Radius { get; }
         internal Point2d Center { get; }
-        public double CurveLength => Length;
         internal override double ElevationAt(double station)
         {
             double dx = station - Center.X, h = Math.Sqrt(Math.Max(0, Radius * Radius - dx * dx));
