@@ -36,7 +36,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     var outer = mStack[i - 1];
                     foreach (var kv in t.Opened)
                         if (!outer.Opened.ContainsKey(kv.Key) && !outer.Added.Contains(kv.Key)) outer.Opened[kv.Key] = kv.Value;
-                    outer.Added.AddRange(t.Added);
+                    outer.Added.UnionWith(t.Added);
                 }
             }
             else
@@ -58,7 +58,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         readonly TransactionManager mManager;
         internal Transaction(TransactionManager manager) { mManager = manager; }
         /// <summary>The objects added to the database while this transaction was the top one.</summary>
-        internal readonly List<DBObject> Added = new List<DBObject>();
+        internal readonly HashSet<DBObject> Added = new HashSet<DBObject>();
         /// <summary>The objects opened for write or erased while this transaction was open, as they were when first opened.</summary>
         internal readonly Dictionary<DBObject, (JObject Data, bool Erased)> Opened = new Dictionary<DBObject, (JObject Data, bool Erased)>();
         bool mEnded;
