@@ -365,6 +365,36 @@ namespace Civil3D_IFC.Tests
             Assert.Equal(new[] { "0 -8 9", "50 -8 10" }, Points("Road Corridor:BL1:Ditch").Select(p => p.Item1 + " " + Math.Round(p.Item2 - crown.Item2, 6) + " " + Math.Round(p.Item3, 6)));
         }
 
+        // A pipe network on a layer mapped to IfcSystem: the system groups its structures and pipe. A pressure network on a
+        // layer mapped to a product class: the product aggregates its pipe and fitting.
+        [Fact]
+        public void ExportWritesNetworksMappedToSystemOrProduct()
+        {
+            string folder = TestHost.NewFolder();
+            TestHost.Open(Drawing(folder,
+                "{ \"$type\": \"LayerTableRecord\", \"Handle\": \"20\", \"Name\": \"Drain\" }, { \"$type\": \"LayerTableRecord\", \"Handle\": \"21\", \"Name\": \"Water\" }," +
+                "{ \"$type\": \"StructureStyle\", \"Handle\": \"30\", \"Name\": \"S\" }, { \"$type\": \"PipeStyle\", \"Handle\": \"31\", \"Name\": \"P\" }," +
+                "{ \"$type\": \"PressurePipeStyle\", \"Handle\": \"32\", \"Name\": \"PP\" }, { \"$type\": \"PressureFittingStyle\", \"Handle\": \"33\", \"Name\": \"PF\" }," +
+                "{ \"$type\": \"Network\", \"Handle\": \"40\", \"Name\": \"Storm\", \"mLayer\": \"Drain\" }," +
+                "{ \"$type\": \"Structure\", \"Handle\": \"41\", \"Name\": \"MH1\", \"NetworkId\": \"40\", \"StyleId\": \"30\", \"mLayer\": \"Drain\", \"Location\": [0, 0, 10], \"Diameter\": 1, \"Height\": 2 }," +
+                "{ \"$type\": \"Structure\", \"Handle\": \"42\", \"Name\": \"MH2\", \"NetworkId\": \"40\", \"StyleId\": \"30\", \"mLayer\": \"Drain\", \"Location\": [50, 0, 10], \"Diameter\": 1, \"Height\": 2 }," +
+                "{ \"$type\": \"Pipe\", \"Handle\": \"43\", \"Name\": \"Pipe 1\", \"NetworkId\": \"40\", \"StyleId\": \"31\", \"mLayer\": \"Drain\", \"StartPoint\": [0, 0, 8], \"EndPoint\": [50, 0, 8]," +
+                " \"InnerDiameterOrWidth\": 0.3, \"OuterDiameterOrWidth\": 0.36, \"StartStructureId\": \"41\", \"EndStructureId\": \"42\" }," +
+                "{ \"$type\": \"PressurePipeNetwork\", \"Handle\": \"50\", \"Name\": \"Main\", \"mLayer\": \"Water\" }," +
+                "{ \"$type\": \"PressurePipe\", \"Handle\": \"51\", \"Name\": \"PP1\", \"NetworkId\": \"50\", \"StyleId\": \"32\", \"mLayer\": \"Water\", \"StartPoint\": [0, 5, 9], \"EndPoint\": [20, 5, 9], \"OuterDiameter\": 0.2 }," +
+                "{ \"$type\": \"PressureFitting\", \"Handle\": \"52\", \"Name\": \"Bend 1\", \"NetworkId\": \"50\", \"StyleId\": \"33\", \"mLayer\": \"Water\", \"Location\": [20, 5, 9], \"PartType\": \"Bend\", \"Diameter\": 0.25 }"));
+            File.WriteAllText(Path.Combine(folder, "IfcInfraExportMapping.json"),
+                "{ \"MapCADLayerName\": [ { \"Name\": \"Drain\", \"IfcExportAs\": \"IfcSystem\" }, { \"Name\": \"Water\", \"IfcExportAs\": \"IfcBuildingElementProxy\" } ] }");
+            string ifc = Path.Combine(folder, "n.ifc");
+            TestHost.Run("IfcInfraExport", ifc);
+
+            var db = new DatabaseIfc(ifc);
+            var system = Assert.IsType<IfcSystem>(db.OfType<IfcSystem>().Single(s => s.Name == "Storm"));
+            Assert.Equal(new[] { "MH1", "MH2", "Pipe 1" }, system.IsGroupedBy.Single().RelatedObjects.Select(o => o.Name).OrderBy(n => n));
+            var network = db.OfType<IfcBuildingElementProxy>().Single(p => p.IsDecomposedBy.Any());
+            Assert.Equal(new[] { "Bend 1", "PP1" }, network.IsDecomposedBy.SelectMany(r => r.RelatedObjects).Select(o => o.Name).OrderBy(n => n));
+        }
+
         // A PVI with curve lengths 40 before and 60 after it gives an asymmetric parabola from station 60 to 160.
         [Fact]
         public void ExportWritesAsymmetricVerticalCurves()

@@ -127,9 +127,9 @@ namespace Civil3D_IFC.Exporter.Civil
                 if (pipeIfc != null && pipeNetworkAsSystem != null)
                     pipeNetworkAsSystem.AddRelated(pipeIfc);
             }
-            // The log records the distribution system, which is null when the network was exported
-            // as a plain system or a product.
-            networkLog.LogObject(pipeNetworkIfc);
+            // The log records what the network was exported as: the distribution system, the plain
+            // system or the product that hosts its parts.
+            networkLog.LogObject(pipeNetworkIfc ?? pipeNetworkAsSystem ?? (IfcObject)host);
             return pipeNetworkIfc;
         }
 

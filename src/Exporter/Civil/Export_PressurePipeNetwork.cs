@@ -250,8 +250,9 @@ namespace Civil3D_IFC.Exporter.Civil
             }
 
 
-            // The network is logged after all its parts, whether or not ifcNetwork was created.
-            entityLog.LogObject(ifcNetwork);
+            // The network is logged after all its parts, whether or not ifcNetwork was created: as
+            // the plain system or the product when it was exported as one of those.
+            entityLog.LogObject(ifcNetwork ?? ifcNetworkSystem ?? (IfcObject)productHost);
 
 
             return ifcNetwork;
