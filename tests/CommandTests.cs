@@ -301,5 +301,22 @@ namespace Civil3D_IFC.Tests
                 Assert.Equal(new[] { "Command: IfcInfraHelp" }, output.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("Could not set X locale")));
             }
         }
+
+        // The first COGO point has no style, the second has one: the templates still hold StyleName.
+        [Fact]
+        public void SavePropertyTemplatesKeepsStyleNameOfLaterStyledObjects()
+        {
+            string folder = TestHost.NewFolder();
+            string drawing = Path.Combine(folder, "d.json");
+            File.WriteAllText(drawing, "{ \"Objects\": [ { \"$type\": \"PointStyle\", \"Handle\": \"20\", \"Name\": \"Std\" }," +
+                " { \"$type\": \"CogoPoint\", \"Handle\": \"30\", \"PointNumber\": 1, \"PointName\": \"P1\", \"Location\": [0, 0, 0] }," +
+                " { \"$type\": \"CogoPoint\", \"Handle\": \"31\", \"PointNumber\": 2, \"PointName\": \"P2\", \"Location\": [5, 0, 0], \"StyleId\": \"20\" } ] }");
+            TestHost.Open(drawing);
+            string json = Path.Combine(folder, "templates.json");
+
+            CoreConsole.FileDialogs.AnswerFrom(new StringReader(json + "\n"));
+            TestHost.Run("IfcInfraSavePropertyTemplates");
+            Assert.Contains("StyleName", JObject.Parse(File.ReadAllText(json))["PropertySetTemplates"].SelectMany(s => s["PropertyTemplates"]).Select(p => (string)p["Name"]));
+        }
     }
 }

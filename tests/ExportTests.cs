@@ -409,5 +409,20 @@ namespace Civil3D_IFC.Tests
             var parabola = new DatabaseIfc(ifc).OfType<IfcAlignmentVerticalSegment>().Single(s => s.PredefinedType == IfcAlignmentVerticalSegmentTypeEnum.PARABOLICARC);
             Assert.Equal(new[] { 60.0, 100.0, 11.2, 0.02, -0.01 }, new[] { parabola.StartDistAlong, parabola.HorizontalLength, parabola.StartHeight, parabola.StartGradient, parabola.EndGradient }.Select(v => Math.Round(v, 6)));
         }
+
+        // A "Property Value Type" column converts the CSV value: 2.5 m, a length measure, becomes IfcReal 2.5.
+        [Fact]
+        public void PropertyValueTypeFromCsvConvertsTheValue()
+        {
+            string folder = TestHost.NewFolder();
+            TestHost.Open(Drawing(folder, OnePoint));
+            File.WriteAllText(Path.Combine(folder, "out_Project_IFC_Properties.csv"), "PropertySet Name,Property Name,Value,PropertyUnit,Property Value Type\nPset_Custom,Width,2.5,m,IfcReal\n");
+            string ifc = Path.Combine(folder, "out.ifc");
+            TestHost.Run("IfcInfraExport", ifc);
+
+            var db = new DatabaseIfc(ifc);
+            var width = db.Project.IsDefinedBy.SelectMany(r => r.RelatingPropertyDefinition).OfType<IfcPropertySet>().Single(p => p.Name == "Pset_Custom").HasProperties["Width"];
+            Assert.Equal(2.5, Assert.IsType<IfcReal>(((IfcPropertySingleValue)width).NominalValue).Real);
+        }
     }
 }

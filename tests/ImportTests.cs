@@ -280,5 +280,20 @@ namespace Civil3D_IFC.Tests
             AssertPoint(79.3563095036, 8.03161969592, spirals[1].EndPoint);
             AssertPoint(138.455121529, 18.2272788210, spirals[2].EndPoint);
         }
+
+        // import_arcprofile.ifc: two extrusions (depth 1) of a half disc of radius 1 whose outline is a composite curve, one
+        // starting with its arc (a trimmed circle), the other with its straight edge; each solid holds the half disc.
+        [Fact]
+        public void CompositeProfilesWithArcs_AreExtrudedWithTheirArcs()
+        {
+            string folder = TestHost.NewFolder();
+            Database db = TestHost.Open().Database;
+
+            TestHost.Run("IfcInfraImport", Data("import_arcprofile.ifc", folder));
+
+            var solids = Live<Solid3d>(db).Where(s => s.OwnerId == db.ModelSpaceId).ToList();
+            Assert.Equal(2, solids.Count);
+            Assert.All(solids, s => Assert.Equal(Math.PI / 2, s.Volume, 2));
+        }
     }
 }

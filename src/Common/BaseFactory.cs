@@ -252,7 +252,7 @@ namespace Civil3D_IFC.Common
             Autodesk.Civil.DatabaseServices.CogoPoint foundPoint = null;
             foreach (Autodesk.AutoCAD.DatabaseServices.ObjectId cogoId in doc.CogoPoints)
             {
-                Autodesk.Civil.DatabaseServices.CogoPoint cgp = transaction.GetObject(cogoId, OpenMode.ForWrite) as Autodesk.Civil.DatabaseServices.CogoPoint;
+                Autodesk.Civil.DatabaseServices.CogoPoint cgp = transaction.GetObject(cogoId, OpenMode.ForRead) as Autodesk.Civil.DatabaseServices.CogoPoint;
                 if (string.Compare(cgp.FullDescription, desc, true) == 0)
                 {
                     if (string.Compare(cgp.PointName, name, true) == 0)
@@ -267,6 +267,7 @@ namespace Civil3D_IFC.Common
             if (foundPoint != null && foundPoint.IsMovable)
             {
                 Vector3d dist = projectBasePointLocation - foundPoint.Location;
+                foundPoint.UpgradeOpen();
                 foundPoint.TransformBy(Matrix3d.Displacement(dist));
                 return false;
             }
@@ -305,12 +306,10 @@ namespace Civil3D_IFC.Common
         internal void Dispose()
         {
             Autodesk.AutoCAD.Windows.StatusBar statusBar = Autodesk.AutoCAD.ApplicationServices.Application.StatusBar;
-            // The pane is found by its last text, compared with case. A different pane that shows
-            // the same text could be removed instead, and nothing is removed if the text no longer
-            // matches.
+            // The factory's own pane is found and removed.
             foreach (Autodesk.AutoCAD.Windows.Pane pane in statusBar.Panes)
             {
-                if (string.Compare(pane.Text, mText, false) == 0)
+                if (pane == mPane)
                 {
                     statusBar.Panes.Remove(pane);
                     return;
@@ -336,12 +335,12 @@ namespace Civil3D_IFC.Common
 
         internal PointDictionary(IEnumerable<Point3d> points)
         {
-            // A repeated point in the input overwrites its key, so its index becomes the current
-            // count. That index can equal the index given to the next new point.
+            // A repeated point in the input keeps the index of its first occurrence.
             foreach (Point3d p in points)
             {
                 string test = PointToKey(p);
-                Create(test);
+                if (!mPoints.ContainsKey(test))
+                    Create(test);
             }
         }
         internal bool Find(Point3d point)

@@ -53,7 +53,7 @@ namespace Civil3D_IFC.Common
 
             try
             {
-                var textFieldParser = new TextFieldParser(fullPropertyFilename)
+                using var textFieldParser = new TextFieldParser(fullPropertyFilename)
                 {
                     TextFieldType = FieldType.Delimited
                 };
@@ -128,7 +128,7 @@ namespace Civil3D_IFC.Common
                     prop = PropertyCivil3D.createProperty(PropertySource.UserDefined,
                     definition.PropertySetName, definition.PropertyName, db, definition.Value, definition.PropertyUnit);
 
-                    // ValueType is never set from the CSV columns shown, so on that path the value
+                    // ValueType comes from the "Property Value Type" column; without it the value
                     // keeps the type chosen by createProperty.
                     if (!string.IsNullOrEmpty(definition.ValueType))
                     {
@@ -363,7 +363,7 @@ namespace Civil3D_IFC.Common
 
             if (mPropertyValueTypeIndex >= 0  && mPropertyValueTypeIndex < indexMax)
             {
-                property.PropertyType = dataRow[mPropertyValueTypeIndex];
+                property.ValueType = dataRow[mPropertyValueTypeIndex];
             }
 
             if (mAttributeNameIndex >= 0  && mAttributeNameIndex < indexMax)

@@ -116,8 +116,8 @@ namespace Civil3D_IFC.Common
                         | System.Reflection.BindingFlags.NonPublic, null, new Type[] { typeof(double) }, null);
                     if (ci != null)
                     {
-                        // Real values pass their number directly; measures pass their text
-                        // instead, and other values go through double.TryParse.
+                        // Real values and measures pass their number directly, and other
+                        // values go through double.TryParse.
                         IfcReal ifcReal = mValue as IfcReal;
                         if (ifcReal != null)
                             ipv = ci.Invoke(new object[] { ifcReal.Value }) as IfcValue;
@@ -125,7 +125,7 @@ namespace Civil3D_IFC.Common
                         {
                             IfcMeasureValue ifcMeasure = mValue as IfcMeasureValue;
                             if (ifcMeasure != null)
-                                ipv = ci.Invoke(new object[] { ifcMeasure.ValueString }) as IfcValue;
+                                ipv = ci.Invoke(new object[] { ifcMeasure.Measure }) as IfcValue;
                             else
                             {
                                 double d;

@@ -160,14 +160,13 @@ namespace Civil3D_IFC.Common
                     // templates are skipped.
                     if (mCSVLines.TryGetValue(propertyTemplate.GlobalId, out List<string> list))
                     {
-                        // Inner quotes are doubled and fields containing a comma are quoted. A
-                        // comma at index 0 gives IndexOf 0, so that field stays unquoted; a"b,c
-                        // becomes "a""b,c".
+                        // Inner quotes are doubled and fields containing a comma or a quote are
+                        // quoted; a"b,c becomes "a""b,c".
                         string csvLine = string.Join(
                             ",",
                             list
                                 .Select(x => x.Replace("\"", "\"\""))
-                                .Select(x => x.IndexOf(',') > 0 ? "\"" + x + "\"" : x)
+                                .Select(x => x.IndexOf(',') >= 0 || x.IndexOf('"') >= 0 ? "\"" + x + "\"" : x)
                             );
                         csvLines.Add(csvLine);
                     }
@@ -459,9 +458,10 @@ namespace Civil3D_IFC.Common
             }
 
             // Reflection properties depend only on the runtime type, so each type is processed
-            // once. IdentifyProperties fills the cache for the whole hierarchy.
+            // once, and again for an entity with a style, whose StyleName an earlier entity without
+            // one left out. IdentifyProperties fills the cache for the whole hierarchy.
             Type type = entity.GetType();
-            if (mTypeProperties.ContainsKey(type.FullName))
+            if (mTypeProperties.ContainsKey(type.FullName) && !(entity is Autodesk.Civil.DatabaseServices.Entity ce && ce.StyleId != ObjectId.Null))
                 return;
 
             var propertyInfos = IdentifyProperties(entity);
@@ -606,7 +606,7 @@ namespace Civil3D_IFC.Common
                     else if (vv is int i)
                         value = new IfcInteger(i);
                     else if (vv is uint ui)
-                        value = new IfcInteger((int)ui);
+                        value = new IfcInteger((long)ui);
                     else if (vv is long l)
                         value = new IfcInteger(l);
                     else if (vv is ulong ul)

@@ -92,7 +92,7 @@ namespace Civil3D_IFC.ExtensionMethods
                     xAxis /= xAxis.Length;
 
                 //create and calculate y axis of referenced cartesisan coordinate system using cross product
-                var yAxis = zAxis.CrossProduct(xAxis);
+                var yAxis = zAxis.CrossProduct(xAxis).GetNormal();
                 // Re-orthogonalizes X against Z, so a ref direction that is not perpendicular to
                 // the axis is projected onto the plane normal to Z. If X is parallel to Z, the
                 // cross products become zero vectors.
@@ -298,10 +298,9 @@ namespace Civil3D_IFC.ExtensionMethods
             arrayZ /= arrayZ.Length;
 
             //create and calculate y axis of referenced cartesisan coordinate system using cross product
-            var arrayY = arrayZ.CrossProduct(arrayX);
-            // Re-derives X from Y and Z so the frame is orthogonal even when the supplied ref
-            // direction is not perpendicular to the axis. Y is not normalized, so a skewed ref
-            // direction gives a Y shorter than 1.
+            var arrayY = arrayZ.CrossProduct(arrayX).GetNormal();
+            // Re-derives X from Y and Z so the frame is orthonormal even when the supplied ref
+            // direction is not perpendicular to the axis.
             arrayX = arrayY.CrossProduct(arrayZ);
 
             var matrix = Matrix3d.AlignCoordinateSystem(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis, Vector3d.ZAxis, origin, arrayX, arrayY, arrayZ);
@@ -530,17 +529,18 @@ namespace Civil3D_IFC.ExtensionMethods
             var pl = new Autodesk.AutoCAD.DatabaseServices.Polyline();
             pl.SetDatabaseDefaults();  
 
-            // start at first vertex of first segment (if it's polyline) assume geometry already aligned
+            // start at first vertex of first segment (if it's polyline or circular arc) assume geometry already aligned
             if (segments[0].ParentCurve is IfcPolyline firstPoly)
             {
                 var start = firstPoly.Points.First().Location();
 
-                // The start vertex is added only when the first segment is a polyline. Otherwise
-                // the index j starts at 1 with no vertex 0.
+                // The start vertex comes from the first segment, a polyline or a circular arc.
                 pl.AddVertexAt(0, new Point2d(start.X, start.Y), bulge: 0.0, startWidth: 0.0, endWidth: 0.0);
             }
+            else if (segments[0].ParentCurve is IfcTrimmedCurve firstTrimmed && tryGetArc(firstTrimmed, out var firstArc))
+                pl.AddVertexAt(0, firstArc.StartPoint, 0, 0, 0);
 
-            var j = 1;
+            var j = pl.NumberOfVertices;
             // walk each segment and append its vertices (skip the first vertex of subsequent segments to avoid duplicates)
             foreach (var seg in segments)
             {
@@ -558,11 +558,15 @@ namespace Civil3D_IFC.ExtensionMethods
                 {
                     if (tryGetArc(iftc, out var iftcArc))
                     {
-                        var startBulge = 0.0;
-                        // Only the arc end point is appended, with a bulge of 0, so the arc
-                        // appears as a chord from the previous vertex. A non-circular trimmed
-                        // curve adds nothing.
-                        pl.AddVertexAt(j++, iftcArc.EndPoint, startBulge, 0, 0);
+                        var sweep = iftcArc.EndAngle - iftcArc.StartAngle;
+                        if (sweep < 0)
+                            sweep += 2 * Math.PI;
+                        var startBulge = Math.Tan(sweep / 4) * (iftcArc.IsClockWise ? -1 : 1);
+                        // The arc's bulge goes on the previous vertex, where the arc starts, and
+                        // its end point is appended. A non-circular trimmed curve adds nothing.
+                        if (j > 0)
+                            pl.SetBulgeAt(j - 1, startBulge);
+                        pl.AddVertexAt(j++, iftcArc.EndPoint, 0, 0, 0);
                     }
                 }
             }
@@ -684,9 +688,7 @@ namespace Civil3D_IFC.ExtensionMethods
                 //create a polyline
                 var point2ds = new Point2dCollection();
 
-                // This point is evaluated at start.Measure, not at startT, so when the length is
-                // negative the first sample is the far end, out of order with the rest.
-                var firstPoint = ifcPolynomialCurve.point2dAt(start.Measure);
+                var firstPoint = ifcPolynomialCurve.point2dAt(startT);
                 point2ds.Add(firstPoint);
                 var t = startT + deltaT;
                 var end = otherT - deltaT / 2;
@@ -720,10 +722,10 @@ namespace Civil3D_IFC.ExtensionMethods
                 }
                 else if (Math.Abs((start.Measure + length.Measure)) < db.Tolerance) //curve trimmed end at zero
                 {
-                    // When the trim ends at zero the segment is rewritten, but the method still
-                    // returns false.
-                    curveSegment.SegmentStart = new IfcLengthMeasure(newLength);
-                    curveSegment.SegmentLength = new IfcLengthMeasure(-newLength);
+                    // The start lies on the other side of zero from the length's direction.
+                    curveSegment.SegmentStart = new IfcLengthMeasure((length.Measure < 0 ? 1 : -1) * newLength);
+                    curveSegment.SegmentLength = new IfcLengthMeasure((length.Measure < 0 ? -1 : 1) * newLength);
+                    return true;
                 }
             }
 

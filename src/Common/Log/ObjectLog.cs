@@ -140,10 +140,10 @@ namespace Civil3D_IFC.Common.Log
         {
             IfcGlobalId = obj.GlobalId;
             string cl = obj.StepClassName;
-            // Case-insensitive prefix test: ExportAs "IfcWall.STANDARD" against class "IfcWall"
-            // matches, so ExportedClass stays empty and is not serialized; it is written only when
-            // the created class differs.
-            if(!ExportAs.ToLower().StartsWith(cl.ToLower()))
+            // Case-insensitive test of the class before any ".": ExportAs "IfcWall.STANDARD" against
+            // class "IfcWall" matches, so ExportedClass stays empty and is not serialized; it is
+            // written only when the created class differs.
+            if(string.Compare(ExportAs.Split('.')[0], cl, true) != 0)
             {
                 ExportedClass = cl;
             }

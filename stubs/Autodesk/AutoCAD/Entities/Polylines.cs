@@ -37,6 +37,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             => mVertices.Insert(index, new PolylineVertex { Point = pt, Bulge = bulge, StartWidth = startWidth, EndWidth = endWidth });
         public Point3d GetPoint3dAt(int index) => ToWorld(mVertices[index].Point);
         public double GetBulgeAt(int index) => mVertices[index].Bulge;
+        public void SetBulgeAt(int index, double bulge) => mVertices[index].Bulge = bulge;
 
         Matrix3d Ocs => Matrix3d.PlaneToWorld(mNormal);
         Point3d ToWorld(Point2d p) => new Point3d(p.X, p.Y, mElevation).TransformBy(Ocs);
