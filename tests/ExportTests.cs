@@ -423,6 +423,15 @@ namespace Civil3D_IFC.Tests
             var db = new DatabaseIfc(ifc);
             var width = db.Project.IsDefinedBy.SelectMany(r => r.RelatingPropertyDefinition).OfType<IfcPropertySet>().Single(p => p.Name == "Pset_Custom").HasProperties["Width"];
             Assert.Equal(2.5, Assert.IsType<IfcReal>(((IfcPropertySingleValue)width).NominalValue).Real);
+
+            // In a drawing in feet, 2.5 m is written in the model's unit: 8.2021 ft.
+            folder = TestHost.NewFolder();
+            TestHost.Open(Drawing(folder, OnePoint + ", { \"$type\": \"SettingsRoot\", \"DrawingUnits\": \"Feet\" }, { \"$type\": \"PointStyle\", \"Name\": \"Standard\" }"));
+            File.WriteAllText(Path.Combine(folder, "out_Project_IFC_Properties.csv"), "PropertySet Name,Property Name,Value,PropertyUnit\nPset_Custom,Width,2.5,m\n");
+            ifc = Path.Combine(folder, "out.ifc");
+            TestHost.Run("IfcInfraExport", ifc);
+            width = new DatabaseIfc(ifc).Project.IsDefinedBy.SelectMany(r => r.RelatingPropertyDefinition).OfType<IfcPropertySet>().Single(p => p.Name == "Pset_Custom").HasProperties["Width"];
+            Assert.Equal(8.2021, Math.Round(((IfcLengthMeasure)((IfcPropertySingleValue)width).NominalValue).Measure, 4));
         }
     }
 }

@@ -232,15 +232,15 @@ namespace Civil3D_IFC.Common
                 if (fieldValue is double)
                 {
                     double dValue = (double)fieldValue;
-                    // Metre values get no unit and are scaled by ScaleSI; with ScaleSI 1000, 2.5
+                    // Metre values get no unit and are divided by ScaleSI; with ScaleSI 0.001, 2.5
                     // becomes 2500.
-                    value = new IfcLengthMeasure(dValue * db.ScaleSI);
+                    value = new IfcLengthMeasure(dValue / db.ScaleSI);
                 }
                 else
                 {
                     double d;
                     if (double.TryParse(fieldValue.ToString(), out d))
-                        value = new IfcLengthMeasure(d * db.ScaleSI);
+                        value = new IfcLengthMeasure(d / db.ScaleSI);
                 }
             }
             else if (string.Compare(units, "feet", true) == 0)
@@ -248,15 +248,15 @@ namespace Civil3D_IFC.Common
                 if (fieldValue is double)
                 {
                     double dValue = (double)fieldValue;
-                    // Feet go to metres and then through ScaleSI; with FeetToMetre 0.3048 and
+                    // Feet go to metres and are then divided by ScaleSI; with FeetToMetre 0.3048 and
                     // ScaleSI 1, 10 becomes 3.048.
-                    value = new IfcLengthMeasure(dValue * IfcUnitAssignment.FeetToMetre * db.ScaleSI);
+                    value = new IfcLengthMeasure(dValue * IfcUnitAssignment.FeetToMetre / db.ScaleSI);
                 }
                 else
                 {
                     double d;
                     if (double.TryParse(fieldValue.ToString(), out d))
-                        value = new IfcLengthMeasure(d * IfcUnitAssignment.FeetToMetre * db.ScaleSI);
+                        value = new IfcLengthMeasure(d * IfcUnitAssignment.FeetToMetre / db.ScaleSI);
                 }
             }
             if (value == null)

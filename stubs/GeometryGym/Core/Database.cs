@@ -52,8 +52,8 @@ namespace GeometryGym.Ifc
 			IfcNamedUnit u = Project?.UnitsInContext?[IfcUnitEnum.LENGTHUNIT];
 			return u == null ? 1 : u.SIFactor();
 		}
-		// Factor that turns metres into the model's length unit (1000 in a millimetre model).
-		public double ScaleSI => 1 / LengthSIFactor();
+		// The SI scale of the model's length unit: metres per unit (0.001 in a millimetre model).
+		public double ScaleSI => LengthSIFactor();
 		// Factor that turns the model's plane angle unit into radians.
 		public double ScaleAngle()
 		{
