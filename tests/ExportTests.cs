@@ -433,5 +433,86 @@ namespace Civil3D_IFC.Tests
             width = new DatabaseIfc(ifc).Project.IsDefinedBy.SelectMany(r => r.RelatingPropertyDefinition).OfType<IfcPropertySet>().Single(p => p.Name == "Pset_Custom").HasProperties["Width"];
             Assert.Equal(8.2021, Math.Round(((IfcLengthMeasure)((IfcPropertySingleValue)width).NominalValue).Measure, 4));
         }
+
+        // Alignment A with a Bloss spiral, which has no semantic IFC segment: its major station label becomes an
+        // annotation and its sampled profile is measured from the base point (0,0,3). Alignment B, mapped by its layer
+        // to a product, starts with a station equation to 1000: its starting station says so.
+        [Fact]
+        public void ExportWritesAlignmentsWithoutSemanticGeometry()
+        {
+            string folder = TestHost.NewFolder();
+            TestHost.Open(Drawing(folder,
+                "{ \"$type\": \"CogoPoint\", \"Handle\": \"50\", \"PointNumber\": 1, \"Location\": [0, 0, 3], \"RawDescription\": \"IFC Project Base Point\" }," +
+                "{ \"$type\": \"LayerTableRecord\", \"Handle\": \"20\", \"Name\": \"Axis\" }, { \"$type\": \"LabelStyle\", \"Handle\": \"21\", \"Name\": \"Major\" }," +
+                "{ \"$type\": \"Alignment\", \"Handle\": \"30\", \"Name\": \"A\", \"EntityList\": [ { \"$type\": \"AlignmentLine\", \"EntityId\": 1, \"SubEntities\": [ { \"$type\": \"AlignmentSubEntityLine\", \"Start\": [0, 0], \"End\": [100, 0] } ] }," +
+                " { \"$type\": \"AlignmentSpiral\", \"EntityId\": 2, \"SubEntities\": [ { \"$type\": \"AlignmentSubEntitySpiral\", \"Start\": [100, 0], \"End\": [139.96, 1.33], \"SpiralLength\": 40, \"EndRadius\": 200, \"Definition\": \"Bloss\" } ] } ] }," +
+                "{ \"$type\": \"Profile\", \"Handle\": \"31\", \"OwnerId\": \"30\", \"Name\": \"FG\", \"PVIList\": [ { \"Station\": 0, \"Elevation\": 10 }, { \"Station\": 140, \"Elevation\": 12 } ] }," +
+                "{ \"$type\": \"AlignmentLabelGroup\", \"Handle\": \"32\", \"OwnerId\": \"30\", \"StyleId\": \"21\", \"LabelType\": \"MajorStationLabel\", \"Labels\": [ { \"LabelLocation\": [50, 0, 0] } ] }," +
+                "{ \"$type\": \"Alignment\", \"Handle\": \"40\", \"Name\": \"B\", \"mLayer\": \"Axis\", \"EntityList\": [ { \"$type\": \"AlignmentLine\", \"EntityId\": 1, \"SubEntities\": [ { \"$type\": \"AlignmentSubEntityLine\", \"Start\": [0, 50], \"End\": [100, 50] } ] } ]," +
+                " \"StationEquationList\": [ { \"RawStationBack\": 0, \"StationAhead\": 1000, \"EquationType\": \"Increasing\" } ] }"));
+            File.WriteAllText(Path.Combine(folder, "IfcInfraExportMapping.json"), "{ \"MapCADLayerName\": [ { \"Name\": \"Axis\", \"IfcExportAs\": \"IfcBuildingElementProxy\" } ] }");
+            string ifc = Path.Combine(folder, "a.ifc");
+            TestHost.Run("IfcInfraExport", ifc);
+
+            var db = new DatabaseIfc(ifc);
+            Assert.Single(db.OfType<IfcAnnotation>(), a => a.ObjectType == "IfcReferent.REFERENCEMARKER");
+            var vertical = db.OfType<IfcAnnotation>().Single(a => a.Name == "FG");
+            var points = ((IfcCartesianPointList3D)vertical.Representation.Representations.SelectMany(r => r.Items).OfType<IfcIndexedPolyCurve>().Single().Points).CoordList;
+            Assert.Equal(new[] { 7.0, 9.0 }, new[] { points.First().Item3, points.Last().Item3 }.Select(z => Math.Round(z, 6)));
+            var start = db.OfType<IfcAnnotation>().Single(a => a.ObjectType == "IfcReferent.STATION");
+            var station = start.IsDefinedBy.SelectMany(r => r.RelatingPropertyDefinition).OfType<IfcPropertySet>().Single(p => p.Name == "ePset_Stationing").HasProperties["Station"];
+            Assert.Equal(1000.0, ((IfcLengthMeasure)((IfcPropertySingleValue)station).NominalValue).Measure);
+        }
+
+        // With visible layers only, an alignment on a frozen layer whose name holds a parenthesis is left out; a
+        // structure style rule maps the manholes (style "Manhole") to IfcBuildingElementProxy.
+        [Fact]
+        public void ExportAppliesLayerStatesAndStructureStyleRules()
+        {
+            string folder = TestHost.NewFolder();
+            TestHost.OpenData("export_road.json", folder);
+            var drawing = JObject.Parse(File.ReadAllText(Path.Combine(folder, "export_road.json")));
+            drawing["Objects"].Single(o => (string)o["Handle"] == "20")["Name"] = "Road (old";
+            drawing["Objects"].Single(o => (string)o["Handle"] == "20")["IsFrozen"] = true;
+            foreach (var o in drawing["Objects"].Where(o => (string)o["mLayer"] == "Road" && (string)o["$type"] != "Alignment"))
+                o["mLayer"] = "0";
+            drawing["Objects"].Single(o => (string)o["Handle"] == "30")["mLayer"] = "Road (old";
+            string path = Drawing(folder, "", "{\"Export\":{\"VisibleLayersOnly\":true}}");
+            File.WriteAllText(path, drawing.ToString());
+            TestHost.Open(path);
+            File.WriteAllText(Path.Combine(folder, "IfcInfraExportMapping.json"), "{ \"MapStructureStyleName\": [ { \"Name\": \"Manhole\", \"IfcExportAs\": \"IfcBuildingElementProxy\" } ] }");
+            string ifc = Path.Combine(folder, "l.ifc");
+            TestHost.Run("IfcInfraExport", ifc);
+
+            var db = new DatabaseIfc(ifc);
+            Assert.Empty(db.OfType<IfcAlignment>());
+            Assert.Equal("Ground", db.OfType<IfcGeographicElement>().Single().Name);
+            Assert.Equal(new[] { "MH1", "MH2" }, db.OfType<IfcBuildingElementProxy>().Select(s => s.Name).OrderBy(n => n));
+            Assert.Empty(db.OfType<IfcDistributionChamberElement>());
+        }
+
+        // A surface positioned on the alignment is placed at the centre of its extents, (105,10,10.5): 105 along the
+        // alignment, 10 to its left.
+        [Fact]
+        public void ExportPlacesPositionedSurfaceAtItsCentre()
+        {
+            string folder = TestHost.NewFolder();
+            TestHost.OpenData("export_road.json", folder);
+            TestHost.Run("IfcInfraAssignLinearPositioning", "40", "30");
+            string ifc = Path.Combine(folder, "s.ifc");
+            TestHost.Run("IfcInfraExport", ifc);
+
+            var surface = new DatabaseIfc(ifc).OfType<IfcGeographicElement>().Single();
+            var location = ((IfcLinearPlacement)surface.ObjectPlacement).RelativePlacement.Location;
+            Assert.Equal(new[] { 105.0, 10.0 }, new[] { ((IfcLengthMeasure)location.DistanceAlong).Measure, location.OffsetLateral }.Select(v => Math.Round(v, 0)));
+        }
+
+        // A property set template of the property mapping keeps its template type as an IFC template.
+        [Fact]
+        public void PropertySetTemplateKeepsItsType()
+        {
+            var template = new Exporter.PropertySetTemplate("Maintenance") { TemplateType = IfcPropertySetTemplateTypeEnum.PSET_TYPEDRIVENONLY };
+            Assert.Equal(IfcPropertySetTemplateTypeEnum.PSET_TYPEDRIVENONLY, template.convertToIfc(new DatabaseIfc(ModelView.Ifc4X3NotAssigned)).TemplateType);
+        }
     }
 }

@@ -201,6 +201,11 @@ namespace Civil3D_IFC.Exporter
                         else if (stationPset != null)
                         {
                             stationPset.AddProperty(new IfcPropertySingleValue(database, "HasIncreasingStation", equation.EquationType == StationEquationType.Increasing));
+                            if (Math.Abs(equation.StationAhead - startingStation) > ifcTol)
+                            {
+                                startEquation.StationAhead = equation.StationAhead;
+                                (stationPset.FindProperty("Station") as IfcPropertySingleValue).NominalValue = new IfcLengthMeasure(equation.StationAhead);
+                            }
                         }
                         // An equation at the very start only changes the starting referent.
                         // Skipping the rest of the loop body keeps a second referent from being
@@ -287,8 +292,8 @@ namespace Civil3D_IFC.Exporter
                                 {
                                     ObjectLogExport subEntityLog = alignmentLog.AddEntity("StationLabel", "IfcReferent");
 
-                                    // This is never reassigned here, so labels always take the
-                                    // referent branch when an IfcAlignment host exists.
+                                    // This is never reassigned here, so labels take the
+                                    // referent branch whenever an IfcAlignment host can give one.
                                     string referentEntity = "IfcReferent.REFERENCEMARKER";  // default
                                     if (labelStyle != null)
                                     {
@@ -315,16 +320,16 @@ namespace Civil3D_IFC.Exporter
                                     }
 
                                     IfcProduct objectForAnnotation = null;
-                                    if (referentEntity.ToLower().StartsWith("ifcreferent") && alignmentIfc != null)
+                                    // CreateReferenceReferent returns null when detectAlignment
+                                    // fails, for example when no horizontal curve is set. The
+                                    // label is then exported as an annotation.
+                                    IfcReferent referent = (referentEntity.ToLower().StartsWith("ifcreferent") && alignmentIfc != null) ? CreateReferenceReferent(labelRawStation) : null;
+                                    if (referent != null)
                                     {
                                         // A new referent comes out nested under the alignment by
                                         // its constructor. It is removed from that nest so it can
                                         // be re-nested with its label group in station order
                                         // below.
-                                        IfcReferent referent = CreateReferenceReferent(labelRawStation);
-                                        // CreateReferenceReferent returns null when
-                                        // detectAlignment fails, for example when no horizontal
-                                        // curve is set. In that case this dereference would throw.
                                         if (referent.Nests != null)
                                             referent.Nests.RelatedObjects.Remove(referent);
                                         objectForAnnotation = referent;
@@ -412,6 +417,8 @@ namespace Civil3D_IFC.Exporter
             // A referent within mTolerance of an existing one in the group is reused, so products
             // at the same station share one referent and one IfcRelPositions.
             IfcReferent referent = CreateOrFindReferenceReferent(rawStation, mGroupReferenceReferents, exportFactory);
+            if (referent == null)
+                return;
 
             if (referent.Positions.Count == 0)
             {

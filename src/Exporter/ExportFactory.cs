@@ -927,12 +927,10 @@ namespace Civil3D_IFC.Exporter
             if (!isZAxis)
                 placement.Axis = new IfcDirection(db, vRelativeZ.X, vRelativeZ.Y, vRelativeZ.Z);
             IfcLocalPlacement plocal = null;
-            // The relative coordinates were computed against host3d, yet this placement is
-            // attached to the host product's placement. The two agree only when that placement is
-            // the one recorded in host3d.
-            if (hostProduct != null && hostProduct.ObjectPlacement != null)
+            // The relative coordinates were computed against host3d, the system of parentPlacement.
+            if (parentPlacement != null)
             {
-                plocal = new IfcLocalPlacement(hostProduct.ObjectPlacement, placement);
+                plocal = new IfcLocalPlacement(parentPlacement, placement);
             }
             else
             {

@@ -671,8 +671,7 @@ namespace Civil3D_IFC.Exporter
 
                         double designedPointX = 0;
                         double designedPointY = 0;
-                        // Here Z is shifted by +ProjectBasePoint.Z, while X and Y are negated.
-                        Vector3d offSetPoint = new Vector3d(-mExportFactory.ProjectBasePoint.X, -mExportFactory.ProjectBasePoint.Y, mExportFactory.ProjectBasePoint.Z);
+                        Vector3d offSetPoint = new Vector3d(-mExportFactory.ProjectBasePoint.X, -mExportFactory.ProjectBasePoint.Y, -mExportFactory.ProjectBasePoint.Z);
 
                         double startStation =  profile.StartingStation;
                         double endStation =  profile.EndingStation; 

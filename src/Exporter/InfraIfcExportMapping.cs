@@ -384,9 +384,8 @@ namespace Civil3D_IFC.Exporter
                 if (visibleLayersOnly && (layer.IsFrozen || layer.IsOff))
                 {
                     // A frozen or off layer gets a non-exporting rule, which selectMapping always
-                    // puts first. mSource records why. The layer name is passed to Regex
-                    // unescaped, so regex characters in it act as pattern syntax.
-                    mMappingAggregate.LayerMapping[layer.Name] = new LayerStateMapping(new Regex(layer.Name), "", false) { mSource = layer.IsFrozen ? "LayerIsFrozen" : "LayerIsOff" };
+                    // puts first. mSource records why.
+                    mMappingAggregate.LayerMapping[layer.Name] = new LayerStateMapping(new Regex(Regex.Escape(layer.Name)), "", false) { mSource = layer.IsFrozen ? "LayerIsFrozen" : "LayerIsOff" };
                 }
                 else
                 {
@@ -479,10 +478,7 @@ namespace Civil3D_IFC.Exporter
 
         internal NominatedMappings GetAlignmentMapping(Alignment alignment, ObjectLogExport log)
         {
-            // Unlike the other typed getters, this runs the layer regexes directly instead of
-            // reading the per-layer cache, so it does not see the frozen or off entries added by
-            // SetLayerMapping.
-            Mapping layerMapping = getLayerMappingWorker(alignment.Layer);
+            Mapping layerMapping = FindMappingByLayerName(alignment.Layer);
             Mapping mapping = FindMap(alignment.StyleName, mMappingAggregate.mAlignmentStylesMapping);
             return selectMapping(layerMapping, mapping, ClassMapSource.Style, log);
         }
@@ -604,9 +600,7 @@ namespace Civil3D_IFC.Exporter
         internal NominatedMappings GetStructureMapping(Structure structure, ObjectLogExport log)
         {
             Mapping layerMapping = FindMappingByLayerName(structure.Layer);
-            // Structure styles are matched against the corridor style rules, not
-            // MapStructureStyleName.
-            Mapping mapping = FindMap(structure.StyleName, mMappingAggregate.mCorridorStylesMapping);
+            Mapping mapping = FindMap(structure.StyleName, mMappingAggregate.mStructureStylesMapping);
             return selectMapping(layerMapping, mapping, ClassMapSource.Style, log);
         }
 

@@ -185,6 +185,7 @@ namespace Civil3D_IFC.Exporter
             List<IfcSimplePropertyTemplate> ifcSimpleTemplates = PropertyTemplates.ConvertAll(x => x.convertToIfc(db));
             var ifcPropertyTemplate = new IfcPropertySetTemplate(Name, ifcSimpleTemplates);
             ifcPropertyTemplate.Description = Description;
+            ifcPropertyTemplate.TemplateType = TemplateType;
             ifcPropertyTemplate.ApplicableEntity = this.ApplicableEntities;
 
             return ifcPropertyTemplate;

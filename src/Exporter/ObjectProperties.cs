@@ -87,8 +87,6 @@ namespace Civil3D_IFC.Exporter
                 projectBasePoint = factory.ProjectBasePoint;
             }
 
-            IdentifyInsertionPoint(obj, projectBasePoint);
-
             ObjectIdCollection propertySetIds = PropertyDataServices.GetPropertySets(obj);
             List<PropertySet> propertySets = new List<PropertySet>();
             foreach (ObjectId id in propertySetIds)
@@ -172,6 +170,9 @@ namespace Civil3D_IFC.Exporter
                     }
                 }
             }
+
+            // The surface placement depends on the linear positioning references read above.
+            IdentifyInsertionPoint(obj, projectBasePoint);
         }
 
         private void IdentifyInsertionPoint(DBObject obj, Point3d projectBasePoint)
