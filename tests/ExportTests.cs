@@ -514,5 +514,57 @@ namespace Civil3D_IFC.Tests
             var template = new Exporter.PropertySetTemplate("Maintenance") { TemplateType = IfcPropertySetTemplateTypeEnum.PSET_TYPEDRIVENONLY };
             Assert.Equal(IfcPropertySetTemplateTypeEnum.PSET_TYPEDRIVENONLY, template.convertToIfc(new DatabaseIfc(ModelView.Ifc4X3NotAssigned)).TemplateType);
         }
+
+        // The corridor's shapes: each closed profile runs anticlockwise, the right lane's (listed clockwise) as well as the
+        // left lane's. An offset baseline whose code is also a main code ("Crown"): each feature line gets a name of its own and
+        // the id hashed from it.
+        [Fact]
+        public void ExportWritesCorridorProfilesAnticlockwiseAndFeatureLinesWithOwnNames()
+        {
+            string folder = TestHost.NewFolder();
+            var drawing = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", "corridor.json")));
+            drawing["Objects"].Single(o => (string)o["$type"] == "Corridor")["BaselineList"][0]["OffsetBaselineList"] = JArray.Parse(
+                "[{ \"Name\": \"Ditch\", \"RegionList\": [{ \"AppliedAssemblyList\": [" +
+                "{ \"Station\": 0, \"AppliedSubassemblyList\": [{ \"PointList\": [{ \"Codes\": [\"Crown\"], \"Offset\": 8, \"Elevation\": -1 }] }] }," +
+                "{ \"Station\": 50, \"AppliedSubassemblyList\": [{ \"PointList\": [{ \"Codes\": [\"Crown\"], \"Offset\": 8, \"Elevation\": -1 }] }] }] }] }]");
+            string path = Drawing(folder, "", "{\"Export\":{\"ExportCorridorFeatureLines\":true}}");
+            File.WriteAllText(path, drawing.ToString());
+            TestHost.Open(path);
+            string ifc = Path.Combine(folder, "c.ifc");
+            TestHost.Run("IfcInfraExport", ifc);
+
+            var db = new DatabaseIfc(ifc);
+            var rings = db.OfType<IfcSectionedSolidHorizontal>().SelectMany(s => s.CrossSections).Select(c => ((IfcCartesianPointList2D)((IfcIndexedPolyCurve)((IfcArbitraryClosedProfileDef)c).OuterCurve).Points).CoordList).ToList();
+            Assert.Equal(10, rings.Count);
+            Assert.All(rings, r => Assert.True(r.Select((p, i) => p.Item1 * r[(i + 1) % r.Count].Item2 - r[(i + 1) % r.Count].Item1 * p.Item2).Sum() > 0));
+            var annotations = db.OfType<IfcAnnotation>().ToList();
+            Assert.Equal(9, annotations.Select(a => a.Name).Distinct().Count());
+            Assert.All(annotations, a => Assert.Equal(ParserIfc.HashGlobalID(a.Name), a.GlobalId));
+        }
+
+        // The right lane's top link has no length at stations 0, 25 and 100: one short section is kept at each end,
+        // so its surface runs from 25 to 100.
+        [Fact]
+        public void ExportKeepsOneShortSectionAtEachEndOfACorridorSurface()
+        {
+            string folder = TestHost.NewFolder();
+            var drawing = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", "corridor.json")));
+            var stations = drawing["Objects"].Single(o => (string)o["$type"] == "Corridor")["BaselineList"][0]["RegionList"][0]["AppliedAssemblyList"];
+            foreach (int i in new[] { 0, 1, 4 })
+            {
+                var etw = stations[i]["AppliedSubassemblyList"][0]["PointList"][1];
+                etw["Offset"] = 0.0;
+                etw["Elevation"] = 0.0;
+            }
+            string path = Drawing(folder, "");
+            File.WriteAllText(path, drawing.ToString());
+            TestHost.Open(path);
+            string ifc = Path.Combine(folder, "c.ifc");
+            TestHost.Run("IfcInfraExport", ifc);
+
+            var positions = new DatabaseIfc(ifc).OfType<IfcSectionedSurface>().Select(s => s.CrossSectionPositions.Select(p => ((IfcLengthMeasure)p.Location.DistanceAlong).Measure).ToArray()).ToList();
+            Assert.Equal(4, positions.Count);
+            Assert.Equal(new[] { 25.0, 50.0, 75.0, 100.0 }, positions.Single(p => p.Length < 5));
+        }
     }
 }

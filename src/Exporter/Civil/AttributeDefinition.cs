@@ -63,6 +63,11 @@ namespace Civil3D_IFC.Exporter.Civil
                             obj.Name = mValue;
                         }
                         break;
+                    case AttributeName.Description:
+                        {
+                            obj.Description = mValue;
+                        }
+                        break;
                     case AttributeName.ObjectType:
                         {
                             obj.ObjectType = mValue;

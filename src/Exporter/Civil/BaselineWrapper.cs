@@ -99,12 +99,12 @@ namespace Civil3D_IFC.Exporter.Civil
       // each wrapper covers a contiguous run of one assembly.
       foreach (BaselineRegion region in mBaseline.BaselineRegions)
       {
-        // First() throws if a region has no applied assemblies; with two or more, the second entry
+        // First() throws if a region has no applied assemblies; with two or more, the last entry
         // is taken instead of the first.
         var appliedAssembly = region.AppliedAssemblies.First();
         if (region.AppliedAssemblies.Count > 1)
         {
-          appliedAssembly = region.AppliedAssemblies[1];
+          appliedAssembly = region.AppliedAssemblies[region.AppliedAssemblies.Count - 1];
         }
         var assemblyId = appliedAssembly.AssemblyId; // You can include multiple Assemblies for a region, so if we want the Assembly to be from sweeps, we should use the last one.
         var startStation = region.StartStation;

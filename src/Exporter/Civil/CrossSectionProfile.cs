@@ -102,11 +102,10 @@ namespace Civil3D_IFC.Exporter.Civil
                                 break;
                             }
                         }
-                        // No remaining link touches the tip, so the loop stops and mPoints stays
-                        // empty. Callers then see a profile with no points, and HasLength or
-                        // HasArea would throw on First().
+                        // No remaining link touches the tip, so the loop stops and the chain built
+                        // so far becomes the profile.
                         if (curLink == null)
-                            return;
+                            break;
                     }
                 }
 
@@ -162,23 +161,22 @@ namespace Civil3D_IFC.Exporter.Civil
                 pts = newPts;
             }
             mPoints.AddRange(pts);
-            // The closed check uses 3D positions on the rotated list, whose last point differs
-            // from the first after the closing point is removed. It only holds when coincident
-            // points remain at the start and end.
-            if (pts.Count > 1 && (pts.First().mXYZ.DistanceTo(pts.Last().mXYZ) < tol))
+            // The closed check uses the ends found before the closing point was removed.
+            if (pts.Count > 1 && f.GetDistanceTo(l) <= tol)
                 forceAnticlockwise();
         }
 
         /// <summary>
-        /// Shoelace-style sum over consecutive vertices. Because it uses (x2-x1)(y2+y1), the sum is
-        /// positive for clockwise rings, so those get reversed. For the square
-        /// (0,0),(1,0),(1,1),(0,1) the sum over the listed edges is -1, so it is left as is.
+        /// Shoelace-style sum over consecutive vertices, the closing edge included. Because it uses
+        /// (x2-x1)(y2+y1), the sum is positive for clockwise rings, so those get reversed behind
+        /// their first vertex. For the square (0,0),(1,0),(1,1),(0,1) the sum over its edges is -1,
+        /// so it is left as is.
         /// </summary>
         private void forceAnticlockwise()
         {
             double area = 0;
-            Point2d lastPoint = mPoints.First().mPoint;
-            foreach (Point2d pt in mPoints.Skip(1).Select(x => x.mPoint))
+            Point2d lastPoint = mPoints.Last().mPoint;
+            foreach (Point2d pt in mPoints.Select(x => x.mPoint))
             {
                 area += (pt.X - lastPoint.X) * (pt.Y + lastPoint.Y);
                 lastPoint = pt;
@@ -186,7 +184,7 @@ namespace Civil3D_IFC.Exporter.Civil
 
             if (area / 2 > 0)
             {
-                mPoints.Reverse();
+                mPoints.Reverse(1, mPoints.Count - 1);
             }
         }
 

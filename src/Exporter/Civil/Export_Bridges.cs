@@ -82,9 +82,7 @@ namespace Civil3D_IFC.Exporter.Civil
                     string subtype = "IfcBridgePart.ABUTMENT";
                     foreach (BridgeAbutment part in bridgeWrapper.mAbutments)
                     {
-                        // Unlike piers, abutment logs are created standalone rather than added
-                        // under partLog.
-                        var myLog = new ObjectLogExport(part, subtype);
+                        var myLog = partLog.AddEntity(part, subtype);
                         var myProperties = new ObjectProperties(exportFactory, null, myLog, partProperties.mCoordinateSystem3d);
                         var myIfcpart = exportFactory.ConstructProduct(myLog, ifcpart, myProperties) as IfcProduct;
                         myIfcpart.Name = part.Name;

@@ -181,9 +181,8 @@ namespace Civil3D_IFC.Exporter.Civil
 
             foreach (ObjectId pointGroupID in document.PointGroups)
             {
-                // Point groups are opened for write, which a read-only transaction or a locked
-                // group would reject.
-                if (transaction.GetObject(pointGroupID, OpenMode.ForWrite) is PointGroup pointGroup)
+                // Point groups are only read here.
+                if (transaction.GetObject(pointGroupID, OpenMode.ForRead) is PointGroup pointGroup)
                 {
                     // The built-in group holding every point is skipped, so the export does not
                     // carry a duplicate group of all points; the name match ignores case.

@@ -257,6 +257,8 @@ namespace Civil3D_IFC.Exporter.Civil
                     string flsExportPefix = (corridor.Name) + ":" + baseline.Name + ":";
 
                     IfcLocalPlacement lp = new IfcLocalPlacement(baselineIfc.ObjectPlacement, database.Factory.XYPlanePlacement);
+                    // Shared by the main and offset maps, so their feature line names stay unique.
+                    var featureLineNameActive = new HashSet<string>();
 
                     if (baseline.MainBaselineFeatureLines.FeatureLineCollectionMap.Count > 0)
                     {
@@ -264,7 +266,7 @@ namespace Civil3D_IFC.Exporter.Civil
                         log.Collections.Add(colEntity);
                         var ifcGroupList = ExportCorridorFeaturelines(baselineIfc, flsExportPefix, hostCoordinateSystem,
                             baseline.MainBaselineFeatureLines.FeatureLineCollectionMap, exportFeatureLines,
-                            exportFactory, baselineWrapper, colEntity, corridor, corridorAggregate);
+                            exportFactory, baselineWrapper, colEntity, corridor, corridorAggregate, featureLineNameActive);
                         // Only spatial baselines get the group referenced into their structure.
                         // Otherwise the group only relates its member groups.
                         if (ifcGroupList != null && ifcGroupList.Count > 0)
@@ -295,7 +297,7 @@ namespace Civil3D_IFC.Exporter.Civil
 
                             var ifcGroupList = ExportCorridorFeaturelines(baselineIfc, flsExportPefix, hostCoordinateSystem,
                                 offsetFls.FeatureLineCollectionMap, exportFeatureLines,
-                                exportFactory, baselineWrapper, colEntity, corridor, corridorAggregate);
+                                exportFactory, baselineWrapper, colEntity, corridor, corridorAggregate, featureLineNameActive);
                             if (ifcGroupList.Count > 0)
                             {
                                 // This yields a doubled colon, for example "C1:BL1::Offset1",
@@ -340,10 +342,9 @@ namespace Civil3D_IFC.Exporter.Civil
                 string namePrefix, CoordinateSystem3d hostCoordinates,
                 FeatureLineCollectionMap featureLineCollectionMap, Export_FeatureLines featureLineExporter,
                 ExportFactory exportFactory, BaselineWrapper baseline, CollectionEntities collection,
-                Corridor corridor, CorridorAggregate corridorAggregate)
+                Corridor corridor, CorridorAggregate corridorAggregate, HashSet<string> featureLineNameActive)
         {
             var database = baselineIfc.Database;
-            var featureLineNameActive = new HashSet<string>();
             List<IfcGroup> ifcGroupList = new List<IfcGroup>();
             foreach (FeatureLineCollection flC in featureLineCollectionMap)
             {
@@ -390,11 +391,10 @@ namespace Civil3D_IFC.Exporter.Civil
                     {
                         var name = namePrefix + corridorFeatureLine.CodeName;
                         var counter = 0;
-                        // Feature line names must be unique within one call: the first copy keeps
-                        // the plain name and later copies get "(1)", "(2)" and so on. For example,
-                        // two pieces of code "ETW" under prefix "C1:BL1:" become "C1:BL1:ETW" and
-                        // "C1:BL1:ETW(1)". The set only lives for one collection map, so the main
-                        // and offset maps of the same baseline can produce the same name.
+                        // Feature line names must be unique within one baseline: the first copy
+                        // keeps the plain name and later copies get "(1)", "(2)" and so on. For
+                        // example, two pieces of code "ETW" under prefix "C1:BL1:" become
+                        // "C1:BL1:ETW" and "C1:BL1:ETW(1)", whether in the main or an offset map.
                         while (featureLineNameActive.Add(name) == false)
                         {
                             counter++;

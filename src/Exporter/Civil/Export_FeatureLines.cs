@@ -52,10 +52,10 @@ namespace Civil3D_IFC.Exporter.Civil
             var layerMaster = transaction.GetObject(civilDatabase.LayerTableId, OpenMode.ForRead) as LayerTable;
             IfcLocalPlacement lp = new IfcLocalPlacement(host.ObjectPlacement, db.Factory.XYPlanePlacement);
 
-            // With a prefix, the progress text is set off by " : [" before it; without one, it
-            // ends with "]" only.
-            string badLeft = string.IsNullOrEmpty(statusPrefix) ? "" : " : [";
-            string badRight = string.IsNullOrEmpty(statusPrefix) ? "]" : "";
+            // With a prefix, the progress text follows it in brackets after " : "; without one, it
+            // stands alone.
+            string badLeft = string.IsNullOrEmpty(statusPrefix) ? "" : statusPrefix + " : [";
+            string badRight = string.IsNullOrEmpty(statusPrefix) ? "" : "]";
 
             int index = 0;
             int total = featureLines.Count;
@@ -115,7 +115,7 @@ namespace Civil3D_IFC.Exporter.Civil
         {
             IfcGeometricRepresentationContext context = host.Database.Factory.SubContext(IfcGeometricRepresentationSubContext.SubContextIdentifier.Plan);
             IfcIndexedPolyCurve poly = new IfcIndexedPolyCurve(featureLine.mPointList);
-            IfcProductDefinitionShape shape = new IfcProductDefinitionShape(new IfcShapeRepresentation(context, poly, ShapeRepresentationType.Curve2D));
+            IfcProductDefinitionShape shape = new IfcProductDefinitionShape(new IfcShapeRepresentation(context, poly, ShapeRepresentationType.Curve3D));
 
             ObjectProperties properties = featureLine.mObjectProperties;
             // Corridor properties are merged into the same properties object after the product is

@@ -370,7 +370,7 @@ namespace Civil3D_IFC.Exporter.Civil
                         // fresh index, so every face index still points into pntsConverted.
                         if (!vertexDict.TryGetValue(tinSurfVertex, out tinSurfVertexInt))
                         {
-                            pntsConverted.Add(tinSurfVertex.Location);
+                            pntsConverted.Add(tinSurfVertex.Location.TransformBy(transform));
                             vertexDict[tinSurfVertex] = tinSurfVertexInt = vertexIndex++;
                         }
                         vertexesInts.Add(tinSurfVertexInt);

@@ -68,9 +68,11 @@ namespace Civil3D_IFC.Exporter.Civil {
                     }
                     // Link styles are gathered for every shape code, not just the priority one, so
                     // the property set can reflect all matching links.
-                    foreach (string link in mShape.CorridorCodes) {
-                        if (csw.mLinkStyles.TryGetValue(link, out CodeSetStyleItemWrapper? value))
-                            linkCSItems.Add(value);
+                    if (mShape != null) {
+                        foreach (string link in mShape.CorridorCodes) {
+                            if (csw.mLinkStyles.TryGetValue(link, out CodeSetStyleItemWrapper? value))
+                                linkCSItems.Add(value);
+                        }
                     }
                 }
             }

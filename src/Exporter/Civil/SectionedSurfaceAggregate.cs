@@ -46,12 +46,12 @@ namespace Civil3D_IFC.Exporter.Civil {
             }
             // One degenerate profile is kept at each end as a closing section, so trimming only
             // happens when more than one lies at either end. For example, with 10 profiles, start
-            // 3 and end 7, skip is 2 and take is 6, keeping profiles 2 to 7. Placements are cut
+            // 3 and end 7, skip is 2 and take is 7, keeping profiles 2 to 8. Placements are cut
             // identically so they stay paired with their profiles.
             if (start > 1 || end < CrossSectionProfiles.Count - 2) {
                 //remove last n, but then replace with last one
-                int skip = start - 1;
-                int take = end - start + 2;
+                int skip = Math.Max(start - 1, 0);
+                int take = Math.Min(end + 1, CrossSectionProfiles.Count - 1) - skip + 1;
                 CrossSectionProfiles = CrossSectionProfiles.Skip(skip).Take(take).ToList();
                 Placements = Placements.Skip(skip).Take(take).ToList();
             }
@@ -89,8 +89,7 @@ namespace Civil3D_IFC.Exporter.Civil {
 
             if (String.IsNullOrEmpty(codeSetName) == false) {
                 if (corridorAggregate.mCodeSetStyles.TryGetValue(codeSetName, out CodeSetStyleWrapper? csw)) {
-                    // Unlike the solid case, log.Code is used here without a null or empty check.
-                    if (csw.mLinkStyles.TryGetValue(log.Code, out csiw)) {
+                    if (String.IsNullOrEmpty(log.Code) == false && csw.mLinkStyles.TryGetValue(log.Code, out csiw)) {
                         csiw.InitializeIfc(exportFactory, db, corridorAggregate);
                         string layer = csiw.IdentifyLayer();
                         Autodesk.Civil.DatabaseServices.Styles.StyleBase? style = null;
@@ -100,9 +99,11 @@ namespace Civil3D_IFC.Exporter.Civil {
                         if (nMappings != null && nMappings.ExcludedForExport())
                             return null;
                     }
-                    foreach (string link in mLink.CorridorCodes) {
-                        if (csw.mLinkStyles.TryGetValue(link, out CodeSetStyleItemWrapper? value))
-                            linkCSItems.Add(value);
+                    if (mLink != null) {
+                        foreach (string link in mLink.CorridorCodes) {
+                            if (csw.mLinkStyles.TryGetValue(link, out CodeSetStyleItemWrapper? value))
+                                linkCSItems.Add(value);
+                        }
                     }
                 }
             }
