@@ -295,5 +295,56 @@ namespace Civil3D_IFC.Tests
             Assert.Equal(2, solids.Count);
             Assert.All(solids, s => Assert.Equal(Math.PI / 2, s.Volume, 2));
         }
+
+        // IFC4x1 verticals: a convex parabola ending the profile falls to 0 %; segments wholly before station 0 are dropped
+        // and the profile starts on the first kept one. A surface profile imported again is kept, not made twice.
+        [Fact]
+        public void LegacyAndSurfaceProfiles_StartEndAndReimportAsTheFileGives()
+        {
+            string folder = TestHost.NewFolder();
+            string legacy = File.ReadAllText(Data("import_4x1.ifc", folder));
+
+            string lastParabola = Path.Combine(folder, "lastparabola.ifc");
+            File.WriteAllText(lastParabola, legacy.Replace("IFCALIGNMENT2DVERTICAL((#61,#62,#63))", "IFCALIGNMENT2DVERTICAL((#61,#62))"));
+            Database db = TestHost.Open().Database;
+            TestHost.Run("IfcInfraImport", lastParabola);
+            var pvis = Assert.Single(Live<Profile>(db)).PVIs.ToList();
+            Assert.Equal(new[] { 0.0, 90, 120 }, pvis.Select(p => Math.Round(p.Station, 6)));
+            Assert.Equal(new[] { 10.0, 11.8, 11.8 }, pvis.Select(p => Math.Round(p.Elevation, 6)));
+
+            string before = Path.Combine(folder, "before.ifc");
+            File.WriteAllText(before, legacy.Replace("$,0.,60.,10.", "$,-80.,60.,10.").Replace("$,60.,60.,11.2", "$,-20.,60.,11.2").Replace("$,120.,70.", "$,40.,70."));
+            db = TestHost.Open().Database;
+            TestHost.Run("IfcInfraImport", before);
+            pvis = Assert.Single(Live<Profile>(db)).PVIs.ToList();
+            Assert.Equal(new[] { 40.0, 110 }, pvis.Select(p => Math.Round(p.Station, 6)));
+            Assert.Equal(new[] { 11.8, 11.8 }, pvis.Select(p => Math.Round(p.Elevation, 6)));
+
+            string sampled = Path.Combine(folder, "sampled.ifc");
+            File.WriteAllText(sampled, File.ReadAllText(Data("import_road.ifc", folder)).Replace("DATA;",
+                "DATA;\n#900=IFCRELASSIGNSTOPRODUCT('2ZqTw9oXz3Ku8mC0sV4fJd',$,'Source',$,(#168),$,#32);"));
+            db = TestHost.Open().Database;
+            TestHost.Run("IfcInfraImport", sampled);
+            TestHost.Run("IfcInfraImport", sampled);
+            Profile surfaceProfile = Assert.Single(Live<Profile>(db));
+            Assert.Equal("Main Road FG", surfaceProfile.Name);
+            Assert.Equal(Assert.Single(Live<TinSurface>(db)).ObjectId, surfaceProfile.DataSourceId);
+        }
+
+        // A world coordinate system of the model context set 100 m east is applied with the map conversion.
+        [Fact]
+        public void WorldCoordinateSystem_IsAppliedWithTheMapConversion()
+        {
+            string folder = TestHost.NewFolder();
+            string ifc = Path.Combine(folder, "wcs.ifc");
+            File.WriteAllText(ifc, File.ReadAllText(Data("import_ifc4.ifc", folder)).Replace("3,1.E-05,#12,$);",
+                "3,1.E-05,#90,$);\n#90=IFCAXIS2PLACEMENT3D(#91,$,$);\n#91=IFCCARTESIANPOINT((100.,0.,0.));"));
+            Database db = TestHost.Open().Database;
+
+            TestHost.Run("IfcInfraImport", ifc);
+
+            Assert.True(Assert.Single(Live<BlockReference>(db)).Position.DistanceTo(new Point3d(1115, 2005, 10)) < Tol);
+            Assert.Contains(Assert.Single(Live<TinSurface>(db)).Vertices, v => v.Location.DistanceTo(new Point3d(1120, 2020, 22)) < Tol);
+        }
     }
 }

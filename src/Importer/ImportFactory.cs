@@ -341,8 +341,8 @@ public class ImportFactory : BaseFactory
         var transaction = Transaction;
         var db = Document.Database;
         // Name fallback order: a type's name with ':' replaced by '_', else a product's "GlobalId
-        // Name", else the GlobalId, else "RepresentationMap" plus the step id when no type or
-        // product is given.
+        // Name" (likewise), else the GlobalId, else "RepresentationMap" plus the step id when no
+        // type or product is given.
         var name = "RepresentationMap" + representationMap.StepId.ToString();
         if (typeOrProduct != null)
         {
@@ -361,7 +361,7 @@ public class ImportFactory : BaseFactory
                 var product = typeOrProduct as IfcProduct;
                 if (product != null && !string.IsNullOrEmpty(product.Name))
                 {
-                    name = product.GlobalId + " " + product.Name;
+                    name = product.GlobalId + " " + product.Name.Replace(":", "_");
                 }
             }
         }
@@ -470,13 +470,15 @@ public class ImportFactory : BaseFactory
         }
 
         // The block is cached and returned only if at least one item converted; an empty block
-        // yields ObjectId.Null and is not stored, so a later call for the same map tries again.
+        // is erased, yields ObjectId.Null and is not stored, so a later call for the same map
+        // tries again.
         if (z > 0)
         {
             importFactory.StoreBlock(representationMap, blockId);
             return blockId;
         }
 
+        btr.Erase();
         return ObjectId.Null;
     }
 

@@ -60,6 +60,7 @@ namespace Civil3D_IFC.Importer
                 List<IfcProduct> unfoundProducts = project.Database.OfType<IfcProduct>().ToList();
                 ObjectLogImport orphans = new ObjectLogImport();
                 orphans.Name = "Orphaned Objects";
+                importLog.IfcObjects.Add(orphans);
                 foreach (IfcProduct product in unfoundProducts)
                 {
                     if (!(product is IfcFeatureElement) && !(product is IfcAlignmentVertical) && !(product is IfcAlignmentVertical) &&
@@ -183,6 +184,7 @@ namespace Civil3D_IFC.Importer
                             }
                             else if(item is IfcFaceBasedSurfaceModel fbsm)
                             {
+                                List<IfcTriangulatedFaceSet> added = new List<IfcTriangulatedFaceSet>();
                                 foreach(IfcConnectedFaceSet ici in fbsm.FbsmFaces)
                                 {
                                     PointDictionary dict = new PointDictionary();
@@ -220,9 +222,14 @@ namespace Civil3D_IFC.Importer
                                     {
                                         IfcTriangulatedFaceSet tri = new IfcTriangulatedFaceSet(new IfcCartesianPointList3D(ici.Database, pts.Select(x => new Tuple<double, double, double>(x.X, x.Y, x.Z))), faces);
                                         sm.Items.Add(tri);
+                                        added.Add(tri);
                                     }
                                     else
                                     {
+                                        // The sets already converted from this model are taken out
+                                        // again, as the model itself stays.
+                                        foreach (IfcTriangulatedFaceSet tri in added)
+                                            sm.Items.Remove(tri);
                                         process = false;
                                         break;
                                     }
@@ -581,9 +588,8 @@ namespace Civil3D_IFC.Importer
                     {
                         Matrix3d m = worldCoords.Matrix();
                         // Matrix3d is a value type and PostMultiplyBy returns a new matrix, so the
-                        // result of this call is discarded and originTransform keeps its previous
-                        // value.
-                        originTransform.PostMultiplyBy(m);
+                        // result is assigned back to originTransform.
+                        originTransform = originTransform.PostMultiplyBy(m);
                     }
                 }
                 else

@@ -392,8 +392,8 @@ namespace Civil3D_IFC.Importer.Alignments
                 }
                 else if (segment.PredefinedType == IfcAlignmentVerticalSegmentTypeEnum.PARABOLICARC)
                 {
-                    // Falling gradient is treated as sag, rising as crest.
-                    VerticalCurveType curveType = segment.EndGradient < segment.StartGradient ? VerticalCurveType.Sag : VerticalCurveType.Crest;
+                    // Falling gradient is treated as crest, rising as sag.
+                    VerticalCurveType curveType = segment.EndGradient < segment.StartGradient ? VerticalCurveType.Crest : VerticalCurveType.Sag;
                     profile.Entities.AddFixedSymmetricParabolaByTwoPointsAndRadius(st, ed, curveType, segment.RadiusOfCurvature);
                 }
                 else
@@ -416,7 +416,7 @@ namespace Civil3D_IFC.Importer.Alignments
             IfcAlignmentVerticalSegment last = verticalSegments.Last();
             IfcAlignmentVerticalSegment current = first;
             double stationStart = first.StartDistAlong;
-            if(Math.Abs(stationStart) < -tol)
+            if(stationStart < -tol)
             {
                 throw new Exception($"Profile extent not supported!");
             }

@@ -54,14 +54,17 @@ namespace Civil3D_IFC.Importer.Alignments
                     {
                         profile.Name = eR.GenerateUniqueName(name, alignmentVertical.GlobalId, eR.mProfileNames);
                     }
-                    name = eR.GenerateUniqueName(name, alignmentVertical.GlobalId, eR.mProfileNames);
-                    profileId = Profile.CreateFromSurface(name, alignment.Id, surfaceId, layerId, profileStyleId, profileLabelSetStyleId);
-                    if (profileId != ObjectId.Null)
+                    else if (createByLayout)
                     {
-                        profile = profileId.GetObject(OpenMode.ForWrite) as Profile;
-                        // If the new object cannot be opened as a Profile, the code falls back to
-                        // building one by layout.
-                        createByLayout = profile is null;
+                        name = eR.GenerateUniqueName(name, alignmentVertical.GlobalId, eR.mProfileNames);
+                        profileId = Profile.CreateFromSurface(name, alignment.Id, surfaceId, layerId, profileStyleId, profileLabelSetStyleId);
+                        if (profileId != ObjectId.Null)
+                        {
+                            profile = profileId.GetObject(OpenMode.ForWrite) as Profile;
+                            // If the new object cannot be opened as a Profile, the code falls back to
+                            // building one by layout.
+                            createByLayout = profile is null;
+                        }
                     }
                 }
             }
@@ -196,6 +199,8 @@ namespace Civil3D_IFC.Importer.Alignments
 
                     begin = startSegment = verticalSegments[startIx];
                     newStart = begin.StartDistAlong;
+                    newHeight = begin.StartHeight;
+                    removeExtent = begin.HorizontalLength;
                 }
             }
             double finishStationAlignmentRef = (finish.StartDistAlong + finish.HorizontalLength) * scale;
@@ -395,10 +400,10 @@ namespace Civil3D_IFC.Importer.Alignments
                     {
                         IfcAlignment2DVerSegParabolicArc parabolic = seg as IfcAlignment2DVerSegParabolicArc;
                         vertical.RadiusOfCurvature = parabolic.ParabolaConstant;
-                        // The parabola's end gradient grows linearly over its length; with start
-                        // gradient 0.01, length 100 and ParabolaConstant 5000 it is 0.01 + 100 /
-                        // 5000 = 0.03.
-                        vertical.EndGradient = seg.StartGradient + seg.HorizontalLength / parabolic.ParabolaConstant;
+                        // The parabola's end gradient changes linearly over its length, falling on a
+                        // convex (crest) arc; with start gradient 0.01, length 100 and
+                        // ParabolaConstant 5000 it is 0.01 + 100 / 5000 = 0.03 on a sag.
+                        vertical.EndGradient = seg.StartGradient + (parabolic.IsConvex ? -1 : 1) * seg.HorizontalLength / parabolic.ParabolaConstant;
                         vertical.PredefinedType = IfcAlignmentVerticalSegmentTypeEnum.PARABOLICARC;
                     }
                 }

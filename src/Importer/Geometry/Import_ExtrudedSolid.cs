@@ -85,11 +85,15 @@ namespace Civil3D_IFC.Importer.Geometry
             blockTableRecord.AppendEntity(solid);
             transaction.AddNewlyCreatedDBObject(solid, true);
 
-            // The profile curves were never added to the database, so they are disposed here once
-            // the region and solid exist.
+            // The profile curves and regions were never added to the database, so they are disposed
+            // here once the solid exists.
             foreach (var curve in curves)
             {
                 curve.Dispose();
+            }
+            foreach (DBObject r in regions)
+            {
+                r.Dispose();
             }
 
             return solid;

@@ -170,7 +170,7 @@ namespace Civil3D_IFC.Importer.Geometry
                     var objs = new DBObjectCollection();
                     objs.Add(pl3d);
                     var curves = Region.CreateFromCurves(objs);
-                    if (curves.Count >= 0)
+                    if (curves.Count > 0)
                     {
                         // Faces are placed relative to the first point, keeping coordinates small
                         // while sculpting. The solid is moved back by that point afterwards.

@@ -130,9 +130,9 @@ namespace Civil3D_IFC.Importer.Geometry
                     {
                         double size = cphp.WallThickness;
                         // The inner circle is added only when the wall is thicker than tolerance
-                        // and less than half the radius. For example, radius 0.5 with wall 0.1
+                        // and thinner than the radius. For example, radius 0.5 with wall 0.1
                         // gives an inner radius of 0.4.
-                        if (size > tolerance && (size * 2) < cpp.Radius)
+                        if (size > tolerance && size < cpp.Radius)
                         {
                             circle = new Circle(Point3d.Origin, Vector3d.ZAxis, cpp.Radius - size);
                             circle.TransformBy(trans3d);
