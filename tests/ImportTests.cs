@@ -346,5 +346,50 @@ namespace Civil3D_IFC.Tests
             Assert.True(Assert.Single(Live<BlockReference>(db)).Position.DistanceTo(new Point3d(1115, 2005, 10)) < Tol);
             Assert.Contains(Assert.Single(Live<TinSurface>(db)).Vertices, v => v.Location.DistanceTo(new Point3d(1120, 2020, 22)) < Tol);
         }
+
+        // import_spirals.ifc with a placement on its first segment only: an identity placement agrees with the segments that
+        // have none, one moved 1000 m east does not, and the alignment is then left without entities.
+        [Fact]
+        public void SegmentWithoutPlacement_AgreesOnlyWithAnIdentityPlacement()
+        {
+            string folder = TestHost.NewFolder();
+            string text = File.ReadAllText(Data("import_spirals.ifc", folder));
+            string identity = Path.Combine(folder, "identity.ifc");
+            File.WriteAllText(identity, text.Replace("$,$,$,$,$,$,#50);", "$,$,$,$,#31,$,#50);"));
+            Database db = TestHost.Open().Database;
+
+            TestHost.Run("IfcInfraImport", identity);
+
+            var spirals = Assert.Single(Live<Alignment>(db)).Entities.OfType<AlignmentSpiral>().ToList();
+            Assert.Equal(3, spirals.Count);
+            AssertPoint(0, 0, spirals[0].StartPoint);
+            AssertPoint(138.455121529, 18.2272788210, spirals[2].EndPoint);
+
+            string moved = Path.Combine(folder, "moved.ifc");
+            File.WriteAllText(moved, text.Replace("$,$,$,$,$,$,#50);", "$,$,$,$,#33,$,#50);")
+                .Replace("#60=", "#33=IFCLOCALPLACEMENT($,#35);\n#34=IFCCARTESIANPOINT((1000.,0.,0.));\n#35=IFCAXIS2PLACEMENT3D(#34,$,$);\n#60="));
+            db = TestHost.Open().Database;
+            TestHost.Run("IfcInfraImport", moved);
+            Assert.Empty(Assert.Single(Live<Alignment>(db)).Entities);
+        }
+
+        // import_leading.ifc, in millimetres: a clothoid from R 500 to straight (40 m) ahead of a line (100 m), a clothoid to
+        // R 200 (40 m) and an arc; the leading clothoid is scaled to metres and ends where the line starts.
+        [Fact]
+        public void LeadingSpiral_EndsAtTheFirstLine_ScaledToTheDrawing()
+        {
+            string folder = TestHost.NewFolder();
+            Database db = TestHost.Open().Database;
+
+            TestHost.Run("IfcInfraImport", Data("import_leading.ifc", folder));
+
+            var entities = Assert.Single(Live<Alignment>(db)).Entities.ToList();
+            Assert.Equal(new[] { typeof(AlignmentSpiral), typeof(AlignmentLine), typeof(AlignmentSpiral), typeof(AlignmentArc) }, entities.Select(e => e.GetType()));
+            AlignmentSpiral leading = (AlignmentSpiral)entities[0];
+            Assert.Equal(40, leading.Length, 6);
+            AssertPoint(0, 0, leading.StartPoint, 1e-4);
+            AssertPoint(39.982935067, 1.066471632, leading.EndPoint, 1e-4);
+            AssertPoint(39.982935067, 1.066471632, ((AlignmentLine)entities[1]).StartPoint, 1e-4);
+        }
     }
 }

@@ -37,9 +37,9 @@ namespace Civil3D_IFC.Importer.Alignments
                     if (placementItem == null)
                     {
                         // A segment without placement is tolerated only when the shared placement
-                        // is not identity; when it is identity, a missing placement is treated as
-                        // an error and stops the import.
-                        if (!rootTransform.IsEqualTo(Matrix3d.Identity))
+                        // is identity; when it is not, a missing placement is treated as an error
+                        // and stops the import.
+                        if (rootTransform.IsEqualTo(Matrix3d.Identity))
                             continue;
                         Civil3DEvent.AddErrorEvent(horizontal, "Alignment Import aborted, Unexpected absense of segment placement " + item.ToString());
                         return false;
@@ -136,6 +136,7 @@ namespace Civil3D_IFC.Importer.Alignments
                     var horiz3 = horizontalSegments[j + 2];
                     if (horiz2.TryGetSpiralType(out sType) && horiz3.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.CIRCULARARC && Math.Abs(horiz3.StartRadiusOfCurvature - horiz2.EndRadiusOfCurvature) < deviationTolerance)
                     {
+                        int count = entities.Count;
                         try
                         {
                             var dir2 = horiz3.StartCoordinateSystem(transform);
@@ -178,7 +179,10 @@ namespace Civil3D_IFC.Importer.Alignments
                         }
                         catch (Exception)
                         {
-                            //Do nothing - fell back to normal processing below
+                            //Fell back to normal processing below, unless part of the pattern was
+                            //already added: then this layout fails and the next one runs
+                            if (entities.Count != count)
+                                throw;
                         }
                     }
                 }
@@ -251,16 +255,16 @@ namespace Civil3D_IFC.Importer.Alignments
                 entities.Clear();
                 return false;
             }
-            AddInitialFloatingSpirals(initialSpirals, entities, inputs);
+            AddInitialFloatingSpirals(initialSpirals, entities, inputs, scaleFactor, deviationTolerance);
             return true;
         }
 
         /// <summary>
         /// Attaches the leading spirals backwards, each one to the entity after it. The first one
-        /// processed is the last spiral before the first fixed entity, and it is attached to entity
-        /// id 1.
+        /// processed is the last spiral before the first fixed entity, and it is attached to the first
+        /// entity of the alignment.
         /// </summary>
-        private static void AddInitialFloatingSpirals(List<IfcAlignmentHorizontalSegment> initialSpirals, AlignmentEntityCollection entities, ProductInputs inputs)
+        private static void AddInitialFloatingSpirals(List<IfcAlignmentHorizontalSegment> initialSpirals, AlignmentEntityCollection entities, ProductInputs inputs, double scaleFactor, double deviationTolerance)
         {
             int parentId = 0;
             bool first = true;
@@ -277,12 +281,13 @@ namespace Civil3D_IFC.Importer.Alignments
                     ClockWise = false;
 
                 AlignmentSpiral spiral;
-                // The lengths and radii here are not multiplied by the transform scale, unlike the
-                // other strategies.
+                // The lengths and radii are multiplied by the transform scale, as in the other
+                // strategies; a start radius inside tolerance means the spiral starts on a straight.
+                double radius = Math.Abs(horiz.StartRadiusOfCurvature) < deviationTolerance ? double.PositiveInfinity : Math.Abs(horiz.StartRadiusOfCurvature) * scaleFactor;
                 if (first)
-                    spiral = entities.AddFloatSpiral(Math.Abs(horiz.StartRadiusOfCurvature), horiz.SegmentLength, 1, ClockWise, sType);
+                    spiral = entities.AddFloatSpiral(radius, horiz.SegmentLength * scaleFactor, entities.GetEntityByOrder(0).EntityId, ClockWise, sType);
                 else
-                    spiral = entities.AddFloatSpiral(Math.Abs(horiz.StartRadiusOfCurvature), horiz.SegmentLength, parentId, ClockWise, sType);
+                    spiral = entities.AddFloatSpiral(radius, horiz.SegmentLength * scaleFactor, parentId, ClockWise, sType);
                 parentId = spiral.EntityId;
 
                 first = false;
@@ -300,6 +305,7 @@ namespace Civil3D_IFC.Importer.Alignments
             if (firstSegmentOn == null)
                 return false;
             double linearTolerance = firstSegmentOn.Database.Tolerance;
+            double scaleFactor = transform.GetScale();
             var prevcurveOn = firstSegmentOn.AddFixed(transform, -1, entities);
 
             // The loop starts at 1 because the first segment is already added; each shortcut skips
@@ -329,7 +335,7 @@ namespace Civil3D_IFC.Importer.Alignments
                             if (Math.Abs(e.StartDirection - horiz2.StartDirection) < linearTolerance && dp1z.Xaxis.IsParallelTo(tang))
                             {
                                 var lineOn = h3i.AddFixed(transform, prevcurveOn.EntityId, entities);
-                                entities.AddFreeCurve(prevcurveOn.EntityId, lineOn.EntityId, Math.Abs(horiz2.StartRadiusOfCurvature), CurveParamType.Radius, false, CurveType.Arc);
+                                entities.AddFreeCurve(prevcurveOn.EntityId, lineOn.EntityId, Math.Abs(horiz2.StartRadiusOfCurvature) * scaleFactor, CurveParamType.Radius, false, CurveType.Arc);
                                 prevcurveOn = lineOn;
                                 j++; continue;
                             }
@@ -355,16 +361,17 @@ namespace Civil3D_IFC.Importer.Alignments
                                         && Math.Abs(sp3.StartRadiusOfCurvature - h3i.StartRadiusOfCurvature) < linearTolerance && Math.Abs(sp3.EndRadiusOfCurvature - sp4.StartRadiusOfCurvature) < linearTolerance)
                                     {
                                         var lineOn = sp4.AddFixed(transform, prevcurveOn.EntityId, entities);
-                                        entities.AddFreeSCS(prevcurveOn.EntityId, lineOn.EntityId, horiz2.SegmentLength, sp3.SegmentLength, SpiralParamType.Length, Math.Abs(h3i.StartRadiusOfCurvature), false, st);
+                                        entities.AddFreeSCS(prevcurveOn.EntityId, lineOn.EntityId, horiz2.SegmentLength * scaleFactor, sp3.SegmentLength * scaleFactor, SpiralParamType.Length, Math.Abs(h3i.StartRadiusOfCurvature) * scaleFactor, false, st);
                                         prevcurveOn = lineOn;
                                         j += 3;
                                         continue;
                                     }
                                 }
                             }
+                            AlignmentCurve arcOn = null;
                             if (e.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.CIRCULARARC && h3i.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.CIRCULARARC)
                             {
-                                var curveOn = h3i.AddFixed(transform, prevcurveOn.EntityId, entities);
+                                var curveOn = arcOn = h3i.AddFixed(transform, prevcurveOn.EntityId, entities);
                                 if (e.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.CIRCULARARC)
                                 {
                                     try
@@ -372,7 +379,7 @@ namespace Civil3D_IFC.Importer.Alignments
                                         // A floating spiral off the previous arc is tried first;
                                         // if that throws, a free spiral between the two arcs is
                                         // tried instead.
-                                        AlignmentSpiral spiralOn = entities.AddFloatSpiral(prevcurveOn.EntityId, Math.Abs(h3i.EndRadiusOfCurvature), horiz2.SegmentLength, h3i.StartRadiusOfCurvature < 0, st);
+                                        AlignmentSpiral spiralOn = entities.AddFloatSpiral(prevcurveOn.EntityId, Math.Abs(h3i.EndRadiusOfCurvature) * scaleFactor, horiz2.SegmentLength * scaleFactor, h3i.StartRadiusOfCurvature < 0, st);
                                         prevcurveOn = curveOn;
                                         j++; continue;
                                     }
@@ -380,7 +387,7 @@ namespace Civil3D_IFC.Importer.Alignments
                                 }
                                 try
                                 {
-                                    entities.AddFreeSpiral(prevcurveOn.EntityId, curveOn.EntityId, horiz2.SegmentLength, SpiralParamType.Length, curveType, st);
+                                    entities.AddFreeSpiral(prevcurveOn.EntityId, curveOn.EntityId, horiz2.SegmentLength * scaleFactor, SpiralParamType.Length, curveType, st);
                                     prevcurveOn = curveOn;
                                     j++; continue;
                                 }
@@ -388,7 +395,8 @@ namespace Civil3D_IFC.Importer.Alignments
                             }
                             if (h3i.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.LINE || h3i.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.CIRCULARARC)
                             {
-                                var curveOn = h3i.AddFixed(transform, prevcurveOn.EntityId, entities);
+                                // An arc already added by the attempts above is used again.
+                                var curveOn = arcOn ?? h3i.AddFixed(transform, prevcurveOn.EntityId, entities);
                                 if (st == SpiralType.AlbertaArchmedes)
                                 {
                                     // For this spiral type, when one end is straight, the free
@@ -397,13 +405,13 @@ namespace Civil3D_IFC.Importer.Alignments
                                     // value of 200.
                                     if (Math.Abs(horiz2.StartRadiusOfCurvature) < linearTolerance || Math.Abs(horiz2.EndRadiusOfCurvature) < linearTolerance)
                                     {
-                                        double lengthassumed = Math.Sqrt(horiz2.SegmentLength * Math.Abs((Math.Abs(horiz2.StartRadiusOfCurvature) < linearTolerance ? horiz2.EndRadiusOfCurvature : horiz2.StartRadiusOfCurvature)));
+                                        double lengthassumed = Math.Sqrt(horiz2.SegmentLength * Math.Abs((Math.Abs(horiz2.StartRadiusOfCurvature) < linearTolerance ? horiz2.EndRadiusOfCurvature : horiz2.StartRadiusOfCurvature))) * scaleFactor;
                                         entities.AddFreeSpiral(prevcurveOn.EntityId, curveOn.EntityId, lengthassumed, SpiralParamType.AValue, curveType, st);
                                         prevcurveOn = curveOn;
                                         j++; continue;
                                     }
                                 }
-                                entities.AddFreeSpiral(prevcurveOn.EntityId, curveOn.EntityId, horiz2.SegmentLength, SpiralParamType.Length, curveType, st);
+                                entities.AddFreeSpiral(prevcurveOn.EntityId, curveOn.EntityId, horiz2.SegmentLength * scaleFactor, SpiralParamType.Length, curveType, st);
                                 prevcurveOn = curveOn;
                                 j++; continue;
                             }
@@ -438,7 +446,7 @@ namespace Civil3D_IFC.Importer.Alignments
                         if (Math.Abs(horiz2.EndRadiusOfCurvature) < linearTolerance && h3i != null && h3i.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.LINE && e.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.CIRCULARARC && Math.Abs(e.EndRadiusOfCurvature - horiz2.StartRadiusOfCurvature) < linearTolerance)
                         {
                             var lineOn = h3i.AddFixed(transform, prevcurveOn.EntityId, entities);
-                            entities.AddFreeCurve(prevcurveOn.EntityId, lineOn.EntityId, Math.Abs(horiz2.SegmentLength), CurveParamType.Length, false, CurveType.Arc);
+                            entities.AddFreeCurve(prevcurveOn.EntityId, lineOn.EntityId, Math.Abs(horiz2.SegmentLength) * scaleFactor, CurveParamType.Length, false, CurveType.Arc);
                             prevcurveOn = lineOn;
                             j++; continue;
                         }
@@ -446,7 +454,7 @@ namespace Civil3D_IFC.Importer.Alignments
                     else if (h3i != null && h3i.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.CIRCULARARC && Math.Abs(h3i.StartRadiusOfCurvature - horiz2.EndRadiusOfCurvature) < linearTolerance)
                     {
                         var lineOn = h3i.AddFixed(transform, prevcurveOn.EntityId, entities);
-                        entities.AddFreeCurve(prevcurveOn.EntityId, lineOn.EntityId, Math.Abs(horiz2.SegmentLength), CurveParamType.Length, false, CurveType.Arc);
+                        entities.AddFreeCurve(prevcurveOn.EntityId, lineOn.EntityId, Math.Abs(horiz2.SegmentLength) * scaleFactor, CurveParamType.Length, false, CurveType.Arc);
                         prevcurveOn = lineOn;
                         j++; continue;
                     }
