@@ -757,6 +757,11 @@ namespace Civil3D_IFC.Exporter
                 // Dispose again
                 blk.Dispose();
             }
+            else
+            {
+                foreach (DBObject dbo in dbos)
+                    dbo.Dispose();
+            }
 
 
             // Create IfcRepresentation and set for all referents

@@ -1822,7 +1822,7 @@ namespace Civil3D_IFC.Exporter
                         elementNodes.Add(index + 1);
                     }
 
-                    if (elementNodes[0] == elementNodes[3] && elementNodes[2] == elementNodes[3])
+                    if (elementNodes[0] == elementNodes[3] || elementNodes[2] == elementNodes[3])
                         faces.Add(new Tuple<int, int, int>(elementNodes[0], elementNodes[1], elementNodes[2]));
                     else if (nodeLocations[0].DistanceTo(nodeLocations[2]) > nodeLocations[1].DistanceTo(nodeLocations[3]))
                     {
@@ -2728,7 +2728,7 @@ namespace Civil3D_IFC.Exporter
                 }
                 lookUpPropertySetTemplates[template.Name] = psw;
             }
-            foreach (string mappingCsv in mappingCsvPaths)
+            foreach (string mappingCsv in mappingCsvPaths.Distinct())
             {
                 if (File.Exists(mappingCsv))
                 {
@@ -2778,6 +2778,7 @@ namespace Civil3D_IFC.Exporter
                                 }
                             }
                         }
+                        parser.Close();
                     }
                     catch (Exception ex)
                     {
