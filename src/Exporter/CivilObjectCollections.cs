@@ -129,10 +129,7 @@ namespace Civil3D_IFC.Exporter
 						try
 						{
 							ObjectId alignmentId = baseline.AlignmentId;
-                            // This continue leaves the whole baseline iteration, so a baseline
-                            // with no alignment adds no feature line either.
-                            if (alignmentId == ObjectId.Null) continue;
-							if (!mAlignments.ContainsKey(alignmentId))
+							if (alignmentId != ObjectId.Null && !mAlignments.ContainsKey(alignmentId))
 							{
 								Autodesk.Civil.DatabaseServices.Alignment alignment = GetObject(alignmentId, transaction, openMode) as Autodesk.Civil.DatabaseServices.Alignment;
 								if (alignment != null)
@@ -630,6 +627,8 @@ namespace Civil3D_IFC.Exporter
 							EntityWrapper ew = new EntityWrapper(entity, comps);
 							mExplodedEntities.Add(ew);
 						}
+						foreach (DBObject result in results)
+							if (!comps.Contains(result)) result.Dispose();
 					}
 					catch
                     {

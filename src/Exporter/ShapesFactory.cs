@@ -298,14 +298,15 @@ namespace Civil3D_IFC.Exporter
                             {
                                 foreach (var el in mesh.Element2ds)
                                 {
+                                    // Each element is disposed as soon as its nodes are read
+                                    // instead of waiting for the whole mesh, and so is each node.
+                                    using (el)
                                     foreach (var node in el.Nodes)
                                     {
                                         bool created = false;
                                         mPointDictionary.CreateOrFind(node.Point, out created);
+                                        node.Dispose();
                                     }
-                                    // Each element is disposed as soon as its nodes are read
-                                    // instead of waiting for the whole mesh.
-                                    el.Dispose();
                                 }
                             }
                         }

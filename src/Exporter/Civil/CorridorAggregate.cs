@@ -105,7 +105,7 @@ namespace Civil3D_IFC.Exporter.Civil
                 return;
             try
             {
-                Microsoft.VisualBasic.FileIO.TextFieldParser tfp = new Microsoft.VisualBasic.FileIO.TextFieldParser(fullPropertyFilePath);
+                using Microsoft.VisualBasic.FileIO.TextFieldParser tfp = new Microsoft.VisualBasic.FileIO.TextFieldParser(fullPropertyFilePath);
                 tfp.TextFieldType = Microsoft.VisualBasic.FileIO.FieldType.Delimited;
                 tfp.SetDelimiters(",");
                 var allCorProps = mAllCorridorUserProperties.mCorridorUserProperties;

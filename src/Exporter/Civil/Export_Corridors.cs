@@ -110,7 +110,10 @@ namespace Civil3D_IFC.Exporter.Civil
                                                 CorridorEntityPropertyDefinitions corridorProperties, CorridorUserProperties corridorUserProperties)
         {
             if (corridor.Baselines.Count == 0)
+            {
+                corridorLog.LogObject(corridorIfc);
                 return;
+            }
 
             var corridorName = corridor.Name;
             var database = corridorIfc.Database;

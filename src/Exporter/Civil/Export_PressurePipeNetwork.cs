@@ -218,6 +218,7 @@ namespace Civil3D_IFC.Exporter.Civil
                        = new IfcShapeRepresentation(tesselated_section);
                         element.Representation = new IfcProductDefinitionShape(shapeRepresentation);
                     }
+                    solidBody.Dispose();
                 }
 
 
@@ -311,6 +312,7 @@ namespace Civil3D_IFC.Exporter.Civil
                          = new IfcShapeRepresentation(tesselated_section);
                         ifcpipe.Representation = new IfcProductDefinitionShape(shapeRepresentation);
                     }
+                    solidBody.Dispose();
                 }
 
                 exportFactory.UpdateIfcObject(ifcpipe, pipe, 
@@ -511,6 +513,7 @@ namespace Civil3D_IFC.Exporter.Civil
                        = new IfcShapeRepresentation(tesselated_section);
                         product.Representation = new IfcProductDefinitionShape(shapeRepresentation);
                     }
+                    solidBody.Dispose();
                 }
 
                 exportFactory.UpdateIfcObject(product, appurtenance,

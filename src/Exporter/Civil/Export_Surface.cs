@@ -58,8 +58,8 @@ namespace Civil3D_IFC.Exporter.Civil
                     return null;
 
                 }
-                // A failure in one surface is swallowed, so the remaining surfaces still export.
-                // That surface is simply left out of the result.
+                // A failure in one surface is reported, and the remaining surfaces still export.
+                // That surface is left out of the result.
                 try
                 {
                     // surfaceID is incremented after it is passed, so progress reads "1 of N" for
@@ -68,8 +68,11 @@ namespace Civil3D_IFC.Exporter.Civil
                     if (result != null)
                         surfaceElements.Add(result);
                 }
-                catch
-                { }
+                catch (Exception e)
+                {
+                    Civil3DEvent.AddErrorEvent("Surface " + surface.Name, e.Message);
+                    objLog.ExceptionMessage = e.Message;
+                }
                 if (progressMeter != null)
                 {
                     progressMeter.MeterProgress();

@@ -97,7 +97,7 @@ namespace Civil3D_IFC.Exporter.Civil {
                 // for the fallback mesh.
                 properties.SetCoordinateSystem(host.ObjectPlacement, coordinateSystem3D);
             }
-            IfcGeometricRepresentationContext cntxt2 = db.Factory.SubContext(IfcGeometricRepresentationSubContext.SubContextIdentifier.Axis);
+            IfcGeometricRepresentationContext cntxt2 = db.Factory.SubContext(IfcGeometricRepresentationSubContext.SubContextIdentifier.Body);
             List<IfcAxis2PlacementLinear> axis2Placements = new List<IfcAxis2PlacementLinear>();
             bool doSweeps = ExportSweeps(exportFactory, db, ref axis2Placements);
             List<IfcShapeRepresentation> rep = new List<IfcShapeRepresentation>();
