@@ -311,12 +311,13 @@ namespace Civil3D_IFC.Importer
                     {
                         try
                         {
-                            // Any exception from one type is swallowed silently, so a single bad
-                            // type does not block the others and leaves no log entry.
+                            // Any exception from one type is logged, so a single bad type does not
+                            // block the others.
                             ExtensionImport_IfcTypeProduct.DocumentImport(itp, mImportFactory);
                         }
-                        catch
+                        catch (Exception ex)
                         {
+                            Civil3DEvent.AddErrorEvent(itp, ex.Message);
                         }
                     }
                 }
@@ -485,13 +486,14 @@ namespace Civil3D_IFC.Importer
                     CivilDocument civilDocument = importFactory.CivilDocument;
                     Autodesk.AutoCAD.DatabaseServices.Transaction t = importFactory.Transaction;
                     // An empty corridor is created only by name, with no geometry. An unnamed
-                    // corridor is skipped, and any failure is swallowed silently.
+                    // corridor is skipped, and any failure is logged.
                     ObjectId id = civilDocument.CorridorCollection.Add(sName);
                     Corridor newCorridor = t.GetObject(id, OpenMode.ForWrite) as Corridor;
                     importFactory.FinishObjectImport(newCorridor, corridor, true);
                 }
-                catch
+                catch (Exception ex)
                 {
+                    Civil3DEvent.AddErrorEvent(corridor, ex.Message);
                 }
             }
         }
@@ -681,7 +683,7 @@ namespace Civil3D_IFC.Importer
             IfcSIUnit length = unitLength as IfcSIUnit;
             IfcConversionBasedUnit clength = unitLength as IfcConversionBasedUnit;
             if (length != null)
-                name = length.Prefix == IfcSIPrefix.NANO ? "" : length.Prefix.ToString() + length.Name.ToString();
+                name = (length.Prefix == IfcSIPrefix.NONE ? "" : length.Prefix.ToString()) + length.Name.ToString();
             else if (clength != null)
                 name = clength.Name;
 

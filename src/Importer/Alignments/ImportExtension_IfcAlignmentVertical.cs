@@ -131,8 +131,8 @@ namespace Civil3D_IFC.Importer.Alignments
                 }
                 else if (seg.PredefinedType == IfcAlignmentVerticalSegmentTypeEnum.PARABOLICARC)
                 {
-                    // A falling gradient is treated as Sag and a rising one as Crest.
-                    VerticalCurveType vct = seg.EndGradient < seg.StartGradient ? VerticalCurveType.Sag : VerticalCurveType.Crest;
+                    // A falling gradient is treated as Crest and a rising one as Sag.
+                    VerticalCurveType vct = seg.EndGradient < seg.StartGradient ? VerticalCurveType.Crest : VerticalCurveType.Sag;
                     profile.Entities.AddFixedSymmetricParabolaByTwoPointsAndRadius(start, end, vct, seg.RadiusOfCurvature);
 
                 }
