@@ -247,6 +247,8 @@ namespace Civil3D_IFC.Importer.Alignments
                         lastRef = entities.AddFloatSpiral(lastRef.EntityId, radius, length, anticlockwise, sType);
                     }
                 }
+                else
+                    return false;
             }
             // If there were only spirals and no line or arc, there is nothing to anchor them to,
             // so this layout fails.
@@ -272,7 +274,10 @@ namespace Civil3D_IFC.Importer.Alignments
             {
                 SpiralType sType = SpiralType.Undefined;
                 if(!horiz.TryGetSpiralType(out sType))
+                {
                     Civil3DEvent.AddErrorEvent(horiz.ToString(),"Unsupported spiral type " + horiz.PredefinedType.ToString() + ".  Spirals not inserted at start of alignment");
+                    return;
+                }
 
                 // A positive radius at either end turns the flag off. This follows the same sign
                 // convention as the arcs above, where a negative radius sets the direction flag.
