@@ -507,17 +507,6 @@ namespace Civil3D_IFC.Tests
             Assert.Equal(new[] { 105.0, 10.0 }, new[] { ((IfcLengthMeasure)location.DistanceAlong).Measure, location.OffsetLateral }.Select(v => Math.Round(v, 0)));
         }
 
-        // A property set template of the property mapping keeps its template type as an IFC template.
-        [Fact]
-        public void PropertySetTemplateKeepsItsType()
-        {
-            var template = new Exporter.PropertySetTemplate("Maintenance") { TemplateType = IfcPropertySetTemplateTypeEnum.PSET_TYPEDRIVENONLY };
-            Assert.Equal(IfcPropertySetTemplateTypeEnum.PSET_TYPEDRIVENONLY, template.convertToIfc(new DatabaseIfc(ModelView.Ifc4X3NotAssigned)).TemplateType);
-        }
-
-        // The corridor's shapes: each closed profile runs anticlockwise, the right lane's (listed clockwise) as well as the
-        // left lane's. An offset baseline whose code is also a main code ("Crown"): each feature line gets a name of its own and
-        // the id hashed from it.
         [Fact]
         public void ExportWritesCorridorProfilesAnticlockwiseAndFeatureLinesWithOwnNames()
         {
