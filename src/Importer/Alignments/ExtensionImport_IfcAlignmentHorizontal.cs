@@ -182,7 +182,7 @@ namespace Civil3D_IFC.Importer.Alignments
                             //Fell back to normal processing below, unless part of the pattern was
                             //already added: then this layout fails and the next one runs
                             if (entities.Count != count)
-                                throw;
+                                return false;
                         }
                     }
                 }
