@@ -101,14 +101,14 @@ namespace Civil3D_IFC
 
             try
             {
-                // This test is case-sensitive, while the event filter is not.
-                // mCurrentWorkspaceName is never assigned in this class, so this return only
-                // happens when WSCURRENT itself is empty.
+                // This test is case-sensitive, while the event filter is not. The workspace the
+                // panel is built for is kept, so setting it again adds no second panel.
                 if (string.Compare((string)Application.GetSystemVariable(mSystemVariableNameWorkspace), mCurrentWorkspaceName, false) == 0)
                 {
                     // no change in workspace
                     return;
                 }
+                mCurrentWorkspaceName = (string)Application.GetSystemVariable(mSystemVariableNameWorkspace);
             }
             catch { }
 
@@ -162,6 +162,9 @@ namespace Civil3D_IFC
             }
         }
 
+        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
+
         /// <summary>
         /// Builds a ribbon button whose command handler is the given ICommand. Large means a 32x32
         /// icon with the text below it, otherwise a 16x16 icon with the text beside it.
@@ -205,6 +208,8 @@ namespace Civil3D_IFC
 
                     var bitmapsource = Imaging.CreateBitmapSourceFromHBitmap(hbitmap, IntPtr.Zero, System.Windows.Int32Rect.Empty, imageSizeOptions);
                     button.Image = bitmapsource;
+                    // The images hold their own copies, so the GDI handle is released.
+                    DeleteObject(hbitmap);
                 }
             }
             catch

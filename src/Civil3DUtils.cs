@@ -157,6 +157,8 @@ namespace Civil3D_IFC
                 if (explodedEntity.GetType() == typeof(BlockReference))
                 {
                     children.AddRange(ExplodeToPrimitive(explodedEntity));
+                    // The intermediate reference is not in the database and is not returned.
+                    explodedEntity.Dispose();
                 }
                 else
                 {

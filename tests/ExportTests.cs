@@ -199,6 +199,21 @@ namespace Civil3D_IFC.Tests
             string output = TestHost.Run("IfcInfraExport", Path.Combine(old, "old.ifc"));
             Assert.Contains("Versions of IFC prior to IFC4 are not supported", output);
             Assert.False(File.Exists(Path.Combine(old, "old.ifc")));
+
+            // A configuration nominated by the environment with a path relative to the drawing's folder.
+            string nominated = TestHost.NewFolder();
+            File.WriteAllText(Path.Combine(nominated, "nominated.json"), "{\"Export\":{\"IfcVersion\":\"IFC4\"}}");
+            TestHost.Open(Drawing(nominated, OnePoint));
+            Environment.SetEnvironmentVariable("Civil3DIfcInfraConfigFilePath", "./nominated.json");
+            try
+            {
+                TestHost.Run("IfcInfraExport", Path.Combine(nominated, "n.ifc"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("Civil3DIfcInfraConfigFilePath", null);
+            }
+            Assert.Contains("FILE_SCHEMA(('IFC4'))", File.ReadAllText(Path.Combine(nominated, "n.ifc")));
         }
 
         // The root spatial element is the configured class; a name the factory can't build gives IfcSite and an error.

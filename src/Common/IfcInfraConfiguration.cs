@@ -280,9 +280,9 @@ namespace Civil3D_IFC.Common
             if (string.IsNullOrEmpty(configPath))
                 return "";
 
-            string dwgFolder = Path.GetDirectoryName(dwgPath);
-            // A relative path is resolved against the drawing folder.
-            string absolutePath = Civil3D_IFC.Common.BaseFactory.AbsolutePath(configPath, dwgFolder);
+            // A relative path is resolved against the drawing folder; without a drawing path it is
+            // taken as it is.
+            string absolutePath = string.IsNullOrEmpty(dwgPath) ? configPath : Civil3D_IFC.Common.BaseFactory.AbsolutePath(configPath, dwgPath);
             if (File.Exists(absolutePath))
                 return absolutePath;
 

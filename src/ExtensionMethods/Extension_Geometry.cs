@@ -122,9 +122,9 @@ namespace Civil3D_IFC.ExtensionMethods
                 Civil3DEvent.AddErrorEvent(ifcAxis2PlacementLinear.ToString(), "Axis2Placement Linear Not supported yet!");
             }
 
-            // Linear placements and any other type fall through to a default-constructed
-            // coordinate system rather than throwing.
-            return new();
+            // Linear placements and any other type fall through to the world coordinate system
+            // rather than throwing.
+            return new CoordinateSystem3d(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis);
         }
 
         /// <summary>
@@ -319,8 +319,12 @@ namespace Civil3D_IFC.ExtensionMethods
             var axis1 = Vector3d.XAxis;
             var axis2 = Vector3d.YAxis;
             var axis3 = Vector3d.ZAxis;
-            // A single uniform scale applies to all axes, and Scale2 and Scale3 are not read.
+            // A single uniform scale applies to all axes, unless a non-uniform operator gives Y
+            // and Z scales of their own (Scale2, Scale3; unset means Scale).
             var scale = Matrix3d.Scaling(transformOperator.Scale, Point3d.Origin);
+            if (transformOperator is IfcCartesianTransformationOperator3DnonUniform nonUniform)
+                scale = new Matrix3d(new double[] { nonUniform.Scale, 0, 0, 0, 0, double.IsNaN(nonUniform.Scale2) ? nonUniform.Scale : nonUniform.Scale2, 0, 0,
+                    0, 0, double.IsNaN(nonUniform.Scale3) ? nonUniform.Scale : nonUniform.Scale3, 0, 0, 0, 0, 1 });
 
             if (transformOperator.Axis1 != null)
                 axis1 = transformOperator.Axis1.Vector();
