@@ -354,7 +354,9 @@ namespace Civil3D_IFC.Tests
             Assert.Equal(new[] { "1 0 0", "3 0 0", "3 0 3", "1 0 3" }, ((IfcCartesianPointList3D)mesh.Coordinates).CoordList.Select(p => p.Item1 + " " + p.Item2 + " " + p.Item3));
         }
 
-        // An offset baseline's feature lines are exported in a group of their own under the offset baseline's name.
+        // An offset baseline's feature lines are exported in a group of their own under the offset baseline's name. One of
+        // its codes is also a main code ("Crown"): each feature line gets a name of its own and the id hashed from it. Each
+        // closed profile of the corridor's shapes runs anticlockwise, the right lane's (listed clockwise) as the left lane's.
         [Fact]
         public void ExportWritesOffsetBaselineFeatureLines()
         {
@@ -362,8 +364,8 @@ namespace Civil3D_IFC.Tests
             var drawing = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", "corridor.json")));
             drawing["Objects"].Single(o => (string)o["$type"] == "Corridor")["BaselineList"][0]["OffsetBaselineList"] = JArray.Parse(
                 "[{ \"Name\": \"Ditch\", \"RegionList\": [{ \"AppliedAssemblyList\": [" +
-                "{ \"Station\": 0, \"AppliedSubassemblyList\": [{ \"PointList\": [{ \"Codes\": [\"Ditch\"], \"Offset\": 8, \"Elevation\": -1 }] }] }," +
-                "{ \"Station\": 50, \"AppliedSubassemblyList\": [{ \"PointList\": [{ \"Codes\": [\"Ditch\"], \"Offset\": 8, \"Elevation\": -1 }] }] }] }] }]");
+                "{ \"Station\": 0, \"AppliedSubassemblyList\": [{ \"PointList\": [{ \"Codes\": [\"Ditch\"], \"Offset\": 8, \"Elevation\": -1 }, { \"Codes\": [\"Crown\"], \"Offset\": 9, \"Elevation\": -1 }] }] }," +
+                "{ \"Station\": 50, \"AppliedSubassemblyList\": [{ \"PointList\": [{ \"Codes\": [\"Ditch\"], \"Offset\": 8, \"Elevation\": -1 }, { \"Codes\": [\"Crown\"], \"Offset\": 9, \"Elevation\": -1 }] }] }] }] }]");
             string path = Drawing(folder, "", "{\"Export\":{\"ExportCorridorFeatureLines\":true}}");
             File.WriteAllText(path, drawing.ToString());
             TestHost.Open(path);
@@ -378,6 +380,12 @@ namespace Civil3D_IFC.Tests
             // 8 to the right of the crown (at 0), 1 below the profile (10 at station 0, 11 at 50).
             var crown = Points("Road Corridor:BL1:Crown")[0];
             Assert.Equal(new[] { "0 -8 9", "50 -8 10" }, Points("Road Corridor:BL1:Ditch").Select(p => p.Item1 + " " + Math.Round(p.Item2 - crown.Item2, 6) + " " + Math.Round(p.Item3, 6)));
+            var annotations = db.OfType<IfcAnnotation>().ToList();
+            Assert.Equal(annotations.Count, annotations.Select(a => a.Name).Distinct().Count());
+            Assert.All(annotations, a => Assert.Equal(ParserIfc.HashGlobalID(a.Name), a.GlobalId));
+            var rings = db.OfType<IfcSectionedSolidHorizontal>().SelectMany(s => s.CrossSections).Select(c => ((IfcCartesianPointList2D)((IfcIndexedPolyCurve)((IfcArbitraryClosedProfileDef)c).OuterCurve).Points).CoordList).ToList();
+            Assert.Equal(10, rings.Count);
+            Assert.All(rings, r => Assert.True(r.Select((p, i) => p.Item1 * r[(i + 1) % r.Count].Item2 - r[(i + 1) % r.Count].Item1 * p.Item2).Sum() > 0));
         }
 
         // A pipe network on a layer mapped to IfcSystem: the system groups its structures and pipe. A pressure network on a
@@ -520,30 +528,6 @@ namespace Civil3D_IFC.Tests
             var surface = new DatabaseIfc(ifc).OfType<IfcGeographicElement>().Single();
             var location = ((IfcLinearPlacement)surface.ObjectPlacement).RelativePlacement.Location;
             Assert.Equal(new[] { 105.0, 10.0 }, new[] { ((IfcLengthMeasure)location.DistanceAlong).Measure, location.OffsetLateral }.Select(v => Math.Round(v, 0)));
-        }
-
-        [Fact]
-        public void ExportWritesCorridorProfilesAnticlockwiseAndFeatureLinesWithOwnNames()
-        {
-            string folder = TestHost.NewFolder();
-            var drawing = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", "corridor.json")));
-            drawing["Objects"].Single(o => (string)o["$type"] == "Corridor")["BaselineList"][0]["OffsetBaselineList"] = JArray.Parse(
-                "[{ \"Name\": \"Ditch\", \"RegionList\": [{ \"AppliedAssemblyList\": [" +
-                "{ \"Station\": 0, \"AppliedSubassemblyList\": [{ \"PointList\": [{ \"Codes\": [\"Crown\"], \"Offset\": 8, \"Elevation\": -1 }] }] }," +
-                "{ \"Station\": 50, \"AppliedSubassemblyList\": [{ \"PointList\": [{ \"Codes\": [\"Crown\"], \"Offset\": 8, \"Elevation\": -1 }] }] }] }] }]");
-            string path = Drawing(folder, "", "{\"Export\":{\"ExportCorridorFeatureLines\":true}}");
-            File.WriteAllText(path, drawing.ToString());
-            TestHost.Open(path);
-            string ifc = Path.Combine(folder, "c.ifc");
-            TestHost.Run("IfcInfraExport", ifc);
-
-            var db = new DatabaseIfc(ifc);
-            var rings = db.OfType<IfcSectionedSolidHorizontal>().SelectMany(s => s.CrossSections).Select(c => ((IfcCartesianPointList2D)((IfcIndexedPolyCurve)((IfcArbitraryClosedProfileDef)c).OuterCurve).Points).CoordList).ToList();
-            Assert.Equal(10, rings.Count);
-            Assert.All(rings, r => Assert.True(r.Select((p, i) => p.Item1 * r[(i + 1) % r.Count].Item2 - r[(i + 1) % r.Count].Item1 * p.Item2).Sum() > 0));
-            var annotations = db.OfType<IfcAnnotation>().ToList();
-            Assert.Equal(9, annotations.Select(a => a.Name).Distinct().Count());
-            Assert.All(annotations, a => Assert.Equal(ParserIfc.HashGlobalID(a.Name), a.GlobalId));
         }
 
         // The right lane's top link has no length at stations 0, 25 and 100: one short section is kept at each end,
