@@ -123,42 +123,42 @@ namespace Civil3D_IFC
 
                 
 
-                var ribSourceMainSewer = new Autodesk.Windows.RibbonPanelSource();
-                ribSourceMainSewer.Title = "IFC Infrastructure";
+                var ribSource = new Autodesk.Windows.RibbonPanelSource();
+                ribSource.Title = "IFC Infrastructure";
                 Autodesk.Windows.RibbonPanel ribPanel = new Autodesk.Windows.RibbonPanel();
                 ribTab.Panels.Add(ribPanel);
-                ribPanel.Source = ribSourceMainSewer;
+                ribPanel.Source = ribSource;
 
 
-                Bitmap bmp24 = Properties.Resources.cogo;
-                Bitmap bmp24x = Properties.Resources.config;
-                Bitmap bmphelp = Properties.Resources.help;
+                Bitmap bmpCogo = Properties.Resources.cogo;
+                Bitmap bmpConfig = Properties.Resources.config;
+                Bitmap bmpHelp = Properties.Resources.help;
 
                 if (whiteRibbonTheme == true)
                 {
-                    bmp24 = Properties.Resources.cogo_light;
-                    bmp24x = Properties.Resources.config_light;
-                    bmphelp = Properties.Resources.help_light;
+                    bmpCogo = Properties.Resources.cogo_light;
+                    bmpConfig = Properties.Resources.config_light;
+                    bmpHelp = Properties.Resources.help_light;
                 }
                 
-                ribSourceMainSewer.Items.Add(CreateButton(new ConfigSetProjectBasePointCommand(), "Set IFC\nBase Point", bmp24, true));
-                ribSourceMainSewer.Items.Add(CreateButton(new ExportIfcCommand(), "Export to\nIFC", Properties.Resources.export, true));
-                ribSourceMainSewer.Items.Add(CreateButton(new ImportIfcCommand(), "Import from\nIFC", Properties.Resources.import, true));
-                ribSourceMainSewer.Items.Add(CreateButton(new LinearPositioningAssignCommand(), "Assign Linear\nPositioning", bmp24x, true));
-                ribSourceMainSewer.Items.Add(CreateButton(new LinearPositioningRemoveCommand(), "Remove Linear\nPositioning", bmp24x, true));
-                ribSourceMainSewer.Items.Add(CreateButton(new HelpCommand(), "Help", bmphelp, true));
+                ribSource.Items.Add(CreateButton(new ConfigSetProjectBasePointCommand(), "Set IFC\nBase Point", bmpCogo, true));
+                ribSource.Items.Add(CreateButton(new ExportIfcCommand(), "Export to\nIFC", Properties.Resources.export, true));
+                ribSource.Items.Add(CreateButton(new ImportIfcCommand(), "Import from\nIFC", Properties.Resources.import, true));
+                ribSource.Items.Add(CreateButton(new LinearPositioningAssignCommand(), "Assign Linear\nPositioning", bmpConfig, true));
+                ribSource.Items.Add(CreateButton(new LinearPositioningRemoveCommand(), "Remove Linear\nPositioning", bmpConfig, true));
+                ribSource.Items.Add(CreateButton(new HelpCommand(), "Help", bmpHelp, true));
 
 
                 // The panel break moves the three smaller Save buttons into the panel's slide-out
                 // part. The row breaks below stack them vertically.
-                ribSourceMainSewer.Items.Add(new Autodesk.Windows.RibbonPanelBreak());
+                ribSource.Items.Add(new Autodesk.Windows.RibbonPanelBreak());
 
-                ribSourceMainSewer.Items.Add(CreateButton(new ConfigCreateCommand(), "Save Config", bmp24x, false));
-                ribSourceMainSewer.Items.Add(new Autodesk.Windows.RibbonRowBreak());
-                ribSourceMainSewer.Items.Add(CreateButton(new ConfigCreateMappingCommand(), "Save Mapping", bmp24x, false));
+                ribSource.Items.Add(CreateButton(new ConfigCreateCommand(), "Save Config", bmpConfig, false));
+                ribSource.Items.Add(new Autodesk.Windows.RibbonRowBreak());
+                ribSource.Items.Add(CreateButton(new ConfigCreateMappingCommand(), "Save Mapping", bmpConfig, false));
 
-                ribSourceMainSewer.Items.Add(new Autodesk.Windows.RibbonRowBreak());
-                ribSourceMainSewer.Items.Add(CreateButton(new ConfigSavePropertyTemplatesCommand(), "Save Property Templates", bmp24x, false));
+                ribSource.Items.Add(new Autodesk.Windows.RibbonRowBreak());
+                ribSource.Items.Add(CreateButton(new ConfigSavePropertyTemplatesCommand(), "Save Property Templates", bmpConfig, false));
             }
         }
 
