@@ -95,9 +95,9 @@ namespace Civil3D_IFC
                 // which leaves the year at 0.
                 Match match = Regex.Match(HostApplicationServices.Current.UserRegistryProductRootKey, @"ACAD-([0-9A-F])\d(\d{2}):([0-9A-F]{3})");
                 GroupCollection groups = match.Groups;
-                int num;
-                if (int.TryParse(groups[1].Value, out num))
-                    releaseYear = 2017 + num;
+                int yearOffset;
+                if (int.TryParse(groups[1].Value, out yearOffset))
+                    releaseYear = 2017 + yearOffset;
             }
             catch { }
             System.Reflection.AssemblyName executingAssemblyName = typeof(Civil3DUtils).Assembly.GetName();
