@@ -57,12 +57,12 @@ namespace Civil3D_IFC.Common
         }
         private void validateConfiguration()
         {
-            ProgressReportingOptions port = Configuration.ProgressReporting;
-            if (port == null)
-                port = Configuration.ProgressReporting = new ProgressReportingOptions();
+            ProgressReportingOptions progressOptions = Configuration.ProgressReporting;
+            if (progressOptions == null)
+                progressOptions = Configuration.ProgressReporting = new ProgressReportingOptions();
             // Matching ignores case, so "commandline" selects CommandLine. Text that is missing or
             // unknown falls back to Pane.
-            if (!Enum.TryParse(port.ReportProgressMode, true, out ProgressReportMode))
+            if (!Enum.TryParse(progressOptions.ReportProgressMode, true, out ProgressReportMode))
                 ProgressReportMode = ProgressReportingOptions.ProgressReportMode.Pane;
             // The core console has no status bar, so Pane mode is switched to the command line
             // there.
@@ -70,10 +70,10 @@ namespace Civil3D_IFC.Common
                 ProgressReportMode = ProgressReportingOptions.ProgressReportMode.CommandLine;
             // int.MaxValue means "never report". It applies when output is not verbose, and also
             // to increments below 1, which would otherwise be zero or negative steps.
-            if (!port.Verbose || port.VertexProgressIncrement < 1)
-                port.VertexProgressIncrement = int.MaxValue;
-            if (!port.Verbose || port.FaceProgressIncrement < 1)
-                port.FaceProgressIncrement = int.MaxValue;
+            if (!progressOptions.Verbose || progressOptions.VertexProgressIncrement < 1)
+                progressOptions.VertexProgressIncrement = int.MaxValue;
+            if (!progressOptions.Verbose || progressOptions.FaceProgressIncrement < 1)
+                progressOptions.FaceProgressIncrement = int.MaxValue;
         }
 
         internal void DisposeFactory()
@@ -233,9 +233,9 @@ namespace Civil3D_IFC.Common
         {
             // The COM application object is reached through late binding (dynamic), so the call is
             // resolved only at run time.
-            dynamic ader = Autodesk.AutoCAD.ApplicationServices.Application.AcadApplication;
-            if (ader != null)
-                ader.ZoomExtents();
+            dynamic acadApplication = Autodesk.AutoCAD.ApplicationServices.Application.AcadApplication;
+            if (acadApplication != null)
+                acadApplication.ZoomExtents();
         }
         /// <summary>
         /// Returns true only when a new COGO point is created. Matching points are those whose
@@ -338,9 +338,9 @@ namespace Civil3D_IFC.Common
             // A repeated point in the input keeps the index of its first occurrence.
             foreach (Point3d p in points)
             {
-                string test = PointToKey(p);
-                if (!mPoints.ContainsKey(test))
-                    Create(test);
+                string key = PointToKey(p);
+                if (!mPoints.ContainsKey(key))
+                    Create(key);
             }
         }
         internal bool Find(Point3d point)
