@@ -443,12 +443,12 @@ namespace Civil3D_IFC.Common
                     {
                         // No try/catch here, so one failing property aborts the templates for this
                         // entity.
-                        PressurePartProperty value = partData.GetProperty(id);
-                        string description = value.DisplayName;
-                        object updown = value.Value;
+                        PressurePartProperty partProperty = partData.GetProperty(id);
+                        string description = partProperty.DisplayName;
+                        object value = partProperty.Value;
                         string unit = ""; // the appropriate unit prefix is not known
 
-                        PropertyCivil3D property = PropertyCivil3D.createProperty(Common.PropertySource.PartData, propertySetName, description, db, updown, unit);
+                        PropertyCivil3D property = PropertyCivil3D.createProperty(Common.PropertySource.PartData, propertySetName, description, db, value, unit);
                         if (property == null)
                             continue;
                         IfcSimplePropertyTemplate propertyTemplate = property.convertToTemplate(db);
@@ -593,30 +593,30 @@ namespace Civil3D_IFC.Common
                 if (string.IsNullOrEmpty(propertySetName))
                     propertySetName = "Properties";
 
-                object vv = propertyInfo.GetValue(entity);
-                if (vv != null)
+                object propertyValue = propertyInfo.GetValue(entity);
+                if (propertyValue != null)
                 {
                     IfcValue value = null;
-                    if (vv is bool b)
+                    if (propertyValue is bool b)
                         value = new IfcBoolean(b);
-                    else if (vv is short s)
+                    else if (propertyValue is short s)
                         value = new IfcInteger(s);
-                    else if (vv is ushort us)
+                    else if (propertyValue is ushort us)
                         value = new IfcInteger(us);
-                    else if (vv is int i)
+                    else if (propertyValue is int i)
                         value = new IfcInteger(i);
-                    else if (vv is uint ui)
+                    else if (propertyValue is uint ui)
                         value = new IfcInteger((long)ui);
-                    else if (vv is long l)
+                    else if (propertyValue is long l)
                         value = new IfcInteger(l);
-                    else if (vv is ulong ul)
+                    else if (propertyValue is ulong ul)
                         value = new IfcInteger((long)ul);
-                    else if (vv is float f)
+                    else if (propertyValue is float f)
                         value = new IfcReal(f);
-                    else if (vv is double d)
+                    else if (propertyValue is double d)
                         value = new IfcReal(d);
                     else
-                        value = new IfcLabel(vv.ToString());
+                        value = new IfcLabel(propertyValue.ToString());
 
                     return new PropertyCivil3D(PropertySource.General, propertyName, propertySetName, value);
                 }
