@@ -25,9 +25,9 @@ namespace Civil3D_IFC.Common.Log
 
         public ObjectLogExport AddEntity(DBObject obj,string exportAs)
         {
-            ObjectLogExport me = new ObjectLogExport(obj, exportAs);
-            Entities.Add(me);
-            return me;
+            ObjectLogExport entityLog = new ObjectLogExport(obj, exportAs);
+            Entities.Add(entityLog);
+            return entityLog;
         }
 
         public CollectionEntities AddCollection(string civilEntity)
@@ -66,10 +66,10 @@ namespace Civil3D_IFC.Common.Log
         /// </summary>
         public ObjectLogExport AddFeatureLine(Autodesk.Civil.DatabaseServices.CorridorFeatureLine featureLine)
         {
-            ObjectLogExport me = new ObjectLogExport("IfcAnnotation.StringLine");
-            me.Object = nameof(Autodesk.Civil.DatabaseServices.CorridorFeatureLine);
-            Entities.Add(me);
-            return me;
+            ObjectLogExport entityLog = new ObjectLogExport("IfcAnnotation.StringLine");
+            entityLog.Object = nameof(Autodesk.Civil.DatabaseServices.CorridorFeatureLine);
+            Entities.Add(entityLog);
+            return entityLog;
         }
     }
 }

@@ -43,31 +43,31 @@ namespace Civil3D_IFC.Common.Log
 
         public ObjectLogExport AddEntity(Autodesk.Civil.DatabaseServices.Baseline baseline,string exportAs)
         {
-            ObjectLogExport me = new ObjectLogExport(exportAs);
-            me.Name = baseline.Name;
-            me.Object = @"Baseline";
+            ObjectLogExport entityLog = new ObjectLogExport(exportAs);
+            entityLog.Name = baseline.Name;
+            entityLog.Object = @"Baseline";
             // Baselines take their GlobalId from the Civil GUID, so the log records that source
             // without it being set elsewhere.
-            me.SourceIfcGlobalId = GlobalIdSource.CivilGuid;
-            Entities.Add(me);
-            return me;
+            entityLog.SourceIfcGlobalId = GlobalIdSource.CivilGuid;
+            Entities.Add(entityLog);
+            return entityLog;
         }
 
         public ObjectLogExport AddEntity(Autodesk.Civil.DatabaseServices.BaselineRegion baselineRegion,string exportAs)
         {
-            ObjectLogExport me = new ObjectLogExport(exportAs);
-            me.Name = baselineRegion.Name;
-            me.Object = @"BaselineRegion";
-            Entities.Add(me);
-            return me;
+            ObjectLogExport entityLog = new ObjectLogExport(exportAs);
+            entityLog.Name = baselineRegion.Name;
+            entityLog.Object = @"BaselineRegion";
+            Entities.Add(entityLog);
+            return entityLog;
         }
 
         public ObjectLogExport AddEntity(string entity,string exportAs)
         {
-            ObjectLogExport me = new ObjectLogExport(exportAs);
-            me.Object = entity;
-            Entities.Add(me);
-            return me;
+            ObjectLogExport entityLog = new ObjectLogExport(exportAs);
+            entityLog.Object = entity;
+            Entities.Add(entityLog);
+            return entityLog;
         }
 
         public string SetHandle(DBObject obj)
@@ -139,13 +139,13 @@ namespace Civil3D_IFC.Common.Log
         public void LogObject(IfcObject obj)
         {
             IfcGlobalId = obj.GlobalId;
-            string cl = obj.StepClassName;
+            string className = obj.StepClassName;
             // Case-insensitive test of the class before any ".": ExportAs "IfcWall.STANDARD" against
             // class "IfcWall" matches, so ExportedClass stays empty and is not serialized; it is
             // written only when the created class differs.
-            if(string.Compare(ExportAs.Split('.')[0], cl, true) != 0)
+            if(string.Compare(ExportAs.Split('.')[0], className, true) != 0)
             {
-                ExportedClass = cl;
+                ExportedClass = className;
             }
             // Geometry counts are logged only for products that carry a representation.
             if(obj is IfcProduct product&&product.Representation!=null)
