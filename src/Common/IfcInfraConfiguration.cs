@@ -98,8 +98,8 @@ namespace Civil3D_IFC.Common
             if (writeConfig is IfcInfraConfigurationHierarchical)
             {
                 // initialize a drawingPath and ifcPath passing path to the running drawing
-                Document doc1 = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-                string drawingPath = BaseFactory.DrawingPath(doc1);
+                Document activeDocument = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+                string drawingPath = BaseFactory.DrawingPath(activeDocument);
                 // The drawing-level config is loaded from its own layers and passed to
                 // ReviseConfig as the basis for the values written.
                 T drawingConfig = ((IfcInfraConfigurationHierarchical)(object)writeConfig).EstablishFromFile(drawingPath, "", false) as T;
