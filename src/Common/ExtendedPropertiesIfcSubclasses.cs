@@ -525,14 +525,14 @@ namespace Civil3D_IFC.Common {
               }
               SetPropertyString(pset, ifcProperty.Name, text);
             }else if(string.Compare(valueType.Name, "double", true) == 0) {
-              double num = 0.0d;
+              double doubleValue = 0.0d;
               // The double is read back from ValueString, and any value that will not parse is
               // logged instead of being written.
-              if (!double.TryParse(value.ValueString, out num)) {
+              if (!double.TryParse(value.ValueString, out doubleValue)) {
                 factory.LogUnhandledProperty(ifcProperty.Name);
                 continue;
               }
-              SetPropertyDouble(pset, ifcProperty.Name, num);
+              SetPropertyDouble(pset, ifcProperty.Name, doubleValue);
             }else{
               // Any other value type is stored as text. A failure while writing it is logged as
               // unhandled and does not abort the remaining properties.
