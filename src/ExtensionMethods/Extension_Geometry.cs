@@ -181,8 +181,8 @@ namespace Civil3D_IFC.ExtensionMethods
             {
                 if (ifcLinearPlacement.CartesianPosition != null)
                 {
-                    var transform1 = ifcLinearPlacement.CartesianPosition.Matrix();
-                    return composed.PostMultiplyBy(transform1);
+                    var cartesianTransform = ifcLinearPlacement.CartesianPosition.Matrix();
+                    return composed.PostMultiplyBy(cartesianTransform);
                 }
                 var transform = ifcLinearPlacement.RelativePlacement.Matrix(importFactory, out var succeeded);
                 if (succeeded)
@@ -282,28 +282,28 @@ namespace Civil3D_IFC.ExtensionMethods
                 offsetHeight += pointByDistanceExpression.OffsetVertical * ratio;
 
             var origin = new Point3d(easting, northing, offsetHeight);
-            var arrayX = new Vector3d(1, 0, 0);
-            var arrayZ = new Vector3d(0, 0, 1); //align o initial z up
+            var xAxis = new Vector3d(1, 0, 0);
+            var zAxis = new Vector3d(0, 0, 1); //align o initial z up
 
 
             if (axis2PlacementLinear.Axis is not null) //transform initial z axis to reference z axis
-                arrayZ = axis2PlacementLinear.Axis.Vector();
+                zAxis = axis2PlacementLinear.Axis.Vector();
 
             if (axis2PlacementLinear.RefDirection == null) //transform initial x axis based on orientation and z axis
-                arrayX = Vector3d.YAxis.RotateBy(-bearing, Vector3d.ZAxis); // rotate x axis by current bearing
+                xAxis = Vector3d.YAxis.RotateBy(-bearing, Vector3d.ZAxis); // rotate x axis by current bearing
             else
-                arrayX = axis2PlacementLinear.RefDirection.Vector();
+                xAxis = axis2PlacementLinear.RefDirection.Vector();
 
-            arrayX /= arrayX.Length;
-            arrayZ /= arrayZ.Length;
+            xAxis /= xAxis.Length;
+            zAxis /= zAxis.Length;
 
             //create and calculate y axis of referenced cartesisan coordinate system using cross product
-            var arrayY = arrayZ.CrossProduct(arrayX).GetNormal();
+            var yAxis = zAxis.CrossProduct(xAxis).GetNormal();
             // Re-derives X from Y and Z so the frame is orthonormal even when the supplied ref
             // direction is not perpendicular to the axis.
-            arrayX = arrayY.CrossProduct(arrayZ);
+            xAxis = yAxis.CrossProduct(zAxis);
 
-            var matrix = Matrix3d.AlignCoordinateSystem(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis, Vector3d.ZAxis, origin, arrayX, arrayY, arrayZ);
+            var matrix = Matrix3d.AlignCoordinateSystem(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis, Vector3d.ZAxis, origin, xAxis, yAxis, zAxis);
             succeeded = true;
             return matrix;
         }
@@ -498,9 +498,9 @@ namespace Civil3D_IFC.ExtensionMethods
             var outPts = new Point3dCollection();
 
             // An empty point list throws on First().
-            var firstPt = polyline.Points.First().Location();
-            firstPt = firstPt.TransformBy(transform);
-            outPts.Add(firstPt);
+            var previousPt = polyline.Points.First().Location();
+            previousPt = previousPt.TransformBy(transform);
+            outPts.Add(previousPt);
 
             // The first point is visited again, but it is skipped as a duplicate of itself, so it
             // is added only once.
@@ -510,10 +510,10 @@ namespace Civil3D_IFC.ExtensionMethods
                 point = point.TransformBy(transform);
 
                 // skip consecutive duplicates
-                if (firstPt.DistanceTo(point) < tol)
+                if (previousPt.DistanceTo(point) < tol)
                     continue;
 
-                firstPt = point;
+                previousPt = point;
                 outPts.Add(point);
             }
 
@@ -606,16 +606,16 @@ namespace Civil3D_IFC.ExtensionMethods
                     var origin = Point2d.Origin;
                     // When the circle has no 2D placement, it is centred at the origin with its
                     // reference direction along +X.
-                    var zDir = Vector2d.XAxis;
+                    var refDirection = Vector2d.XAxis;
                     if (ifcCircle.Position is IfcAxis2Placement2D ifcAxis2Placement2D)
                     {
                         var plane = ifcAxis2Placement2D.CoordinateSystem();
                         origin = new Point2d(plane.Origin.X, plane.Origin.Y); // origin of circle
-                        zDir = new Vector2d(plane.Xaxis.X, plane.Xaxis.Y); // orientation of circle
+                        refDirection = new Vector2d(plane.Xaxis.X, plane.Xaxis.Y); // orientation of circle
                     }
 
                     // When the sense does not agree, the arc is built clockwise.
-                    arc = new CircularArc2d(origin, ifcCircle.Radius, startAngle, endAngle, zDir, !trimmedCurve.SenseAgreement);
+                    arc = new CircularArc2d(origin, ifcCircle.Radius, startAngle, endAngle, refDirection, !trimmedCurve.SenseAgreement);
                     return true;
                 }
             }
