@@ -22,9 +22,9 @@ namespace Civil3D_IFC.ExtensionMethods
         /// <returns></returns>
         public static Point3d Location(this IfcCartesianPoint point)
         {
-            var coordiantes = point.Coordinates;
+            var coordinates = point.Coordinates;
             // Missing Y or Z coordinates default to 0, so a 2D point lies in the XY plane.
-            return new Point3d(coordiantes[0], coordiantes.Count < 2 ? 0 : coordiantes[1], coordiantes.Count < 3 ? 0 : coordiantes[2]);
+            return new Point3d(coordinates[0], coordinates.Count < 2 ? 0 : coordinates[1], coordinates.Count < 3 ? 0 : coordinates[2]);
         }
 
         /// <summary>
@@ -550,9 +550,9 @@ namespace Civil3D_IFC.ExtensionMethods
             {
                 var parentCurve = seg.ParentCurve;
                 // Supported now: Polyline (use its points), or a trimmed Circle arc via tryGetArc
-                if (parentCurve is IfcPolyline ploy)
+                if (parentCurve is IfcPolyline poly)
                 {
-                    foreach (var pt in ploy.Points.Skip(1))
+                    foreach (var pt in poly.Points.Skip(1))
                     {
                         var p = pt.Location();
                         pl.AddVertexAt(j++, new Point2d(p.X, p.Y), 0, 0, 0);
