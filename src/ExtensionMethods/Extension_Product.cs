@@ -85,23 +85,23 @@ namespace Civil3D_IFC.ExtensionMethods
 
             // The priority is Body, then Surface, then Reference, then Axis. Matching ignores
             // case, and the first match wins if several share an identifier.
-            IfcShapeModel singleBody = shapeModels.Where(x => string.Compare(x.RepresentationIdentifier, "Body", true) == 0).FirstOrDefault();
-            if (singleBody == null)
+            IfcShapeModel primaryShapeModel = shapeModels.Where(x => string.Compare(x.RepresentationIdentifier, "Body", true) == 0).FirstOrDefault();
+            if (primaryShapeModel == null)
             {
-                singleBody = shapeModels.Where(x => string.Compare(x.RepresentationIdentifier, "Surface", true) == 0).FirstOrDefault();
-                if (singleBody == null)
+                primaryShapeModel = shapeModels.Where(x => string.Compare(x.RepresentationIdentifier, "Surface", true) == 0).FirstOrDefault();
+                if (primaryShapeModel == null)
                 {
-                    singleBody = shapeModels.Where(x => string.Compare(x.RepresentationIdentifier, "Reference", true) == 0).FirstOrDefault();
-                    if (singleBody == null)
+                    primaryShapeModel = shapeModels.Where(x => string.Compare(x.RepresentationIdentifier, "Reference", true) == 0).FirstOrDefault();
+                    if (primaryShapeModel == null)
                     {
-                        singleBody = shapeModels.Where(x => string.Compare(x.RepresentationIdentifier, "Axis", true) == 0).FirstOrDefault();
+                        primaryShapeModel = shapeModels.Where(x => string.Compare(x.RepresentationIdentifier, "Axis", true) == 0).FirstOrDefault();
                     }
                 }
             }
             // The fallback is looked up even when no primary model was found, but callers only use
             // it alongside a primary.
             fallBackShapeModel = shapeModels.Where(x => string.Compare(x.RepresentationIdentifier, "Body-Fallback", true) == 0).FirstOrDefault();
-            return singleBody;
+            return primaryShapeModel;
         }
 
         internal static IfcRepresentationItem SingleRepresentationItem(this IfcProduct product, out IfcRepresentationItem singleFallbackRepresentation, out IfcPresentationLayerAssignment layer)
