@@ -103,8 +103,7 @@ namespace Civil3D_IFC.Common {
         }
       } else if (string.Compare(predefined, "NOTDEFINED", true) == 0)
         predefined = "";
-      string exportAs = obj.StepClassName + (string.IsNullOrEmpty(predefined) ? "" : "." + predefined);
-      return exportAs;
+      return obj.StepClassName + (string.IsNullOrEmpty(predefined) ? "" : "." + predefined);
     }
   }
 }

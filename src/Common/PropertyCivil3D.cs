@@ -70,8 +70,7 @@ namespace Civil3D_IFC.Common
                 epv.EnumerationReference = factory.GetPropertyEnumeration(ListDefinitionId, db);
                 // Passing the property through DuplicateProperty lets the factory return a shared
                 // equal instance instead of a new one.
-                epv = db.Factory.DuplicateProperty<IfcPropertyEnumeratedValue>(epv);
-                return epv;
+                return db.Factory.DuplicateProperty<IfcPropertyEnumeratedValue>(epv);
             }
             IfcSimpleProperty p = null;
             // A non-empty list takes precedence over a single value; the unit is only attached to
@@ -87,8 +86,7 @@ namespace Civil3D_IFC.Common
             }
             if (p != null)
             {
-                p = db.Factory.DuplicateProperty<IfcSimpleProperty>(p);
-                return p;
+                return db.Factory.DuplicateProperty<IfcSimpleProperty>(p);
             }
             return null;
         }

@@ -137,8 +137,7 @@ namespace Civil3D_IFC.ExtensionMethods
                 return Matrix3d.Identity; ;
 
             var coordinateSystem = axis2Placement.CoordinateSystem();
-            var transform = Matrix3d.AlignCoordinateSystem(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis, Vector3d.ZAxis, coordinateSystem.Origin, coordinateSystem.Xaxis, coordinateSystem.Yaxis, coordinateSystem.Zaxis);
-            return transform;
+            return Matrix3d.AlignCoordinateSystem(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis, Vector3d.ZAxis, coordinateSystem.Origin, coordinateSystem.Xaxis, coordinateSystem.Yaxis, coordinateSystem.Zaxis);
         }
 
         /// <summary>
