@@ -134,7 +134,7 @@ namespace Civil3D_IFC.ExtensionMethods
         public static Matrix3d Matrix(this IfcAxis2Placement axis2Placement)
         {
             if (axis2Placement == null)
-                return Matrix3d.Identity; ;
+                return Matrix3d.Identity;
 
             var coordinateSystem = axis2Placement.CoordinateSystem();
             return Matrix3d.AlignCoordinateSystem(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis, Vector3d.ZAxis, coordinateSystem.Origin, coordinateSystem.Xaxis, coordinateSystem.Yaxis, coordinateSystem.Zaxis);
@@ -340,7 +340,7 @@ namespace Civil3D_IFC.ExtensionMethods
             // The scale is applied first, about the origin, and then the rotation and translation
             // to LocalOrigin. The axes are not normalized or orthogonalized, so their lengths also
             // scale the result.
-            return scale.PreMultiplyBy(rotation); ;
+            return scale.PreMultiplyBy(rotation);
         }
 
         /// <summary>
