@@ -112,23 +112,23 @@ namespace Civil3D_IFC
                         int count = 0;
                         foreach (var objectId in selectedObjects)
                         {
-                            DBObject addedEntity = transaction.GetObject(objectId, OpenMode.ForWrite);
-                            var addedEntityProps = factory.ExtractObjectProperties(addedEntity, null, logExport, true);
+                            DBObject selectedEntity = transaction.GetObject(objectId, OpenMode.ForWrite);
+                            var selectedEntityProps = factory.ExtractObjectProperties(selectedEntity, null, logExport, true);
 
                             // The set is used only for the duplicate test; Add returns false when
                             // the entity already references this GlobalId, so an entity is never
                             // given the same reference twice and is not counted.
                             HashSet<string> globalIds = new HashSet<string>();
-                            foreach (var globalId in addedEntityProps.LinearPositioningElementGlobalIds)
+                            foreach (var globalId in selectedEntityProps.LinearPositioningElementGlobalIds)
                                 globalIds.Add(globalId);
                             if (globalIds.Add(directrixAGuid))
                             {
-                                addedEntityProps.LinearPositioningElementGlobalIds.Add(directrixAGuid);
+                                selectedEntityProps.LinearPositioningElementGlobalIds.Add(directrixAGuid);
                                 // The placement property set is rebuilt from the full updated
                                 // list, not just the new id.
-                                ExtendedPropertiesIfcProductLinearPlacement cl = new ExtendedPropertiesIfcProductLinearPlacement(factory.CivilDatabase,
-                                factory.mDictionaryPropertySetDefinitions, transaction, addedEntityProps.LinearPositioningElementGlobalIds);
-                                factory.SetExtendedProperties(addedEntity, ifcDirectrixA, new List<ExtendedPropertiesIFC>() { cl });
+                                ExtendedPropertiesIfcProductLinearPlacement linearPlacement = new ExtendedPropertiesIfcProductLinearPlacement(factory.CivilDatabase,
+                                factory.mDictionaryPropertySetDefinitions, transaction, selectedEntityProps.LinearPositioningElementGlobalIds);
+                                factory.SetExtendedProperties(selectedEntity, ifcDirectrixA, new List<ExtendedPropertiesIFC>() { linearPlacement });
                                 count++;
                             }
 

@@ -108,11 +108,11 @@ namespace Civil3D_IFC
                         int count = 0;
                         foreach (var objectId in selectedObjects)
                         {
-                            DBObject addedEntity = transaction.GetObject(objectId, OpenMode.ForWrite);
-                            var addedEntityProps = factory.ExtractObjectProperties(addedEntity, null, logExport, true);
+                            DBObject selectedEntity = transaction.GetObject(objectId, OpenMode.ForWrite);
+                            var selectedEntityProps = factory.ExtractObjectProperties(selectedEntity, null, logExport, true);
 
                             HashSet<string> globalIds = new HashSet<string>();
-                            foreach (var globalId in addedEntityProps.LinearPositioningElementGlobalIds)
+                            foreach (var globalId in selectedEntityProps.LinearPositioningElementGlobalIds)
                                 globalIds.Add(globalId);
                             // Entities that do not reference this GlobalId are left untouched and
                             // not counted.
@@ -120,13 +120,13 @@ namespace Civil3D_IFC
                             {
                                 // List.Remove drops only the first occurrence; the assign command
                                 // never adds duplicates.
-                                addedEntityProps.LinearPositioningElementGlobalIds.Remove(directrixAGuid);
+                                selectedEntityProps.LinearPositioningElementGlobalIds.Remove(directrixAGuid);
                                 // The placement property set is rewritten from the remaining list,
                                 // which may now be empty.
-                                ExtendedPropertiesIfcProductLinearPlacement cl = new ExtendedPropertiesIfcProductLinearPlacement(factory.CivilDatabase,
-                                factory.mDictionaryPropertySetDefinitions, transaction, addedEntityProps.LinearPositioningElementGlobalIds);
-                                factory.SetExtendedProperties(addedEntity, ifcDirectrixA,
-                                new List<ExtendedPropertiesIFC>() { cl });
+                                ExtendedPropertiesIfcProductLinearPlacement linearPlacement = new ExtendedPropertiesIfcProductLinearPlacement(factory.CivilDatabase,
+                                factory.mDictionaryPropertySetDefinitions, transaction, selectedEntityProps.LinearPositioningElementGlobalIds);
+                                factory.SetExtendedProperties(selectedEntity, ifcDirectrixA,
+                                new List<ExtendedPropertiesIFC>() { linearPlacement });
                                 count++;
                             }
                         }
