@@ -40,7 +40,7 @@ namespace Civil3D_IFC
         {
             IfcPostalAddress obj = new IfcPostalAddress(db);
             // Only location fields set this flag; Purpose and Description alone do not count.
-            bool set = false;
+            bool hasLocation = false;
             if (!string.IsNullOrEmpty(Purpose))
             {
                 // A Purpose text that names an IfcAddressTypeEnum member is used directly. Any
@@ -59,42 +59,42 @@ namespace Civil3D_IFC
             if (!string.IsNullOrEmpty(InternalLocation))
             {
                 obj.InternalLocation = InternalLocation;
-                set = true;
+                hasLocation = true;
             }
             if (AddressLines.Count > 0)
             {
                 obj.AddressLines.AddRange(AddressLines);
-                set = true;
+                hasLocation = true;
             }
             if (!string.IsNullOrEmpty(PostalBox))
             {
                 obj.PostalBox = PostalBox;
-                set = true;
+                hasLocation = true;
             }
             if (!string.IsNullOrEmpty(Town))
             {
                 obj.Town = Town;
-                set = true;
+                hasLocation = true;
 
             }
             if (!string.IsNullOrEmpty(Region))
             {
                 obj.Region = Region;
-                set = true;
+                hasLocation = true;
             }
             if (!string.IsNullOrEmpty(PostalCode))
             {
                 obj.PostalCode = PostalCode;
-                set = true;
+                hasLocation = true;
             }
             if (!string.IsNullOrEmpty(Country))
             {
                 obj.Country = Country;
-                set = true;
+                hasLocation = true;
             }
             // An address with no location field at all still gets Country "Unknown", so the
             // written address always has at least one location value.
-            if (!set)
+            if (!hasLocation)
                 obj.Country = "Unknown";
 
             return obj;
