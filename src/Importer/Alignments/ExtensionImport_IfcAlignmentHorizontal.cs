@@ -100,10 +100,10 @@ namespace Civil3D_IFC.Importer.Alignments
             int horizCount = horizontalSegments.Count;
             for (int j = 0; j < horizCount; j++)
             {
-                var horiz3 = horizontalSegments[j];
-                var curve = horiz3.AddFixed(transform, prev, entities);
+                var segment = horizontalSegments[j];
+                var curve = segment.AddFixed(transform, prev, entities);
                 if (curve == null)
-                    throw new Exception("Error creating horizontal segment " + horiz3);
+                    throw new Exception("Error creating horizontal segment " + segment);
                 prev = curve.EntityId;
             }
             return true;
@@ -127,35 +127,35 @@ namespace Civil3D_IFC.Importer.Alignments
             AlignmentCurve lastRef = null;
             for (int j = 0; j < horizCount; j++)
             {
-                var horiz1 = horizontalSegments[j];
+                var segment = horizontalSegments[j];
                 SpiralType sType = SpiralType.Undefined;
                 //This extracts empty start spirals
-                if (horiz1.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.LINE && j + 2 < horizCount)
+                if (segment.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.LINE && j + 2 < horizCount)
                 {
-                    var horiz2 = horizontalSegments[j + 1];
-                    var horiz3 = horizontalSegments[j + 2];
-                    if (horiz2.TryGetSpiralType(out sType) && horiz3.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.CIRCULARARC && Math.Abs(horiz3.StartRadiusOfCurvature - horiz2.EndRadiusOfCurvature) < deviationTolerance)
+                    var spiralSegment = horizontalSegments[j + 1];
+                    var arcSegment = horizontalSegments[j + 2];
+                    if (spiralSegment.TryGetSpiralType(out sType) && arcSegment.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.CIRCULARARC && Math.Abs(arcSegment.StartRadiusOfCurvature - spiralSegment.EndRadiusOfCurvature) < deviationTolerance)
                     {
                         int count = entities.Count;
                         try
                         {
-                            var dir2 = horiz3.StartCoordinateSystem(transform);
+                            var arcStart = arcSegment.StartCoordinateSystem(transform);
                             Point3d pt = Point3d.Origin;
                             // The arc end is taken from the start of the following segment when
                             // there is one, which keeps the arc joined to it.
                             if (j + 3 < horizCount)
                                 pt = horizontalSegments[j + 3].CoordinateSystem3dAtDistance(transform, 0, linearTolerance).Origin;
                             else
-                                pt = horiz3.CoordinateSystem3dAtDistance(transform, horiz3.SegmentLength, linearTolerance).Origin;
+                                pt = arcSegment.CoordinateSystem3dAtDistance(transform, arcSegment.SegmentLength, linearTolerance).Origin;
 
-                            bool Anticlockwise = horiz3.EndRadiusOfCurvature < 0; //Inverted cause IFC as oppossite cant point calcaulation to Autocad clockwise flag
-                            var curve = entities.AddFixedCurve(dir2.Origin, pt, Math.Abs(horiz3.StartRadiusOfCurvature) * scaleFactor, Anticlockwise);
-                            double length = horiz2.SegmentLength * scaleFactor;
+                            bool Anticlockwise = arcSegment.EndRadiusOfCurvature < 0; //Inverted cause IFC as oppossite cant point calcaulation to Autocad clockwise flag
+                            var curve = entities.AddFixedCurve(arcStart.Origin, pt, Math.Abs(arcSegment.StartRadiusOfCurvature) * scaleFactor, Anticlockwise);
+                            double length = spiralSegment.SegmentLength * scaleFactor;
                             var spiral = entities.AddFloatSpiral(double.PositiveInfinity, length, curve.EntityId, Anticlockwise, sType);
                             Point3d pt2 = new Point3d(spiral.StartPoint.X, spiral.StartPoint.Y, 0);
                             if (lastRef == null)
                             {
-                                Point3d pt1 = horiz1.StartCoordinateSystem(transform).Origin;
+                                Point3d pt1 = segment.StartCoordinateSystem(transform).Origin;
                                 entities.AddFixedLine(pt1, pt2);
                             }
                             else
@@ -186,51 +186,51 @@ namespace Civil3D_IFC.Importer.Alignments
                         }
                     }
                 }
-                CoordinateSystem3d segmentPlacement = horiz1.StartCoordinateSystem(transform);
-                Point3d dp3 = segmentPlacement.Origin;
+                CoordinateSystem3d segmentPlacement = segment.StartCoordinateSystem(transform);
+                Point3d startPoint = segmentPlacement.Origin;
                 if (lastRef != null)
                 {
-                    Point2d diff3 = lastRef.EndPoint;
-                    Point3d startPosition = new Point3d(diff3.X, diff3.Y, 0);
-                    double distance = startPosition.DistanceTo(dp3);
+                    Point2d lastEnd = lastRef.EndPoint;
+                    Point3d startPosition = new Point3d(lastEnd.X, lastEnd.Y, 0);
+                    double distance = startPosition.DistanceTo(startPoint);
                     // Each new entity is snapped to the end of the previous one, so gaps become
                     // warnings instead of breaks in the alignment.
                     if (distance > deviationTolerance)
-                        Civil3DEvent.AddWarningEvent(horiz1.ToString(), "Start point has been moved, nominated deviates " + distance.ToString() + " from previous entity end");
-                    dp3 = startPosition;
+                        Civil3DEvent.AddWarningEvent(segment.ToString(), "Start point has been moved, nominated deviates " + distance.ToString() + " from previous entity end");
+                    startPoint = startPosition;
                 }
-                if (horiz1.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.LINE || horiz1.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.CIRCULARARC)
+                if (segment.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.LINE || segment.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.CIRCULARARC)
                 {
-                    Point3d direction = Point3d.Origin;
+                    Point3d endPoint = Point3d.Origin;
                     if (j + 1 < horizCount)
-                        direction = horizontalSegments[j + 1].StartCoordinateSystem(transform).Origin;
+                        endPoint = horizontalSegments[j + 1].StartCoordinateSystem(transform).Origin;
                     else
-                        direction = horiz1.CoordinateSystem3dAtDistance(transform, horiz1.SegmentLength, linearTolerance).Origin;
+                        endPoint = segment.CoordinateSystem3dAtDistance(transform, segment.SegmentLength, linearTolerance).Origin;
 
-                    if (horiz1.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.LINE)
-                        lastRef = entities.AddFixedLine(dp3, direction);
-                    else if (horiz1.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.CIRCULARARC)
+                    if (segment.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.LINE)
+                        lastRef = entities.AddFixedLine(startPoint, endPoint);
+                    else if (segment.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.CIRCULARARC)
                     {
-                        bool anticlockwise = horiz1.StartRadiusOfCurvature < 0;
+                        bool anticlockwise = segment.StartRadiusOfCurvature < 0;
                         // An arc longer than half a circle needs the overload that takes the
                         // previous entity and the final flag; a start and end point alone cannot
                         // tell the major arc from the minor one.
-                        if (horiz1.SegmentLength / Math.Abs(horiz1.StartRadiusOfCurvature) > Math.PI)
-                            lastRef = entities.AddFixedCurve(lastRef == null ? -1 : lastRef.EntityId, dp3, direction, Math.Abs(horiz1.StartRadiusOfCurvature) * scaleFactor, anticlockwise, true);
+                        if (segment.SegmentLength / Math.Abs(segment.StartRadiusOfCurvature) > Math.PI)
+                            lastRef = entities.AddFixedCurve(lastRef == null ? -1 : lastRef.EntityId, startPoint, endPoint, Math.Abs(segment.StartRadiusOfCurvature) * scaleFactor, anticlockwise, true);
                         else
-                            lastRef = entities.AddFixedCurve(dp3, direction, Math.Abs(horiz1.StartRadiusOfCurvature) * scaleFactor, anticlockwise);
+                            lastRef = entities.AddFixedCurve(startPoint, endPoint, Math.Abs(segment.StartRadiusOfCurvature) * scaleFactor, anticlockwise);
                     }
                 }
                 else if (lastRef == null)
                 {
-                    initialSpirals.Add(horiz1);
+                    initialSpirals.Add(segment);
                 }
-                else if (horiz1.TryGetSpiralType(out sType))
+                else if (segment.TryGetSpiralType(out sType))
                 {
-                    double length = horiz1.SegmentLength * scaleFactor;
+                    double length = segment.SegmentLength * scaleFactor;
                     // An end radius inside tolerance means the spiral ends on a straight, so it is
                     // given infinite radius.
-                    double radius = Math.Abs(horiz1.EndRadiusOfCurvature) < deviationTolerance ? double.PositiveInfinity : Math.Abs(horiz1.EndRadiusOfCurvature) * scaleFactor;
+                    double radius = Math.Abs(segment.EndRadiusOfCurvature) < deviationTolerance ? double.PositiveInfinity : Math.Abs(segment.EndRadiusOfCurvature) * scaleFactor;
 
                     if (lastRef is AlignmentArc ac)
                     {
@@ -243,7 +243,7 @@ namespace Civil3D_IFC.Importer.Alignments
                     {
                         // The sign is taken from whichever end has a radius; a zero start radius
                         // means the end radius decides.
-                        bool anticlockwise = Math.Abs(horiz1.StartRadiusOfCurvature) < deviationTolerance ? horiz1.EndRadiusOfCurvature < 0 : horiz1.StartRadiusOfCurvature < 0;
+                        bool anticlockwise = Math.Abs(segment.StartRadiusOfCurvature) < deviationTolerance ? segment.EndRadiusOfCurvature < 0 : segment.StartRadiusOfCurvature < 0;
                         lastRef = entities.AddFloatSpiral(lastRef.EntityId, radius, length, anticlockwise, sType);
                     }
                 }
@@ -317,30 +317,30 @@ namespace Civil3D_IFC.Importer.Alignments
             // the segments it consumed.
             for (int j = 1; j < horizontalSegments.Count; j++)
             {
-                var horiz2 = horizontalSegments[j];
-                var e = horizontalSegments[j - 1];
-                var h3i = j < horizontalSegments.Count - 1 ? horizontalSegments[j + 1] : null;
+                var segment = horizontalSegments[j];
+                var previous = horizontalSegments[j - 1];
+                var next = j < horizontalSegments.Count - 1 ? horizontalSegments[j + 1] : null;
                 Vector3d tang = new Vector3d();
-                var predType = horiz2.PredefinedType;
+                var predType = segment.PredefinedType;
                 if (j + 1 < horizontalSegments.Count)
                 {
-                    h3i = horizontalSegments[j + 1];
-                    tang = h3i.StartTangent3d();
+                    next = horizontalSegments[j + 1];
+                    tang = next.StartTangent3d();
                 }
-                if (h3i != null)
+                if (next != null)
                 {
                     if (predType == IfcAlignmentHorizontalSegmentTypeEnum.CIRCULARARC)
                     {
-                        if (h3i.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.LINE && e.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.LINE)
+                        if (next.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.LINE && previous.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.LINE)
                         {
-                            CoordinateSystem3d dp1z = horiz2.CoordinateSystem3dAtDistance(transform, horiz2.SegmentLength, linearTolerance);
+                            CoordinateSystem3d arcEnd = segment.CoordinateSystem3dAtDistance(transform, segment.SegmentLength, linearTolerance);
                             // Used for line, arc, line only when the first line keeps the arc's
                             // start direction and the arc end tangent matches the next line. The
                             // arc is then solved freely between the two lines using its radius.
-                            if (Math.Abs(e.StartDirection - horiz2.StartDirection) < linearTolerance && dp1z.Xaxis.IsParallelTo(tang))
+                            if (Math.Abs(previous.StartDirection - segment.StartDirection) < linearTolerance && arcEnd.Xaxis.IsParallelTo(tang))
                             {
-                                var lineOn = h3i.AddFixed(transform, prevcurveOn.EntityId, entities);
-                                entities.AddFreeCurve(prevcurveOn.EntityId, lineOn.EntityId, Math.Abs(horiz2.StartRadiusOfCurvature) * scaleFactor, CurveParamType.Radius, false, CurveType.Arc);
+                                var lineOn = next.AddFixed(transform, prevcurveOn.EntityId, entities);
+                                entities.AddFreeCurve(prevcurveOn.EntityId, lineOn.EntityId, Math.Abs(segment.StartRadiusOfCurvature) * scaleFactor, CurveParamType.Radius, false, CurveType.Arc);
                                 prevcurveOn = lineOn;
                                 j++; continue;
                             }
@@ -348,25 +348,25 @@ namespace Civil3D_IFC.Importer.Alignments
                     }
                     else if (predType != IfcAlignmentHorizontalSegmentTypeEnum.LINE)
                     {
-                        SpiralCurveType curveType = Math.Abs(horiz2.EndRadiusOfCurvature) > Math.Abs(horiz2.StartRadiusOfCurvature) ? SpiralCurveType.TypeIIIDecreasing : SpiralCurveType.TypeIIIIncreasing;
+                        SpiralCurveType curveType = Math.Abs(segment.EndRadiusOfCurvature) > Math.Abs(segment.StartRadiusOfCurvature) ? SpiralCurveType.TypeIIIDecreasing : SpiralCurveType.TypeIIIIncreasing;
                         SpiralType st = SpiralType.Undefined;
-                        if (horiz2.TryGetSpiralType(out st))
+                        if (segment.TryGetSpiralType(out st))
                         {
-                            if (e.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.LINE || e.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.CIRCULARARC)
+                            if (previous.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.LINE || previous.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.CIRCULARARC)
                             {
-                                if (h3i.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.CIRCULARARC && j + 3 < horizontalSegments.Count)
+                                if (next.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.CIRCULARARC && j + 3 < horizontalSegments.Count)
                                 {
-                                    var sp3 = horizontalSegments[j + 2];
-                                    var sp4 = horizontalSegments[j + 3];
+                                    var spiralOut = horizontalSegments[j + 2];
+                                    var afterSpiralOut = horizontalSegments[j + 3];
                                     // Matches spiral, arc, spiral between two fixed entities, with
                                     // the radii agreeing at every joint, and builds it as a single
                                     // free spiral-curve-spiral group.
-                                    if (sp3.PredefinedType == predType && (sp4.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.LINE || sp4.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.CIRCULARARC)
-                                        && Math.Abs(e.EndRadiusOfCurvature - horiz2.StartRadiusOfCurvature) < linearTolerance && Math.Abs(horiz2.EndRadiusOfCurvature - h3i.StartRadiusOfCurvature) < linearTolerance
-                                        && Math.Abs(sp3.StartRadiusOfCurvature - h3i.StartRadiusOfCurvature) < linearTolerance && Math.Abs(sp3.EndRadiusOfCurvature - sp4.StartRadiusOfCurvature) < linearTolerance)
+                                    if (spiralOut.PredefinedType == predType && (afterSpiralOut.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.LINE || afterSpiralOut.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.CIRCULARARC)
+                                        && Math.Abs(previous.EndRadiusOfCurvature - segment.StartRadiusOfCurvature) < linearTolerance && Math.Abs(segment.EndRadiusOfCurvature - next.StartRadiusOfCurvature) < linearTolerance
+                                        && Math.Abs(spiralOut.StartRadiusOfCurvature - next.StartRadiusOfCurvature) < linearTolerance && Math.Abs(spiralOut.EndRadiusOfCurvature - afterSpiralOut.StartRadiusOfCurvature) < linearTolerance)
                                     {
-                                        var lineOn = sp4.AddFixed(transform, prevcurveOn.EntityId, entities);
-                                        entities.AddFreeSCS(prevcurveOn.EntityId, lineOn.EntityId, horiz2.SegmentLength * scaleFactor, sp3.SegmentLength * scaleFactor, SpiralParamType.Length, Math.Abs(h3i.StartRadiusOfCurvature) * scaleFactor, false, st);
+                                        var lineOn = afterSpiralOut.AddFixed(transform, prevcurveOn.EntityId, entities);
+                                        entities.AddFreeSCS(prevcurveOn.EntityId, lineOn.EntityId, segment.SegmentLength * scaleFactor, spiralOut.SegmentLength * scaleFactor, SpiralParamType.Length, Math.Abs(next.StartRadiusOfCurvature) * scaleFactor, false, st);
                                         prevcurveOn = lineOn;
                                         j += 3;
                                         continue;
@@ -374,17 +374,17 @@ namespace Civil3D_IFC.Importer.Alignments
                                 }
                             }
                             AlignmentCurve arcOn = null;
-                            if (e.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.CIRCULARARC && h3i.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.CIRCULARARC)
+                            if (previous.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.CIRCULARARC && next.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.CIRCULARARC)
                             {
-                                var curveOn = arcOn = h3i.AddFixed(transform, prevcurveOn.EntityId, entities);
-                                if (e.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.CIRCULARARC)
+                                var curveOn = arcOn = next.AddFixed(transform, prevcurveOn.EntityId, entities);
+                                if (previous.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.CIRCULARARC)
                                 {
                                     try
                                     {
                                         // A floating spiral off the previous arc is tried first;
                                         // if that throws, a free spiral between the two arcs is
                                         // tried instead.
-                                        AlignmentSpiral spiralOn = entities.AddFloatSpiral(prevcurveOn.EntityId, Math.Abs(h3i.EndRadiusOfCurvature) * scaleFactor, horiz2.SegmentLength * scaleFactor, h3i.StartRadiusOfCurvature < 0, st);
+                                        AlignmentSpiral spiralOn = entities.AddFloatSpiral(prevcurveOn.EntityId, Math.Abs(next.EndRadiusOfCurvature) * scaleFactor, segment.SegmentLength * scaleFactor, next.StartRadiusOfCurvature < 0, st);
                                         prevcurveOn = curveOn;
                                         j++; continue;
                                     }
@@ -392,44 +392,44 @@ namespace Civil3D_IFC.Importer.Alignments
                                 }
                                 try
                                 {
-                                    entities.AddFreeSpiral(prevcurveOn.EntityId, curveOn.EntityId, horiz2.SegmentLength * scaleFactor, SpiralParamType.Length, curveType, st);
+                                    entities.AddFreeSpiral(prevcurveOn.EntityId, curveOn.EntityId, segment.SegmentLength * scaleFactor, SpiralParamType.Length, curveType, st);
                                     prevcurveOn = curveOn;
                                     j++; continue;
                                 }
                                 catch (Exception) { }
                             }
-                            if (h3i.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.LINE || h3i.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.CIRCULARARC)
+                            if (next.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.LINE || next.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.CIRCULARARC)
                             {
                                 // An arc already added by the attempts above is used again.
-                                var curveOn = arcOn ?? h3i.AddFixed(transform, prevcurveOn.EntityId, entities);
+                                var curveOn = arcOn ?? next.AddFixed(transform, prevcurveOn.EntityId, entities);
                                 if (st == SpiralType.AlbertaArchmedes)
                                 {
                                     // For this spiral type, when one end is straight, the free
                                     // spiral is given by its A value, which is the square root of
                                     // length times radius. For example, 100 and 400 give an A
                                     // value of 200.
-                                    if (Math.Abs(horiz2.StartRadiusOfCurvature) < linearTolerance || Math.Abs(horiz2.EndRadiusOfCurvature) < linearTolerance)
+                                    if (Math.Abs(segment.StartRadiusOfCurvature) < linearTolerance || Math.Abs(segment.EndRadiusOfCurvature) < linearTolerance)
                                     {
-                                        double lengthassumed = Math.Sqrt(horiz2.SegmentLength * Math.Abs((Math.Abs(horiz2.StartRadiusOfCurvature) < linearTolerance ? horiz2.EndRadiusOfCurvature : horiz2.StartRadiusOfCurvature))) * scaleFactor;
-                                        entities.AddFreeSpiral(prevcurveOn.EntityId, curveOn.EntityId, lengthassumed, SpiralParamType.AValue, curveType, st);
+                                        double aValue = Math.Sqrt(segment.SegmentLength * Math.Abs((Math.Abs(segment.StartRadiusOfCurvature) < linearTolerance ? segment.EndRadiusOfCurvature : segment.StartRadiusOfCurvature))) * scaleFactor;
+                                        entities.AddFreeSpiral(prevcurveOn.EntityId, curveOn.EntityId, aValue, SpiralParamType.AValue, curveType, st);
                                         prevcurveOn = curveOn;
                                         j++; continue;
                                     }
                                 }
-                                entities.AddFreeSpiral(prevcurveOn.EntityId, curveOn.EntityId, horiz2.SegmentLength * scaleFactor, SpiralParamType.Length, curveType, st);
+                                entities.AddFreeSpiral(prevcurveOn.EntityId, curveOn.EntityId, segment.SegmentLength * scaleFactor, SpiralParamType.Length, curveType, st);
                                 prevcurveOn = curveOn;
                                 j++; continue;
                             }
-                            else if (e.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.CIRCULARARC && h3i.PredefinedType == predType && j + 2 < horizontalSegments.Count)
+                            else if (previous.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.CIRCULARARC && next.PredefinedType == predType && j + 2 < horizontalSegments.Count)
                             {
-                                var h3i2 = horizontalSegments[j + 2];
+                                var afterNext = horizontalSegments[j + 2];
                                 // Matches two spirals that meet at zero curvature between two
                                 // arcs. The second argument passed is the ratio of the two spiral
                                 // lengths.
-                                if (h3i2.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.CIRCULARARC && Math.Abs(horiz2.EndRadiusOfCurvature) < linearTolerance && Math.Abs(h3i.StartRadiusOfCurvature) < linearTolerance && Math.Abs(h3i2.StartRadiusOfCurvature - h3i.EndRadiusOfCurvature) < linearTolerance)
+                                if (afterNext.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.CIRCULARARC && Math.Abs(segment.EndRadiusOfCurvature) < linearTolerance && Math.Abs(next.StartRadiusOfCurvature) < linearTolerance && Math.Abs(afterNext.StartRadiusOfCurvature - next.EndRadiusOfCurvature) < linearTolerance)
                                 {
-                                    var lineOn = h3i2.AddFixed(transform, prevcurveOn.EntityId, entities);
-                                    entities.AddFreeSSBetweenCurves(prevcurveOn.EntityId, lineOn.EntityId, horiz2.SegmentLength / h3i.SegmentLength, SpiralParamType.Length, st);
+                                    var lineOn = afterNext.AddFixed(transform, prevcurveOn.EntityId, entities);
+                                    entities.AddFreeSSBetweenCurves(prevcurveOn.EntityId, lineOn.EntityId, segment.SegmentLength / next.SegmentLength, SpiralParamType.Length, st);
                                     prevcurveOn = lineOn;
                                     j += 2;
                                     continue;
@@ -439,31 +439,31 @@ namespace Civil3D_IFC.Importer.Alignments
                     }
                 }
 
-                if (horiz2.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.LINE || horiz2.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.CIRCULARARC)
-                    prevcurveOn = horiz2.AddFixed(transform, prevcurveOn.EntityId, entities);
+                if (segment.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.LINE || segment.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.CIRCULARARC)
+                    prevcurveOn = segment.AddFixed(transform, prevcurveOn.EntityId, entities);
                 else
                 {
                     // Handles a spiral that runs from the previous arc's radius down to a
                     // straight, followed by a line. It is replaced by a free arc of the same
                     // length.
-                    if (Math.Abs(horiz2.StartRadiusOfCurvature) > linearTolerance)
+                    if (Math.Abs(segment.StartRadiusOfCurvature) > linearTolerance)
                     {
-                        if (Math.Abs(horiz2.EndRadiusOfCurvature) < linearTolerance && h3i != null && h3i.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.LINE && e.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.CIRCULARARC && Math.Abs(e.EndRadiusOfCurvature - horiz2.StartRadiusOfCurvature) < linearTolerance)
+                        if (Math.Abs(segment.EndRadiusOfCurvature) < linearTolerance && next != null && next.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.LINE && previous.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.CIRCULARARC && Math.Abs(previous.EndRadiusOfCurvature - segment.StartRadiusOfCurvature) < linearTolerance)
                         {
-                            var lineOn = h3i.AddFixed(transform, prevcurveOn.EntityId, entities);
-                            entities.AddFreeCurve(prevcurveOn.EntityId, lineOn.EntityId, Math.Abs(horiz2.SegmentLength) * scaleFactor, CurveParamType.Length, false, CurveType.Arc);
+                            var lineOn = next.AddFixed(transform, prevcurveOn.EntityId, entities);
+                            entities.AddFreeCurve(prevcurveOn.EntityId, lineOn.EntityId, Math.Abs(segment.SegmentLength) * scaleFactor, CurveParamType.Length, false, CurveType.Arc);
                             prevcurveOn = lineOn;
                             j++; continue;
                         }
                     }
-                    else if (h3i != null && h3i.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.CIRCULARARC && Math.Abs(h3i.StartRadiusOfCurvature - horiz2.EndRadiusOfCurvature) < linearTolerance)
+                    else if (next != null && next.PredefinedType == IfcAlignmentHorizontalSegmentTypeEnum.CIRCULARARC && Math.Abs(next.StartRadiusOfCurvature - segment.EndRadiusOfCurvature) < linearTolerance)
                     {
-                        var lineOn = h3i.AddFixed(transform, prevcurveOn.EntityId, entities);
-                        entities.AddFreeCurve(prevcurveOn.EntityId, lineOn.EntityId, Math.Abs(horiz2.SegmentLength) * scaleFactor, CurveParamType.Length, false, CurveType.Arc);
+                        var lineOn = next.AddFixed(transform, prevcurveOn.EntityId, entities);
+                        entities.AddFreeCurve(prevcurveOn.EntityId, lineOn.EntityId, Math.Abs(segment.SegmentLength) * scaleFactor, CurveParamType.Length, false, CurveType.Arc);
                         prevcurveOn = lineOn;
                         j++; continue;
                     }
-                    prevcurveOn = horiz2.AddFixed(transform, prevcurveOn.EntityId, entities);
+                    prevcurveOn = segment.AddFixed(transform, prevcurveOn.EntityId, entities);
                 }
             }
             return true;
