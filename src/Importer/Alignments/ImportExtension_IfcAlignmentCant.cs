@@ -24,7 +24,7 @@ namespace Civil3D_IFC.Importer.Alignments
             double tol = alignmentCant.Database.Tolerance;
             // Fixed station tolerance for matching cant curves and critical stations, separate
             // from the model tolerance used for cant values.
-            double tol2 = 0.001;
+            double stationTol = 0.001;
             CantPivotMethodType pivotPoint = CantPivotMethodType.CenterLine;
             List<IfcAlignmentCantSegment> cantSegments = alignmentCant.CantSegments.ToList();
             foreach (var cantSegment in cantSegments)
@@ -137,7 +137,7 @@ namespace Civil3D_IFC.Importer.Alignments
                     // Walks the stations-sorted cant curves forward only; each setout must match a
                     // curve at or after the previous match, so setouts out of station order or
                     // with no matching curve abort the import.
-                    while (Math.Abs(cantCurve.StartStation - cant.mDistanceStartFullCant) > tol2)
+                    while (Math.Abs(cantCurve.StartStation - cant.mDistanceStartFullCant) > stationTol)
                     {
                         idxCantCurve++;
                         if (idxCantCurve == cantCurves.Count)
@@ -148,7 +148,7 @@ namespace Civil3D_IFC.Importer.Alignments
                         cantCurve = cantCurves[idxCantCurve];
                         // Once a curve starts past the full-cant start there can be no later
                         // match, because the curves are sorted by start station.
-                        if (cantCurve.StartStation > cant.mDistanceStartFullCant + tol2)
+                        if (cantCurve.StartStation > cant.mDistanceStartFullCant + stationTol)
                         {
                             Civil3DEvent.AddErrorEvent(alignmentCant, $"Error resolving cant curves, Cant Creation aborted");
                             return;
@@ -157,53 +157,53 @@ namespace Civil3D_IFC.Importer.Alignments
                     // Consumes the matched curve so the next setout cannot bind to it again.
                     idxCantCurve++;
 
-                    // Both ends must agree within tol2; the cant model is never stretched to fit a
+                    // Both ends must agree within stationTol; the cant model is never stretched to fit a
                     // mismatched curve.
-                    if (Math.Abs(cantCurve.StartStation - cant.mDistanceStartFullCant) > tol2
-                        || Math.Abs(cantCurve.EndStation - cant.mDistanceEndFullCant) > tol2)
+                    if (Math.Abs(cantCurve.StartStation - cant.mDistanceStartFullCant) > stationTol
+                        || Math.Abs(cantCurve.EndStation - cant.mDistanceEndFullCant) > stationTol)
                     {
                         Civil3DEvent.AddErrorEvent(alignmentCant, "Cant segment stationing inconsistent, Cant Creation aborted at distance " + cant.mDistanceStartFullCant);
                         return;
                     }
                     // First add attainment critical stations
-                    if (!double.IsNaN(cant.mDistanceStartTransition) && !cantCurve.CANTCriticalStations.IsCriticalStation(cant.mDistanceStartTransition, tol2))
+                    if (!double.IsNaN(cant.mDistanceStartTransition) && !cantCurve.CANTCriticalStations.IsCriticalStation(cant.mDistanceStartTransition, stationTol))
                     {
                         cantCurve.CANTCriticalStations.Add(cant.mDistanceStartTransition, SuperelevationCriticalStationType.CanalBeginsOrEndsAttainment, SuperelevationAttainmentRegionType.OnTangent);
                     }
-                    if (!cantCurve.CANTCriticalStations.IsCriticalStation(cant.mDistanceStartFullCant, tol2))
+                    if (!cantCurve.CANTCriticalStations.IsCriticalStation(cant.mDistanceStartFullCant, stationTol))
                     {
                         cantCurve.CANTCriticalStations.Add(cant.mDistanceStartFullCant, SuperelevationCriticalStationType.CanalBeginsOrEndsAttainment, SuperelevationAttainmentRegionType.OnTangent);
                     }
-                    if (!cantCurve.CANTCriticalStations.IsCriticalStation(cant.mDistanceEndFullCant, tol2))
+                    if (!cantCurve.CANTCriticalStations.IsCriticalStation(cant.mDistanceEndFullCant, stationTol))
                     {
                         cantCurve.CANTCriticalStations.Add(cant.mDistanceEndFullCant, SuperelevationCriticalStationType.CanalBeginsOrEndsAttainment, SuperelevationAttainmentRegionType.OnTangent);
                     }
-                    if (!double.IsNaN(cant.mDistanceEndTransition) && !cantCurve.CANTCriticalStations.IsCriticalStation(cant.mDistanceEndTransition, tol2))
+                    if (!double.IsNaN(cant.mDistanceEndTransition) && !cantCurve.CANTCriticalStations.IsCriticalStation(cant.mDistanceEndTransition, stationTol))
                     {
                         cantCurve.CANTCriticalStations.Add(cant.mDistanceEndTransition, SuperelevationCriticalStationType.CanalBeginsOrEndsAttainment, SuperelevationAttainmentRegionType.OnTangent);
                     }
                     // Then set applied cant at critical stations
                     if (!double.IsNaN(cant.mDistanceStartTransition))
                     {
-                        CANTCriticalStation critical = cantCurve.CANTCriticalStations.GetCriticalStationAt(cant.mDistanceStartTransition, tol2);
+                        CANTCriticalStation critical = cantCurve.CANTCriticalStations.GetCriticalStationAt(cant.mDistanceStartTransition, stationTol);
                         if (Math.Abs(cant.mAppliedCantStartTransition - critical.AppliedCANT) > tol)
                         {
                             critical.AppliedCANT = cant.mAppliedCantStartTransition;
                         }
                     }
-                    CANTCriticalStation startCant = cantCurve.CANTCriticalStations.GetCriticalStationAt(cant.mDistanceStartFullCant, tol2);
+                    CANTCriticalStation startCant = cantCurve.CANTCriticalStations.GetCriticalStationAt(cant.mDistanceStartFullCant, stationTol);
                     if (Math.Abs(cant.mAppliedCant - startCant.AppliedCANT) > tol)
                     {
                         startCant.AppliedCANT = cant.mAppliedCant;
                     }
-                    CANTCriticalStation endCant = cantCurve.CANTCriticalStations.GetCriticalStationAt(cant.mDistanceEndFullCant, tol2);
+                    CANTCriticalStation endCant = cantCurve.CANTCriticalStations.GetCriticalStationAt(cant.mDistanceEndFullCant, stationTol);
                     if (Math.Abs(cant.mAppliedCant - endCant.AppliedCANT) > tol)
                     {
                         endCant.AppliedCANT = cant.mAppliedCant;
                     }
                     if (!double.IsNaN(cant.mDistanceEndTransition))
                     {
-                        CANTCriticalStation critical = cantCurve.CANTCriticalStations.GetCriticalStationAt(cant.mDistanceEndTransition, tol2);
+                        CANTCriticalStation critical = cantCurve.CANTCriticalStations.GetCriticalStationAt(cant.mDistanceEndTransition, stationTol);
                         if (Math.Abs(cant.mAppliedCantEndTransition - critical.AppliedCANT) > tol)
                         {
                             critical.AppliedCANT = cant.mAppliedCantEndTransition;
@@ -249,14 +249,14 @@ namespace Civil3D_IFC.Importer.Alignments
         {
             pivot = CantPivotMethodType.CenterLine;
 
-            double cantStart_1 = segment.StartCantLeft;
-            double cantStart_2 = segment.StartCantRight;
-            double cantEnd_1 = double.IsNaN(segment.EndCantLeft) ? 0 : segment.EndCantLeft;
-            double cantEnd_2 = double.IsNaN(segment.EndCantRight) ? 0 : segment.EndCantRight;
+            double cantStartLeft = segment.StartCantLeft;
+            double cantStartRight = segment.StartCantRight;
+            double cantEndLeft = double.IsNaN(segment.EndCantLeft) ? 0 : segment.EndCantLeft;
+            double cantEndRight = double.IsNaN(segment.EndCantRight) ? 0 : segment.EndCantRight;
 
-            if (Math.Abs(cantStart_1) < tol) // Start Cant left == 0
+            if (Math.Abs(cantStartLeft) < tol) // Start Cant left == 0
             {
-                if (Math.Abs(cantStart_2) < tol) // Start Cant right == 0
+                if (Math.Abs(cantStartRight) < tol) // Start Cant right == 0
                 {
                     // Is a constant cant segment
                     if (segment.PredefinedType == IfcAlignmentCantSegmentTypeEnum.CONSTANTCANT)
@@ -265,9 +265,9 @@ namespace Civil3D_IFC.Importer.Alignments
                         return false;
                     }
 
-                    if (Math.Abs(cantEnd_1) < tol) // End Cant left == 0
+                    if (Math.Abs(cantEndLeft) < tol) // End Cant left == 0
                     {
-                        if (Math.Abs(cantEnd_2) < tol) // End cant right == 0
+                        if (Math.Abs(cantEndRight) < tol) // End cant right == 0
                         {
                             // Is a flat to flat clothoid
                             return false;
@@ -276,22 +276,22 @@ namespace Civil3D_IFC.Importer.Alignments
                         {
                             // Only the right rail moves from level: a negative end cant makes it
                             // the high-rail pivot, a positive one the low rail.
-                            pivot = cantEnd_2 < 0 ? CantPivotMethodType.HighRail : CantPivotMethodType.LowRail;
+                            pivot = cantEndRight < 0 ? CantPivotMethodType.HighRail : CantPivotMethodType.LowRail;
                             return true;
                         }
                     }
                     else
                     {
-                        if (Math.Abs(cantEnd_2) < tol) // End cant right == 0
+                        if (Math.Abs(cantEndRight) < tol) // End cant right == 0
                         {
-                            pivot = cantEnd_1 < 0 ? CantPivotMethodType.HighRail : CantPivotMethodType.LowRail;
+                            pivot = cantEndLeft < 0 ? CantPivotMethodType.HighRail : CantPivotMethodType.LowRail;
                             return true;
                         }
                         else
                         {
                             // Both end cants equal and opposite, e.g. +0.05 and -0.05, means
                             // rotation about the centre line.
-                            if (Math.Abs(cantEnd_1 + cantEnd_2) < tol)
+                            if (Math.Abs(cantEndLeft + cantEndRight) < tol)
                             {
                                 pivot = CantPivotMethodType.CenterLine;
                                 return true;
@@ -301,14 +301,14 @@ namespace Civil3D_IFC.Importer.Alignments
                 }
                 else
                 {
-                    if(Math.Abs(cantEnd_1) < tol) // End Cant left == 0
+                    if(Math.Abs(cantEndLeft) < tol) // End Cant left == 0
                     {
-                        if (cantStart_2 > 0 && cantEnd_2 >= 0) // Moving from center to low
+                        if (cantStartRight > 0 && cantEndRight >= 0) // Moving from center to low
                         {
                             pivot = CantPivotMethodType.LowRail;
                             return true;
                         }
-                        else if (cantStart_2 < 0 && cantEnd_2 <= 0) // Moving from center to high rail
+                        else if (cantStartRight < 0 && cantEndRight <= 0) // Moving from center to high rail
                         {
                             pivot = CantPivotMethodType.HighRail;
                             return true;
@@ -319,15 +319,15 @@ namespace Civil3D_IFC.Importer.Alignments
             }
             else
             {
-                if (Math.Abs(cantStart_2) < tol) // Start Cant right == 0
+                if (Math.Abs(cantStartRight) < tol) // Start Cant right == 0
                 {
-                    if (Math.Abs(cantEnd_2) < tol) // End cant right == 0
+                    if (Math.Abs(cantEndRight) < tol) // End cant right == 0
                     {
                         // Here the left rail starts non-zero while the right stays level
                         // throughout; the sign of the left cant picks high or low rail.
-                        if (cantStart_1 < tol) // Moving from center to high rail
+                        if (cantStartLeft < tol) // Moving from center to high rail
                         {
-                            if(cantEnd_1 < tol)
+                            if(cantEndLeft < tol)
                             {
                                 pivot = CantPivotMethodType.HighRail;
                                 return true;
@@ -335,7 +335,7 @@ namespace Civil3D_IFC.Importer.Alignments
                         }
                         else
                         {
-                            if(cantEnd_1 > -tol)
+                            if(cantEndLeft > -tol)
                             {
                                 pivot = CantPivotMethodType.LowRail;
                                 return true;
@@ -344,7 +344,7 @@ namespace Civil3D_IFC.Importer.Alignments
                     }
                     else
                     {
-                        if (cantEnd_2 > tol) // Moving from center to low rail
+                        if (cantEndRight > tol) // Moving from center to low rail
                         {
                             pivot = CantPivotMethodType.LowRail;
                             return true;
@@ -360,7 +360,7 @@ namespace Civil3D_IFC.Importer.Alignments
                 else
                 {
                     // Hopefully a bridged transition
-                    if(Math.Abs(cantStart_1 + cantStart_2) < tol && Math.Abs(cantEnd_1 + cantEnd_2) < tol)
+                    if(Math.Abs(cantStartLeft + cantStartRight) < tol && Math.Abs(cantEndLeft + cantEndRight) < tol)
                     {
                         pivot = CantPivotMethodType.CenterLine;
                         return true;
