@@ -158,7 +158,7 @@ namespace Civil3D_IFC.Importer.Alignments
             var startSegment = begin;
             double newStart = begin.StartDistAlong;
             double newHeight = begin.StartHeight;
-            double removeExtent = begin.HorizontalLength;
+            double remainingExtent = begin.HorizontalLength;
 
             double al = alignment.Length;
             int startIx = 0;
@@ -184,7 +184,7 @@ namespace Civil3D_IFC.Importer.Alignments
                     if (begin.PredefinedType == IfcAlignmentVerticalSegmentTypeEnum.CONSTANTGRADIENT && begin.StartDistAlong + begin.HorizontalLength > -importTolerance)
                     {
                         newStart = 0;
-                        removeExtent = begin.HorizontalLength + begin.StartDistAlong;
+                        remainingExtent = begin.HorizontalLength + begin.StartDistAlong;
                         // Worked example: StartDistAlong -10, StartHeight 100, gradient 0.02 gives
                         // a height at 0 of 100 + 10 * 0.02 = 100.2, and a remaining extent of
                         // HorizontalLength - 10.
@@ -200,7 +200,7 @@ namespace Civil3D_IFC.Importer.Alignments
                     begin = startSegment = verticalSegments[startIx];
                     newStart = begin.StartDistAlong;
                     newHeight = begin.StartHeight;
-                    removeExtent = begin.HorizontalLength;
+                    remainingExtent = begin.HorizontalLength;
                 }
             }
             double finishStationAlignmentRef = (finish.StartDistAlong + finish.HorizontalLength) * scale;
@@ -227,7 +227,7 @@ namespace Civil3D_IFC.Importer.Alignments
             }
             //this connects to first segment & gets stationing right
             Point2d start = new Point2d(newStart * scale + startStation, newHeight * scale);
-            Point2d end = new Point2d(newStart * scale + removeExtent * scale + startStation, newHeight * scale + startSegment.StartGradient * removeExtent * scale);
+            Point2d end = new Point2d(newStart * scale + remainingExtent * scale + startStation, newHeight * scale + startSegment.StartGradient * remainingExtent * scale);
             Line2d lastLine = new Line2d(start, end);
             if (Math.Abs(finishStationAlignmentRef - alignment.Length) < importTolerance)
             {
@@ -242,7 +242,7 @@ namespace Civil3D_IFC.Importer.Alignments
             // PVIs added below have an existing profile to split.
             profile.Entities.AddFixedTangent(start, endLink);
 
-            List<Tuple<ProfilePVI, IfcAlignmentVerticalSegment>> radii = new List<Tuple<ProfilePVI, IfcAlignmentVerticalSegment>>();
+            List<Tuple<ProfilePVI, IfcAlignmentVerticalSegment>> circularArcs = new List<Tuple<ProfilePVI, IfcAlignmentVerticalSegment>>();
             List<Tuple<ProfilePVI, IfcAlignmentVerticalSegment>> parabolicArcs = new List<Tuple<ProfilePVI, IfcAlignmentVerticalSegment>>();
 
 
@@ -272,9 +272,9 @@ namespace Civil3D_IFC.Importer.Alignments
                     Point2d nextEnd;
                     if ((i + 1) < verticalSegments.Count)
                     {
-                        var nexSeg = verticalSegments[i + 1];
-                        nextStart = new Point2d(nexSeg.StartDistAlong * scale + startStation, nexSeg.StartHeight * scale);
-                        nextEnd = new Point2d(nexSeg.StartDistAlong * scale + nexSeg.HorizontalLength * scale + startStation, nexSeg.StartHeight * scale + nexSeg.StartGradient * nexSeg.HorizontalLength * scale);
+                        var nextSeg = verticalSegments[i + 1];
+                        nextStart = new Point2d(nextSeg.StartDistAlong * scale + startStation, nextSeg.StartHeight * scale);
+                        nextEnd = new Point2d(nextSeg.StartDistAlong * scale + nextSeg.HorizontalLength * scale + startStation, nextSeg.StartHeight * scale + nextSeg.StartGradient * nextSeg.HorizontalLength * scale);
                     }
                     else
                     {
@@ -286,14 +286,14 @@ namespace Civil3D_IFC.Importer.Alignments
                     }
                     Line2d nextLine = new Line2d(nextStart, nextEnd);
 
-                    Point2d[] plnts = lastLine.IntersectWith(nextLine);
+                    Point2d[] intersections = lastLine.IntersectWith(nextLine);
                     // Parallel or coincident tangents give no single crossing, so no PVI can be
                     // placed.
-                    if (plnts == null || plnts.Length != 1)
+                    if (intersections == null || intersections.Length != 1)
                     {
                         throw new Exception("Unsupported Profile sequence!");
                     }
-                    Point2d PVI = plnts[0];
+                    Point2d PVI = intersections[0];
                     // A PVI outside the curve's own station range is only reported; the import
                     // still goes on.
                     if (PVI.X < seg.StartDistAlong * scale + startStation || PVI.X > seg.StartDistAlong * scale + seg.HorizontalLength * scale + startStation)
@@ -306,13 +306,13 @@ namespace Civil3D_IFC.Importer.Alignments
                         {
                             throw new Exception("Radius of Curvature not provided for vertical segment " + seg.ToString());
                         }
-                        ProfilePVI new1 = profile.PVIs.AddPVI(PVI.X, PVI.Y);
-                        radii.Add(new Tuple<ProfilePVI, IfcAlignmentVerticalSegment>(new1, seg));
+                        ProfilePVI pvi = profile.PVIs.AddPVI(PVI.X, PVI.Y);
+                        circularArcs.Add(new Tuple<ProfilePVI, IfcAlignmentVerticalSegment>(pvi, seg));
                     }
                     else if (seg.PredefinedType == IfcAlignmentVerticalSegmentTypeEnum.PARABOLICARC)
                     {
-                        ProfilePVI new1 = profile.PVIs.AddPVI(PVI.X, PVI.Y);
-                        parabolicArcs.Add(new Tuple<ProfilePVI, IfcAlignmentVerticalSegment>(new1, seg));
+                        ProfilePVI pvi = profile.PVIs.AddPVI(PVI.X, PVI.Y);
+                        parabolicArcs.Add(new Tuple<ProfilePVI, IfcAlignmentVerticalSegment>(pvi, seg));
                     }
                     else
                     {
@@ -327,7 +327,7 @@ namespace Civil3D_IFC.Importer.Alignments
             }
             // Curves are added only after all PVIs exist, because a curve at a PVI needs its
             // neighbouring PVIs in place.
-            foreach (Tuple<ProfilePVI, IfcAlignmentVerticalSegment> t in radii)
+            foreach (Tuple<ProfilePVI, IfcAlignmentVerticalSegment> t in circularArcs)
             {
                 ProfilePVI pvi = t.Item1;
                 IfcAlignmentVerticalSegment seg = t.Item2;
@@ -422,10 +422,10 @@ namespace Civil3D_IFC.Importer.Alignments
             double len = distAlong - circular.StartDistAlong;
             double radius = circular.Radius;
             double slope = circular.StartGradient;
-            double tan = 1 / (Math.Sqrt(1 + slope * slope));
+            double cosine = 1 / (Math.Sqrt(1 + slope * slope));
             // This is the horizontal offset from the arc centre to the start point: slope * R /
             // sqrt(1 + slope^2).
-            double sine = slope * radius * tan;
+            double sine = slope * radius * cosine;
             if (circular.IsConvex)
             {
                 // If |len ± offset| exceeds the radius, the square root yields NaN.
