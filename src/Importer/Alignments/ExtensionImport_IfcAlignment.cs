@@ -32,10 +32,10 @@ namespace Civil3D_IFC.Importer.Alignments
             ImportEntityRepository importEntity = importFactory.mImportEntityRepository;
             CivilDocument doc = importFactory.CivilDocument;
             double tol = importFactory.GeometryDeviationTolerance;
-            IfcAlignmentHorizontal horizontalSegmentIfc = alignmentIfc.IsNestedBy.SelectMany(x => x.RelatedObjects).OfType<IfcAlignmentHorizontal>().FirstOrDefault();
+            IfcAlignmentHorizontal horizontalIfc = alignmentIfc.IsNestedBy.SelectMany(x => x.RelatedObjects).OfType<IfcAlignmentHorizontal>().FirstOrDefault();
             String alignmentName = alignmentIfc.Name;
-            if (String.IsNullOrEmpty(alignmentName) && (horizontalSegmentIfc != null))
-                alignmentName = horizontalSegmentIfc.Name;
+            if (String.IsNullOrEmpty(alignmentName) && (horizontalIfc != null))
+                alignmentName = horizontalIfc.Name;
 
             IfcAlignmentCant cant = alignmentIfc.IsNestedBy.SelectMany(x => x.RelatedObjects).OfType<IfcAlignmentCant>().FirstOrDefault();
 
@@ -45,8 +45,8 @@ namespace Civil3D_IFC.Importer.Alignments
 
             if (alignment != null)
             {
-                if (horizontalSegmentIfc != null)
-                    importFactory.LogAlignment(horizontalSegmentIfc, alignment);
+                if (horizontalIfc != null)
+                    importFactory.LogAlignment(horizontalIfc, alignment);
 
                 if (!String.IsNullOrEmpty(alignmentName))
                 {
@@ -60,12 +60,12 @@ namespace Civil3D_IFC.Importer.Alignments
             else
             {
                 // An alignment shared with an earlier import already has its horizontal geometry.
-                alignment = importFactory.AlignmentFromShared(horizontalSegmentIfc, tol);
+                alignment = importFactory.AlignmentFromShared(horizontalIfc, tol);
                 if (alignment != null)
                 {
                     // Clearing this skips horizontal import further down, so the shared geometry
                     // is not rebuilt.
-                    horizontalSegmentIfc = null; // since it's already been imported we don't want to re-import alignment
+                    horizontalIfc = null; // since it's already been imported we don't want to re-import alignment
                 }
                 else
                 {
@@ -119,20 +119,20 @@ namespace Civil3D_IFC.Importer.Alignments
 
             // A failed horizontal import aborts the whole alignment, while stationing, profile,
             // cant and speed failures are only logged and processing continues.
-            if (horizontalSegmentIfc != null)
+            if (horizontalIfc != null)
             {
                 try
                 {
-                    horizontalSegmentIfc.setAlignment(alignment, contextTransform, alignmentProductWrapperInput, importFactory);
+                    horizontalIfc.setAlignment(alignment, contextTransform, alignmentProductWrapperInput, importFactory);
 
-                    importFactory.LogAlignment(horizontalSegmentIfc, alignment);
+                    importFactory.LogAlignment(horizontalIfc, alignment);
 
-                    importFactory.FinishObjectImport(alignment, horizontalSegmentIfc, false);
+                    importFactory.FinishObjectImport(alignment, horizontalIfc, false);
                 }
                 catch (System.Exception ex)
                 {
                     // processing event
-                    Civil3DEvent.AddErrorEvent(alignmentIfc, horizontalSegmentIfc, "Horizontal Alignment creation error : " + ex.Message);
+                    Civil3DEvent.AddErrorEvent(alignmentIfc, horizontalIfc, "Horizontal Alignment creation error : " + ex.Message);
                     return null; // skip to next alignment
                 }
             }
@@ -285,17 +285,17 @@ namespace Civil3D_IFC.Importer.Alignments
                 // skipped below still evaluate their placement.
                 double distance = GetDistance(referentIfc, alignment, contextTransform, importFactory);
                 {
-                    IfcPropertySingleValue psv = pset.FindProperty("Station") as IfcPropertySingleValue;
-                    if (psv == null)
+                    IfcPropertySingleValue stationProperty = pset.FindProperty("Station") as IfcPropertySingleValue;
+                    if (stationProperty == null)
                         continue;
-                    IfcMeasureValue mv = psv.NominalValue as IfcMeasureValue;
+                    IfcMeasureValue mv = stationProperty.NominalValue as IfcMeasureValue;
                     if (mv == null)
                         continue;
                     // Without a unit the value is only scaled by the context; with a named unit
                     // the context scale is not applied and the value is converted through its SI
                     // factor and, for feet drawings, from metres to feet.
                     double stationAhead = mv.Measure * scale; // Station unit always defaults to 1 m
-                    if (psv.Unit is IfcNamedUnit namedUnit)
+                    if (stationProperty.Unit is IfcNamedUnit namedUnit)
                     {
                         double factor = namedUnit.SIFactor();
                         stationAhead = mv.Measure * factor * (importFactory.mDrawingUnitType == DrawingUnitType.Feet ? 1 / IfcUnitAssignment.FeetToMetre : 1); 
@@ -304,14 +304,14 @@ namespace Civil3D_IFC.Importer.Alignments
                     // With no incoming station given, back and ahead are equal, so the equation
                     // only marks a position.
                     double stationBack = stationAhead;
-                    IfcPropertySingleValue psv1 = pset.FindProperty("IncomingStation") as IfcPropertySingleValue;
-                    if (psv1 != null)
+                    IfcPropertySingleValue incomingProperty = pset.FindProperty("IncomingStation") as IfcPropertySingleValue;
+                    if (incomingProperty != null)
                     {
-                        mv = psv1.NominalValue as IfcMeasureValue;
+                        mv = incomingProperty.NominalValue as IfcMeasureValue;
                         if (mv != null)
                         {
                             stationBack = mv.Measure * scale;
-                            if (psv1.Unit is IfcNamedUnit incomingUnit)
+                            if (incomingProperty.Unit is IfcNamedUnit incomingUnit)
                             {
                                 double factor = incomingUnit.SIFactor();
                                 stationBack = mv.Measure * factor * (importFactory.mDrawingUnitType == DrawingUnitType.Feet ? 1 / IfcUnitAssignment.FeetToMetre : 1);
@@ -320,10 +320,10 @@ namespace Civil3D_IFC.Importer.Alignments
                     }
 
                     StationEquationDefinition equation = new StationEquationDefinition(distance, stationAhead, stationBack);
-                    IfcPropertySingleValue psv2 = pset.FindProperty("HasIncreasingStation") as IfcPropertySingleValue;
-                    if (psv2 != null)
+                    IfcPropertySingleValue increasingProperty = pset.FindProperty("HasIncreasingStation") as IfcPropertySingleValue;
+                    if (increasingProperty != null)
                     {
-                        IfcBoolean boolValue = psv2.NominalValue as IfcBoolean;
+                        IfcBoolean boolValue = increasingProperty.NominalValue as IfcBoolean;
                         // Only an explicit false makes the equation decreasing; a missing or
                         // non-boolean value leaves the default type.
                         if (boolValue != null && boolValue.Boolean == false)
@@ -481,16 +481,16 @@ namespace Civil3D_IFC.Importer.Alignments
                 default:
                     break;
             }
-            IfcDerivedUnit designSpeed = null;
+            IfcDerivedUnit designSpeedUnit = null;
             IfcUnitAssignment unitAssignment = db.Project.UnitsInContext;
             if (unitAssignment != null)
-                designSpeed = unitAssignment[IfcDerivedUnitEnum.LINEARVELOCITYUNIT];
+                designSpeedUnit = unitAssignment[IfcDerivedUnitEnum.LINEARVELOCITYUNIT];
             // Use default design speed if design speed not specified
-            if (designSpeed == null)
+            if (designSpeedUnit == null)
             {
                 IfcDerivedUnitElement mPl = new IfcDerivedUnitElement(new IfcSIUnit(db, IfcUnitEnum.LENGTHUNIT, IfcSIPrefix.KILO, IfcSIUnitName.METRE), 1);
                 IfcDerivedUnitElement hrPl = new IfcDerivedUnitElement(db.Factory.ConversionUnit(IfcConversionBasedUnit.CommonUnitName.HOUR), -1);
-                designSpeed = new IfcDerivedUnit(mPl, hrPl, IfcDerivedUnitEnum.LINEARVELOCITYUNIT);
+                designSpeedUnit = new IfcDerivedUnit(mPl, hrPl, IfcDerivedUnitEnum.LINEARVELOCITYUNIT);
             }
 
             List<IfcAnnotation> annotations = alignmentIfc.IsNestedBy.SelectMany(x => x.RelatedObjects).OfType<IfcAnnotation>().ToList<IfcAnnotation>();
@@ -502,14 +502,14 @@ namespace Civil3D_IFC.Importer.Alignments
                 var designSpeedMeasure = psValue.NominalValue as IfcLinearVelocityMeasure;
                 if (designSpeedMeasure == null)
                     continue;
-                IfcDerivedUnit tempDesignSpeed = psValue.Unit as IfcDerivedUnit;
+                IfcDerivedUnit speedUnit = psValue.Unit as IfcDerivedUnit;
                 {
-                    if (tempDesignSpeed == null)
-                        tempDesignSpeed = designSpeed;
+                    if (speedUnit == null)
+                        speedUnit = designSpeedUnit;
                 }
                 // Converts from the value's unit to the drawing unit through SI factors. Example:
                 // 100 km/h into a m/s drawing gives 100 × (1000/3600) / 1 ≈ 27.78.
-                double ratio = tempDesignSpeed.SIFactor() / unitFromDrawing.SIFactor();
+                double ratio = speedUnit.SIFactor() / unitFromDrawing.SIFactor();
                 double speed = designSpeedMeasure.Measure * ratio;
 
                 // Only annotations typed SPEEDEVENT, in any letter case, set a design speed.
@@ -624,14 +624,14 @@ namespace Civil3D_IFC.Importer.Alignments
                     }
                 }
 
-                IfcAlignmentHorizontalSegment iahsa = new IfcAlignmentHorizontalSegment(curve.StartPoint, curve.StartDirection, startRadius, endRadius, curve.SegmentLength, segmentType);
-                segments.Add(iahsa);
-                iahsa.StartTag = segment.StartTag;
-                iahsa.EndTag = segment.EndTag;
+                IfcAlignmentHorizontalSegment horizontalSegment = new IfcAlignmentHorizontalSegment(curve.StartPoint, curve.StartDirection, startRadius, endRadius, curve.SegmentLength, segmentType);
+                segments.Add(horizontalSegment);
+                horizontalSegment.StartTag = segment.StartTag;
+                horizontalSegment.EndTag = segment.EndTag;
 
                 // Constructing this nests the segment under the horizontal alignment; the object
                 // is not used further.
-                IfcAlignmentSegment hasSegment = new IfcAlignmentSegment(horizontal, iahsa);
+                IfcAlignmentSegment hasSegment = new IfcAlignmentSegment(horizontal, horizontalSegment);
             }
             // A non-zero start distance is kept as a station referent at the first segment's start
             // point, which SetStationing later reads from Pset_Stationing.
