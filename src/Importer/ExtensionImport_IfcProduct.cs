@@ -33,12 +33,12 @@ namespace Civil3D_IFC.Importer
             // point and feature-line imports take only contextTransform and handle placement
             // themselves.
             var entTransformation = contextTransform.PostMultiplyBy(ObjPlacement);
-            string ObjectName = product.ObjectType;
+            string objectType = product.ObjectType;
 
             // Named survey points go first to the point importer; if it declines, the product
             // falls through to the generic geometry paths below.
-            if (string.Compare(ObjectName, "CogoPoint", ignoreCase: true) == 0
-                || string.Compare(ObjectName, "SurveyPoint", ignoreCase: true) == 0)
+            if (string.Compare(objectType, "CogoPoint", ignoreCase: true) == 0
+                || string.Compare(objectType, "SurveyPoint", ignoreCase: true) == 0)
             {
                 if (string.Compare(BaseFactory.ProjectBasePointName(product.Database.Project), product.Name, ignoreCase: false) == 0)
                 {
@@ -49,7 +49,7 @@ namespace Civil3D_IFC.Importer
                     return;
             }
 
-            if (string.Compare(ObjectName, "StringLine", ignoreCase: true) == 0
+            if (string.Compare(objectType, "StringLine", ignoreCase: true) == 0
                 && Import_FeatureLine.ImportFeatureLine(product, contextTransform, productWrapper, importFactory))
                 return;
 
@@ -348,9 +348,9 @@ namespace Civil3D_IFC.Importer
             if (shapeModel != null)
                 return shapeModel.LayerAssignment;
 
-            var set = shapeModels.SelectMany(x => x.Items).Where(x => x.LayerAssignment != null).FirstOrDefault();
-            if (set != null)
-                return set.LayerAssignment;
+            var item = shapeModels.SelectMany(x => x.Items).Where(x => x.LayerAssignment != null).FirstOrDefault();
+            if (item != null)
+                return item.LayerAssignment;
 
             return null;
         }

@@ -65,12 +65,12 @@ public class ImportFactory : BaseFactory
 
             // Point numbers are sorted before joining so the include list is deterministic, e.g.
             // points 12, 3, 7 give "3,7,12". The set already drops duplicate points.
-            var test = new StandardPointGroupQuery()
+            var query = new StandardPointGroupQuery()
             {
                 IncludeNumbers = String.Join(",", mPoints.OrderBy(x => x))
             };
 
-            pointGroup.SetQuery(test);
+            pointGroup.SetQuery(query);
             pointGroup.Description = mDescription;
 
             return pointGroup;
@@ -335,8 +335,8 @@ public class ImportFactory : BaseFactory
     {
         // Blocks are cached by the map's step id, so every type or product sharing one
         // representation map reuses a single block definition.
-        var tmp = importFactory.GetBlock(representationMap);
-        if (tmp != ObjectId.Null) return tmp;
+        var existingBlockId = importFactory.GetBlock(representationMap);
+        if (existingBlockId != ObjectId.Null) return existingBlockId;
 
         var transaction = Transaction;
         var db = Document.Database;
@@ -380,13 +380,13 @@ public class ImportFactory : BaseFactory
         if (blockTable.Has(name))
         {
             var idx = 1;
-            var name2 = name + "_" + idx.ToString();
-            while (blockTable.Has(name2))
+            var candidateName = name + "_" + idx.ToString();
+            while (blockTable.Has(candidateName))
             {
                 idx++;
-                name2 = name + "_" + idx.ToString();
+                candidateName = name + "_" + idx.ToString();
             }
-            name = name2;
+            name = candidateName;
         }
 
         var btr = new BlockTableRecord();
@@ -396,7 +396,7 @@ public class ImportFactory : BaseFactory
         var blockId = blockTable.Add(btr);
         transaction.AddNewlyCreatedDBObject(btr, true);
 
-        var z = 0;
+        var convertedItems = 0;
         foreach (var item in mapped.Items)
         {
             Entity? ent = null;
@@ -465,14 +465,14 @@ public class ImportFactory : BaseFactory
             }
             else
             {
-                z++;
+                convertedItems++;
             }
         }
 
         // The block is cached and returned only if at least one item converted; an empty block
         // is erased, yields ObjectId.Null and is not stored, so a later call for the same map
         // tries again.
-        if (z > 0)
+        if (convertedItems > 0)
         {
             importFactory.StoreBlock(representationMap, blockId);
             return blockId;

@@ -144,11 +144,11 @@ namespace Civil3D_IFC.Importer
                 return;
             if (product is IfcGeographicElement og)
             {
-                string pt = og.GetPredefinedType();
+                string predefinedType = og.GetPredefinedType();
                 bool isSurface = false;
                 // A TERRAIN predefined type is matched case-insensitively. Otherwise a TIN
                 // representation alone marks the element as a surface.
-                if(string.Compare(pt, "TERRAIN", true) == 0)
+                if(string.Compare(predefinedType, "TERRAIN", true) == 0)
                     isSurface = true;
                 else
                 {
@@ -201,12 +201,12 @@ namespace Civil3D_IFC.Importer
                                             foreach (IfcCartesianPoint ips in pl.Polygon)
                                             {
                                                 Point3d pt = ips.Location();
-                                                bool b = false;
+                                                bool created = false;
                                                 // Shared vertices are merged through the dictionary.
                                                 // The index is made 1-based because IFC triangle
                                                 // indices start at 1.
-                                                int pos = dict.CreateOrFind(pt, out b);
-                                                if (b)
+                                                int pos = dict.CreateOrFind(pt, out created);
+                                                if (created)
                                                     pts.Add(pt);
                                                 offsets.Add(pos + 1);
                                             }
