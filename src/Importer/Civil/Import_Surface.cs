@@ -52,8 +52,8 @@ namespace Civil3D_IFC.Importer.Civil
                 // create it
                 name = repository.GenerateUniqueName(name, guid, repository.mSurfaceNames);
                 // New surfaces always take the style at index 3 of the document's surface styles.
-                var surfaceId = civilDocument.Styles.SurfaceStyles[3];
-                surface = TinSurface.Create(name, surfaceId).GetObject(OpenMode.ForWrite) as TinSurface;
+                var surfaceStyleId = civilDocument.Styles.SurfaceStyles[3];
+                surface = TinSurface.Create(name, surfaceStyleId).GetObject(OpenMode.ForWrite) as TinSurface;
             }
 
             // what are we creating?

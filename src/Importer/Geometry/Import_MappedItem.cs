@@ -59,14 +59,14 @@ namespace Civil3D_IFC.Importer.Geometry
 
             // The mapping target is applied first, in block space, and the product transform after
             // it.
-            Matrix3d trans2 = transform.PostMultiplyBy(trans);
+            Matrix3d blockTransform = transform.PostMultiplyBy(trans);
 
             // Block Reference
             var blockReference = new BlockReference(Point3d.Origin, blockId);
 
             // The reference is built at the origin so all of its placement comes from the combined
             // matrix.
-            blockReference.TransformBy(trans2);
+            blockReference.TransformBy(blockTransform);
 
             blockTableRecord.AppendEntity(blockReference);
             transaction.AddNewlyCreatedDBObject(blockReference, true);

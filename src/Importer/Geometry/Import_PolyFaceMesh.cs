@@ -49,14 +49,14 @@ namespace Civil3D_IFC.Importer.Geometry
             var points = polygonalFaceSet.GetPoints(transform);
             var faceRecords = new List<FaceRecord>(polygonalFaceSet.Faces.Count);
             var faces5Edges = new List<IfcIndexedPolygonalFace>();
-            foreach (var triangle in polygonalFaceSet.Faces)
+            foreach (var face in polygonalFaceSet.Faces)
             {
-                var coordIndex = triangle.CoordIndex;
+                var coordIndex = face.CoordIndex;
                 // Faces with more than four corners cannot fit a face record. They are collected,
                 // skipped and reported below as a count.
                 if (coordIndex.Count > 4)
                 {
-                    faces5Edges.Add(triangle);
+                    faces5Edges.Add(face);
                     continue;
                 }
                 // A three-corner face repeats corner 3 as corner 4.
@@ -143,10 +143,10 @@ namespace Civil3D_IFC.Importer.Geometry
                 var firstPoint = points.First();
                 var ent = new List<Entity>();
                 var type = new IntegerCollection();
-                foreach (var pp in polygonalFaceSet.Faces)
+                foreach (var face in polygonalFaceSet.Faces)
                 {
                     // Face indices are 1-based into the point list, so 1 is subtracted.
-                    var pl = pp.CoordIndex.ConvertAll(i => points[i - 1]);
+                    var pl = face.CoordIndex.ConvertAll(i => points[i - 1]);
                     var p1 = pl[0];
                     var p2 = pl[1];
                     var p3 = pl[2];
@@ -169,14 +169,14 @@ namespace Civil3D_IFC.Importer.Geometry
                     var pl3d = new Polyline3d(Poly3dType.SimplePoly, pc, true);
                     var objs = new DBObjectCollection();
                     objs.Add(pl3d);
-                    var curves = Region.CreateFromCurves(objs);
-                    if (curves.Count > 0)
+                    var regions = Region.CreateFromCurves(objs);
+                    if (regions.Count > 0)
                     {
                         // Faces are placed relative to the first point, keeping coordinates small
                         // while sculpting. The solid is moved back by that point afterwards.
                         var org = new Point3d(p1.X - firstPoint.X, p1.Y - firstPoint.Y, p1.Z - firstPoint.Z);
                         var tm = Matrix3d.AlignCoordinateSystem(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis, Vector3d.ZAxis, org, ex, ey, ez);
-                        var region = curves[0] as Region;
+                        var region = regions[0] as Region;
                         var plnSrf = new PlaneSurface();
                         plnSrf.CreateFromRegion(region);
                         plnSrf.TransformBy(tm);
@@ -236,19 +236,19 @@ namespace Civil3D_IFC.Importer.Geometry
                         continue;
                     }
                     var indexes = new List<short>();
-                    foreach (var item2 in polygon)
+                    foreach (var cartesianPoint in polygon)
                     {
                         short vIndex = 0;
-                        if (!vertexIndex.TryGetValue(item2.StepId, out vIndex))
+                        if (!vertexIndex.TryGetValue(cartesianPoint.StepId, out vIndex))
                         {
-                            var point = item2.Location();
+                            var point = cartesianPoint.Location();
                             point = point.TransformBy(transform);
                             points.Add(point);
                             // The index is taken after Add, so the first point gets 1, not 0.
                             // Casting to short wraps past 32767, which is why the vertex limit is
                             // enforced in createPolyFaceMesh.
                             vIndex = (short)points.Count;
-                            vertexIndex[item2.StepId] = vIndex;
+                            vertexIndex[cartesianPoint.StepId] = vIndex;
                         }
                         indexes.Add(vIndex);
                     }

@@ -26,10 +26,10 @@ namespace Civil3D_IFC.Importer.Geometry
 
                 IfcCurve curve = icp.OuterCurve;
 
-                if (curve is IfcIndexedPolyCurve poly1)
-                    return poly1.convertToPolyline3d(transform, forceClosed);
-                else if (curve is IfcPolyline poly2)
-                    return poly2.convertToPolyline3d(transform, true);
+                if (curve is IfcIndexedPolyCurve indexedPolyCurve)
+                    return indexedPolyCurve.convertToPolyline3d(transform, forceClosed);
+                else if (curve is IfcPolyline polyline)
+                    return polyline.convertToPolyline3d(transform, true);
             }
 
             if (profileDef is IfcArbitraryOpenProfileDef iop)
@@ -148,19 +148,19 @@ namespace Civil3D_IFC.Importer.Geometry
                     double rppXDimHalf = rpp.XDim / 2;
                     double rppYDimHalf = rpp.YDim / 2;
 
-                    Point3d pnt11 = new Point3d(-rppXDimHalf,  rppYDimHalf, 0);
-                    Point3d pnt22 = new Point3d( rppXDimHalf,  rppYDimHalf, 0);
-                    Point3d pnt33 = new Point3d(-rppXDimHalf, -rppYDimHalf, 0);
-                    Point3d pnt44 = new Point3d(rppXDimHalf, -rppYDimHalf, 0);
+                    Point3d topLeft = new Point3d(-rppXDimHalf,  rppYDimHalf, 0);
+                    Point3d topRight = new Point3d( rppXDimHalf,  rppYDimHalf, 0);
+                    Point3d bottomLeft = new Point3d(-rppXDimHalf, -rppYDimHalf, 0);
+                    Point3d bottomRight = new Point3d(rppXDimHalf, -rppYDimHalf, 0);
 
                     // Points run counter-clockwise: top-left, top-right, bottom-right,
                     // bottom-left. Adding them in declaration order would give a self-crossing
                     // outline.
                     Point3dCollection points = new Point3dCollection();
-                    points.Add(pnt11);
-                    points.Add(pnt22);
-                    points.Add(pnt44);
-                    points.Add(pnt33);
+                    points.Add(topLeft);
+                    points.Add(topRight);
+                    points.Add(bottomRight);
+                    points.Add(bottomLeft);
 
                     var rectangle = new Polyline3d(Poly3dType.SimplePoly, points, true);
                     rectangle.TransformBy(trans3d);
@@ -173,16 +173,16 @@ namespace Civil3D_IFC.Importer.Geometry
                         // 1 rectangle with wall 0.1 gives an inner rectangle of 1.8 by 0.8.
                         if (size > tolerance && size < 0.5 * rpp.XDim && size < 0.5 * rpp.YDim)
                         {
-                            pnt11 = new Point3d(-rppXDimHalf + size,  rppYDimHalf - size, 0);
-                            pnt22 = new Point3d( rppXDimHalf - size,  rppYDimHalf - size, 0);
-                            pnt33 = new Point3d(-rppXDimHalf + size, -rppYDimHalf + size, 0);
-                            pnt44 = new Point3d( rppXDimHalf - size, -rppYDimHalf + size, 0);
+                            topLeft = new Point3d(-rppXDimHalf + size,  rppYDimHalf - size, 0);
+                            topRight = new Point3d( rppXDimHalf - size,  rppYDimHalf - size, 0);
+                            bottomLeft = new Point3d(-rppXDimHalf + size, -rppYDimHalf + size, 0);
+                            bottomRight = new Point3d( rppXDimHalf - size, -rppYDimHalf + size, 0);
 
                             points = new Point3dCollection();
-                            points.Add(pnt11);
-                            points.Add(pnt22);
-                            points.Add(pnt44);
-                            points.Add(pnt33);
+                            points.Add(topLeft);
+                            points.Add(topRight);
+                            points.Add(bottomRight);
+                            points.Add(bottomLeft);
 
                             rectangle = new Polyline3d(Poly3dType.SimplePoly, points, true);
                             rectangle.TransformBy(trans3d);

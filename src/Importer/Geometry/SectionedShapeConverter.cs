@@ -95,8 +95,8 @@ namespace Civil3D_IFC.Importer.Geometry
                 // Lofting happens near the origin, offset by the first placement, and the result
                 // is moved back afterwards. This keeps large infrastructure coordinates away from
                 // the modeller's precision limits.
-                Vector3d negPos = locMtx.Translation;
-                Matrix3d displacement = Matrix3d.Displacement(-negPos);
+                Vector3d firstPosition = locMtx.Translation;
+                Matrix3d displacement = Matrix3d.Displacement(-firstPosition);
 
                 for (int i = 0; i < crossSections.Count; i++)
                 {
@@ -137,8 +137,8 @@ namespace Civil3D_IFC.Importer.Geometry
 
                 // Ruled lofting joins neighbouring sections with straight faces instead of smooth
                 // blends.
-                var lofts = new LoftOptionsBuilder() { Ruled = true };
-                var loftOptions = lofts.ToLoftOptions();
+                var loftOptionsBuilder = new LoftOptionsBuilder() { Ruled = true };
+                var loftOptions = loftOptionsBuilder.ToLoftOptions();
 
                 if (mIsSolid)
                 {
@@ -147,7 +147,7 @@ namespace Civil3D_IFC.Importer.Geometry
 
                     solid.CreateLoftedSolid(profiles.ToArray(), new LoftProfile[0], pathProfile, loftOptions);
 
-                    solid.TransformBy(Matrix3d.Displacement(negPos));
+                    solid.TransformBy(Matrix3d.Displacement(firstPosition));
 
                     blockTableRecord.AppendEntity(solid);
                     transaction.AddNewlyCreatedDBObject(solid, true);
@@ -159,7 +159,7 @@ namespace Civil3D_IFC.Importer.Geometry
                     var surface = Surface.CreateLoftedSurface(profiles.ToArray(), new LoftProfile[0], pathProfile, loftOptions);
                     surface.SetDatabaseDefaults();
 
-                    surface.TransformBy(Matrix3d.Displacement(negPos));
+                    surface.TransformBy(Matrix3d.Displacement(firstPosition));
 
                     blockTableRecord.AppendEntity(surface);
                     transaction.AddNewlyCreatedDBObject(surface, true);
