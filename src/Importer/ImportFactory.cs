@@ -225,7 +225,6 @@ public class ImportFactory : BaseFactory
     {
         var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
         var db = doc.Database;
-        var ed = doc.Editor;
 
         var transaction = Transaction;
 

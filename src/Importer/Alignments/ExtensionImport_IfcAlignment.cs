@@ -631,7 +631,7 @@ namespace Civil3D_IFC.Importer.Alignments
 
                 // Constructing this nests the segment under the horizontal alignment; the object
                 // is not used further.
-                IfcAlignmentSegment hasSegment = new IfcAlignmentSegment(horizontal, horizontalSegment);
+                new IfcAlignmentSegment(horizontal, horizontalSegment);
             }
             // A non-zero start distance is kept as a station referent at the first segment's start
             // point, which SetStationing later reads from Pset_Stationing.

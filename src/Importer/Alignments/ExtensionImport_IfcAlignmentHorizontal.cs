@@ -384,7 +384,7 @@ namespace Civil3D_IFC.Importer.Alignments
                                         // A floating spiral off the previous arc is tried first;
                                         // if that throws, a free spiral between the two arcs is
                                         // tried instead.
-                                        AlignmentSpiral spiralOn = entities.AddFloatSpiral(prevcurveOn.EntityId, Math.Abs(next.EndRadiusOfCurvature) * scaleFactor, segment.SegmentLength * scaleFactor, next.StartRadiusOfCurvature < 0, st);
+                                        entities.AddFloatSpiral(prevcurveOn.EntityId, Math.Abs(next.EndRadiusOfCurvature) * scaleFactor, segment.SegmentLength * scaleFactor, next.StartRadiusOfCurvature < 0, st);
                                         prevcurveOn = curveOn;
                                         j++; continue;
                                     }

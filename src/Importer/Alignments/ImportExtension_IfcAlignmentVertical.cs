@@ -20,7 +20,6 @@ namespace Civil3D_IFC.Importer.Alignments
             ImportEntityRepository eR = importFactory.mImportEntityRepository;
             CivilDocument civilDoc = importFactory.CivilDocument;
             ObjectId layerId = civilDoc.Settings.DrawingSettings.ObjectLayerSettings.GetObjectLayerSetting(SettingsObjectLayerType.Profile).LayerId;
-            double tolerance = alignmentVertical.Database.Tolerance;
             SettingsProfile dfltSettings = civilDoc.Settings.GetSettings<SettingsProfile>();
             ObjectId profileStyleId = civilDoc.Styles.ProfileStyles[dfltSettings.StyleSettings.ProfileStyle.Value];
             ObjectId profileLabelSetStyleId = civilDoc.Styles.LabelSetStyles.ProfileLabelSetStyles[dfltSettings.StyleSettings.ProfileLabelSet.Value];
@@ -407,7 +406,7 @@ namespace Civil3D_IFC.Importer.Alignments
                         vertical.PredefinedType = IfcAlignmentVerticalSegmentTypeEnum.PARABOLICARC;
                     }
                 }
-                IfcAlignmentSegment ias = new IfcAlignmentSegment(result, vertical);
+                new IfcAlignmentSegment(result, vertical);
                 previous = vertical;
             }
             return result;

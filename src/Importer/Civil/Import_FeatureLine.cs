@@ -19,7 +19,6 @@ namespace Civil3D_IFC.Importer.Civil
                 // The false returns are the only failure signal, since any exception thrown below
                 // is caught and swallowed, leaving callers just the false result.
                 ProductInputs inputs = productWrapper.mImportInputs;
-                Autodesk.Civil.ApplicationServices.CivilDocument civilDocument = importFactory.CivilDocument;
                 Database database = importFactory.Document.Database;
 
                 IfcPresentationLayerAssignment layer = null;

@@ -25,7 +25,6 @@ namespace Civil3D_IFC.Importer.Geometry
         internal static Solid3d ConvertToSolid3d(this IfcExtrudedAreaSolid extrudedAreaSolid, BlockTableRecord blockTableRecord, Autodesk.AutoCAD.Geometry.Matrix3d transform, ImportFactory factory)
         {
             Transaction transaction = factory.Transaction;
-            Database database = factory.Document.Database;
             // The scale is read from the product transform so the depth can be scaled to match the
             // profile.
             double scale = transform.GetScale();

@@ -44,7 +44,6 @@ namespace Civil3D_IFC.Importer.Geometry
             // Only checks whether any face has voids, for the error report. Voids are never
             // meshed.
             var facesWithVoids = polygonalFaceSet.Faces.ToList().OfType<IfcIndexedPolygonalFaceWithVoids>().FirstOrDefault();
-            var acadDatabase = factory.Document.Database;
 
             var points = polygonalFaceSet.GetPoints(transform);
             var faceRecords = new List<FaceRecord>(polygonalFaceSet.Faces.Count);

@@ -30,7 +30,6 @@ namespace Civil3D_IFC.Importer.Geometry
             mDirectrix = directrixIfc;
             mImportFactory = factory;
 
-            Transaction tr = factory.Transaction;
 
             mTolerance = directrixIfc.Database.Tolerance;
             mScale = productTransform.GetScale();
