@@ -1275,8 +1275,6 @@ namespace Civil3D_IFC.Exporter
         internal void ExportBlockReferences(IfcSpatialStructureElement facility, List<BlockReference> blockReferences, Common.Log.CollectionEntities log)
         {
             DatabaseIfc db = facility.Database;
-            Transaction t = Transaction;
-            Dictionary<ObjectId, IfcRepresentationMap> mapMap = new Dictionary<ObjectId, IfcRepresentationMap>();
             List<BlockReference> dynamicBlocks = new List<BlockReference>();
             List<BlockReference> blocks = new List<BlockReference>();
             foreach (BlockReference blockRef in blockReferences)
@@ -1299,8 +1297,6 @@ namespace Civil3D_IFC.Exporter
         internal void ExportBlockReferences(IfcSpatialStructureElement facility, List<MultiViewBlockReference> blockReferences, Common.Log.CollectionEntities log)
         {
             DatabaseIfc db = facility.Database;
-            Transaction t = Transaction;
-            Dictionary<ObjectId, IfcRepresentationMap> mapMap = new Dictionary<ObjectId, IfcRepresentationMap>();
             foreach (IGrouping<ObjectId, MultiViewBlockReference> grp in blockReferences.GroupBy(x => x.StyleId))
             {
                 ExportSiblingBlocks(grp.Key, grp, db, facility, log);
@@ -1480,7 +1476,6 @@ namespace Civil3D_IFC.Exporter
         internal void ExportPolyFaceMeshObjects(IfcSpatialStructureElement facility, List<PolyFaceMesh> polyFaceMeshEntities, Common.Log.CollectionEntities log)
         {
             DatabaseIfc db = facility.Database;
-            Transaction t = Transaction;
             IfcGeometricRepresentationSubContext context = db.Factory.SubContext(IfcGeometricRepresentationSubContext.SubContextIdentifier.Body);
             foreach (PolyFaceMesh e in polyFaceMeshEntities)
             {
@@ -1505,7 +1500,6 @@ namespace Civil3D_IFC.Exporter
         internal void ExportSubDMeshObjects(IfcSpatialStructureElement facility, List<SubDMesh> subDMeshEntities, Common.Log.CollectionEntities log)
         {
             DatabaseIfc db = facility.Database;
-            Transaction t = Transaction;
             IfcGeometricRepresentationSubContext context = db.Factory.SubContext(IfcGeometricRepresentationSubContext.SubContextIdentifier.Body);
             foreach (SubDMesh e in subDMeshEntities)
             {
@@ -1531,7 +1525,6 @@ namespace Civil3D_IFC.Exporter
         internal void ExportAutoCADSurfaceObjects(IfcSpatialStructureElement facility, List<Autodesk.AutoCAD.DatabaseServices.Surface> surfaceEntities, Common.Log.CollectionEntities log)
         {
             DatabaseIfc db = facility.Database;
-            Transaction t = Transaction;
             IfcGeometricRepresentationSubContext context = db.Factory.SubContext(IfcGeometricRepresentationSubContext.SubContextIdentifier.Body);
             foreach (Autodesk.AutoCAD.DatabaseServices.Surface e in surfaceEntities)
             {
@@ -1873,7 +1866,6 @@ namespace Civil3D_IFC.Exporter
             try
             {
                 ObjectProperties objectProperties = ExtractObjectProperties(entity, mapping, log, true);
-                Transaction t = Transaction;
                 DatabaseIfc db = host.Database;
                 List<IfcTriangulatedFaceSet> itfs = new List<IfcTriangulatedFaceSet>();
                 Matrix3d m3d = objectProperties.GeometryTransformation();
@@ -2109,12 +2101,11 @@ namespace Civil3D_IFC.Exporter
             PolyFaceMesh polyMesh = entity as PolyFaceMesh;
             if(polyMesh != null)
             {
-                Transaction t2 = t;
                 List<Tuple<int, int, int>> faces = new List<Tuple<int, int, int>>();
                 List<Point3d> points = new List<Point3d>();
                 foreach (ObjectId obj in polyMesh)
                 {
-                    DBObject dbo = t2.GetObject(obj, OpenMode.ForRead);
+                    DBObject dbo = t.GetObject(obj, OpenMode.ForRead);
                     PolyFaceMeshVertex pm = dbo as PolyFaceMeshVertex;
                     if(pm != null)
                     {
@@ -3250,7 +3241,6 @@ namespace Civil3D_IFC.Exporter
                     Name = color.ColorNameForDisplay
                 };
                 IfcSurfaceStyleShading styleShade = new IfcSurfaceStyleShading(colorIfc);
-                Transparency t = ltr.Transparency;
                 SetTransparency(styleShade, ltr.Transparency);
                 IfcSurfaceStyle styleSurface = new IfcSurfaceStyle(styleShade);
 
