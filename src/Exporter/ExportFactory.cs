@@ -320,7 +320,7 @@ namespace Civil3D_IFC.Exporter
             }
             if (basePoint == null)
             {
-                Extents3d empty = new Extents3d(Point3d.Origin, Point3d.Origin);
+                Extents3d extents = new Extents3d(Point3d.Origin, Point3d.Origin);
                 Autodesk.Civil.DatabaseServices.Surface elementSurface = null;
                 double maxDist = 0.0;
                 foreach (Autodesk.Civil.DatabaseServices.Surface srf in collections.mSurfaces)
@@ -343,7 +343,7 @@ namespace Civil3D_IFC.Exporter
                 aligns.AddRange(collections.mSites.Values.SelectMany(a => a.mAlignments.Values).Select(a => a.mAlignment));
 
                 if (elementSurface != null)
-                    empty = elementSurface.GeometricExtents;
+                    extents = elementSurface.GeometricExtents;
                 else if (collections.mCorridors.Count > 0)
                 {
                     BoundBlock3d bb = new BoundBlock3d();
@@ -354,13 +354,13 @@ namespace Civil3D_IFC.Exporter
                             // Any corridor whose extents cannot be computed is skipped, so the
                             // remaining corridors can still supply the base point.
                             corridor.GetWorldExtents(ref bb);
-                            Point3d minPt = bb.GetMaximumPoint();
-                            Point3d maxPt = bb.GetMinimumPoint();
-                            double dist = minPt.DistanceTo(maxPt);
+                            Point3d maxPt = bb.GetMaximumPoint();
+                            Point3d minPt = bb.GetMinimumPoint();
+                            double dist = maxPt.DistanceTo(minPt);
                             if (dist > maxDist)
                             {
                                 maxDist = dist;
-                                empty = new Extents3d(maxPt, minPt);
+                                extents = new Extents3d(minPt, maxPt);
                             }
                         }
                         catch { }
@@ -368,19 +368,19 @@ namespace Civil3D_IFC.Exporter
                 }
                 else if (aligns.Count > 0)
                 {
-                    empty = aligns.OrderBy(a => a.Length).Last().GeometricExtents;
+                    extents = aligns.OrderBy(a => a.Length).Last().GeometricExtents;
                 }
                 // If no object gave extents larger than the tolerance, the drawing's own Extmin
                 // and Extmax are used instead.
-                if (empty.MaxPoint.DistanceTo(empty.MinPoint) < tolerance)
+                if (extents.MaxPoint.DistanceTo(extents.MinPoint) < tolerance)
                 {
-                    empty = new Extents3d(amdb.Extmin, amdb.Extmax);
+                    extents = new Extents3d(amdb.Extmin, amdb.Extmax);
                 }
                 // The anchor is the minimum corner when BasePointMinExtents is set, otherwise the
                 // plan centre. Z is always 0 here, so the derived base point elevation is 0.
-                Point3d placementAnchor = new Point3d(empty.MinPoint.X, empty.MinPoint.Y, 0);
+                Point3d placementAnchor = new Point3d(extents.MinPoint.X, extents.MinPoint.Y, 0);
                 if (!Configuration.Export.BasePointMinExtents)
-                    placementAnchor = new Point3d((empty.MaxPoint.X + empty.MinPoint.X) / 2.0, (empty.MaxPoint.Y + empty.MinPoint.Y) / 2.0, 0);
+                    placementAnchor = new Point3d((extents.MaxPoint.X + extents.MinPoint.X) / 2.0, (extents.MaxPoint.Y + extents.MinPoint.Y) / 2.0, 0);
                 // Rounded down to a multiple of 10 to the power of the configured figure count.
                 // For example, X = 512345.6 with 3 gives 512000. Objects then sit at positive
                 // offsets from a round number.
@@ -583,9 +583,9 @@ namespace Civil3D_IFC.Exporter
                     // carry the map unit, and that unit is set only for US survey feet or metres.
                     if(Configuration.Export.ExportRigidOperationCoordinateSystem)
                     {
-                        IfcLengthMeasure westing = new IfcLengthMeasure(planCoordinates.X);
+                        IfcLengthMeasure easting = new IfcLengthMeasure(planCoordinates.X);
                         IfcLengthMeasure northing = new IfcLengthMeasure(planCoordinates.Y);
-                        new IfcRigidOperation(con, prCRS, westing, northing, planCoordinates.Z);
+                        new IfcRigidOperation(con, prCRS, easting, northing, planCoordinates.Z);
                     }
                     else
                     {
@@ -1729,14 +1729,14 @@ namespace Civil3D_IFC.Exporter
                                     List<Point3d> nodeLocations = new List<Point3d>();
                                     foreach (Autodesk.AutoCAD.BoundaryRepresentation.Node n in e2d.Nodes)
                                     {
-                                        bool found = false;
+                                        bool created = false;
                                         Point3d loc = n.Point;
                                         nodeLocations.Add(loc);
-                                        // Coordinates are appended only when found is set. The
+                                        // Coordinates are appended only when created is set. The
                                         // 1-based face indices depend on the point list lining up
                                         // with the indices CreateOrFind returns.
-                                        int index = pointDictionary.CreateOrFind(loc, out found);
-                                        if (found)
+                                        int index = pointDictionary.CreateOrFind(loc, out created);
+                                        if (created)
                                         {
                                             Point3d ptFace = loc.TransformBy(transform);
                                             points.Add(new Tuple<double, double, double>(ptFace.X, ptFace.Y, ptFace.Z));
@@ -1804,10 +1804,10 @@ namespace Civil3D_IFC.Exporter
                     foreach (int i in Enumerable.Range(0, 4))
                     {
                         Point3d loc = face.GetVertexAt((short)i);
-                        bool found = false;
+                        bool created = false;
                         nodeLocations.Add(loc);
-                        int index = pointDictionary.CreateOrFind(loc, out found);
-                        if (found)
+                        int index = pointDictionary.CreateOrFind(loc, out created);
+                        if (created)
                         {
                             Point3d ptFace = loc.TransformBy(transform);
                             points.Add(new Tuple<double, double, double>(ptFace.X, ptFace.Y, ptFace.Z));
