@@ -783,20 +783,20 @@ namespace Civil3D_IFC.Exporter
         /// </summary>
         private AlignmentWrapper TryGetAlignment(string globalId)
         {
-            if (mDictionaryAlignmentsByGlobalId.TryGetValue(globalId, out var obj)) return obj;
+            if (mDictionaryAlignmentsByGlobalId.TryGetValue(globalId, out var alignment)) return alignment;
 
             ForceExportPostioningAlignment(globalId);
-            if (mDictionaryAlignmentsByGlobalId.TryGetValue(globalId, out obj)) return obj;
+            if (mDictionaryAlignmentsByGlobalId.TryGetValue(globalId, out alignment)) return alignment;
 
             return null;
         }
 
         private ProfileWrapper TryGetProfile(string globalId)
         {
-            if (mDictionaryProfilesByGlobalId.TryGetValue(globalId, out var obj)) return obj;
+            if (mDictionaryProfilesByGlobalId.TryGetValue(globalId, out var profile)) return profile;
 
             ForceExportPostioningAlignment(globalId);
-            if (mDictionaryProfilesByGlobalId.TryGetValue(globalId, out obj)) return obj;
+            if (mDictionaryProfilesByGlobalId.TryGetValue(globalId, out profile)) return profile;
 
             return null;
         }
@@ -881,9 +881,9 @@ namespace Civil3D_IFC.Exporter
             {
                 // A parent whose coordinate system was never recorded cannot be related to this
                 // object. The root placement is used instead, measured from the base point.
-                if (mDictionaryProductCoordinateSystems.TryGetValue(parentPlacement.StepId, out var v))
+                if (mDictionaryProductCoordinateSystems.TryGetValue(parentPlacement.StepId, out var parentSystem))
                 {
-                    host3d = v;
+                    host3d = parentSystem;
                 }
                 else
                 {
@@ -1203,28 +1203,28 @@ namespace Civil3D_IFC.Exporter
                     int count = 0;
                     // The start value is double.MinValue, so the first knot never matches it, and
                     // count 0 stops that start value from being emitted.
-                    double val = double.MinValue;
+                    double currentKnot = double.MinValue;
                     double tol = nd.KnotTolerance;
                     // Repeated knots are collapsed into distinct values and multiplicities, as IFC
                     // requires. For example, 0,0,0,1,2,2,2 gives knots 0,1,2 with multiplicities
                     // 3,1,3.
                     foreach (double d in collection)
                     {
-                        if (Math.Abs(d - val) < tol)
+                        if (Math.Abs(d - currentKnot) < tol)
                             count++;
                         else
                         {
                             if (count > 0)
                             {
                                 mults.Add(count);
-                                knots.Add(val);
+                                knots.Add(currentKnot);
                             }
-                            val = d;
+                            currentKnot = d;
                             count = 1;
                         }
                     }
                     // The last run is still pending when the loop ends, so it is flushed here.
-                    knots.Add(val);
+                    knots.Add(currentKnot);
                     mults.Add(count);
                     
                     if (nd.Rational)
@@ -1887,9 +1887,9 @@ namespace Civil3D_IFC.Exporter
                         Solid3d solid = obj as Solid3d;
                         if (solid != null)
                         {
-                            IfcTriangulatedFaceSet faceSets2 = CreateTesselation(db, solid, m3d, log);
-                            if (faceSets2 != null)
-                                itfs.Add(faceSets2);
+                            IfcTriangulatedFaceSet faceSet = CreateTesselation(db, solid, m3d, log);
+                            if (faceSet != null)
+                                itfs.Add(faceSet);
                         }
                     }
                 }
@@ -1994,18 +1994,18 @@ namespace Civil3D_IFC.Exporter
                 if (dbr != null)
                 {
                     Matrix3d m3d = transform * dbr.BlockTransform;
-                    List<IfcTriangulatedFaceSet> itfs2 = getGeometry(dbr, db, m3d);
-                    if (itfs2.Count > 0)
-                        itfs.AddRange(itfs2);
+                    List<IfcTriangulatedFaceSet> nestedItfs = getGeometry(dbr, db, m3d);
+                    if (nestedItfs.Count > 0)
+                        itfs.AddRange(nestedItfs);
                 }
                 else
                 {
                     MultiViewBlockReference dMbr = ent as MultiViewBlockReference;
                     if (dMbr != null)
                     {
-                        List<IfcTriangulatedFaceSet> itfs2 = getGeometry(dMbr, db, transform);
-                        if (itfs2 != null && itfs2.Count > 0)
-                            itfs.AddRange(itfs2);
+                        List<IfcTriangulatedFaceSet> nestedItfs = getGeometry(dMbr, db, transform);
+                        if (nestedItfs != null && nestedItfs.Count > 0)
+                            itfs.AddRange(nestedItfs);
                     }
                     else
                     {
@@ -2440,8 +2440,8 @@ namespace Civil3D_IFC.Exporter
                 return null;
             DatabaseIfc db = ifcProduct.Database;
             IfcTypeProduct result = null;
-            if (mDictionaryProductTypes.TryGetValue(partFamilyId, out var wr))
-                return wr;
+            if (mDictionaryProductTypes.TryGetValue(partFamilyId, out var existing))
+                return existing;
 
             PartFamily partFamily = Transaction.GetObject(partFamilyId, OpenMode.ForWrite) as PartFamily;
             if (partFamily == null)
@@ -2738,11 +2738,11 @@ namespace Civil3D_IFC.Exporter
                             {
                                 try
                                 {
-                                    string spsw = values[0];
-                                    string spw = values[1];
-                                    if (lookUpPropertySetTemplates.TryGetValue(spsw, out var psw))
+                                    string setName = values[0];
+                                    string propertyName = values[1];
+                                    if (lookUpPropertySetTemplates.TryGetValue(setName, out var psw))
                                     {
-                                        if (psw.mHasPropertyTemplates.TryGetValue(spw, out var spwt))
+                                        if (psw.mHasPropertyTemplates.TryGetValue(propertyName, out var propertyTemplate))
                                         {
                                             if (bool.TryParse(values[2], out bool active))
                                             {
@@ -2750,7 +2750,7 @@ namespace Civil3D_IFC.Exporter
                                                 // property. true, or text that does not parse,
                                                 // leaves it as it was.
                                                 if (!active)
-                                                    spwt.mActive = active;
+                                                    propertyTemplate.mActive = active;
                                             }
                                             // Source columns are read only when more than five
                                             // fields are present.
@@ -2759,7 +2759,7 @@ namespace Civil3D_IFC.Exporter
                                                 string source = values[3];
                                                 string sourceProperty = values[4];
                                                 string sourceIfc = values[5];
-                                                spwt.mCivil3DPropertySourceDefinitions.Add(new PropertySourceDefinition(source, sourceProperty, sourceIfc));
+                                                propertyTemplate.mCivil3DPropertySourceDefinitions.Add(new PropertySourceDefinition(source, sourceProperty, sourceIfc));
                                             }
                                         }
                                     }
@@ -3001,11 +3001,11 @@ namespace Civil3D_IFC.Exporter
                 return;
 
             List<IfcRepresentationItem> itemsToStyle = new List<IfcRepresentationItem>();
-            foreach (IfcRepresentationItem oo in pds.Representations.SelectMany(x => x.Items))
+            foreach (IfcRepresentationItem item in pds.Representations.SelectMany(x => x.Items))
             {
 
-                if (oo is IfcGeometricRepresentationItem || oo is IfcMappedItem)
-                    itemsToStyle.Add(oo);
+                if (item is IfcGeometricRepresentationItem || item is IfcMappedItem)
+                    itemsToStyle.Add(item);
             }
             AssignPresentationLayerAndStyle(itemsToStyle, entity);
         }
