@@ -52,26 +52,25 @@ namespace Civil3D_IFC.Exporter
 
 
             IfcSpatialStructureElement facility = null;
-            using (Transaction autocadTransMgrExp = Autodesk.AutoCAD.DatabaseServices.HostApplicationServices.WorkingDatabase.TransactionManager.StartTransaction())
+            using (Transaction trans = Autodesk.AutoCAD.DatabaseServices.HostApplicationServices.WorkingDatabase.TransactionManager.StartTransaction())
             {
-                var trans = autocadTransMgrExp;
 
                 CivilObjectCollections civilObjects = null;
 
                 if (selectedSet != null)
                 {
                     //Create collections of Civil 3D Objects from user selected objects
-                    civilObjects = new CivilObjectCollections(selectedSet, autocadTransMgrExp, civilDoc, config);
+                    civilObjects = new CivilObjectCollections(selectedSet, trans, civilDoc, config);
                 }
                 else
                 {
                     // With no selection the whole drawing is collected with objects opened for
                     // write; the transaction is committed later only when the document is not
                     // read-only.
-                    civilObjects = new CivilObjectCollections(civilDoc, doc, autocadTransMgrExp, OpenMode.ForWrite);
+                    civilObjects = new CivilObjectCollections(civilDoc, doc, trans, OpenMode.ForWrite);
                 }
 
-                var exportFactory = new ExportFactory(civilDoc, doc, civilObjects, autocadTransMgrExp, ifcFilePath, config, log, false);
+                var exportFactory = new ExportFactory(civilDoc, doc, civilObjects, trans, ifcFilePath, config, log, false);
 
 
 
@@ -701,8 +700,7 @@ namespace Civil3D_IFC.Exporter
                         if (siteIterator.mAlignments.Count > 0)
                         {
                             //export the Alignments and after all of them in a site have completed exporting add then as elements of the site
-                            ObjectLogExport alignmentLog = exportLogSite;
-                            var exportLogAlignments = alignmentLog.AddCollection(EntityType.Alignments.ToString());
+                            var exportLogAlignments = exportLogSite.AddCollection(EntityType.Alignments.ToString());
 
 
                             var alignmentsList = siteIterator.mAlignments.Values.ToList();

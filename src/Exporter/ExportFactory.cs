@@ -2094,8 +2094,7 @@ namespace Civil3D_IFC.Exporter
                         Civil3DEvent.AddErrorEvent(id.ToString(), "SubDMesh with face with edge count not 3 or 4");
                     }
                 }
-                IfcTriangulatedFaceSet itf = new IfcTriangulatedFaceSet(pl, faces);
-                return itf;
+                return new IfcTriangulatedFaceSet(pl, faces);
             }
 
             PolyFaceMesh polyMesh = entity as PolyFaceMesh;
@@ -2146,8 +2145,7 @@ namespace Civil3D_IFC.Exporter
                 }
                 if (points.Count > 0 && faces.Count > 0)
                 {
-                    IfcTriangulatedFaceSet itf = new IfcTriangulatedFaceSet(new IfcCartesianPointList3D(db, points.Select(x => new Tuple<double, double, double>(x.X, x.Y, x.Z))), faces);
-                    return itf;
+                    return new IfcTriangulatedFaceSet(new IfcCartesianPointList3D(db, points.Select(x => new Tuple<double, double, double>(x.X, x.Y, x.Z))), faces);
                 }
             }
             else
