@@ -1422,12 +1422,12 @@ namespace Civil3D_IFC.Exporter
             {
                 if (toRebuildIds.Contains(corridorId))
                 {
-                    var val = trans.GetObject(corridorId, OpenMode.ForWrite) as Autodesk.Civil.DatabaseServices.Corridor;
+                    var corridor = trans.GetObject(corridorId, OpenMode.ForWrite) as Autodesk.Civil.DatabaseServices.Corridor;
                     // Only corridors that are now out of date are rebuilt; those still current are
                     // left untouched.
-                    if (val != null && val.IsOutOfDate)
+                    if (corridor != null && corridor.IsOutOfDate)
                     {
-                        val.Rebuild();
+                        corridor.Rebuild();
                     }
                 }
             }
