@@ -566,9 +566,9 @@ namespace Civil3D_IFC.Exporter
 
                 if (alignmentIfcAlignnment != null)
                 {
-                    IfcAlignmentHorizontal horizontalIfc2 = new IfcAlignmentHorizontal(alignmentIfcAlignnment);
-                    horizontalIfc2.Representation = shape;
-                    horizontalIfc = horizontalIfc2;                    
+                    IfcAlignmentHorizontal horizontal = new IfcAlignmentHorizontal(alignmentIfcAlignnment);
+                    horizontal.Representation = shape;
+                    horizontalIfc = horizontal;                    
                 }
                 else
                 {
@@ -753,14 +753,14 @@ namespace Civil3D_IFC.Exporter
                                 IfcProduct prod = exportFactory.surfaceFromId(persistId);
                                 if (prod != null)
                                 {
-                                    IfcRelAssignsToProduct x2 = prod.ReferencedBy.Where(x => string.Compare(x.Name, "Source", true) == 0).FirstOrDefault();
-                                    if (x2 == null)
+                                    IfcRelAssignsToProduct sourceRelation = prod.ReferencedBy.Where(x => string.Compare(x.Name, "Source", true) == 0).FirstOrDefault();
+                                    if (sourceRelation == null)
                                     {
                                         new IfcRelAssignsToProduct(profileIfc, prod) { Name = "Source" };
                                     }
                                     else
                                     {
-                                        x2.RelatedObjects.Add(profileIfc);
+                                        sourceRelation.RelatedObjects.Add(profileIfc);
                                     }
                                 }
                             }
