@@ -305,7 +305,7 @@ namespace Civil3D_IFC.Exporter
                                         }
                                     }
 
-                                    // Step 1: Detect label station and offset
+                                    // Detect label station and offset
                                     Point3d labelLocation = subEntity.LabelLocation;
                                     double labelRawStation = 0;
                                     double labelOffset = 0;
