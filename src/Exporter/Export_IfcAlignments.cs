@@ -216,13 +216,13 @@ namespace Civil3D_IFC.Exporter
                             {
                                 if (alignmentCurrentIfc.ContainedInStructure != null)
                                 {
-                                    alignmentCurrentIfc.ContainedInStructure.RelatedElements.Remove((IfcProduct)alignmentCurrentIfc);
+                                    alignmentCurrentIfc.ContainedInStructure.RelatedElements.Remove(alignmentCurrentIfc);
                                 }
                                 else if (alignmentCurrentIfc.Decomposes != null)
                                 {
-                                    alignmentCurrentIfc.Decomposes.RelatedObjects.Remove((IfcObjectDefinition)alignmentCurrentIfc);
+                                    alignmentCurrentIfc.Decomposes.RelatedObjects.Remove(alignmentCurrentIfc);
                                 }
-                                nestedAlignments.Add((IfcProduct)alignmentCurrentIfc);
+                                nestedAlignments.Add(alignmentCurrentIfc);
                             }
 
                             alignmentCurrentLog = alignmentLog.AddEntity("Alignment", "IfcAlignment");
