@@ -366,10 +366,10 @@ namespace Civil3D_IFC.Exporter
                 }
                 else
                 {
-                    IfcFacility hostFacet = host as IfcFacility;
-                    if (hostFacet != null)
+                    IfcFacility hostFacility = host as IfcFacility;
+                    if (hostFacility != null)
                     {
-                        alignmentIfc = new IfcAlignment(hostFacet, placement);
+                        alignmentIfc = new IfcAlignment(hostFacility, placement);
                     }
                     else
                     {
@@ -691,18 +691,18 @@ namespace Civil3D_IFC.Exporter
 
                         for (int i = 1; i < numberOfPoints; i++)
                         {
-                            double tempStation = startStation + i * increment;
+                            double sampleStation = startStation + i * increment;
 
                             // Rounding could carry the station past the end, so it is clamped.
-                            if (tempStation > endStation)
+                            if (sampleStation > endStation)
                             {
-                                tempStation = endStation;
+                                sampleStation = endStation;
                             }
 
                             try
                             {                              
-                                alignmentWrapper.mAlignment.PointLocation(tempStation, 0.0, ref designedPointX, ref designedPointY);
-                                designedPointZ = profile.ElevationAt(tempStation);
+                                alignmentWrapper.mAlignment.PointLocation(sampleStation, 0.0, ref designedPointX, ref designedPointY);
+                                designedPointZ = profile.ElevationAt(sampleStation);
 
                                 points.Add(new Tuple<double, double, double>(designedPointX + offSetPoint.X, designedPointY + offSetPoint.Y, designedPointZ + offSetPoint.Z));
                             }
@@ -931,8 +931,8 @@ namespace Civil3D_IFC.Exporter
                     return null;
                 }
 
-                double startDelta = alignment.StartingStation;
-                double endDelta = alignment.EndingStation;
+                double startingStation = alignment.StartingStation;
+                double endingStation = alignment.EndingStation;
          
                 // The first two non-hidden stations seed the first segment. Every later station
                 // either extends the current segment or starts a new one at the current end, so
@@ -942,16 +942,16 @@ namespace Civil3D_IFC.Exporter
 
                 double rawStationEndAdjusted = rawStationEnd;
 
-                if (Math.Abs(rawStationStart - startDelta) < tolerance)
+                if (Math.Abs(rawStationStart - startingStation) < tolerance)
                 {
-                    rawStationStart = startDelta;
+                    rawStationStart = startingStation;
                 }
                 // The cant info query is made at a position the tolerance short of the alignment
                 // end. The segment itself still records the true end station.
-                if (Math.Abs(rawStationEnd - endDelta) < tolerance) // always adjust for the get info computation as it will result in undefined
+                if (Math.Abs(rawStationEnd - endingStation) < tolerance) // always adjust for the get info computation as it will result in undefined
                 {
-                    rawStationEnd = endDelta;
-                    rawStationEndAdjusted = endDelta - tolerance;
+                    rawStationEnd = endingStation;
+                    rawStationEndAdjusted = endingStation - tolerance;
                 }
 
                 var infoStart = railInfo.GetCantInfoAtStation(rawStationStart);
@@ -979,10 +979,10 @@ namespace Civil3D_IFC.Exporter
 
                         double rawStationEntityAdjusted = rawStationEntity;
 
-                        if (Math.Abs(rawStationEntity - endDelta) < tolerance) // always adjust for the get info computation as it will result in undefined
+                        if (Math.Abs(rawStationEntity - endingStation) < tolerance) // always adjust for the get info computation as it will result in undefined
                         {
-                            rawStationEntity = endDelta;
-                            rawStationEntityAdjusted = endDelta - tolerance;
+                            rawStationEntity = endingStation;
+                            rawStationEntityAdjusted = endingStation - tolerance;
                         }
                         
                         var infoEntity = railInfo.GetCantInfoAtStation(rawStationEntityAdjusted);
@@ -1078,16 +1078,16 @@ namespace Civil3D_IFC.Exporter
             // Later sampling depends on this order being continuous.
             List<AlignmentEntity> entities = Enumerable.Range(0, alignmentEntities.Count).Select(x => alignmentEntities.GetEntityByOrder(x)).ToList();
 
-            List<Autodesk.Civil.DatabaseServices.AlignmentSubEntity> hEntitiesTemp = new List<Autodesk.Civil.DatabaseServices.AlignmentSubEntity>();
+            List<Autodesk.Civil.DatabaseServices.AlignmentSubEntity> subEntities = new List<Autodesk.Civil.DatabaseServices.AlignmentSubEntity>();
             foreach (AlignmentEntity entity in entities)
             {
                 for (int j = 0; j < entity.SubEntityCount; j++)
                 {
                     AlignmentSubEntity sub = entity[j];
-                    hEntitiesTemp.Add(sub);
+                    subEntities.Add(sub);
                 }
             }
-            return hEntitiesTemp;
+            return subEntities;
         }
 
         internal class CantSegment
