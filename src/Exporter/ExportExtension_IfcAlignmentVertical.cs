@@ -335,13 +335,13 @@ namespace Civil3D_IFC.Exporter
 
                     foreach (var c in collections)
                     {
-                        var x = t_c.GetClosestPointTo(c);
-                        if (x == null)
+                        var closest = t_c.GetClosestPointTo(c);
+                        if (closest == null)
                         {
                             extendable = false;
                             break;
                         }
-                        if (x.Point.GetDistanceTo(c) > shortLength)
+                        if (closest.Point.GetDistanceTo(c) > shortLength)
                         {
                             extendable = false;
                             break;
@@ -349,12 +349,12 @@ namespace Civil3D_IFC.Exporter
                     }
                     if (extendable)
                     {
-                        var x = t_c.GetClosestPointTo(end);
-                        if (x == null)
+                        var closest = t_c.GetClosestPointTo(end);
+                        if (closest == null)
                         {
                             extendable = false;
                         }
-                        if (x.Point.GetDistanceTo(end) > shortLength)
+                        if (closest.Point.GetDistanceTo(end) > shortLength)
                         {
                             extendable = false;
                         }
