@@ -119,14 +119,14 @@ namespace Civil3D_IFC.Exporter
             // The placement depends on mAlignmentProductIfc and mAlignmentHorizontalCurve, so
             // SetAlignment and the horizontal curve must be set before this call. Otherwise the
             // placement is null.
-            IfcObjectPlacement objectPlacement0 = CreateObjectPlacement(startingStation);
+            IfcObjectPlacement startPlacement = CreateObjectPlacement(startingStation);
             IfcProduct product = null;
             {
                 if (alignmentIfc != null)
                 {
                     IfcReferent alignmentStation = new IfcReferent(alignmentIfc);
                     alignmentStation.PredefinedType = IfcReferentTypeEnum.STATION;
-                    alignmentStation.ObjectPlacement = objectPlacement0;
+                    alignmentStation.ObjectPlacement = startPlacement;
                     product = alignmentStation;
 
                     stationing = new Pset_Stationing(alignmentStation);
@@ -696,14 +696,14 @@ namespace Civil3D_IFC.Exporter
                         }
                         else if (dbo is BlockReference bkr)
                         {
-                            DBObjectCollection dbos2 = new DBObjectCollection();
-                            bkr.Explode(dbos2);
-                            foreach (DBObject dbo2 in dbos2)
+                            DBObjectCollection nestedObjects = new DBObjectCollection();
+                            bkr.Explode(nestedObjects);
+                            foreach (DBObject nestedObject in nestedObjects)
                             {
-                                if (dbo2 is Curve c2)
-                                    curves.Add(c2);
+                                if (nestedObject is Curve nestedCurve)
+                                    curves.Add(nestedCurve);
                                 else
-                                    dbo2.Dispose();
+                                    nestedObject.Dispose();
                             }
                         }
                     }
