@@ -111,14 +111,14 @@ namespace Civil3D_IFC.Exporter.Civil
                 var allCorProps = mAllCorridorUserProperties.mCorridorUserProperties;
                 // The first CSV row is a header that maps column names to field positions for
                 // every later row.
-                PropertySourceCorridorCSVIndices AofProperties = new PropertySourceCorridorCSVIndices(tfp.ReadFields());
+                PropertySourceCorridorCSVIndices csvIndices = new PropertySourceCorridorCSVIndices(tfp.ReadFields());
                 while (!tfp.EndOfData)
                 {
                     string[] line = tfp.ReadFields();
                     try
                     {
                         PropertyAttributeNominationCorridor pn = new PropertyAttributeNominationCorridor();
-                        AofProperties.SetPropertyNomination(line, pn);
+                        csvIndices.SetPropertyNomination(line, pn);
                         // A value and one of corridor name, point code, link code, shape code or subassembly are required
                         if ((string.IsNullOrEmpty(pn.CorridorName) && string.IsNullOrEmpty(pn.PointCode) && string.IsNullOrEmpty(pn.LinkCode) && string.IsNullOrEmpty(pn.ShapeCode) &&
                             string.IsNullOrEmpty(pn.SubassemblyName)) || string.IsNullOrEmpty(pn.Value))

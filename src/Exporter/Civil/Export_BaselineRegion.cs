@@ -287,7 +287,7 @@ namespace Civil3D_IFC.Exporter.Civil
                 if (crossSection.mPoints.Count < 3)  // must be at least 3 points to create a shape
                     continue;
 
-                string codesx = string.Join(", ", shape.CorridorCodes);
+                string shapeCodes = string.Join(", ", shape.CorridorCodes);
 
                 string shapeKey = computeShapeDictionaryKey(subassembly, shape, crossSection);
                 List<PointWrapper> codedPoints = crossSection.mPoints.Where(x => !string.IsNullOrEmpty(x.mCode)).ToList();
@@ -363,7 +363,7 @@ namespace Civil3D_IFC.Exporter.Civil
 
                     var pts3D = shape.CalculatedLinks.Select(x => x.CalculatedPoints.First().XYZ);
                     CorridorShapeIdentification fc = new CorridorShapeIdentification(mCorridor.Name, mBaselineWrapper.mBaseline.Name,
-                        mBaselineRegion.Name, codesx, side, pts3D);
+                        mBaselineRegion.Name, shapeCodes, side, pts3D);
                     List<Tuple<string, Civil3D_IFC.Common.PointDictionary>> featureLinePoints =
                         new List<Tuple<string, PointDictionary>>();
                     if (codedPoints.Count > 0)
@@ -386,7 +386,7 @@ namespace Civil3D_IFC.Exporter.Civil
                             }
                         }
                     }
-                    definition = new SectionedSolidAggregate(shape, codesx, subassembly, fc, featureLinePoints);
+                    definition = new SectionedSolidAggregate(shape, shapeCodes, subassembly, fc, featureLinePoints);
                     mAllSolidDefinitions.Add(definition);
                     collections.mSectionedShapes.Add(definition);
                 }
@@ -467,7 +467,7 @@ namespace Civil3D_IFC.Exporter.Civil
                     if (cancelProcess)
                         continue;
                 }
-                string codesl = string.Join(", ", link.CorridorCodes);
+                string linkCodes = string.Join(", ", link.CorridorCodes);
 
                 CrossSectionProfile crossSection = new CrossSectionProfile(new LinkWrapper(link), tol);
                 List<PointWrapper> codedPoints = crossSection.mPoints.Where(x => !string.IsNullOrEmpty(x.mCode)).ToList();
@@ -508,13 +508,13 @@ namespace Civil3D_IFC.Exporter.Civil
                 // dictionaries for the same code (compared case-sensitively) contains a coded
                 // point of this link. If several match, the last one found wins, because only the
                 // inner loop breaks.
-                foreach (var vs in codedPoints)
+                foreach (var codedPoint in codedPoints)
                 {
-                    Point3d point = vs.mXYZ;
+                    Point3d point = codedPoint.mXYZ;
 
                     foreach (SectionedSurfaceAggregate s in sectionedSurfaces)
                     {
-                        foreach (Civil3D_IFC.Common.PointDictionary dict in s.FeatureLinePoints.Where(x => string.Compare(x.Item1, vs.mCode, false) == 0).Select(x => x.Item2))
+                        foreach (Civil3D_IFC.Common.PointDictionary dict in s.FeatureLinePoints.Where(x => string.Compare(x.Item1, codedPoint.mCode, false) == 0).Select(x => x.Item2))
                         {
                             if (dict.Find(point))
                             {
@@ -548,8 +548,8 @@ namespace Civil3D_IFC.Exporter.Civil
                         side = subassembly.Side.ToString();
                     var pts3D = link.CalculatedPoints.Select(x => x.XYZ);
                     CorridorShapeIdentification fc = new CorridorShapeIdentification(mCorridor.Name, mBaselineWrapper.mBaseline.Name,
-                        mBaselineRegion.Name, codesl, side, pts3D);
-                    ssurfaceDefinition = new SectionedSurfaceAggregate(link, codesl, subassembly, fc, featureLinePoints);
+                        mBaselineRegion.Name, linkCodes, side, pts3D);
+                    ssurfaceDefinition = new SectionedSurfaceAggregate(link, linkCodes, subassembly, fc, featureLinePoints);
                     sectionedSurfaces.Add(ssurfaceDefinition);
                     mAllSurfaceDefinitions.Add(ssurfaceDefinition);
                 }
@@ -646,7 +646,7 @@ namespace Civil3D_IFC.Exporter.Civil
         /// </summary>
         private string computeLinkDictionaryKey(Subassembly subassembly, CalculatedLink calculatedLink)
         {
-            string codesl = string.Join(",", calculatedLink.CorridorCodes);
+            string linkCodes = string.Join(",", calculatedLink.CorridorCodes);
 
             List<string> codedLinks = new List<string>();
             foreach (var calculatedPoint in calculatedLink.CalculatedPoints)
@@ -659,7 +659,7 @@ namespace Civil3D_IFC.Exporter.Civil
                 codedLinks.Add(pointCodes);
             }
             string pts = string.Join(",", codedLinks);
-            return computeKey(subassembly, codesl + "=" + pts);
+            return computeKey(subassembly, linkCodes + "=" + pts);
         }
         /// <summary>
         /// The shape key is built from the shape codes, then each profile point code ("$" for an

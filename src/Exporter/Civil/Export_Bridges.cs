@@ -136,17 +136,17 @@ namespace Civil3D_IFC.Exporter.Civil
                     // entry discards a pier already found.
                     if (part.AbutmentId != Autodesk.AutoCAD.DatabaseServices.ObjectId.Null)
                         idToProduct.TryGetValue(part.AbutmentId, out pw);
-                    IfcProduct host1 = ifcpart;
-                    ObjectLogExport log1 = partLog;
+                    IfcProduct footingHost = ifcpart;
+                    ObjectLogExport footingHostLog = partLog;
                     if (pw != null)
                     {
-                        host1 = pw.mProduct;
-                        log1 = pw.mLog;
+                        footingHost = pw.mProduct;
+                        footingHostLog = pw.mLog;
                     }
-                    var ifcLog = log1.AddEntity(part, "IfcFooting");
+                    var ifcLog = footingHostLog.AddEntity(part, "IfcFooting");
                     mapping = exportFactory.MappingExport.LayerExportMapping(part, ifcLog);
                     if ((mapping == null) || (mapping.ExcludedForExport() == false))
-                        convertCivilEntity(part, host1, mapping, ifcLog, exportFactory);
+                        convertCivilEntity(part, footingHost, mapping, ifcLog, exportFactory);
                 }
             }
 

@@ -54,8 +54,8 @@ namespace Civil3D_IFC.Exporter.Civil
 
             // With a prefix, the progress text follows it in brackets after " : "; without one, it
             // stands alone.
-            string badLeft = string.IsNullOrEmpty(statusPrefix) ? "" : statusPrefix + " : [";
-            string badRight = string.IsNullOrEmpty(statusPrefix) ? "" : "]";
+            string statusLeft = string.IsNullOrEmpty(statusPrefix) ? "" : statusPrefix + " : [";
+            string statusRight = string.IsNullOrEmpty(statusPrefix) ? "" : "]";
 
             int index = 0;
             int total = featureLines.Count;
@@ -85,7 +85,7 @@ namespace Civil3D_IFC.Exporter.Civil
                     }
                     // The index counts only lines that reached this point, so after skips the
                     // message can read, for example, 3 of 5 on the last line.
-                    exportFactory.UpdateProgress(badLeft + "FeatureLine " + (++index) + " of " + total + " (" + line.Name + ") PointCount : " + fpoints.Count + badRight);
+                    exportFactory.UpdateProgress(statusLeft + "FeatureLine " + (++index) + " of " + total + " (" + line.Name + ") PointCount : " + fpoints.Count + statusRight);
 
                     List<Point3d> polyPoints = new List<Point3d>();
                     foreach (Point3d point in fpoints)

@@ -179,9 +179,9 @@ namespace Civil3D_IFC.Exporter.Civil
                     {
                         if (pipeIfc is IfcElement pipeElement && startProductIfc is IfcElement startHostElement)
                         {
-                            var step_pipe_port = new IfcDistributionPort(pipeElement);
-                            step_pipe_port.PredefinedType = IfcDistributionPortTypeEnum.PIPE;
-                            step_pipe_port.SystemType = systemType;
+                            var pipePort = new IfcDistributionPort(pipeElement);
+                            pipePort.PredefinedType = IfcDistributionPortTypeEnum.PIPE;
+                            pipePort.SystemType = systemType;
 
                             var structurePort = new IfcDistributionPort(startHostElement);
                             structurePort.PredefinedType = IfcDistributionPortTypeEnum.PIPE;
@@ -190,7 +190,7 @@ namespace Civil3D_IFC.Exporter.Civil
                             // The relationship is created only to link the two new ports, and
                             // nothing further reads the variable. One port pair is added at each
                             // attached end.
-                            var portConnection = new IfcRelConnectsPorts(step_pipe_port, structurePort);
+                            var portConnection = new IfcRelConnectsPorts(pipePort, structurePort);
                         }
                     }
 
@@ -200,15 +200,15 @@ namespace Civil3D_IFC.Exporter.Civil
                     {
                         if (pipeIfc is IfcElement pipeElement && endProductIfc is IfcElement endHostElement)
                         {
-                            var step_pipe_port = new IfcDistributionPort(pipeElement);
-                            step_pipe_port.PredefinedType = IfcDistributionPortTypeEnum.PIPE;
-                            step_pipe_port.SystemType = systemType;
+                            var pipePort = new IfcDistributionPort(pipeElement);
+                            pipePort.PredefinedType = IfcDistributionPortTypeEnum.PIPE;
+                            pipePort.SystemType = systemType;
 
                             var structurePort = new IfcDistributionPort(endHostElement);
                             structurePort.PredefinedType = IfcDistributionPortTypeEnum.PIPE;
                             structurePort.SystemType = systemType;
 
-                            var portConnection = new IfcRelConnectsPorts(step_pipe_port, structurePort);
+                            var portConnection = new IfcRelConnectsPorts(pipePort, structurePort);
                         }
                     }
                 }

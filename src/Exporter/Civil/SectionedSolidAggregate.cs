@@ -58,19 +58,19 @@ namespace Civil3D_IFC.Exporter.Civil {
                 if (corridorAggregate.mCodeSetStyles.TryGetValue(codeSetName, out CodeSetStyleWrapper? csw)) {
                     if (String.IsNullOrEmpty(log.Code) == false && csw.mShapeStyles.TryGetValue(log.Code, out csiw)) {
                         csiw.InitializeIfc(exportFactory, db, corridorAggregate);
-                        string lyer = csiw.IdentifyLayer();
+                        string layer = csiw.IdentifyLayer();
                         Autodesk.Civil.DatabaseServices.Styles.StyleBase? style = null;
                         if (csiw.mStyleWrapper != null)
                             style = csiw.mStyleWrapper.mStyle;
-                        nMappings = exportFactory.MappingExport.GetShapeStyleMapping(lyer, style, log);
+                        nMappings = exportFactory.MappingExport.GetShapeStyleMapping(layer, style, log);
                         if (nMappings != null && nMappings.ExcludedForExport())
                             return null;
                     }
                     // Link styles are gathered for every shape code, not just the priority one, so
                     // the property set can reflect all matching links.
                     if (mShape != null) {
-                        foreach (string link in mShape.CorridorCodes) {
-                            if (csw.mLinkStyles.TryGetValue(link, out CodeSetStyleItemWrapper? value))
+                        foreach (string shapeCode in mShape.CorridorCodes) {
+                            if (csw.mLinkStyles.TryGetValue(shapeCode, out CodeSetStyleItemWrapper? value))
                                 linkCSItems.Add(value);
                         }
                     }
@@ -97,7 +97,7 @@ namespace Civil3D_IFC.Exporter.Civil {
                 // for the fallback mesh.
                 properties.SetCoordinateSystem(host.ObjectPlacement, coordinateSystem3D);
             }
-            IfcGeometricRepresentationContext cntxt2 = db.Factory.SubContext(IfcGeometricRepresentationSubContext.SubContextIdentifier.Body);
+            IfcGeometricRepresentationContext context = db.Factory.SubContext(IfcGeometricRepresentationSubContext.SubContextIdentifier.Body);
             List<IfcAxis2PlacementLinear> axis2Placements = new List<IfcAxis2PlacementLinear>();
             bool doSweeps = ExportSweeps(exportFactory, db, ref axis2Placements);
             List<IfcShapeRepresentation> rep = new List<IfcShapeRepresentation>();
@@ -109,18 +109,18 @@ namespace Civil3D_IFC.Exporter.Civil {
                     crossSectionProfiles.Add(pfd);
                 }
                 IfcSectionedSolidHorizontal swept = new IfcSectionedSolidHorizontal(directrix.GetIfcDirectrix(), crossSectionProfiles, axis2Placements);
-                IfcShapeRepresentation sr = new IfcShapeRepresentation(cntxt2, swept, ShapeRepresentationType.SweptSolid);
+                IfcShapeRepresentation sr = new IfcShapeRepresentation(context, swept, ShapeRepresentationType.SweptSolid);
                 rep.Add(sr);
             }
             if (doSweeps == false || exportFactory.Configuration.Export.ExportCorridorShapesAsFallBackGeometry) {
                 // When a swept solid already exists, the mesh goes into the FootPrint sub-context
                 // so the two representations stay in different contexts.
                 if (doSweeps)
-                    cntxt2 = db.Factory.SubContext(IfcGeometricRepresentationSubContext.SubContextIdentifier.FootPrint);
+                    context = db.Factory.SubContext(IfcGeometricRepresentationSubContext.SubContextIdentifier.FootPrint);
                 Matrix3d mat = properties.GeometryTransformation();
                 IfcTessellatedItem? ifcshell = FallBackTessellation(db, mat);
                 if (ifcshell != null) {
-                    IfcShapeRepresentation sr = new IfcShapeRepresentation(cntxt2, ifcshell, ShapeRepresentationType.Tessellation);
+                    IfcShapeRepresentation sr = new IfcShapeRepresentation(context, ifcshell, ShapeRepresentationType.Tessellation);
                     rep.Add(sr);
                 }
             }

@@ -100,8 +100,8 @@ namespace Civil3D_IFC.Exporter.Civil {
                             return null;
                     }
                     if (mLink != null) {
-                        foreach (string link in mLink.CorridorCodes) {
-                            if (csw.mLinkStyles.TryGetValue(link, out CodeSetStyleItemWrapper? value))
+                        foreach (string linkCode in mLink.CorridorCodes) {
+                            if (csw.mLinkStyles.TryGetValue(linkCode, out CodeSetStyleItemWrapper? value))
                                 linkCSItems.Add(value);
                         }
                     }

@@ -27,9 +27,9 @@ namespace Civil3D_IFC.Exporter.Civil {
         /// </summary>
         internal bool DectectAndSetActive() {
             List<T> activeShapes = new List<T>();
-            foreach(T sum  in mSectionedShapes) {
-                if (sum.IsActive)
-                    activeShapes.Add(sum);
+            foreach(T shape in mSectionedShapes) {
+                if (shape.IsActive)
+                    activeShapes.Add(shape);
             }
             if (activeShapes.Count == 0)
                 return false;
