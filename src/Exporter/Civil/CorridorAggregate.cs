@@ -56,8 +56,8 @@ namespace Civil3D_IFC.Exporter.Civil
             {
                 if (transaction.GetObject(id, OpenMode.ForRead) is FeatureLineStyle fls)
                 {
-                    FeatureLineStyleWrapper ssw = new FeatureLineStyleWrapper(fls);
-                    mFeatureLineStyles[id] = ssw;
+                    FeatureLineStyleWrapper flsw = new FeatureLineStyleWrapper(fls);
+                    mFeatureLineStyles[id] = flsw;
                 }
             }
             foreach (ObjectId id in sr.CodeSetStyles)

@@ -214,9 +214,9 @@ namespace Civil3D_IFC.Exporter.Civil
                 {
                     SubassemblyWrapper surfaceHost = DetermineSubassemblyHost(sectionSurfaceShape.mSubassembly, host, regionProperties,
                         baselineRegionUserProperties, exportFactory, subAssembliesIfc);
-                    var shapeLog = surfaceHost.mLog.AddEntity("Link", "IfcBuiltElement");
+                    var linkLog = surfaceHost.mLog.AddEntity("Link", "IfcBuiltElement");
                     sectionSurfaceShape.createProduct(surfaceHost.mProduct, directrix, exportFactory, coordinateSystem,
-                        mCorridor, mCorridorAggregate, surfaceHost, shapeLog);
+                        mCorridor, mCorridorAggregate, surfaceHost, linkLog);
                 }
             }
 

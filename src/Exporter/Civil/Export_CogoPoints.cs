@@ -47,7 +47,7 @@ namespace Civil3D_IFC.Exporter.Civil
 
             // Cache keyed by style id, so each PointStyle becomes one IfcClassificationReference
             // shared by every point using it rather than one per point.
-            Dictionary<ObjectId, CogoClassification> ids = new Dictionary<ObjectId, CogoClassification>();
+            Dictionary<ObjectId, CogoClassification> styleClassifications = new Dictionary<ObjectId, CogoClassification>();
             #region Log and Progress Bar
             int total = cogoPoints.Count;
             // Progress is reported every 1000 points; below that, one message with the total count
@@ -95,7 +95,7 @@ namespace Civil3D_IFC.Exporter.Civil
                     ObjectId styleId = cogo.StyleId;
                     // Points with a null style, or a style that is not a PointStyle, get no
                     // classification and keep the default export type.
-                    if ((styleId != ObjectId.Null) && !ids.TryGetValue(styleId, out classificationReference))
+                    if ((styleId != ObjectId.Null) && !styleClassifications.TryGetValue(styleId, out classificationReference))
                     {
                         if (transaction.GetObject(styleId, OpenMode.ForRead) is PointStyle cogoPointStyle)
                         {
@@ -106,7 +106,7 @@ namespace Civil3D_IFC.Exporter.Civil
                             };
                             // The cached export type is taken from the first point seen with this
                             // style, so later points sharing the style inherit it.
-                            ids[styleId] = classificationReference = new CogoClassification(cogoLog.ExportAs, reference);
+                            styleClassifications[styleId] = classificationReference = new CogoClassification(cogoLog.ExportAs, reference);
                         }
                     }
                     if ((classificationReference is not null) && !string.IsNullOrEmpty(classificationReference.IfcExportAs))
@@ -190,10 +190,10 @@ namespace Civil3D_IFC.Exporter.Civil
                     {
                         ObjectLogExport pointGroupLog = log.AddEntity(pointGroup, "IfcGroup");
                         IfcGroup group = new IfcGroup(host, pointGroup.Name);
-                        foreach (uint point in pointGroup.GetPointNumbers())
+                        foreach (uint pointNumber in pointGroup.GetPointNumbers())
                         {
                             // Check Point was actually exported
-                            if (cogoPoints.TryGetValue(point, out IfcProduct? product))
+                            if (cogoPoints.TryGetValue(pointNumber, out IfcProduct? product))
                             {
                                 group.AddRelated(product);
                             }

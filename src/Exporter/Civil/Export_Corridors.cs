@@ -163,10 +163,10 @@ namespace Civil3D_IFC.Exporter.Civil
                 {
                     // Stations are written as text that includes station equations, and the same
                     // variable is reused for the end station.
-                    var dStart = new IfcLabel(alg.GetStationStringWithEquations(baseline.StartStation));
-                    baselineProperties.SetCorridorIdentityProperty("StartStation", dStart);
-                    dStart = new IfcLabel(alg.GetStationStringWithEquations(baseline.EndStation));
-                    baselineProperties.SetCorridorIdentityProperty("EndStation", dStart);
+                    var stationLabel = new IfcLabel(alg.GetStationStringWithEquations(baseline.StartStation));
+                    baselineProperties.SetCorridorIdentityProperty("StartStation", stationLabel);
+                    stationLabel = new IfcLabel(alg.GetStationStringWithEquations(baseline.EndStation));
+                    baselineProperties.SetCorridorIdentityProperty("EndStation", stationLabel);
                     baselineProperties.SetCorridorModelInformationProperty("HorizontalBaseline", new IfcLabel(alg.Name));
                     baselineProperties.SetCorridorIdentityProperty("HorizontalBaselineHandle", Civil3DUtils.HandleToIfcValue(alg));
                     if (baselineWrapper.mAlignmentWrapper != null && baselineWrapper.mAlignmentWrapper.mAlignmentHorizontalIfc != null)

@@ -473,7 +473,7 @@ namespace Civil3D_IFC.Exporter.Civil
             ExportFactory                   exportFactory,
             ObjectLogExport                 hostLog)
         {
-            ObjectLogExport pipeLog = hostLog.AddEntity(
+            ObjectLogExport appurtenanceLog = hostLog.AddEntity(
                 appurtenance, "IfcDistributionFlowElement");
 
             // Any failure is recorded on this appurtenance's log entry and null is returned, so
@@ -482,7 +482,7 @@ namespace Civil3D_IFC.Exporter.Civil
             {
                 // Variables
                 NominatedMappings appurtenanceMapping =
-                    exportFactory.MappingExport.GetPressureAppurtenanceMapping(appurtenance, pipeLog);
+                    exportFactory.MappingExport.GetPressureAppurtenanceMapping(appurtenance, appurtenanceLog);
 
                 if ((appurtenanceMapping != null) && (appurtenanceMapping.ExcludedForExport()))
                     return null;
@@ -491,21 +491,21 @@ namespace Civil3D_IFC.Exporter.Civil
 
                 Transaction transaction = exportFactory.Transaction;
                 ObjectProperties appurtenanceProperties =
-                    exportFactory.ExtractObjectProperties(appurtenance, appurtenanceMapping, pipeLog, true);
+                    exportFactory.ExtractObjectProperties(appurtenance, appurtenanceMapping, appurtenanceLog, true);
                 Matrix3d transform = appurtenanceProperties.GeometryTransformation();
 
                 IfcProduct product = exportFactory.ConstructProduct
-                    (pipeLog, host, appurtenanceProperties);
+                    (appurtenanceLog, host, appurtenanceProperties);
                 if (system != null)
                     system.AddRelated(product);
 
                 // Proces 3d IFC:
-                Solid3d solidBody = TryGetBody(appurtenance, product, pipeLog);
+                Solid3d solidBody = TryGetBody(appurtenance, product, appurtenanceLog);
                 if (solidBody != null)
                 {
                     // tesselation...
                     IfcTriangulatedFaceSet tesselated_section = exportFactory.CreateTesselation(
-                        database, solidBody, transform, pipeLog);
+                        database, solidBody, transform, appurtenanceLog);
 
                     if (tesselated_section != null)
                     {
@@ -519,12 +519,12 @@ namespace Civil3D_IFC.Exporter.Civil
                 exportFactory.UpdateIfcObject(product, appurtenance,
                     appurtenanceProperties);
 
-                pipeLog.LogObject(product);
+                appurtenanceLog.LogObject(product);
                 return product;
             }
             catch (Exception ex)
             {
-                pipeLog.ExceptionMessage = ex.Message;
+                appurtenanceLog.ExceptionMessage = ex.Message;
             }
 
             return null;

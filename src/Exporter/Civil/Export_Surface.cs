@@ -42,12 +42,12 @@ namespace Civil3D_IFC.Exporter.Civil
             {
                 // The log classification defaults to terrain, and volume surfaces are logged as
                 // earthworks instead.
-                String uniClassIfcStandard = "IfcGeographicElement.TERRAIN";
+                String intendedIfcType = "IfcGeographicElement.TERRAIN";
                 if (surface as TinVolumeSurface != null)
                 {
-                    uniClassIfcStandard = "IfcEarthworksElement";
+                    intendedIfcType = "IfcEarthworksElement";
                 }
-                ObjectLogExport objLog = log.AddEntity(surface, uniClassIfcStandard);
+                ObjectLogExport objLog = log.AddEntity(surface, intendedIfcType);
                 // Aborting returns null rather than a partial list, so the caller must treat null
                 // as "export stopped". The abort message is also stored on the export log and on
                 // this surface's log entry.

@@ -131,8 +131,8 @@ namespace Civil3D_IFC.Exporter.Civil {
             return 0;
         }
         int IComparable.CompareTo(object? obj) {
-            PointWrapper? shape = obj as PointWrapper;
-            return CompareTo(shape);
+            PointWrapper? point = obj as PointWrapper;
+            return CompareTo(point);
         }
         public override string ToString() {
             return mPoint.ToString() + " " + mCode;
