@@ -159,11 +159,11 @@ namespace Civil3D_IFC.Exporter.Civil
       var region_start_station = baselineRegion.StartStation;
       var region_end_station = baselineRegion.EndStation;
 
-      foreach (var assmblyRegion in mAssembliesByRegion)
+      foreach (var assemblyRegion in mAssembliesByRegion)
       {
-        if (assmblyRegion.ContainsRange(region_start_station, region_end_station))
+        if (assemblyRegion.ContainsRange(region_start_station, region_end_station))
         {
-          return assmblyRegion;
+          return assemblyRegion;
         }
       }
       return null;

@@ -253,12 +253,12 @@ namespace Civil3D_IFC.Exporter.Civil
         }
         private void IdentifyActiveSolidsAndSurfaces()
         {
-            var activeDefinitions = mActiveSolidDefinitions.Where(x => x.DectectAndSetActive()).ToList();
+            var activeDefinitions = mActiveSolidDefinitions.Where(x => x.DetectAndSetActive()).ToList();
             // Keep only the collections that report themselves active after this station. A
             // collection that drops out here can't be matched again, so a shape that comes back
             // later starts a new collection and a new swept product.
             mActiveSolidDefinitions = activeDefinitions;
-            var activedefinitionsSurface = mActiveSurfaceDefinitions.Where(x => x.DectectAndSetActive()).ToList();
+            var activedefinitionsSurface = mActiveSurfaceDefinitions.Where(x => x.DetectAndSetActive()).ToList();
             mActiveSurfaceDefinitions = activedefinitionsSurface;
 
         }
@@ -503,7 +503,7 @@ namespace Civil3D_IFC.Exporter.Civil
                     mActiveSurfaceDefinitions.Add(collections);
                 }
                 List<SectionedSurfaceAggregate> sectionedSurfaces = collections.mSectionedShapes;
-                SectionedSurfaceAggregate ssurfaceDefinition = null;
+                SectionedSurfaceAggregate surfaceDefinition = null;
                 // A surface definition is reused only if one of its stored feature line
                 // dictionaries for the same code (compared case-sensitively) contains a coded
                 // point of this link. If several match, the last one found wins, because only the
@@ -518,13 +518,13 @@ namespace Civil3D_IFC.Exporter.Civil
                         {
                             if (dict.Find(point))
                             {
-                                ssurfaceDefinition = s;
+                                surfaceDefinition = s;
                                 break;
                             }
                         }
                     }
                 }
-                if (ssurfaceDefinition == null)
+                if (surfaceDefinition == null)
                 {
                     List<Tuple<string, PointDictionary>> featureLinePoints = new List<Tuple<string, PointDictionary>>();
                     foreach (PointWrapper point in crossSection.mPoints.Where(x => !string.IsNullOrEmpty(x.mCode)))
@@ -549,14 +549,14 @@ namespace Civil3D_IFC.Exporter.Civil
                     var pts3D = link.CalculatedPoints.Select(x => x.XYZ);
                     CorridorShapeIdentification fc = new CorridorShapeIdentification(mCorridor.Name, mBaselineWrapper.mBaseline.Name,
                         mBaselineRegion.Name, linkCodes, side, pts3D);
-                    ssurfaceDefinition = new SectionedSurfaceAggregate(link, linkCodes, subassembly, fc, featureLinePoints);
-                    sectionedSurfaces.Add(ssurfaceDefinition);
-                    mAllSurfaceDefinitions.Add(ssurfaceDefinition);
+                    surfaceDefinition = new SectionedSurfaceAggregate(link, linkCodes, subassembly, fc, featureLinePoints);
+                    sectionedSurfaces.Add(surfaceDefinition);
+                    mAllSurfaceDefinitions.Add(surfaceDefinition);
                 }
 
-                ssurfaceDefinition.IsActive = true;
-                ssurfaceDefinition.Placements.Add(stationPlacement);
-                ssurfaceDefinition.CrossSectionProfiles.Add(crossSection);
+                surfaceDefinition.IsActive = true;
+                surfaceDefinition.Placements.Add(stationPlacement);
+                surfaceDefinition.CrossSectionProfiles.Add(crossSection);
             }
         }
 

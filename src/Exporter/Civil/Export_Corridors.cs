@@ -124,17 +124,17 @@ namespace Civil3D_IFC.Exporter.Civil
             // The child type follows the corridor product: road parts become road segments,
             // railway parts become tracks, and other types fall back on whether the corridor is
             // spatial.
-            var intendeedIfcType = corridorIfc is IfcSpatialStructureElement ? "IfcSpace" : "IfcBuiltElement";
+            var intendedIfcType = corridorIfc is IfcSpatialStructureElement ? "IfcSpace" : "IfcBuiltElement";
             if (corridorIfc is IfcRoad || corridorIfc is IfcRoadPart)
-                intendeedIfcType = "IfcRoadPart.ROADSEGMENT";
+                intendedIfcType = "IfcRoadPart.ROADSEGMENT";
             else if (corridorIfc is IfcRailway || corridorIfc is IfcRailwayPart)
-                intendeedIfcType = "IfcRailWayPart.TRACK";
+                intendedIfcType = "IfcRailWayPart.TRACK";
 
             var exportFeatureLines = new Export_FeatureLines();
 
             foreach (Baseline baseline in corridor.Baselines)
             {
-                var log = corridorLog.AddEntity(baseline, intendeedIfcType);
+                var log = corridorLog.AddEntity(baseline, intendedIfcType);
                 var nominatedMappings = exportFactory.MappingExport.GetBaselineMapping(baseline, log);
                 if (nominatedMappings != null && nominatedMappings.ExcludedForExport())
                     continue;
@@ -257,7 +257,7 @@ namespace Civil3D_IFC.Exporter.Civil
                 {
                     // Prefix is "corridor:baseline:", for example "C1:BL1:". Group and feature
                     // line names are built from it.
-                    string flsExportPefix = (corridor.Name) + ":" + baseline.Name + ":";
+                    string flsExportPrefix = (corridor.Name) + ":" + baseline.Name + ":";
 
                     IfcLocalPlacement lp = new IfcLocalPlacement(baselineIfc.ObjectPlacement, database.Factory.XYPlanePlacement);
                     // Shared by the main and offset maps, so their feature line names stay unique.
@@ -267,14 +267,14 @@ namespace Civil3D_IFC.Exporter.Civil
                     {
                         var colEntity = new CollectionEntities("MainBaselineFeatureLines");
                         log.Collections.Add(colEntity);
-                        var ifcGroupList = ExportCorridorFeaturelines(baselineIfc, flsExportPefix, hostCoordinateSystem,
+                        var ifcGroupList = ExportCorridorFeaturelines(baselineIfc, flsExportPrefix, hostCoordinateSystem,
                             baseline.MainBaselineFeatureLines.FeatureLineCollectionMap, exportFeatureLines,
                             exportFactory, baselineWrapper, colEntity, corridor, corridorAggregate, featureLineNameActive);
                         // Only spatial baselines get the group referenced into their structure.
                         // Otherwise the group only relates its member groups.
                         if (ifcGroupList != null && ifcGroupList.Count > 0)
                         {
-                            var ifcGroup = new IfcGroup(database, flsExportPefix + "MainBaselineFeatureLines");
+                            var ifcGroup = new IfcGroup(database, flsExportPrefix + "MainBaselineFeatureLines");
                             if (baselineIfc is IfcSpatialElement ise)
                                 _ = new IfcRelReferencedInSpatialStructure(ifcGroup, ise);
 
@@ -298,14 +298,14 @@ namespace Civil3D_IFC.Exporter.Civil
                             }
                             catch { }
 
-                            var ifcGroupList = ExportCorridorFeaturelines(baselineIfc, flsExportPefix, hostCoordinateSystem,
+                            var ifcGroupList = ExportCorridorFeaturelines(baselineIfc, flsExportPrefix, hostCoordinateSystem,
                                 offsetFls.FeatureLineCollectionMap, exportFeatureLines,
                                 exportFactory, baselineWrapper, colEntity, corridor, corridorAggregate, featureLineNameActive);
                             if (ifcGroupList.Count > 0)
                             {
                                 // This yields a doubled colon, for example "C1:BL1::Offset1",
                                 // because the prefix already ends with ":".
-                                var flsPrefix = flsExportPefix + (string.IsNullOrEmpty(offsetBaselineName) ? "" : (":" + offsetBaselineName));
+                                var flsPrefix = flsExportPrefix + (string.IsNullOrEmpty(offsetBaselineName) ? "" : (":" + offsetBaselineName));
                                 var ifcGroup = new IfcGroup(database, flsPrefix);
                                 ifcGroup.AddRelated(ifcGroupList);
                                 offsetIfcGroup.Add(ifcGroup);
@@ -313,7 +313,7 @@ namespace Civil3D_IFC.Exporter.Civil
                         }
                         if (offsetIfcGroup.Count > 0)
                         {
-                            var ifcGroup = new IfcGroup(database, flsExportPefix + "OffsetBaselineFeatureLines");
+                            var ifcGroup = new IfcGroup(database, flsExportPrefix + "OffsetBaselineFeatureLines");
                             if (baselineIfc is IfcSpatialElement ise)
                                 _ = new IfcRelReferencedInSpatialStructure(ifcGroup, ise);
 

@@ -142,7 +142,7 @@ namespace Civil3D_IFC.Exporter.Civil
                 properties.mProperties.AddRange(featureLine.mSpecificProperties);
             }
 
-            factory.UpdateIfcObject(product, featureLine.mFeaureLine, properties);
+            factory.UpdateIfcObject(product, featureLine.mFeatureLine, properties);
 
             if (!string.IsNullOrEmpty(featureLine.mCodeName))
             {
@@ -160,7 +160,7 @@ namespace Civil3D_IFC.Exporter.Civil
     /// </summary>
     internal class FeatureLineWrapper
     {
-        internal CDS.FeatureLine mFeaureLine;
+        internal CDS.FeatureLine mFeatureLine;
         internal string mName = "";
         internal string mCodeName = "";
 
@@ -172,14 +172,14 @@ namespace Civil3D_IFC.Exporter.Civil
         internal IfcCartesianPointList3D mPointList;
         internal FeatureLineWrapper(FeatureLine featureLine, IfcCartesianPointList3D pointList, ObjectProperties objectProperties)
         {
-            mFeaureLine = featureLine;
+            mFeatureLine = featureLine;
             mName = featureLine.Name;
             mPointList = pointList;
             mObjectProperties = objectProperties;
         }
 
         /// <summary>
-        /// Builds the wrapper from precomputed corridor points; mFeaureLine and mName are not set
+        /// Builds the wrapper from precomputed corridor points; mFeatureLine and mName are not set
         /// here.
         /// </summary>
         internal FeatureLineWrapper(CDS.CorridorFeatureLine corridorFeatureLine, List<FeatureLinePoint> points, BaselineWrapper baseline, CDS.Corridor corridor, CorridorAggregate corridorAggregate, DatabaseIfc db, ObjectProperties objectProperties) 

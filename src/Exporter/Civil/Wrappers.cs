@@ -25,7 +25,7 @@ namespace Civil3D_IFC.Exporter.Civil {
         /// Keeps only the shapes flagged active and clears their flags, ready for the next pass.
         /// Returns false and leaves the list unchanged when none are active.
         /// </summary>
-        internal bool DectectAndSetActive() {
+        internal bool DetectAndSetActive() {
             List<T> activeShapes = new List<T>();
             foreach(T shape in mSectionedShapes) {
                 if (shape.IsActive)
