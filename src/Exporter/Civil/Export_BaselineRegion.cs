@@ -253,13 +253,11 @@ namespace Civil3D_IFC.Exporter.Civil
         }
         private void IdentifyActiveSolidsAndSurfaces()
         {
-            var activeDefinitions = mActiveSolidDefinitions.Where(x => x.DetectAndSetActive()).ToList();
             // Keep only the collections that report themselves active after this station. A
             // collection that drops out here can't be matched again, so a shape that comes back
             // later starts a new collection and a new swept product.
-            mActiveSolidDefinitions = activeDefinitions;
-            var activedefinitionsSurface = mActiveSurfaceDefinitions.Where(x => x.DetectAndSetActive()).ToList();
-            mActiveSurfaceDefinitions = activedefinitionsSurface;
+            mActiveSolidDefinitions = mActiveSolidDefinitions.Where(x => x.DetectAndSetActive()).ToList();
+            mActiveSurfaceDefinitions = mActiveSurfaceDefinitions.Where(x => x.DetectAndSetActive()).ToList();
 
         }
         /// <summary>

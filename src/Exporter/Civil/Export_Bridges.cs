@@ -58,7 +58,7 @@ namespace Civil3D_IFC.Exporter.Civil
 
             ObjectProperties bridgeProperties = exportFactory.ExtractObjectProperties(bridge, mapping, log, true);
             var ifcdb = host.Database;
-            var ifcbridge = exportFactory.ConstructProduct(log, host, bridgeProperties) as IfcProduct;
+            var ifcbridge = exportFactory.ConstructProduct(log, host, bridgeProperties);
             ifcbridge.Name = bridge.Name;
             exportFactory.UpdateIfcObject(ifcbridge, bridge, bridgeProperties);
             log.LogObject(ifcbridge);
@@ -72,7 +72,7 @@ namespace Civil3D_IFC.Exporter.Civil
                 // Parts have no drawing entity, so they inherit the bridge's coordinate system to
                 // keep children placed relative to it.
                 var partProperties = new ObjectProperties(exportFactory, null, partLog, bridgeProperties.mCoordinateSystem3d);
-                var ifcpart = exportFactory.ConstructProduct(partLog, ifcbridge, partProperties) as IfcProduct;
+                var ifcpart = exportFactory.ConstructProduct(partLog, ifcbridge, partProperties);
                 if (ifcpart is IfcFacilityPart substructurePart)
                     substructurePart.UsageType = IfcFacilityUsageEnum.VERTICAL;
                 partLog.LogObject(ifcpart);                
@@ -84,7 +84,7 @@ namespace Civil3D_IFC.Exporter.Civil
                     {
                         var myLog = partLog.AddEntity(part, subtype);
                         var myProperties = new ObjectProperties(exportFactory, null, myLog, partProperties.mCoordinateSystem3d);
-                        var myIfcpart = exportFactory.ConstructProduct(myLog, ifcpart, myProperties) as IfcProduct;
+                        var myIfcpart = exportFactory.ConstructProduct(myLog, ifcpart, myProperties);
                         myIfcpart.Name = part.Name;
                         if (myIfcpart is IfcFacilityPart abutPart)
                             abutPart.UsageType = IfcFacilityUsageEnum.LONGITUDINAL;
@@ -107,7 +107,7 @@ namespace Civil3D_IFC.Exporter.Civil
                     {
                         var myLog = partLog.AddEntity(part, subtype);
                         var myProperties = new ObjectProperties(exportFactory, null, myLog, partProperties.mCoordinateSystem3d);
-                        var myIfcpart = exportFactory.ConstructProduct(myLog, ifcpart, myProperties) as IfcProduct;
+                        var myIfcpart = exportFactory.ConstructProduct(myLog, ifcpart, myProperties);
                         myIfcpart.Name = part.Name;
                         if (myIfcpart is IfcFacilityPart pierPart)
                             pierPart.UsageType = IfcFacilityUsageEnum.LONGITUDINAL;
@@ -156,7 +156,7 @@ namespace Civil3D_IFC.Exporter.Civil
                 string subtype = "IfcBridgePart.SUPERSTRUCTURE";
                 var partLog = log.AddEntity("", subtype);
                 var partProperties = new ObjectProperties(exportFactory, null, partLog, bridgeProperties.mCoordinateSystem3d);
-                var ifcpart = exportFactory.ConstructProduct(partLog, ifcbridge, partProperties) as IfcProduct;
+                var ifcpart = exportFactory.ConstructProduct(partLog, ifcbridge, partProperties);
                 ifcpart.Name = "SuperStructure";
                 if (ifcpart is IfcFacilityPart superPart)
                     superPart.UsageType = IfcFacilityUsageEnum.VERTICAL;
@@ -199,8 +199,7 @@ namespace Civil3D_IFC.Exporter.Civil
             var objColl = new DBObjectCollection();
             entity.Explode(objColl);
             var libraryEntities = CivilObjectCollections.FilterSupportedObjects(objColl);
-            var ifc = exportFactory.convertAutoCADEntity(entity, libraryEntities, host, mapping, log);
-            return ifc;
+            return exportFactory.convertAutoCADEntity(entity, libraryEntities, host, mapping, log);
         }
     }
 }

@@ -40,7 +40,7 @@ namespace Civil3D_IFC.Exporter.Civil
             // With no points, no "Point Styles" reference is created, so an empty export adds
             // nothing to the classification tree.
             if (cogoPoints.Count == 0) { return result; }
-            IfcClassificationReference baseClassification = new IfcClassificationReference(exportFactory.StylesClassification(db) as IfcClassificationReferenceSelect)
+            IfcClassificationReference baseClassification = new IfcClassificationReference(exportFactory.StylesClassification(db))
             {
                 Name = "Point Styles"
             };
@@ -99,7 +99,7 @@ namespace Civil3D_IFC.Exporter.Civil
                     {
                         if (transaction.GetObject(styleId, OpenMode.ForRead) is PointStyle cogoPointStyle)
                         {
-                            IfcClassificationReference reference = new IfcClassificationReference(baseClassification as IfcClassificationReferenceSelect)
+                            IfcClassificationReference reference = new IfcClassificationReference(baseClassification)
                             {
                                 Name = cogoPointStyle.Name,
                                 Description = cogoPointStyle.Description
@@ -147,9 +147,8 @@ namespace Civil3D_IFC.Exporter.Civil
                     }
 
                     IfcPropertySingleValue p = new IfcPropertySingleValue(db, "PointNumber", new IfcIdentifier(cogo.PointNumber.ToString()));
-                    // The property set attaches itself to the product in its constructor, so the
-                    // local variable is never read.
-                    IfcPropertySet pSet2 = new IfcPropertySet(product, "C3D_Attributes", p);
+                    // The property set attaches itself to the product in its constructor.
+                    new IfcPropertySet(product, "C3D_Attributes", p);
 
                     exportFactory.UpdateIfcObject(product, cogo, cogoProps);
 
