@@ -74,7 +74,6 @@ namespace Civil3D_IFC.Exporter.Civil
                 mAssemblies[id] = a;
                 foreach (AssemblyGroup ag in a.Groups)
                 {
-                    string name = ag.Name;
                     foreach (ObjectId sub in ag.GetSubassemblyIds())
                     {
                         // Null subassembly ids in a group are skipped.

@@ -18,8 +18,6 @@ namespace Civil3D_IFC.Exporter.Civil
         /// </summary>
         internal List<IfcProduct> CreateBridges(IfcSpatialStructureElement facility, IEnumerable<BridgeWrapper> bridges, ExportFactory exportFactory, ProgressForm progressMeter, CollectionEntities log)
         {
-            var civildb = exportFactory.CivilDatabase;
-            var ifcdb = facility.Database;
             var ifcProducts = new List<IfcProduct>();
             foreach (var bridgeWrapper in bridges)
             {
@@ -57,7 +55,6 @@ namespace Civil3D_IFC.Exporter.Civil
                 return null;
 
             ObjectProperties bridgeProperties = exportFactory.ExtractObjectProperties(bridge, mapping, log, true);
-            var ifcdb = host.Database;
             var ifcbridge = exportFactory.ConstructProduct(log, host, bridgeProperties);
             ifcbridge.Name = bridge.Name;
             exportFactory.UpdateIfcObject(ifcbridge, bridge, bridgeProperties);

@@ -32,7 +32,6 @@ namespace Civil3D_IFC.Exporter.Civil
         /// <returns>Dictionary of unique point numbers and ifc products</returns>
         Dictionary<uint, IfcProduct> exportCogoPoints(IfcSpatialStructureElement host, List<CogoPoint> cogoPoints, ExportFactory exportFactory, CollectionEntities log)
         {
-            CivilDocument document = exportFactory.CivilDocument;
             Transaction transaction = exportFactory.Transaction;
             DatabaseIfc db = host.Database;
             Dictionary<uint, IfcProduct> result = new Dictionary<uint, IfcProduct>();

@@ -49,7 +49,6 @@ namespace Civil3D_IFC.Exporter.Civil
         private void ExportCorridor(Corridor corridor, IfcSpatialStructureElement nominatedHost, ExportFactory exportFactory,
             CorridorAggregate corridorAggregate, CollectionEntities log)
         {
-            var database = nominatedHost.Database;
             var host = exportFactory.HostByFolderId(corridor.FolderId, nominatedHost, log);
             // The type is decided before the mapping lookup because the log entry records it. Any
             // baseline on a rail alignment makes the whole corridor a railway. Failures reading
@@ -115,11 +114,8 @@ namespace Civil3D_IFC.Exporter.Civil
                 return;
             }
 
-            var corridorName = corridor.Name;
             var database = corridorIfc.Database;
-            var tolerance = database.Tolerance;
             var zDir = database.Factory.ZAxis;
-            var trans = exportFactory.Transaction;
 
             // The child type follows the corridor product: road parts become road segments,
             // railway parts become tracks, and other types fall back on whether the corridor is

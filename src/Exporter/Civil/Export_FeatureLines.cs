@@ -44,7 +44,6 @@ namespace Civil3D_IFC.Exporter.Civil
 
             var transaction = exportFactory.Transaction;
             var civilDatabase = exportFactory.CivilDatabase;
-            var document = exportFactory.CivilDocument;
             DatabaseIfc db = host.Database;
 
             IfcLocalPlacement localPlacement = new IfcLocalPlacement(host.ObjectPlacement, db.Factory.XYPlanePlacement);

@@ -47,8 +47,6 @@ namespace Civil3D_IFC.Exporter.Civil
         }
         private IfcDistributionSystem CreatePipeNetwork(IfcSpatialStructureElement nominatedHost, PipeNetworkWrapper pipeNetwork, ExportFactory exportFactory, CollectionEntities log)
         {
-            Database civilDatabase = exportFactory.CivilDatabase;
-            Autodesk.Civil.ApplicationServices.CivilDocument civilDocument = exportFactory.CivilDocument;
             DatabaseIfc databaseIfc = nominatedHost.Database;
             Network pipeNetworkObject = pipeNetwork.mNetwork;
             ObjectLogExport networkLog = log.AddEntity(pipeNetworkObject, "IfcDistributionSystem");
@@ -146,7 +144,6 @@ namespace Civil3D_IFC.Exporter.Civil
                 }
 
                 DatabaseIfc db = host.Database;
-                Transaction transaction = exportFactory.Transaction;
                 ObjectProperties properties = exportFactory.ExtractObjectProperties(pipe, mapping, pipeLog, true);
                 Matrix3d trans = properties.GeometryTransformation();
                 IfcProductDefinitionShape pdsIfc = null;

@@ -86,9 +86,6 @@ namespace Civil3D_IFC.Exporter.Civil
             CollectionEntities           log)
         {
             // Variables
-            Database databaseCivil = exportFactory.CivilDatabase;
-            Autodesk.Civil.ApplicationServices.CivilDocument document_civil = exportFactory.CivilDocument;
-
             DatabaseIfc database = nominatedHost.Database;
 
             PressurePipeNetwork pressurePipeNetwork = pipeNetwork.mNetwork;
@@ -150,10 +147,6 @@ namespace Civil3D_IFC.Exporter.Civil
 
 
 
-            Dictionary<ObjectId, IfcDistributionChamberElement> mfitting_map
-                = new Dictionary<ObjectId, IfcDistributionChamberElement>();
-
-
             // Create each fitting as a separate element...
             foreach (PressureFitting fitting in pipeNetwork.mFittings)
             {
@@ -165,17 +158,17 @@ namespace Civil3D_IFC.Exporter.Civil
 				    case PressurePartType.Bend:           ifc_type = "IfcPipeFitting.BEND"; break;
 				    case PressurePartType.Tee:            
 				    case PressurePartType.Cross:
-                    case PressurePartType.Generic:        ifc_type = "IfcPipeFitting.JUNCTION"; string X = fitting.PartType.ToString(); break;
+                    case PressurePartType.Generic:        ifc_type = "IfcPipeFitting.JUNCTION"; break;
 				    case PressurePartType.Slip:           ifc_type = "IfcPipeFitting.CONNECTOR"; break; 
-				    case PressurePartType.Transition:     ifc_type = "IfcPipeFitting.TRANSITION"; string Y = fitting.PartType.ToString(); break;
+				    case PressurePartType.Transition:     ifc_type = "IfcPipeFitting.TRANSITION"; break;
 
 				    // Appurtanances
 				    case PressurePartType.Valve:          ifc_type = "IfcValve"; break;
 				    case PressurePartType.Pump:           ifc_type = "IfcPump"; break;
-				    case PressurePartType.Hydrant:        ifc_type = "IfcFlowTerminal"; string Z = fitting.PartType.ToString(); break;
+				    case PressurePartType.Hydrant:        ifc_type = "IfcFlowTerminal"; break;
 
                     default:
-                        string X3 = fitting.PartType.ToString(); break;
+                        break;
                 }
 
 
@@ -283,8 +276,6 @@ namespace Civil3D_IFC.Exporter.Civil
                     return null;
 
                 DatabaseIfc database = host.Database;
-
-                Transaction transaction = exportFactory.Transaction;
 
                 ObjectProperties pipeProperties =
                     exportFactory.ExtractObjectProperties(pipe, pipeMapping, pipeLog, true);
@@ -489,7 +480,6 @@ namespace Civil3D_IFC.Exporter.Civil
 
                 DatabaseIfc database = host.Database;
 
-                Transaction transaction = exportFactory.Transaction;
                 ObjectProperties appurtenanceProperties =
                     exportFactory.ExtractObjectProperties(appurtenance, appurtenanceMapping, appurtenanceLog, true);
                 Matrix3d transform = appurtenanceProperties.GeometryTransformation();

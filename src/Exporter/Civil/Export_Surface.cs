@@ -32,9 +32,6 @@ namespace Civil3D_IFC.Exporter.Civil
         internal List<IfcProduct> CreateSurfaceElements(IfcSpatialStructureElement facility, List<Surface> surfaces, ExportFactory exportFactory, 
             ProgressForm progressMeter, CollectionEntities log)
         {
-            Transaction tr = exportFactory.Transaction;
-            DatabaseIfc ifcDB = facility.Database;
-
             List<IfcProduct> surfaceElements = new List<IfcProduct>();
             int surfaceID = 1;
             int surfaceCount = surfaces.Count;
