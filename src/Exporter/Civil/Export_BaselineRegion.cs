@@ -360,7 +360,7 @@ namespace Civil3D_IFC.Exporter.Civil
 
 
                     var pts3D = shape.CalculatedLinks.Select(x => x.CalculatedPoints.First().XYZ);
-                    CorridorShapeIdentification fc = new CorridorShapeIdentification(mCorridor.Name, mBaselineWrapper.mBaseline.Name,
+                    CorridorShapeIdentification shapeId = new CorridorShapeIdentification(mCorridor.Name, mBaselineWrapper.mBaseline.Name,
                         mBaselineRegion.Name, shapeCodes, side, pts3D);
                     List<Tuple<string, Civil3D_IFC.Common.PointDictionary>> featureLinePoints =
                         new List<Tuple<string, PointDictionary>>();
@@ -384,7 +384,7 @@ namespace Civil3D_IFC.Exporter.Civil
                             }
                         }
                     }
-                    definition = new SectionedSolidAggregate(shape, shapeCodes, subassembly, fc, featureLinePoints);
+                    definition = new SectionedSolidAggregate(shape, shapeCodes, subassembly, shapeId, featureLinePoints);
                     mAllSolidDefinitions.Add(definition);
                     collections.mSectionedShapes.Add(definition);
                 }
@@ -545,9 +545,9 @@ namespace Civil3D_IFC.Exporter.Civil
                     if (subassembly != null && subassembly.HasSide)
                         side = subassembly.Side.ToString();
                     var pts3D = link.CalculatedPoints.Select(x => x.XYZ);
-                    CorridorShapeIdentification fc = new CorridorShapeIdentification(mCorridor.Name, mBaselineWrapper.mBaseline.Name,
+                    CorridorShapeIdentification shapeId = new CorridorShapeIdentification(mCorridor.Name, mBaselineWrapper.mBaseline.Name,
                         mBaselineRegion.Name, linkCodes, side, pts3D);
-                    surfaceDefinition = new SectionedSurfaceAggregate(link, linkCodes, subassembly, fc, featureLinePoints);
+                    surfaceDefinition = new SectionedSurfaceAggregate(link, linkCodes, subassembly, shapeId, featureLinePoints);
                     sectionedSurfaces.Add(surfaceDefinition);
                     mAllSurfaceDefinitions.Add(surfaceDefinition);
                 }
