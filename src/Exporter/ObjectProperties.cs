@@ -137,8 +137,6 @@ namespace Civil3D_IFC.Exporter
                 }
 
                 {
-                    string propertySetName = propertySetDefinition.Name;
-                    _ = set.PropertySetData;
                     foreach (PropertyDefinition propertyDefinition in propertySetDefinition.Definitions)
                     {
                         // Properties prefixed "IFC::" are skipped here and not exported as
@@ -153,13 +151,13 @@ namespace Civil3D_IFC.Exporter
                                 if (propertyDefinition.Automatic)
                                 {
                                     object value = propertyDefinition.Value(obj, new ObjectIdCollection());
-                                    property = ConvertToProperty(propertyDefinition, propertySetName, value, factory);
+                                    property = ConvertToProperty(propertyDefinition, psetName, value, factory);
                                 }
                                 else
                                 {
                                     int index = set.PropertyNameToId(propertyDefinition.Name);
                                     object value = set.GetAt(index);
-                                    property = ConvertToProperty(propertyDefinition, propertySetName, value, factory);
+                                    property = ConvertToProperty(propertyDefinition, psetName, value, factory);
                                 }
                                 if (property != null)
                                 {
