@@ -258,23 +258,23 @@ namespace Civil3D_IFC.Exporter
                 }
                 else
                 {
-                    bool success = false;
+                    bool centreOnExtents = false;
                     if (obj is Autodesk.AutoCAD.DatabaseServices.Entity entity)
                     {
                         // Only solids, meshes and AEC entities are placed at their extents'
                         // centre; any other entity keeps the project base point.
                         if (obj is Body || obj is PolyFaceMesh || obj is SubDMesh || obj is Solid3d)
                         {
-                            success = true;
+                            centreOnExtents = true;
                         }
                         else if (entity is Autodesk.Aec.DatabaseServices.Entity)
                         {
                             //An example of an AEC entity on a Base Drawing plugin error is CornerMarker, and
                             //this will cause silent return of innacuracte exports
-                            success = true;
+                            centreOnExtents = true;
                         }
 
-                        if (success)
+                        if (centreOnExtents)
                         {
                             //Wall, Window, Door, Covering, Slab, BuildingElementProxy,
                             //BeamStandardCase, ColumnStandardCase
