@@ -205,17 +205,17 @@ namespace Civil3D_IFC.Exporter
         internal DictionaryOfShapesSides(string name) : base(name, "Side")
         {
         }
-        internal bool TryAdd(T solid, List<PropertySetWrapper> solidPropertySets)
+        internal bool TryAdd(T shape, List<PropertySetWrapper> shapePropertySets)
         {
             string name = "";
-            List<ShapePropertySetWrapper<T>> listOfShapePropertySets = GetDictionary(solidPropertySets, out name);
+            List<ShapePropertySetWrapper<T>> listOfShapePropertySets = GetDictionary(shapePropertySets, out name);
             if (!string.IsNullOrEmpty(name))
             {
                 if (listOfShapePropertySets == null)
                 {
                     listOfShapePropertySets = this[name] = new List<ShapePropertySetWrapper<T>>();
                 }
-                listOfShapePropertySets.Add(new ShapePropertySetWrapper<T>(solid, solidPropertySets));
+                listOfShapePropertySets.Add(new ShapePropertySetWrapper<T>(shape, shapePropertySets));
                 return true;
             }
             return false;
@@ -318,9 +318,9 @@ namespace Civil3D_IFC.Exporter
 
             }
         }
-        internal ShapePropertySetWrapper(T solid, List<PropertySetWrapper> propertySets)
+        internal ShapePropertySetWrapper(T shape, List<PropertySetWrapper> propertySets)
         {
-            mShape = solid;
+            mShape = shape;
             mPropertySets = propertySets;
         }
     }
