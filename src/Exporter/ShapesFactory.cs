@@ -228,7 +228,7 @@ namespace Civil3D_IFC.Exporter
                 // meshing it.
                 if (listOfShapePropertySets.Count == 1)
                 {
-                    return listOfShapePropertySets.First<ShapePropertySetWrapper<T>>();
+                    return listOfShapePropertySets.First();
                 }
                 // With several candidates, the first shape whose mesh holds every test node is
                 // chosen. An empty test list makes the first candidate match.
