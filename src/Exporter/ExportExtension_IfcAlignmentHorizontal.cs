@@ -225,8 +225,8 @@ namespace Civil3D_IFC.Exporter
             var parentCurve = alignmentHorizontalIfc.ComputeHorizontalGeometry(ifcAlignment);
             if (parentCurve != null 
                 && exportFactory.Configuration.Export.ExportAlignmentPolynomialGeometryWithLengthMeasures)         
-                foreach (var x in parentCurve.Segments.OfType<IfcCurveSegment>())
-                    x.MakeCompliantTrims();   
+                foreach (var curveSegment in parentCurve.Segments.OfType<IfcCurveSegment>())
+                    curveSegment.MakeCompliantTrims();   
 
             return parentCurve;
         }
