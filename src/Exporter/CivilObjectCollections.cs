@@ -191,8 +191,8 @@ namespace Civil3D_IFC.Exporter
 				Bridge bridge = GetObject(bridgeId, transaction, openMode) as Bridge;
 				if (bridge != null)
 				{
-					BridgeWrapper siteWrapper = new BridgeWrapper(bridge, transaction);
-					mBridges[(ObjectId)bridgeId] = siteWrapper;
+					BridgeWrapper bridgeWrapper = new BridgeWrapper(bridge, transaction);
+					mBridges[(ObjectId)bridgeId] = bridgeWrapper;
 				}
 			}
 
@@ -201,8 +201,8 @@ namespace Civil3D_IFC.Exporter
 				Network pipeNetwork = GetObject(networkId, transaction, openMode) as Network;
 				if (pipeNetwork != null)
 				{
-					PipeNetworkWrapper siteWrapper = new PipeNetworkWrapper(pipeNetwork, transaction);
-					mPipeNetworks[(ObjectId)networkId] = siteWrapper;
+					PipeNetworkWrapper networkWrapper = new PipeNetworkWrapper(pipeNetwork, transaction);
+					mPipeNetworks[(ObjectId)networkId] = networkWrapper;
 				}
 			}
 
@@ -211,8 +211,8 @@ namespace Civil3D_IFC.Exporter
 				PressurePipeNetwork pipeNetwork = GetObject(networkId, transaction, openMode) as PressurePipeNetwork;
 				if (pipeNetwork != null)
 				{
-					PressurePipeNetworkWrapper siteWrapper = new PressurePipeNetworkWrapper(pipeNetwork, transaction);
-					mPressurePipeNetworks[networkId] = siteWrapper;
+					PressurePipeNetworkWrapper networkWrapper = new PressurePipeNetworkWrapper(pipeNetwork, transaction);
+					mPressurePipeNetworks[networkId] = networkWrapper;
 				}
 			}
 
@@ -269,8 +269,8 @@ namespace Civil3D_IFC.Exporter
 					Bridge bridge = dbObject as Bridge;
 					if (bridge != null)
 					{
-						BridgeWrapper siteWrapper = new BridgeWrapper(bridge, transaction);
-						mBridges[(ObjectId)bridge.Id] = siteWrapper;
+						BridgeWrapper bridgeWrapper = new BridgeWrapper(bridge, transaction);
+						mBridges[(ObjectId)bridge.Id] = bridgeWrapper;
                         bridgeIds.Add(bridge.Id);
                         continue;
 					}
@@ -279,8 +279,8 @@ namespace Civil3D_IFC.Exporter
 					Network pipeNetwork = dbObject as Network;
 					if (pipeNetwork != null)
 					{
-						PipeNetworkWrapper siteWrapper = new PipeNetworkWrapper(pipeNetwork, transaction);
-						mPipeNetworks[(ObjectId)objectId] = siteWrapper;
+						PipeNetworkWrapper networkWrapper = new PipeNetworkWrapper(pipeNetwork, transaction);
+						mPipeNetworks[(ObjectId)objectId] = networkWrapper;
 						networkIds.Add(objectId);
 						continue;
 					}
@@ -290,8 +290,8 @@ namespace Civil3D_IFC.Exporter
 					PressurePipeNetwork pipeNetwork = dbObject as PressurePipeNetwork;
 					if (pipeNetwork != null)
 					{
-						PressurePipeNetworkWrapper siteWrapper = new PressurePipeNetworkWrapper(pipeNetwork, transaction);
-						mPressurePipeNetworks[(ObjectId)objectId] = siteWrapper;
+						PressurePipeNetworkWrapper networkWrapper = new PressurePipeNetworkWrapper(pipeNetwork, transaction);
+						mPressurePipeNetworks[(ObjectId)objectId] = networkWrapper;
 						pressurePipenetworkIds.Add(objectId);
 						continue;
 					}
@@ -331,10 +331,10 @@ namespace Civil3D_IFC.Exporter
 							}
 							else
 							{
-								Autodesk.Civil.DatabaseServices.Part pipeNetwork = dbObject as Autodesk.Civil.DatabaseServices.Part;
-								if (pipeNetwork != null)
+								Autodesk.Civil.DatabaseServices.Part part = dbObject as Autodesk.Civil.DatabaseServices.Part;
+								if (part != null)
                         		{
-                            		if (networkIds.Contains(pipeNetwork.NetworkId))
+                            		if (networkIds.Contains(part.NetworkId))
                                 		continue;
                         		}
 								else
