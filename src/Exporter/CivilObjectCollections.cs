@@ -192,7 +192,7 @@ namespace Civil3D_IFC.Exporter
 				if (bridge != null)
 				{
 					BridgeWrapper bridgeWrapper = new BridgeWrapper(bridge, transaction);
-					mBridges[(ObjectId)bridgeId] = bridgeWrapper;
+					mBridges[bridgeId] = bridgeWrapper;
 				}
 			}
 
@@ -202,7 +202,7 @@ namespace Civil3D_IFC.Exporter
 				if (pipeNetwork != null)
 				{
 					PipeNetworkWrapper networkWrapper = new PipeNetworkWrapper(pipeNetwork, transaction);
-					mPipeNetworks[(ObjectId)networkId] = networkWrapper;
+					mPipeNetworks[networkId] = networkWrapper;
 				}
 			}
 
@@ -259,7 +259,7 @@ namespace Civil3D_IFC.Exporter
 					if (site != null)
 					{
 						SiteWrapper siteWrapper = new SiteWrapper(site, transaction);
-						mSites[(ObjectId)objectId] = siteWrapper;
+						mSites[objectId] = siteWrapper;
 						siteIds.Add(objectId);
 						continue;
 					}
@@ -270,7 +270,7 @@ namespace Civil3D_IFC.Exporter
 					if (bridge != null)
 					{
 						BridgeWrapper bridgeWrapper = new BridgeWrapper(bridge, transaction);
-						mBridges[(ObjectId)bridge.Id] = bridgeWrapper;
+						mBridges[bridge.Id] = bridgeWrapper;
                         bridgeIds.Add(bridge.Id);
                         continue;
 					}
@@ -280,7 +280,7 @@ namespace Civil3D_IFC.Exporter
 					if (pipeNetwork != null)
 					{
 						PipeNetworkWrapper networkWrapper = new PipeNetworkWrapper(pipeNetwork, transaction);
-						mPipeNetworks[(ObjectId)objectId] = networkWrapper;
+						mPipeNetworks[objectId] = networkWrapper;
 						networkIds.Add(objectId);
 						continue;
 					}
@@ -291,7 +291,7 @@ namespace Civil3D_IFC.Exporter
 					if (pipeNetwork != null)
 					{
 						PressurePipeNetworkWrapper networkWrapper = new PressurePipeNetworkWrapper(pipeNetwork, transaction);
-						mPressurePipeNetworks[(ObjectId)objectId] = networkWrapper;
+						mPressurePipeNetworks[objectId] = networkWrapper;
 						pressurePipenetworkIds.Add(objectId);
 						continue;
 					}
