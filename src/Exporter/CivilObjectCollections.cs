@@ -449,7 +449,7 @@ namespace Civil3D_IFC.Exporter
 			// never stored as plain geometry.
 			if (dbObject is Autodesk.Civil.DatabaseServices.Entity || dbObject is CogoPoint) // don't add these types
 				return false;
-			if (IsExludedObject(dbObject))
+			if (IsExcludedObject(dbObject))
 				return false;
 
             Autodesk.AutoCAD.DatabaseServices.Entity entity = dbObject as Autodesk.AutoCAD.DatabaseServices.Entity;
@@ -972,7 +972,7 @@ namespace Civil3D_IFC.Exporter
 			List<DBObject> list = new List<DBObject>();
 			foreach (DBObject dbObject in collection)
 			{
-				if (!IsExludedObject(dbObject)) { list.Add(dbObject); }
+				if (!IsExcludedObject(dbObject)) { list.Add(dbObject); }
 			}
 
 			return list;
@@ -982,7 +982,7 @@ namespace Civil3D_IFC.Exporter
 		/// Text, hatches, MText and dimensions are never exported, whether they appear directly or
 		/// as results of an explode.
 		/// </summary>
-		private static bool IsExludedObject(DBObject dbObject)
+		private static bool IsExcludedObject(DBObject dbObject)
 		{
 			if (dbObject is DBText || dbObject is Hatch || dbObject is MText || dbObject is Dimension)
 			{
