@@ -268,39 +268,39 @@ namespace Civil3D_IFC.Exporter
             List<Folder> folders = new List<Folder>();
             Autodesk.AutoCAD.DatabaseServices.Database DB = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
             ObjectId folderId = Autodesk.Civil.DatabaseServices.FolderUtil.GetNonAlignmentRootFolder(RXObject.GetClass(typeof(Autodesk.Civil.DatabaseServices.Surface)), DB); ;
-            if (transaction.GetObject(folderId, OpenMode.ForRead) is Autodesk.Civil.DatabaseServices.Folder f)
+            if (transaction.GetObject(folderId, OpenMode.ForRead) is Autodesk.Civil.DatabaseServices.Folder surfaceFolder)
             {
-                folders.Add(f);
+                folders.Add(surfaceFolder);
             }
             folderId = Autodesk.Civil.DatabaseServices.FolderUtil.GetNonAlignmentRootFolder(RXObject.GetClass(typeof(Autodesk.Civil.DatabaseServices.Corridor)), DB); ;
-            if (transaction.GetObject(folderId, OpenMode.ForRead) is Autodesk.Civil.DatabaseServices.Folder fc)
+            if (transaction.GetObject(folderId, OpenMode.ForRead) is Autodesk.Civil.DatabaseServices.Folder corridorFolder)
             {
-                folders.Add(fc);
+                folders.Add(corridorFolder);
             }
             folderId = Autodesk.Civil.DatabaseServices.FolderUtil.GetAlignmentRootFolder(AlignmentType.Centerline, DB); ;
-            if (transaction.GetObject(folderId, OpenMode.ForRead) is Autodesk.Civil.DatabaseServices.Folder fa)
+            if (transaction.GetObject(folderId, OpenMode.ForRead) is Autodesk.Civil.DatabaseServices.Folder centerlineFolder)
             {
-                folders.Add(fa);
+                folders.Add(centerlineFolder);
             }
             folderId = Autodesk.Civil.DatabaseServices.FolderUtil.GetAlignmentRootFolder(AlignmentType.CurbReturn, DB); ;
-            if (transaction.GetObject(folderId, OpenMode.ForRead) is Autodesk.Civil.DatabaseServices.Folder fam)
+            if (transaction.GetObject(folderId, OpenMode.ForRead) is Autodesk.Civil.DatabaseServices.Folder curbReturnFolder)
             {
-                folders.Add(fam);
+                folders.Add(curbReturnFolder);
             }
             folderId = Autodesk.Civil.DatabaseServices.FolderUtil.GetAlignmentRootFolder(AlignmentType.Rail, DB); ;
-            if (transaction.GetObject(folderId, OpenMode.ForRead) is Autodesk.Civil.DatabaseServices.Folder faof)
+            if (transaction.GetObject(folderId, OpenMode.ForRead) is Autodesk.Civil.DatabaseServices.Folder railFolder)
             {
-                folders.Add(faof);
+                folders.Add(railFolder);
             }
             folderId = Autodesk.Civil.DatabaseServices.FolderUtil.GetAlignmentRootFolder(AlignmentType.Offset, DB); ;
-            if (transaction.GetObject(folderId, OpenMode.ForRead) is Autodesk.Civil.DatabaseServices.Folder farc)
+            if (transaction.GetObject(folderId, OpenMode.ForRead) is Autodesk.Civil.DatabaseServices.Folder offsetFolder)
             {
-                folders.Add(farc);
+                folders.Add(offsetFolder);
             }
             folderId = Autodesk.Civil.DatabaseServices.FolderUtil.GetAlignmentRootFolder(AlignmentType.Utility, DB); ;
-            if (transaction.GetObject(folderId, OpenMode.ForRead) is Autodesk.Civil.DatabaseServices.Folder fatl)
+            if (transaction.GetObject(folderId, OpenMode.ForRead) is Autodesk.Civil.DatabaseServices.Folder utilityFolder)
             {
-                folders.Add(fatl);
+                folders.Add(utilityFolder);
             }
 
             HashSet<string> processedFolderNames = new HashSet<string>();
