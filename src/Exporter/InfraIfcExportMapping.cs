@@ -74,9 +74,9 @@ namespace Civil3D_IFC.Exporter
         /// </summary>
         private static InfraIfcExportMapping IdentifyConfig(string drawingFilePath, string ifcFilePath, bool silentInitialization)
         {
-            InfraIfcExportMapping basicPropertyMapping = IdentifyConfigWorker<InfraIfcExportMapping>(drawingFilePath, ifcFilePath, silentInitialization);
-            basicPropertyMapping.SetExpressions();
-            return basicPropertyMapping;
+            InfraIfcExportMapping mapping = IdentifyConfigWorker<InfraIfcExportMapping>(drawingFilePath, ifcFilePath, silentInitialization);
+            mapping.SetExpressions();
+            return mapping;
         }
 
         internal override string FileName()
@@ -629,21 +629,21 @@ namespace Civil3D_IFC.Exporter
         {
             return FindNominatedMap(linkCode, mMappingAggregate.mLinkMapping);
         }
-        internal NominatedMappings GetFeatureLineMapping(string linkCode)
+        internal NominatedMappings GetFeatureLineMapping(string pointCode)
         {
-            return FindNominatedMap(linkCode, mMappingAggregate.mFeatureLineMapping);
+            return FindNominatedMap(pointCode, mMappingAggregate.mFeatureLineMapping);
         }
         /// <summary>
-        /// Despite the parameter name, the codes are checked against the link rules.
+        /// The codes are checked against the link rules.
         /// PriorityShapeCode below does the same with the shape rules.
         /// </summary>
         internal string PriorityLinkCode(IEnumerable<string> linkCodes, out Mapping priorityMapping)
         {
             return PriorityCode(linkCodes, mMappingAggregate.mLinkMapping, out priorityMapping);
         }
-        internal string PriorityShapeCode(IEnumerable<string> linkCodes, out Mapping priorityMapping)
+        internal string PriorityShapeCode(IEnumerable<string> shapeCodes, out Mapping priorityMapping)
         {
-            return PriorityCode(linkCodes, mMappingAggregate.mShapeMapping, out priorityMapping);
+            return PriorityCode(shapeCodes, mMappingAggregate.mShapeMapping, out priorityMapping);
         }
 
         /// <summary>
@@ -687,11 +687,11 @@ namespace Civil3D_IFC.Exporter
         /// </summary>
         private Mapping FindMap(string input, List<Mapping> maps)
         {
-            foreach (Mapping keyPair in maps)
+            foreach (Mapping mapping in maps)
             {
-                if (keyPair.mRegex.IsMatch(input))
+                if (mapping.mRegex.IsMatch(input))
                 {
-                    return keyPair;
+                    return mapping;
                 }
             }
             return null;    // not found
