@@ -95,35 +95,35 @@ namespace Civil3D_IFC.Exporter
         /// </summary>
         internal override void PostPopulationCallback(string sourceFilePath)
         {
-            List<MapExpression> MapExpression = new List<MapExpression>();
-            MapExpression.AddRange(MapBlockName);
-            MapExpression.AddRange(MapCADLayerName);
+            List<MapExpression> mapExpressions = new List<MapExpression>();
+            mapExpressions.AddRange(MapBlockName);
+            mapExpressions.AddRange(MapCADLayerName);
             // Listing MapCADLayerName twice only tags the same objects again, and the
             // IsNullOrEmpty check makes the second pass have no effect. The baseline, baseline
             // region and bridge lists are not tagged here.
-            MapExpression.AddRange(MapCADLayerName);
-            MapExpression.AddRange(MapAlignmentStyleName);
-            MapExpression.AddRange(MapAlignmentLabelStyleName);
-            MapExpression.AddRange(MapAssemblyStyleName);
-            MapExpression.AddRange(MapCorridorStyleName);
-            MapExpression.AddRange(MapFeatureLineStyleName);
-            MapExpression.AddRange(MapLinkStyleName);
-            MapExpression.AddRange(MapPipeStyleName);
-            MapExpression.AddRange(MapPointStyleName);
-            MapExpression.AddRange(MapPressureAppurtenanceStyleName);
-            MapExpression.AddRange(MapPressureFittingStyleName);
-            MapExpression.AddRange(MapPressurePipeStyleName);
-            MapExpression.AddRange(MapProfileStyleName);
-            MapExpression.AddRange(MapShapeStyleName);
-            MapExpression.AddRange(MapStructureStyleName);
-            MapExpression.AddRange(MapSurfaceStyleName);
-            MapExpression.AddRange(MapSubassemblyName);
-            MapExpression.AddRange(MapShapeCode);
-            MapExpression.AddRange(MapLinkCode);
-            MapExpression.AddRange(MapPointCode);
-            MapExpression.AddRange(MapFolderName);
+            mapExpressions.AddRange(MapCADLayerName);
+            mapExpressions.AddRange(MapAlignmentStyleName);
+            mapExpressions.AddRange(MapAlignmentLabelStyleName);
+            mapExpressions.AddRange(MapAssemblyStyleName);
+            mapExpressions.AddRange(MapCorridorStyleName);
+            mapExpressions.AddRange(MapFeatureLineStyleName);
+            mapExpressions.AddRange(MapLinkStyleName);
+            mapExpressions.AddRange(MapPipeStyleName);
+            mapExpressions.AddRange(MapPointStyleName);
+            mapExpressions.AddRange(MapPressureAppurtenanceStyleName);
+            mapExpressions.AddRange(MapPressureFittingStyleName);
+            mapExpressions.AddRange(MapPressurePipeStyleName);
+            mapExpressions.AddRange(MapProfileStyleName);
+            mapExpressions.AddRange(MapShapeStyleName);
+            mapExpressions.AddRange(MapStructureStyleName);
+            mapExpressions.AddRange(MapSurfaceStyleName);
+            mapExpressions.AddRange(MapSubassemblyName);
+            mapExpressions.AddRange(MapShapeCode);
+            mapExpressions.AddRange(MapLinkCode);
+            mapExpressions.AddRange(MapPointCode);
+            mapExpressions.AddRange(MapFolderName);
 
-            foreach (MapExpression mapExpression in MapExpression)
+            foreach (MapExpression mapExpression in mapExpressions)
             {
                 if (String.IsNullOrEmpty(mapExpression.mSourcePath))
                 {
