@@ -179,7 +179,6 @@ namespace Civil3D_IFC.Exporter
         /// </summary>
         private void identifyAssemblyMapping(CivilDocument doc, Transaction transaction, InfraIfcExportMapping basisMapping)
         {
-            HashSet<string> processedAssemblyNames = new HashSet<string>();
             HashSet<string> processedSubassemblyNames = new HashSet<string>();
             HashSet<string> processedShapeCodes = new HashSet<string>();
             HashSet<string> processedLinkCodes = new HashSet<string>();
@@ -193,8 +192,6 @@ namespace Civil3D_IFC.Exporter
                 Autodesk.Civil.DatabaseServices.Assembly assembly = transaction.GetObject(assemblyId, OpenMode.ForRead) as Autodesk.Civil.DatabaseServices.Assembly;
                 foreach (AssemblyGroup assemblyGroup in assembly.Groups)
                 {
-                    string assemblyName = assemblyGroup.Name;
-
                     foreach (ObjectId subassemblyId in assemblyGroup.GetSubassemblyIds())
                     {
                         Subassembly subassembly = transaction.GetObject(subassemblyId, OpenMode.ForRead) as Subassembly;
