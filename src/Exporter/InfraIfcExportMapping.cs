@@ -264,37 +264,37 @@ namespace Civil3D_IFC.Exporter
         {
             List<Folder> folders = new List<Folder>();
             Autodesk.AutoCAD.DatabaseServices.Database DB = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
-            ObjectId folderId = Autodesk.Civil.DatabaseServices.FolderUtil.GetNonAlignmentRootFolder(RXObject.GetClass(typeof(Autodesk.Civil.DatabaseServices.Surface)), DB); ;
+            ObjectId folderId = Autodesk.Civil.DatabaseServices.FolderUtil.GetNonAlignmentRootFolder(RXObject.GetClass(typeof(Autodesk.Civil.DatabaseServices.Surface)), DB);
             if (transaction.GetObject(folderId, OpenMode.ForRead) is Autodesk.Civil.DatabaseServices.Folder surfaceFolder)
             {
                 folders.Add(surfaceFolder);
             }
-            folderId = Autodesk.Civil.DatabaseServices.FolderUtil.GetNonAlignmentRootFolder(RXObject.GetClass(typeof(Autodesk.Civil.DatabaseServices.Corridor)), DB); ;
+            folderId = Autodesk.Civil.DatabaseServices.FolderUtil.GetNonAlignmentRootFolder(RXObject.GetClass(typeof(Autodesk.Civil.DatabaseServices.Corridor)), DB);
             if (transaction.GetObject(folderId, OpenMode.ForRead) is Autodesk.Civil.DatabaseServices.Folder corridorFolder)
             {
                 folders.Add(corridorFolder);
             }
-            folderId = Autodesk.Civil.DatabaseServices.FolderUtil.GetAlignmentRootFolder(AlignmentType.Centerline, DB); ;
+            folderId = Autodesk.Civil.DatabaseServices.FolderUtil.GetAlignmentRootFolder(AlignmentType.Centerline, DB);
             if (transaction.GetObject(folderId, OpenMode.ForRead) is Autodesk.Civil.DatabaseServices.Folder centerlineFolder)
             {
                 folders.Add(centerlineFolder);
             }
-            folderId = Autodesk.Civil.DatabaseServices.FolderUtil.GetAlignmentRootFolder(AlignmentType.CurbReturn, DB); ;
+            folderId = Autodesk.Civil.DatabaseServices.FolderUtil.GetAlignmentRootFolder(AlignmentType.CurbReturn, DB);
             if (transaction.GetObject(folderId, OpenMode.ForRead) is Autodesk.Civil.DatabaseServices.Folder curbReturnFolder)
             {
                 folders.Add(curbReturnFolder);
             }
-            folderId = Autodesk.Civil.DatabaseServices.FolderUtil.GetAlignmentRootFolder(AlignmentType.Rail, DB); ;
+            folderId = Autodesk.Civil.DatabaseServices.FolderUtil.GetAlignmentRootFolder(AlignmentType.Rail, DB);
             if (transaction.GetObject(folderId, OpenMode.ForRead) is Autodesk.Civil.DatabaseServices.Folder railFolder)
             {
                 folders.Add(railFolder);
             }
-            folderId = Autodesk.Civil.DatabaseServices.FolderUtil.GetAlignmentRootFolder(AlignmentType.Offset, DB); ;
+            folderId = Autodesk.Civil.DatabaseServices.FolderUtil.GetAlignmentRootFolder(AlignmentType.Offset, DB);
             if (transaction.GetObject(folderId, OpenMode.ForRead) is Autodesk.Civil.DatabaseServices.Folder offsetFolder)
             {
                 folders.Add(offsetFolder);
             }
-            folderId = Autodesk.Civil.DatabaseServices.FolderUtil.GetAlignmentRootFolder(AlignmentType.Utility, DB); ;
+            folderId = Autodesk.Civil.DatabaseServices.FolderUtil.GetAlignmentRootFolder(AlignmentType.Utility, DB);
             if (transaction.GetObject(folderId, OpenMode.ForRead) is Autodesk.Civil.DatabaseServices.Folder utilityFolder)
             {
                 folders.Add(utilityFolder);
