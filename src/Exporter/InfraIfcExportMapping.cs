@@ -204,8 +204,8 @@ namespace Civil3D_IFC.Exporter
                                 // Escaping makes the new rule match the name literally, for
                                 // example "a.b" becomes "a\.b". The unanchored regex still matches
                                 // longer names that contain it.
-                                string escapedvalue = Regex.Escape(subassembly.Name);
-                                mapSubassemblyName.Add(new MapExpressionName(escapedvalue, ""));
+                                string escapedValue = Regex.Escape(subassembly.Name);
+                                mapSubassemblyName.Add(new MapExpressionName(escapedValue, ""));
                             }
                         }
 
