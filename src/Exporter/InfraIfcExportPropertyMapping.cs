@@ -55,23 +55,23 @@ namespace Civil3D_IFC.Exporter
             var allPropDbDefinitions = new Autodesk.Aec.PropertyData.DatabaseServices.DictionaryPropertySetDefinitions(Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database);
             foreach (string name in allPropDbDefinitions.NamesInUse)
             {
-                var allPropDbDefinition = transaction.GetObject(allPropDbDefinitions.GetAt(name), OpenMode.ForRead) as Autodesk.Aec.PropertyData.DatabaseServices.PropertySetDefinition;
+                var propertySetDefinition = transaction.GetObject(allPropDbDefinitions.GetAt(name), OpenMode.ForRead) as Autodesk.Aec.PropertyData.DatabaseServices.PropertySetDefinition;
 
                 // Name matching is ordinal and case-sensitive, so names differing only by case
                 // create separate templates.
-                var foundPropDefinition = PropertySetTemplates.Where(x => string.Compare(x.Name, allPropDbDefinition.Name) == 0).FirstOrDefault();
+                var foundPropDefinition = PropertySetTemplates.Where(x => string.Compare(x.Name, propertySetDefinition.Name) == 0).FirstOrDefault();
                 if (foundPropDefinition == null)
                 {
-                    foundPropDefinition = new PropertySetTemplate(allPropDbDefinition.Name);
+                    foundPropDefinition = new PropertySetTemplate(propertySetDefinition.Name);
                     foundPropDefinition.ApplicableEntities = "IfcElement";
                     PropertySetTemplates.Add(foundPropDefinition);
                 }
 
                 // An empty drawing description never overwrites one already in the mapping.
-                if (!string.IsNullOrEmpty(allPropDbDefinition.Description))
-                    foundPropDefinition.Description = allPropDbDefinition.Description;
+                if (!string.IsNullOrEmpty(propertySetDefinition.Description))
+                    foundPropDefinition.Description = propertySetDefinition.Description;
 
-                foreach (Autodesk.Aec.PropertyData.DatabaseServices.PropertyDefinition prop in allPropDbDefinition.Definitions)
+                foreach (Autodesk.Aec.PropertyData.DatabaseServices.PropertyDefinition prop in propertySetDefinition.Definitions)
                 {
                     // Hidden properties are skipped and are never added to the templates.
                     if (!prop.IsVisible)
