@@ -132,9 +132,7 @@ namespace Civil3D_IFC.Exporter
             // A scratch database that only owns the created template entities.
             DatabaseIfc db = new DatabaseIfc(ModelView.Ifc4X3NotAssigned);
 
-            List<IfcPropertySetTemplate> ifcPropertyTemplates = this.PropertySetTemplates.ConvertAll(x => x.convertToIfc(db));
-
-            return ifcPropertyTemplates;
+            return this.PropertySetTemplates.ConvertAll(x => x.convertToIfc(db));
 
         }
 
