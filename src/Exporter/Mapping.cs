@@ -73,7 +73,7 @@ namespace Civil3D_IFC.Exporter
         /// pattern that fails to compile is dropped without notice, so the list can hold fewer
         /// entries than the settings define.
         /// </summary>
-        private void SetExpressions(List<Mapping> mapping, IEnumerable<MapExpression> definitions)
+        private void SetExpressions(List<Mapping> mappings, IEnumerable<MapExpression> definitions)
         {
             foreach (MapExpression definition in definitions)
             {
@@ -85,7 +85,7 @@ namespace Civil3D_IFC.Exporter
                         Regex regex = new Regex(pattern, RegexOptions.IgnoreCase);
                         // Only the export type, the export flag and the source path are carried
                         // over. Name, Description and ObjectType stay unset on this path.
-                        mapping.Add(new Mapping(regex, definition.IfcExportAs, definition.Export) { mSource = definition.mSourcePath });
+                        mappings.Add(new Mapping(regex, definition.IfcExportAs, definition.Export) { mSource = definition.mSourcePath });
                     }
                     catch
                     {
